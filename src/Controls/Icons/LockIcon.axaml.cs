@@ -1,0 +1,15 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Markup.Xaml;
+
+namespace SelsaRa.App.Controls.Icons;
+
+public partial class LockIcon : IconBase
+{
+    public LockIcon()
+    {
+        // Loads the markup layout that draws this icon with the inherited Brush.
+        InitializeComponent();
+    }
+}

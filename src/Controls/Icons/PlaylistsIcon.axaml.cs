@@ -1,0 +1,15 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Markup.Xaml;
+
+namespace SelsaRa.App.Controls.Icons;
+
+public partial class PlaylistsIcon : IconBase
+{
+    public PlaylistsIcon()
+    {
+        // Loads the markup layout that draws this icon with the inherited Brush.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace SelsaRa.App.Controls.Icons;
+
+public partial class ShieldIcon : IconBase
+{
+    /// <summary>
+    /// Loads the matching axaml layout; the icon has no content until this runs.
+    /// </summary>
+    public ShieldIcon()
+    {
+        InitializeComponent();
+    }
+}

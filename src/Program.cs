@@ -1,0 +1,27 @@
+using System;
+using Avalonia;
+using SelsaRa.App.Utils;
+
+namespace SelsaRa.App;
+
+class Program
+{
+    // Initialization code. Don't use any Avalonia, third-party APIs or any
+    // SynchronizationContext-reliant code before AppMain is called: things aren't initialized
+    // yet and stuff might break.
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        // Runs before Avalonia starts, so it must not touch any UI API.
+        DebugSwitches.Initialize(args);
+        BuildAvaloniaApp()
+            .StartWithClassicDesktopLifetime(args);
+    }
+
+    // Avalonia configuration, don't remove; also used by visual designer.
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<SelsaRa.App.App>()
+            .UsePlatformDetect()
+            .WithInterFont()
+            .LogToTrace();
+}

@@ -1,0 +1,56 @@
+using System.Text;
+using SelsaRa.App.Models;
+
+namespace SelsaRa.App.Utils;
+
+/// <summary>
+/// A rolled out plan ready to write: the season it's for, the knobs it was rolled with, and the
+/// stages in tree order with their timing and volume already decided.
+/// </summary>
+public sealed class RollPlan
+{
+    public required RecipeSeason Season { get; init; }
+    public required RollKnobs Knobs { get; init; }
+    public List<PlannedStage> Stages { get; } = new();
+
+    /// <summary>
+    /// The total is the sum of stage seconds, so it can differ from the knobs' minutes.
+    /// </summary>
+    public int TotalSeconds => Stages.Sum(s => s.Seconds);
+
+    /// <summary>
+    /// The rolled plan, stage by stage, for the dialog's readout. The timings and volumes are
+    /// flagged as placeholders.
+    /// </summary>
+    public string ToText()
+    {
+        // Formats minutes and zero-padded seconds. Example: 125 becomes "2:05".
+        static string clock(int seconds) => $"{seconds / 60}:{seconds % 60:00}";
+
+        var sb = new StringBuilder();
+        sb.AppendLine($"Roll: {Season.Label}");
+        sb.AppendLine($"Stand of about {Knobs.TotalMinutes} min, {Knobs.Terrain.ToString().ToLowerInvariant()} terrain, seed {Knobs.Seed}.");
+        sb.AppendLine("(All timings and volumes are placeholder ranges, not facts.)");
+        sb.AppendLine();
+        int n = 1;
+        foreach (var p in Stages)
+        {
+            sb.AppendLine($"{n++}. {p.Stage.Action}");
+            sb.AppendLine($"   {clock(p.Seconds)} total, volume {p.VolumePercent}% (level {p.VolumeLevel}); {p.PoolOnUnit} of {p.PoolSize} pool sounds are on your unit");
+            if (p.Note is not null) sb.AppendLine($"   Note: {p.Note}");
+            if (p.NotOnUnit.Count > 0) sb.AppendLine($"   Not on your unit ({p.NotOnUnit.Count}): {string.Join(", ", p.NotOnUnit)}");
+            foreach (var ps in p.Sounds)
+            {
+                // Each sound shows an equal integer share of the stage; the remainder is dropped.
+                // Example: 100 s over 3 sounds shows 0:33 each.
+                int shared = p.Sounds.Count == 0 ? 0 : p.Seconds / p.Sounds.Count;
+                string flag = ps.Entry.ClassificationReview ? "  [catalog category differs from the guide]" : string.Empty;
+                sb.AppendLine($"   - {ps.Entry.DisplayName} ({clock(shared)}){flag}");
+                sb.AppendLine($"       {ps.ScriptPath}");
+            }
+            sb.AppendLine();
+        }
+        sb.AppendLine($"Total about {clock(TotalSeconds)}.");
+        return sb.ToString();
+    }
+}
