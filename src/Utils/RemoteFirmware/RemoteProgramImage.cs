@@ -104,7 +104,7 @@ public sealed class RemoteProgramImage
 
         // The bootloader's checksum works only on whole 4-byte words.
         begin -= begin % 4;
-        end += end % 4;
+        end = (end + 3) & ~3u;
         var length = end - begin;
 
         // The checksum runs over the image from the rounded start, including any 0xFF gap bytes
