@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 using SelsaRa.App.ViewModels;
@@ -28,6 +29,8 @@ public partial class MainWindow : Window
     /// through instead of prompting again.
     /// </summary>
     private bool _isClosing;
+
+    public MainWindow() => InitializeComponent();
 
     /// <summary>
     /// async void handler: e.Cancel must be set before the first await, because the close decision
@@ -157,6 +160,19 @@ public partial class MainWindow : Window
         }
     }
 
+    // The unit tools run their coordinator the way Ctrl+F9 runs Auto Sort.
+    private async void OnEraseAllSoundsClick(object? sender, RoutedEventArgs e) =>
+        await App.Services!.GetRequiredService<EraseUnitCoordinator>().RunAsync();
+
+    private async void OnCleanUpFileNamesClick(object? sender, RoutedEventArgs e) =>
+        await App.Services!.GetRequiredService<TidyNamesCoordinator>().RunAsync();
+
+    private async void OnUpdateUnitFirmwareClick(object? sender, RoutedEventArgs e) =>
+        await App.Services!.GetRequiredService<UnitFirmwareCoordinator>().RunAsync();
+
+    private async void OnUpdateRemoteFirmwareClick(object? sender, RoutedEventArgs e) =>
+        await App.Services!.GetRequiredService<RemoteUpdateCoordinator>().RunAsync();
+
     private async void OnKeyDown(object? sender, KeyEventArgs e)
     {
         // Any modifier breaks the sequence, so Ctrl+F9 and similar shortcuts never count toward
@@ -173,9 +189,9 @@ public partial class MainWindow : Window
         }
         else
         {
-            // A wrong key that is itself Up restarts at step 1, so Up Up Up Down... still matches
-            // from the later Ups.
-            _wordingCheatProgress = e.Key == WordingCheatCode[0] ? 1 : 0;
+            // A wrong key that is itself Up restarts at step 1, or stays at step 2 after Up Up, so
+            // Up Up Up Down... still matches from the later Ups.
+            _wordingCheatProgress = e.Key != Key.Up ? 0 : (_wordingCheatProgress == 2 ? 2 : 1);
         }
 
         if (_wordingCheatProgress < WordingCheatCode.Length)

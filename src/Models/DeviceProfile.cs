@@ -18,13 +18,13 @@ public sealed class DeviceProfile
     public required DeviceFeatures Features { get; init; }
 
     /// <summary>
-    /// Not required; a profile that leaves it unset gets the struct default.
+    /// Not required; null when the model has no radio channel.
     /// </summary>
-    public RadioChannelRange RadioChannel { get; init; }
+    public RadioChannelRange? RadioChannel { get; init; }
 
-    public RemoteFace RemoteFace { get; init; }
+    public RemoteFace? RemoteFace { get; init; }
 
-    public RemoteSettingsLayout RemoteSettings { get; init; }
+    public RemoteSettingsLayout? RemoteSettings { get; init; }
 
     // Whether the firmware blinks the decoy LEDs during firmware updates.
     public bool BlinksDecoyLedsDuringFirmwareUpdate { get; init; }

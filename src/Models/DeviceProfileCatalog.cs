@@ -13,19 +13,19 @@ public static class DeviceProfileCatalog
         DisplayName = "BELTELIX X360",
         VolumeLabelHints = ["X360"],
         CapacityLimits = new DeviceCapacityLimits(
-            MaxChannelCount: 2500,
-            MaxChannelsPerBank: 100,
-            MaxBankCount: 100,
-            ArchiveChannelCount: 500
+            MaxFiles: 2500,
+            MaxPrimaryCategories: 100,
+            MaxSubcategoriesPerCategory: 100,
+            MaxSolraNexFiles: 500
         ),
         Features = new DeviceFeatures(
-            SupportsArchives: true,
-            SupportsAcarsDecoding: true,
-            SupportsDecoyAndReStrike: true,
-            SupportsDigitalScript1090: true,
-            SupportsFirmwareLockByRemote: true
+            SupportsDecoyOnOff: true,
+            SupportsDecoyLedAndSpeed: true,
+            SupportsAuxMode: true,
+            SupportsIndividualSpeakers: true,
+            SupportsSolraNex: true
         ),
-        RadioChannel = new RadioChannelRange(MinimumIndex: 0, MaximumIndex: 7, UserDefaultIndex: 5),
+        RadioChannel = new RadioChannelRange(Min: 0, Max: 7, Default: 5),
         RemoteFace = RemoteFace.Tx2000,
         RemoteSettings = RemoteSettingsLayout.X360,
         BlinksDecoyLedsDuringFirmwareUpdate = true
@@ -37,19 +37,19 @@ public static class DeviceProfileCatalog
         DisplayName = "BELTELIX X48",
         VolumeLabelHints = ["X48"],
         CapacityLimits = new DeviceCapacityLimits(
-            MaxChannelCount: 2500,
-            MaxChannelsPerBank: 100,
-            MaxBankCount: 100,
-            ArchiveChannelCount: 500
+            MaxFiles: 2500,
+            MaxPrimaryCategories: 100,
+            MaxSubcategoriesPerCategory: 100,
+            MaxSolraNexFiles: 500
         ),
         Features = new DeviceFeatures(
-            SupportsArchives: true,
-            SupportsAcarsDecoding: false,
-            SupportsDecoyAndReStrike: true,
-            SupportsDigitalScript1090: false,
-            SupportsFirmwareLockByRemote: true
+            SupportsDecoyOnOff: true,
+            SupportsDecoyLedAndSpeed: false,
+            SupportsAuxMode: true,
+            SupportsIndividualSpeakers: false,
+            SupportsSolraNex: true
         ),
-        RadioChannel = new RadioChannelRange(MinimumIndex: 0, MaximumIndex: 7, UserDefaultIndex: 5),
+        RadioChannel = new RadioChannelRange(Min: 0, Max: 7, Default: 5),
         RemoteFace = RemoteFace.Tx2000,
         RemoteSettings = RemoteSettingsLayout.X48
     };

@@ -36,14 +36,14 @@ public sealed partial class ScriptCommand : ObservableObject
     /// (e.g. <c>WAIT_MS 2000</c> reads as <c>WAIT 2 s</c>) — see
     /// <see cref="ScriptCommandSummary"/>.
     /// </summary>
-    public string Summary => ScriptCommandSummary.Describe(this).Summary;
+    public string Summary => ScriptCommandSummary.Describe(this).Readable;
 
     /// <summary>
     /// Fuller, plain-English paragraph for richer tooltips and a reveal-on-expand
     /// detail row. Often surfaces the raw form so the tooltip doubles as a syntax
     /// tutor.
     /// </summary>
-    public string Detail => ScriptCommandSummary.Describe(this).Detail;
+    public string Detail => ScriptCommandSummary.Describe(this).Tip ?? string.Empty;
 
     /// <summary>
     /// True for sound-playback commands (<c>PLAY</c>/<c>WAIT_END</c>) whose

@@ -11,14 +11,14 @@ namespace SelsaRa.App.Services
         string Model,
         string VolumeLabel,
         int MaxFiles,
-        DeviceUsageSnapshot Usage,
-        string UsageError,
+        DeviceUsageSnapshot? Usage,
+        string? UsageError,
         bool? PlaylistExists,
         int? UnresolvedPlaylistEntries,
         int? IncompatibleFiles,
-        DeviceHealSummary Heal,
+        DeviceHealSummary? Heal,
         VolumeDirtyState VolumeDirty = VolumeDirtyState.NotAvailable,
-        UnitIndexStatus UnitIndex = null,
-        CardCheckResult Card = null,
-        FragmentationSummary Fragmentation = null);
+        UnitIndexStatus? UnitIndex = null,
+        CardCheckResult? Card = null,
+        FragmentationSummary? Fragmentation = null);
 }

@@ -55,7 +55,7 @@ public sealed class DiagnosticsService : IDiagnosticsService
     /// Best-effort - each section degrades to "couldn't read this section" (null) on an I/O or
     /// access error rather than aborting whatever the others could've reported.
     /// </summary>
-    private DeviceHealth GatherDeviceHealth(ConnectedDevice device, DeviceHealSummary heal)
+    private DeviceHealth GatherDeviceHealth(ConnectedDevice device, DeviceHealSummary? heal)
     {
         DeviceUsageSnapshot? usage = null;
         string? usageError = null;
@@ -95,18 +95,18 @@ public sealed class DiagnosticsService : IDiagnosticsService
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
         return new DeviceHealth(
-            ModelName: device.Profile.DisplayName,
+            Model: device.Profile.DisplayName,
             VolumeLabel: device.VolumeLabel,
-            Limit: device.Profile.CapacityLimits.MaxFiles,
+            MaxFiles: device.Profile.CapacityLimits.MaxFiles,
             Usage: usage,
-            UsageScanError: usageError,
-            PlaylistDbPresent: playlistDbPresent,
-            MissingReferencedFiles: missingReferencedFiles,
-            IncompatibleFileCount: incompatibleCount,
+            UsageError: usageError,
+            PlaylistExists: playlistDbPresent,
+            UnresolvedPlaylistEntries: missingReferencedFiles,
+            IncompatibleFiles: incompatibleCount,
             Heal: heal,
             VolumeDirtyFlag.Query(device.Drive.Name),
             UnitIndexInspector.Inspect(device),
-            CardChecker.Check(device),
+            CardCheck.Check(device),
             fragmentation);
     }
 

@@ -186,7 +186,7 @@ public sealed class EraseUnitCoordinator
             ? $"Your {cardName} has no sounds. Tick the box below to delete its SolraNex scripts. "
             : $"Warning: this will delete {plan.SoundCount:N0} sound{(plan.SoundCount == 1 ? "" : "s")} and {categories} from your {cardName}. ";
         summary +=
-            "If you do not have a backup, these files are not recoverable. If you are sure you wish to proceed, click Erase all sounds below.";
+            "If you do not have a backup, these files are not recoverable. If you are sure you wish to proceed, click Erase below.";
 
         var detail = plan.SolraNexScriptCount > 0
             ? "The unit's settings are kept. Your SolraNex scripts are kept too unless you tick the " +

@@ -282,7 +282,7 @@ public sealed class LegacyImportCoordinator
         if (_menuBuilder.IsDirty)
         {
             dialog.ShowProgress(null, "Getting ready…", "Saving your playlist changes first…", false);
-            if (!await _menuBuilder.SaveSilentlyAsync())
+            if (!await _menuBuilder.FlushPendingAutoSaveAsync())
             {
                 dialog.ShowResult("Your unsaved playlist changes couldn't be saved, so the import didn't start and nothing was changed. " +
                     "Open Current Playlist, fix the problem and save, then plug the unit in again.");

@@ -111,7 +111,8 @@ public sealed class LegacyUnitDetectionService : ILegacyUnitDetectionService, ID
                 continue;
             }
 
-            if (!LegacyUnitCatalog.TryMatch(drive.VolumeLabel, out var matchedProfile))
+            // On Linux the volume label is the mount path, so the mount folder's own name stands in for it.
+            if (!LegacyUnitCatalog.TryMatch(OperatingSystem.IsLinux() ? Path.GetFileName(Path.TrimEndingDirectorySeparator(drive.VolumeLabel)) : drive.VolumeLabel, out var matchedProfile))
             {
                 continue;
             }

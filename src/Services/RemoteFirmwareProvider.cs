@@ -8,5 +8,5 @@ namespace SelsaRa.App.Services
     /// <summary>
     /// The outcome of one firmware lookup: its status, the image found if any, and a message.
     /// </summary>
-    public sealed record RemoteFirmwareLookup(RemoteFirmwareStatus Status, RemoteFirmwareInfo Info, string Message);
+    public sealed record RemoteFirmwareLookup(RemoteFirmwareStatus Status, RemoteFirmwareInfo? Info, string? Message);
 }

@@ -61,6 +61,8 @@ public sealed partial class RemoteUpdateCoordinator
             RemoteProgramImage? image = null;
             CancellationTokenSource? lookupCancel = null;
 
+            DeviceModel? chosenModel = null;
+
             string ModelText(DeviceModel model) => $"{model} TX2000";
 
             // Choosing another model discards whatever was found for the previous one.
@@ -75,6 +77,7 @@ public sealed partial class RemoteUpdateCoordinator
                 var cancel = lookupCancel;
                 staged = null;
                 image = null;
+                chosenModel = model;
 
                 var modelText = ModelText(model);
                 var announcedSlow = false;
@@ -149,9 +152,37 @@ public sealed partial class RemoteUpdateCoordinator
                 }
             }
 
+            // A .hex file chosen on this computer replaces whatever the lookup found, staged the same way.
+            async Task StageLocalFileAsync(string path)
+            {
+                lookupCancel?.Cancel();
+                lookupCancel = new CancellationTokenSource();
+                var cancel = lookupCancel;
+                staged = null;
+                image = null;
+                dialog.SetFirmwareStatus($"Checking {Path.GetFileName(path)}…", false, true);
+                var result = await Task.Run(() => RemoteFirmwareService.StageFile(path, chosenModel));
+                if (cancel.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                if (result.Staged is { } local)
+                {
+                    staged = local;
+                    image = local.Image;
+                    dialog.SetFirmwareStatus($"{Path.GetFileName(path)} checked, ready to install.", true);
+                }
+                else
+                {
+                    dialog.SetFirmwareStatus(result.Error ?? "The firmware couldn't be prepared.", false, canRetry: true);
+                }
+            }
+
             // Started without awaiting, so choosing a model never blocks the dialog. Cancellation
             // ends inside the lookup itself.
             dialog.ModelChosen += model => _ = LookupAndStageAsync(model);
+            dialog.FileChosen += path => _ = StageLocalFileAsync(path);
             // Not awaited here, so the polling timer and the initial model choice run while the
             // dialog is open.
             closed = dialog.ShowDialog(owner);
@@ -234,7 +265,7 @@ public sealed partial class RemoteUpdateCoordinator
                 dialog.ShowResult(
                     "The update stopped unexpectedly: " + ex.Message + "\n\n" +
                     "The remote should still be in firmware upgrade mode. Repeat the steps and try again.",
-                    success: false);
+                    showTip: false);
             }
             finally
             {

@@ -244,7 +244,7 @@ public sealed class TidyNamesCoordinator
                 autoSaveName = $"Auto-saved before cleaning up file names on your {device.Profile.DisplayName}";
                 string destination = ResolveWorkingDirectory();
                 dialog.ShowProgress(0, "Step 1 of 2: backing up your unit", "Starting…",
-                    indeterminate: true, note: "Please keep your unit connected until this finishes.");
+                    allowCancel: true, keepOpenNote: "Please keep your unit connected until this finishes.");
                 var progress = new Progress<BackupProgress>(p =>
                 {
                     phaseWatch.Restart();
@@ -252,15 +252,15 @@ public sealed class TidyNamesCoordinator
                         p.PercentComplete,
                         "Step 1 of 2: backing up your unit",
                         Wording.Apply(p.StatusText),
-                        indeterminate: true,
-                        note: "Please keep your unit connected until this finishes.");
+                        allowCancel: true,
+                        keepOpenNote: "Please keep your unit connected until this finishes.");
                 });
                 var saveResult = await _loadoutService.SaveAsync(
                     device, destination,
                     $"Auto-saved {now:yyyy-MM-dd_HH-mm-ss}",
                     autoSaveName,
-                    clipSources: null,
-                    overwriteExisting: true,
+                    note: null,
+                    isAutoSaved: true,
                     progress: progress,
                     cancellationToken: dialog.CancelToken);
                 // Both checks are needed. The dialog can be cancelling before the save reports
@@ -291,8 +291,8 @@ public sealed class TidyNamesCoordinator
             phaseWatch.Restart();
 
             string renameTitle = allowClose ? "Step 2 of 2: renaming your files" : "Renaming your files";
-            dialog.ShowProgress(0, renameTitle, "Starting…", indeterminate: false,
-                note: "Please keep your unit connected until this finishes.");
+            dialog.ShowProgress(0, renameTitle, "Starting…", allowCancel: false,
+                keepOpenNote: "Please keep your unit connected until this finishes.");
             var renameProgress = new Progress<NameTidyProgress>(p =>
             {
                 // Progress is a heartbeat for the stall hint.
@@ -301,8 +301,8 @@ public sealed class TidyNamesCoordinator
                 // of 12 gives 25.
                 double pct = p.Total == 0 ? 100.0 : (p.Done * 100.0 / p.Total);
                 dialog.ShowProgress(pct, $"{renameTitle}: {p.Done:N0} of {p.Total:N0}", $"\"{p.CurrentName}\"",
-                    indeterminate: false,
-                    note: "Please keep your unit connected until this finishes.");
+                    allowCancel: false,
+                    keepOpenNote: "Please keep your unit connected until this finishes.");
             });
 
             // Device detection is paused while files are renamed. The finally block restarts it
@@ -342,7 +342,7 @@ public sealed class TidyNamesCoordinator
                     // Pruning keeps the AutoSaveKeepCount (3) newest auto-saves. A failure here is
                     // logged but does not hide the rename result, because the renames are already
                     // done.
-                    await _loadoutService.PruneAutoSavedAsync(ResolveWorkingDirectory(), AutoSaveKeepCount);
+                    await _loadoutService.PruneAutoSavedAsync(ResolveWorkingDirectory(), AutoSaveKeepCount, null);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {

@@ -136,14 +136,14 @@ public sealed class UnitFirmwareCoordinator
         // info being non-null.
         if (lookup.Status != RemoteFirmwareStatus.Available || lookup.Info is null)
         {
-            var message = lookup.Status switch
+            var failure = lookup.Status switch
             {
                 RemoteFirmwareStatus.NotAvailable => $"There is no firmware published for the {displayName} yet.",
                 RemoteFirmwareStatus.ServerUnreachable =>
                     "BELTELIX's server couldn't be reached. Check your internet connection and try again.",
                 _ => lookup.Message ?? "The firmware information from BELTELIX's server wasn't usable."
             };
-            dialog.ShowResult("Update unit firmware", message, false);
+            dialog.ShowResult("Update unit firmware", failure, false);
             return;
         }
 
@@ -222,7 +222,7 @@ public sealed class UnitFirmwareCoordinator
         dialog.ShowBusy(
             "Copying the firmware to your unit…",
             "Please don't disconnect the unit.",
-            indeterminate: true);
+            locked: true);
 
         // The catalogue's FileName is placed at the drive root, where the unit looks for it.
         var destination = Path.Combine(device.Drive.RootDirectory.FullName, info.FileName);

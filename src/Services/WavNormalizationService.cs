@@ -1,5 +1,7 @@
 using System.Buffers.Binary;
 using System.IO;
+using A;
+using BindingCache;
 using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 using SoundFlow.Abstracts;
@@ -37,7 +39,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
         {
             // An unreadable file is handed back unchanged rather than failing, so the upload can
             // still go ahead with the source.
-            if (Xfp.IsStereoPcm32(sourcePath)) return PrepareStereoPcm32(sourcePath, spec, conversionStarting);
+            if (WaveAnalyzer.IsWideStereo(sourcePath)) return PrepareStereoPcm32(sourcePath, spec, conversionStarting);
         }
         catch (Exception unreadable) when (unreadable is IOException or UnauthorizedAccessException)
         {
@@ -53,7 +55,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
         if (!Path.GetExtension(sourcePath).Equals(".wav", StringComparison.OrdinalIgnoreCase))
             return WavNormalizationResult.NotNeeded;
 
-        WavAnalysis? info;
+        WavInspection? info;
         try
         {
             // Not .wav despite the extension: leave it for the firmware to reject as it does today.
@@ -64,15 +66,15 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
             return WavNormalizationResult.NotNeeded; // sending the source is no worse than today
         }
 
-        if (info is null || !info.ConversionNeeded) return WavNormalizationResult.NotNeeded;
+        if (info is null || !info.NeedsConversion) return WavNormalizationResult.NotNeeded;
         conversionStarting?.Invoke();
 
-        var sourceConfig = Wav.DescribeAudio(info.FormatCode, info.SampleRate, info.Channels, info.BitsPerSample);
+        var sourceConfig = Wav.DescribeAudio(info.Tag, info.SampleRate, info.Channels, info.BitsPerSample);
         // More than two channels are reduced to stereo; mono and stereo keep their channel count.
-        var targetChannels = Math.Min(info.Channels, 2);
+        var targetChannels = Math.Min((int)info.Channels, 2);
         var targetRate = Wav.TargetSampleRate(info.SampleRate, spec, targetChannels, info.BitsPerSample);
         // PCM of 24 bits and more keeps 24 bits; everything else is written as 16-bit.
-        var bytesPerSample = info.FormatCode == 1 && info.BitsPerSample >= 24 ? 3 : 2;
+        var bytesPerSample = info.Tag == 1 && info.BitsPerSample >= 24 ? 3 : 2;
 
         string? tempDir = null;
         try
@@ -88,16 +90,16 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
             var outputLength = new FileInfo(outputPath).Length;
             var duration = (double)frames / targetRate;
             return WavNormalizationResult.Converted(outputPath, tempDir, sourceConfig, outputConfig,
-                info.Notes, length, outputLength, duration, targetRate != info.SampleRate);
+                info.Reasons, length, outputLength, duration, targetRate != info.SampleRate);
         }
         catch (Exception unexpected)
         {
             // Which exception a native codec raises can't be known in advance.
             ErrorLog.Write($"WAV conversion failed ({info.SampleRate} Hz, {info.Channels} ch, " +
-                $"{info.BitsPerSample}-bit, format {info.Format})", unexpected);
+                $"{info.BitsPerSample}-bit, format {info.Tag})", unexpected);
             // tempDir is null if the directory could not be created, and cleanup accepts that.
             CleanupTempDirectory(tempDir);
-            return WavNormalizationResult.Failure(sourceConfig, info.Notes, unexpected.Message);
+            return WavNormalizationResult.Failure(sourceConfig, info.Reasons, unexpected.Message);
         }
     }
 
@@ -118,7 +120,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
         {
             tempDir = CreateTempDirectory();
             var outputPath = Path.Combine(tempDir, Path.GetFileName(sourcePath));
-            var frames = Xfp.ConvertStereoPcm32ToMono(sourcePath, outputPath);
+            var frames = WaveAnalyzer.DownmixWideStereo(sourcePath, outputPath);
             // Zero frames means nothing could be read, so the temp directory is removed here
             // because no result will own it.
             if (frames == 0)
@@ -140,7 +142,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
 
             // The downmix keeps the source rate, so a result the device still can't play
             // goes through the normal conversion.
-            if (wav && Wav.AnalyzeForDevice(outputPath, spec) is { ConversionNeeded: true } again)
+            if (wav && Wav.AnalyzeForDevice(outputPath, spec) is { NeedsConversion: true } again)
             {
                 // The inner pass writes its own guid directory, so this directory with the mono
                 // intermediate can be deleted once that pass returns.
@@ -174,7 +176,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
     {
         try
         {
-            return Xfp.NeedsConversion(sourcePath, spec)
+            return WaveAnalyzer.ExceedsStereoRateLimit(sourcePath, spec)
                 ? ConvertXfp(sourcePath, spec, conversionStarting)
                 : WavNormalizationResult.NotNeeded;
         }
@@ -247,7 +249,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
         destination.Write(new byte[WavHeaderSize]);
         // With equal rates no resampler is built and decoded samples go straight to the writer.
         var resampler = sourceRate == targetRate
-            ? null : new StreamResampler(sourceRate, targetRate, channels);
+            ? null : new FastResampler(sourceRate, targetRate, channels);
         long dataBytes = 0;
         // pcm starts empty and only grows, so one buffer serves every chunk; it is reallocated
         // only when a chunk needs more bytes than any earlier chunk.
@@ -267,13 +269,13 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
             }
             else
             {
-                resampler.ResampleTo(decodeBuffer.AsSpan(0, validSamples), false, WriteSamples);
+                resampler.Process(decodeBuffer.AsSpan(0, validSamples), false, WriteSamples);
             }
         }
 
         // The final call with an empty span and true flushes the samples the resampler still
         // holds, so the tail of the clip is written before the header is patched.
-        resampler?.ResampleTo(ReadOnlySpan<float>.Empty, true, WriteSamples);
+        resampler?.Process(ReadOnlySpan<float>.Empty, true, WriteSamples);
         // An empty data chunk is raised as an error, so the caller's catch cleans up the temp
         // directory and reports a failure instead of returning a silent file.
         if (dataBytes == 0) throw new InvalidDataException("No audio could be decoded from this file.");

@@ -86,3 +86,60 @@ public sealed record CardCheckResult(
         return string.Join(", ", parts);
     }
 }
+
+/// <summary>
+/// Checks the unit's card against the format the unit expects: FAT32 with 32 KB clusters.
+/// </summary>
+public static class CardCheck
+{
+    private const long ExpectedClusterBytes = 32 * 1024;
+
+    public static string FormatBytes(long bytes) => ByteSizeFormatter.Format(bytes);
+
+    /// <summary>
+    /// The card's facts and findings, or null when the drive can't be read.
+    /// </summary>
+    public static CardCheckResult? Check(Models.ConnectedDevice device)
+    {
+        var drive = device.Drive;
+        if (!drive.IsReady)
+            return null;
+
+        string? reason = null;
+        CardLayout? layout = null;
+        if (OperatingSystem.IsWindows())
+        {
+            try
+            {
+                // The volume's boot sector holds the FAT layout (BIOS parameter block).
+                using var volume = new FileStream(@"\\.\" + drive.Name.TrimEnd('\\', '/'), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                var sector = new byte[512];
+                volume.ReadExactly(sector);
+                layout = new CardLayout(BitConverter.ToUInt16(sector, 11), sector[13], sector[16], BitConverter.ToUInt16(sector, 14), null, null, null);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                reason = ex.Message;
+            }
+        }
+        else
+        {
+            reason = "not available on this platform";
+        }
+
+        var facts = new CardFacts(drive.DriveFormat, device.VolumeLabel, drive.TotalSize, VolumeDirtyFlag.Query(drive.Name),
+            layout, reason, MacDiskInfoReader.Read(drive.RootDirectory.FullName));
+
+        var findings = new List<CardFinding>();
+        // Linux names every FAT "vfat", so there FAT16 and FAT32 can't be told apart.
+        bool fat32 = facts.FileSystem is "FAT32" or "vfat" || facts.Disk?.FatKind == "FAT32";
+        if (!fat32)
+            findings.Add(new CardFinding(CardFindingSeverity.Problem, $"The card is formatted as {facts.FileSystem}; the unit needs FAT32.", true));
+        long? cluster = layout?.ClusterBytes ?? facts.Disk?.ClusterBytes;
+        if (cluster is long bytes && bytes != ExpectedClusterBytes)
+            findings.Add(new CardFinding(CardFindingSeverity.Warning, $"The card uses {FormatBytes(bytes)} clusters; the unit works best with {FormatBytes(ExpectedClusterBytes)}.", true));
+        if (facts.Dirty == VolumeDirtyState.Dirty)
+            findings.Add(new CardFinding(CardFindingSeverity.Warning, "The card wasn't removed safely last time. Eject it before unplugging."));
+        return new CardCheckResult(facts, findings);
+    }
+}

@@ -12,5 +12,6 @@ public static class DebugSwitches
 
     public static void Initialize(string[] args)
     {
+        FakeUpdate = args.Contains("--fake-update", StringComparer.OrdinalIgnoreCase);
     }
 }

@@ -45,6 +45,7 @@ public static class DeviceFileCopy
         }
 
         string copied;
+        bool outputOpened = false;
 
         try
         {
@@ -57,6 +58,7 @@ public static class DeviceFileCopy
                 FileAccess.Write,
                 FileShare.None,
                 buffer.Length);
+            outputOpened = true;
 
             int chunk;
             while ((chunk = input.Read(buffer, 0, buffer.Length)) > 0)
@@ -86,9 +88,7 @@ public static class DeviceFileCopy
             ErrorLog.Write("Device copy", ex);
             try
             {
-                // This also runs when opening the destination failed, and may then delete a file
-                // that existed before the copy.
-                DeviceDelete.File(destinationFullPath);
+                if (outputOpened) DeviceDelete.File(destinationFullPath);
             }
             catch (Exception deleteEx)
             {

@@ -74,4 +74,13 @@ public static class DeviceFlush
             ErrorLog.Write("Flush to device", e);
         }
     }
+
+    /// <summary>
+    /// Renames a file on the device and flushes it there.
+    /// </summary>
+    public static void MoveToRecyclable(string oldPath, string newPath)
+    {
+        System.IO.File.Move(oldPath, newPath);
+        File(newPath);
+    }
 }

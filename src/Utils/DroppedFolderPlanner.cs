@@ -14,6 +14,11 @@ public static class DroppedFolderPlanner
     public const int MaxNodeDepth = 2;
 
     /// <summary>
+    /// The device folder last resolved by <see cref="TryResolveOrCreateDeviceFolder"/>, where dropped sounds go.
+    /// </summary>
+    public static string DeviceSoundsPath { get; set; } = string.Empty;
+
+    /// <summary>
     /// Decides whether a folder dropped into a parent at targetInsertionDepth would nest deeper
     /// than MaxNodeDepth. A dropped folder may hold subfolders only one level deep.
     /// </summary>
@@ -91,6 +96,7 @@ public static class DroppedFolderPlanner
         // Does nothing if the directory already exists, which is what allows reuse.
         Directory.CreateDirectory(candidatePath);
         folderPath = candidatePath;
+        DeviceSoundsPath = candidatePath;
         return true;
     }
 }

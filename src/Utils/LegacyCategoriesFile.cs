@@ -43,5 +43,5 @@ public sealed record LegacyCategoriesParse(IReadOnlyList<LegacyCategory> Categor
 // One recording as it will sit on the unit: what it is taken from, what it
 // will be called, whether it needs converting and how long its source is
 public sealed record PlannedLegacySound(string SourceName, string DestName, bool NeedsConversion, long SourceLength);
-public sealed record PlannedLegacyFolder(string Name, IReadOnlyList<PlannedLegacySound> Sounds);
+public sealed record PlannedLegacyFolder(string? Name, IReadOnlyList<PlannedLegacySound> Sounds);
 public sealed record LegacySourceFile(string Name, long Length);

@@ -16,7 +16,7 @@ public static class OrderedListRepair {
     private static readonly HashSet<string> RepairedThisSession = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Returns true, and drops the device's cached sound list, when OrderedList.txt has
+    /// Returns true, after removing OrderedList.txt and dropping the device's cached sound list, when it has
     /// fewer non-empty lines than Playlist.txt or does not end cleanly. The same state
     /// of the same unit is reported only once per session; after that it is left alone.
     /// </summary>
@@ -43,8 +43,7 @@ public static class OrderedListRepair {
             }
 
             ErrorLog.Write($"OrderedList.txt looked incomplete (playlist {playlistLines} lines, ordered list {orderedLines}, ends cleanly: {lastLineComplete}); removed it so the unit rebuilds");
-            // Only the cached list is dropped here; this method does not touch OrderedList.txt
-            // itself.
+            DeviceDelete.File(orderedListPath);
             device.InvalidateSoundListCache();
             return true;
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {

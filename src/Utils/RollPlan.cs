@@ -39,11 +39,12 @@ public sealed class RollPlan
             sb.AppendLine($"   {clock(p.Seconds)} total, volume {p.VolumePercent}% (level {p.VolumeLevel}); {p.PoolOnUnit} of {p.PoolSize} pool sounds are on your unit");
             if (p.Note is not null) sb.AppendLine($"   Note: {p.Note}");
             if (p.NotOnUnit.Count > 0) sb.AppendLine($"   Not on your unit ({p.NotOnUnit.Count}): {string.Join(", ", p.NotOnUnit)}");
-            foreach (var ps in p.Sounds)
+            for (int k = 0; k < p.Sounds.Count; k++)
             {
-                // Each sound shows an equal integer share of the stage; the remainder is dropped.
-                // Example: 100 s over 3 sounds shows 0:33 each.
-                int shared = p.Sounds.Count == 0 ? 0 : p.Seconds / p.Sounds.Count;
+                var ps = p.Sounds[k];
+                // Each sound shows an equal share of the stage, the remainder spread one second at
+                // a time over the first sounds. Example: 100 s over 3 sounds shows 0:34, 0:33, 0:33.
+                int shared = p.Seconds / p.Sounds.Count + (k < p.Seconds % p.Sounds.Count ? 1 : 0);
                 string flag = ps.Entry.ClassificationReview ? "  [catalog category differs from the guide]" : string.Empty;
                 sb.AppendLine($"   - {ps.Entry.DisplayName} ({clock(shared)}){flag}");
                 sb.AppendLine($"       {ps.ScriptPath}");

@@ -84,7 +84,7 @@ public static class SolraNexFade
         {
             return FadePlan.Fail(
                 maxSteps == 1
-                    ? "With this time only 1 step fits. Try a longer time."
+                    ? Math.Abs(endLevel - startLevel) <= seconds ? "From and To are only 1 apart, so only 1 step fits." : "With this time only 1 step fits. Try a longer time."
                     : $"Use between 1 and {maxSteps} steps. The unit can only change {what} " +
                       $"once a second, and From and To are only {Math.Abs(endLevel - startLevel)} apart.");
         }
@@ -311,6 +311,8 @@ public static class SolraNexFade
 
         text = text.Trim();
 
+        try
+        {
         // NumberStyles.None accepts digits only, so signs, spaces inside and separators fall
         // through to the other forms.
         if (int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var bare))
@@ -325,11 +327,11 @@ public static class SolraNexFade
         if (parts.Length is 2 or 3 && parts.All(p => p.Length > 0 && p.All(char.IsAsciiDigit)))
         {
             var numbers = parts.Select(p => long.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-            var total = numbers.Length == 2
+            var total = checked(numbers.Length == 2
                 ? (numbers[0] * 60) + numbers[1]
-                : (numbers[0] * 3600) + (numbers[1] * 60) + numbers[2];
-            // Parts are parsed as long so large fields cannot wrap; totals past int.MaxValue are
-            // refused. A part too long for a long still throws.
+                : (numbers[0] * 3600) + (numbers[1] * 60) + numbers[2]);
+            // Parts are parsed as long; totals past int.MaxValue are refused, and so is a part
+            // too long for a long or a total that overflows one (caught below).
             if (total > int.MaxValue)
             {
                 return false;
@@ -346,7 +348,7 @@ public static class SolraNexFade
             return false;
         }
 
-        var total2 = Val("h", 3600) + Val("m", 60) + Val("s", 1);
+        var total2 = checked(Val("h", 3600) + Val("m", 60) + Val("s", 1));
         if (total2 > int.MaxValue)
         {
             return false;
@@ -355,7 +357,12 @@ public static class SolraNexFade
         seconds = (int)total2;
         return true;
 
-        long Val(string group, int unit) => m.Groups[group].Success ? long.Parse(m.Groups[group].Value, CultureInfo.InvariantCulture) * unit : 0;
+        long Val(string group, int unit) => m.Groups[group].Success ? checked(long.Parse(m.Groups[group].Value, CultureInfo.InvariantCulture) * unit) : 0;
+        }
+        catch (OverflowException)
+        {
+            return false;
+        }
     }
 
     /// <summary>

@@ -119,9 +119,7 @@ public static class SolraNexTimeline
         foreach (var command in stepsFromPlay)
             played += command.Keyword switch
             {
-                "WAIT_SECONDS" => Seconds(command),
-                "WAIT_MINUTES" => Seconds(command) * 60,
-                "WAIT_HOURS" => Seconds(command) * 3600,
+                "WAIT_SECONDS" or "WAIT_MINUTES" or "WAIT_HOURS" => (long)StepDuration(command).TotalSeconds,
                 _ => 1
             };
         return played;

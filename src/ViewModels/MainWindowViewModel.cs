@@ -406,7 +406,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             "Set Radio Channel",
             intro + " If you would like to change the channel, please select the channel below that you would like to switch to. Please note that your TX2000 must be set to this same channel for communication.",
             options,
-            defaultSelection: 5);
+            buttonsPerRow: 5);
         // A null pick means the dialog was cancelled.
         if (picked is null || !int.TryParse(picked, out var newChannel))
         {

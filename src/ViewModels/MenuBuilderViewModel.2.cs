@@ -15,13 +15,13 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private async Task AutoBuildAsync()
     {
-        ConnectedDevice? device = _device;
+        ConnectedDevice? device = _connectedDevice;
         if (device == null)
         {
             return;
         }
 
-        bool confirmed = await _inputDialog.ShowConfirmAsync(
+        bool confirmed = await _inputDialogs.ShowConfirmAsync(
             "Auto Build",
             "This replaces everything in this playlist with your device's real folder structure, mirrored as-is. This won't affect your device until you Save.",
             "Build");
@@ -36,7 +36,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         RebuildPlaylistTree(nodes);
         // The previous category selection refers to nodes that were just replaced, so it is
         // cleared.
-        _selectedCategoryNode = null;
+        _selectedNode = null;
         MarkDirty();
         RefreshPlaylistSummary();
     }
@@ -62,7 +62,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private async Task ClearAsync()
     {
-        bool confirmed = await _inputDialog.ShowConfirmAsync(
+        bool confirmed = await _inputDialogs.ShowConfirmAsync(
             "Clear Playlist",
             "Remove everything from the playlist? This won't affect your device until you Save.",
             "Clear");
@@ -72,7 +72,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         }
 
         PlaylistTree.Clear();
-        _selectedCategoryNode = null;
+        _selectedNode = null;
         MarkDirty();
         ResetPlaylistSelection();
         OnPropertyChanged(nameof(HasNoPlaylist));
@@ -173,7 +173,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     {
         // Entries whose path no longer exists are dropped first. This keeps the count in the
         // confirmation text limited to items that can still be deleted.
-        List<SoundFileItem> items = _selectedSourceItems
+        List<SoundFileItem> items = _selectedSoundFiles
             .Where(item => File.Exists(item.FullPath) || Directory.Exists(item.FullPath))
             .ToList();
         if (items.Count == 0)
@@ -181,7 +181,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        int folderCount = items.Count(item => item.IsDirectory);
+        int folderCount = items.Count(item => item.IsFolder);
         int fileCount = items.Count - folderCount;
         string description;
         // A single item is named directly. Mixed selections pluralise each part separately, for
@@ -204,7 +204,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         }
 
         string folderNote = folderCount > 0 ? " Everything inside a deleted folder goes too." : string.Empty;
-        bool confirmed = await _inputDialog.ShowConfirmAsync(
+        bool confirmed = await _inputDialogs.ShowConfirmAsync(
             "Delete from Source Folder",
             $"Permanently delete {description} from your computer?{folderNote} This can't be undone (it doesn't touch anything on your device).",
             "Delete");
@@ -237,7 +237,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 {
                     try
                     {
-                        if (item.IsDirectory)
+                        if (item.IsFolder)
                         {
                             Directory.Delete(item.FullPath, recursive: true);
                         }
@@ -277,6 +277,63 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 : $"Deleted {deleted} items from the source folder.";
             HasInsertSuccessMessage = true;
             _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessId, 3);
+        }
+    }
+    private void RebuildPlaylistTree(IReadOnlyList<PlaylistNode> nodes)
+    {
+        PlaylistTree.Clear();
+        foreach (PlaylistNode node in nodes)
+        {
+            PlaylistTree.Add(new PlaylistNodeViewModel(node, false, null));
+        }
+
+        ResetPlaylistSelection();
+        OnPropertyChanged(nameof(HasNoPlaylist));
+        RefreshPlaylistSummary();
+    }
+
+    /// <summary>Recounts categories and sub-categories and the entries that match nothing on the unit.</summary>
+    private void RefreshPlaylistSummary()
+    {
+        CategoryCount = PlaylistTree.Count(node => node.IsDirectory);
+        SubCategoryCount = PlaylistTree.Sum(node => node.Children.Count(child => child.IsDirectory));
+        IReadOnlyList<string> unresolved = GetSynthesizedSaveFilePaths(PlaylistTree);
+        HasUnresolvedFiles = unresolved.Count > 0;
+        UnresolvedFilesMessage = unresolved.Count == 0
+            ? null
+            : $"{unresolved.Count} playlist {(unresolved.Count == 1 ? "entry doesn't" : "entries don't")} match anything on your unit. Remove them before saving.";
+    }
+
+    private void ResetPlaylistSelection()
+    {
+        foreach (PlaylistNodeViewModel node in _multiSelection)
+        {
+            node.IsSelected = false;
+        }
+
+        if (_selectedNode is not null)
+        {
+            _selectedNode.IsSelected = false;
+        }
+
+        _multiSelection.Clear();
+        _selectedNode = null;
+        _selectionAnchor = null;
+        OnPropertyChanged(nameof(HasMultiSelection));
+    }
+
+    [RelayCommand]
+    private void ExpandAllPlaylistNodes() => SetExpanded(PlaylistTree, true);
+
+    [RelayCommand]
+    private void CollapseAllPlaylistNodes() => SetExpanded(PlaylistTree, false);
+
+    private static void SetExpanded(IEnumerable<PlaylistNodeViewModel> nodes, bool expanded)
+    {
+        foreach (PlaylistNodeViewModel node in nodes.Where(node => node.IsDirectory))
+        {
+            node.IsExpanded = expanded;
+            SetExpanded(node.Children, expanded);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.IO.Compression;
 using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
@@ -48,12 +49,12 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         // Only sounds the device confirmed as deleted leave the tree, so the tree keeps matching
         // the device when a delete fails partway.
         foreach (var node in removed)
-            FindNodeContainer(node, PlaylistTree).Remove(node);
+            SiblingsOf(node, PlaylistTree).Remove(node);
 
         SelectPlaylistNode(null);
 
         WritePlaylistBackIfConnected();
-        RebuildDrivePathInfos();
+        RefreshDeviceTree();
         OnPropertyChanged(nameof(HasNoPlaylist));
 
         // The sound cache is refreshed and the limit rechecked only when something was actually
@@ -104,7 +105,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         // Each dropped path adds at most one entry, except a zip, which adds one entry per
         // top-level item it contains. Paths that are neither an existing file nor an existing
         // folder are dropped silently.
-        var entries = new List<DropEntry>();
+        var entries = new List<DropItem>();
         var tempDirs = new List<string>();
         foreach (var path in paths)
         {
@@ -141,15 +142,15 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                     // Items in the archive root become entries of their own, so the archive itself
                     // never appears as a folder node.
                     if (Directory.Exists(entry))
-                        entries.Add(new DropEntry(entry, true, false));
+                        entries.Add(new DropItem(entry, true, false));
                     else if (File.Exists(entry))
-                        entries.Add(new DropEntry(entry, false, false));
+                        entries.Add(new DropItem(entry, false, false));
                 }
             }
             else if (Directory.Exists(path))
-                entries.Add(new DropEntry(path, true, false));
+                entries.Add(new DropItem(path, true, false));
             else if (File.Exists(path))
-                entries.Add(new DropEntry(path, false, false));
+                entries.Add(new DropItem(path, false, false));
         }
 
         if (entries.Count > 0)
@@ -247,6 +248,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     /// Adds the current selection — the checked device tree nodes, or the selected sound files
     /// when the device tree panel is hidden — at the insertion point for the selected playlist node.
     /// </summary>
+    [RelayCommand]
     public async Task AddToPlaylistAsync()
     {
         var device = _connectedDevice;
@@ -255,7 +257,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
 
         // The insertion point comes from the playlist selection at call time. A null selection is
         // passed to ResolveInsertionPoint unchanged.
-        var (parent, index) = ResolveInsertionPoint(_selectedPlaylistNode);
+        var (parent, index) = ResolveInsertionPoint(_selectedNode);
         if (IsShowingDeviceTreePanel)
         {
             var selected = new List<DeviceTreeNodeViewModel>();
@@ -264,15 +266,210 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 return;
             // Entries from the device tree are marked with true as their third argument, unlike
             // dropped paths and selected sound files.
-            var entries = selected.Select(n => new DropEntry(n.FullPath, n.IsDirectory, true)).ToList();
+            var entries = selected.Select(n => new DropItem(n.FullPath, n.IsDirectory, true)).ToList();
             await AddEntriesToPlaylistAsync(device, parent, entries, index);
         }
         else
         {
             if (_selectedSoundFiles.Count == 0)
                 return;
-            var entries = _selectedSoundFiles.Select(s => new DropEntry(s.FullPath, false, false)).ToList();
+            var entries = _selectedSoundFiles.Select(s => new DropItem(s.FullPath, false, false)).ToList();
             await AddEntriesToPlaylistAsync(device, parent, entries, index);
         }
     }
+    /// <summary>Sound files or device files dragged inside the app onto the playlist.</summary>
+    public void HandleInAppFileDrop(PlaylistNodeViewModel? target, IReadOnlyList<string> paths, bool fromDevice)
+    {
+        var device = _connectedDevice;
+        if (device is null)
+            return;
+        var (parent, index) = ResolveInsertionPoint(target);
+        var entries = paths.Select(p => new DropItem(p, Directory.Exists(p), fromDevice)).ToList();
+        _ = AddEntriesToPlaylistAsync(device, parent, entries, index);
+    }
+
+    /// <summary>Files, folders or zip archives dropped from outside the app.</summary>
+    public void HandleExternalDrop(PlaylistNodeViewModel? target, IReadOnlyList<string> paths)
+    {
+        var device = _connectedDevice;
+        if (device is null)
+            return;
+        _ = ImportFolderToPlaylistAsync(device, target!, paths);
+    }
+
+    public bool CanDropOnto(PlaylistNodeViewModel? target) =>
+        _connectedDevice is not null && !IsWorkBlocked && target?.IsProtected != true;
+
+    /// <summary>
+    /// Where new entries go: into a folder (at its end), after a sound, or at the end of the
+    /// top level when there is no target.
+    /// </summary>
+    private (PlaylistNodeViewModel? Parent, int Index) ResolveInsertionPoint(PlaylistNodeViewModel? target)
+    {
+        if (target is null)
+            return (null, PlaylistTree.Count);
+        if (target.IsDirectory)
+            return (target, target.Children.Count);
+        return (target.Parent, SiblingsOf(target, PlaylistTree).IndexOf(target) + 1);
+    }
+
+    /// <summary>
+    /// Copies (converting where needed) the entries onto the unit under <paramref name="parent"/>'s
+    /// folder and adds them to the playlist at <paramref name="index"/>.
+    /// </summary>
+    private async Task AddEntriesToPlaylistAsync(ConnectedDevice device, PlaylistNodeViewModel? parent, List<DropItem> entries, int index)
+    {
+        if (ExplainProtectedBlock(null, parent))
+            return;
+
+        StopPlayback();
+        var siblings = parent?.Children ?? PlaylistTree;
+        var before = siblings.Count;
+        var depth = 0;
+        for (var ancestor = parent; ancestor is not null; ancestor = ancestor.Parent)
+            depth++;
+        var deviceFolder = DeviceFolder(device, parent);
+        var skipped = new List<string>();
+        var context = new DropImportContext
+        {
+            Total = entries.Sum(e => e.IsDirectory ? Directory.EnumerateFiles(e.Path, "*", SearchOption.AllDirectories).Count() : 1),
+            FilesOnUnit = device.EnumerateSoundFiles().Count(),
+            MaxFiles = device.Profile.CapacityLimits.MaxFiles
+        };
+
+        IsBusy = true;
+        InsertProgressPercent = 0;
+        PlaylistError = null;
+        HasPlaylistError = false;
+        InsertSuccessMessage = null;
+        HasInsertSuccessMessage = false;
+        _compatibleDropCount = 0;
+        _recentConversions.Clear();
+        var changed = false;
+        try
+        {
+            foreach (var entry in entries)
+            {
+                if (entry.IsDirectory)
+                {
+                    var (folderChanged, existing) = await ImportFolderAsync(entry.Path, depth, skipped, deviceFolder, siblings, parent!, context);
+                    changed |= folderChanged;
+                    if (existing is not null)
+                        existing.IsExpanded = true;
+                }
+                else
+                {
+                    changed |= await ImportFileAsync(deviceFolder, entry.Path, entry.AlreadyOnDevice, skipped, siblings, parent, context);
+                }
+            }
+        }
+        finally
+        {
+            IsBusy = false;
+            InsertStatusText = null;
+            foreach (var conversion in _recentConversions)
+                conversion.DeleteTemp();
+        }
+
+        // New entries were appended; they move up to the insertion point.
+        for (var i = before; i < siblings.Count && index < before; i++)
+            siblings.Move(i, index + i - before);
+        if (parent is not null)
+            parent.IsExpanded = true;
+
+        if (changed)
+        {
+            device.InvalidateSoundListCache();
+            MarkDirty();
+            OnPropertyChanged(nameof(HasNoPlaylist));
+            RefreshDeviceTree();
+            var converted = _recentConversions.Count;
+            InsertSuccessMessage = converted == 0
+                ? "Added to the playlist."
+                : $"Added to the playlist; {converted} sound{(converted == 1 ? " was" : "s were")} converted for your unit.";
+            HasInsertSuccessMessage = true;
+            _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessId, 3);
+        }
+
+        if (skipped.Count > 0)
+        {
+            PlaylistError = $"Skipped {skipped.Count}: {string.Join("; ", skipped.Take(3))}{(skipped.Count > 3 ? "; …" : "")}";
+            HasPlaylistError = true;
+        }
+    }
+
+    /// <summary>
+    /// Puts one sound file into <paramref name="deviceFolder"/> on the unit (converted if it
+    /// needs it) and adds its playlist entry. Returns whether an entry was added.
+    /// </summary>
+    private async Task<bool> ImportFileAsync(string deviceFolder, string sourceFile, bool alreadyOnDevice, List<string> skipped,
+        ObservableCollection<PlaylistNodeViewModel> siblings, PlaylistNodeViewModel? parent, DropImportContext context)
+    {
+        var name = Path.GetFileName(sourceFile);
+        context.Processed++;
+        InsertStatusText = $"Adding \"{name}\"…";
+        InsertProgressPercent = context.Total > 0 ? Math.Min(100, context.Processed * 100 / context.Total) : 0;
+        if (!SoundExtensions.Contains(Path.GetExtension(name), StringComparer.OrdinalIgnoreCase))
+        {
+            skipped.Add($"\"{name}\" isn't a sound file your unit plays");
+            return false;
+        }
+        if (siblings.Any(n => !n.IsDirectory && string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase)))
+        {
+            skipped.Add($"\"{name}\" is already there");
+            return false;
+        }
+
+        var target = Path.Combine(deviceFolder, name);
+        // A file that already sits in the target folder only needs its playlist entry.
+        if (!string.Equals(Path.GetFullPath(target), Path.GetFullPath(sourceFile), StringComparison.OrdinalIgnoreCase))
+        {
+            var existed = File.Exists(target);
+            if (!existed && context.FilesOnUnit >= context.MaxFiles)
+            {
+                skipped.Add($"\"{name}\": your unit already holds {context.MaxFiles:N0} sounds, its limit");
+                return false;
+            }
+
+            try
+            {
+                // A converted copy is moved by ConvertOnDropAsync into the drop folder; anything else is copied.
+                DroppedFolderPlanner.DeviceSoundsPath = deviceFolder;
+                var result = alreadyOnDevice ? WavNormalizationResult.NotNeeded : await ConvertOnDropAsync(name, sourceFile);
+                if (result.Outcome == WavNormalizationOutcome.Failed)
+                {
+                    skipped.Add($"\"{name}\" couldn't be converted for your unit: {result.ErrorMessage}");
+                    return false;
+                }
+
+                await Task.Run(() =>
+                {
+                    if (result.Outcome != WavNormalizationOutcome.Converted)
+                        File.Copy(sourceFile, target, true);
+                    DeviceFlush.File(target);
+                });
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                ErrorLog.Write("Menu Builder: couldn't copy a sound to the unit", ex);
+                skipped.Add($"\"{name}\" couldn't be copied to your unit: {ex.Message}");
+                return false;
+            }
+
+            if (!existed)
+                context.FilesOnUnit++;
+        }
+
+        siblings.Add(new PlaylistNodeViewModel(new PlaylistNode { Name = name, IsDirectory = false }, false, parent));
+        return true;
+    }
+
+    private static PlaylistNodeViewModel? FindChildFolder(IEnumerable<PlaylistNodeViewModel> siblings, string name) =>
+        siblings.FirstOrDefault(n => n.IsDirectory && string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The collection that holds <paramref name="node"/>: its parent's children, or the top level.</summary>
+    private static ObservableCollection<PlaylistNodeViewModel> SiblingsOf(PlaylistNodeViewModel node, ObservableCollection<PlaylistNodeViewModel> roots) =>
+        node.Parent?.Children ?? roots;
+
+    private bool IsDeletableSound(PlaylistNodeViewModel node) => !node.IsDirectory && !node.IsUnresolved;
 }

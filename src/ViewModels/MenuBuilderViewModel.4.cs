@@ -2,11 +2,13 @@ using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
 
 namespace SelsaRa.App.ViewModels;
 
@@ -16,9 +18,10 @@ namespace SelsaRa.App.ViewModels;
 /// </summary>
 public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
 {
+    [RelayCommand]
     private async Task AddFolderAsync()
     {
-        var device = _device;
+        var device = _connectedDevice;
         if (device is null)
         {
             return;
@@ -88,10 +91,9 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         device.InvalidateSoundListCache();
 
         MarkDirty();
-        Recompute();
+        RefreshPlaylistSummary();
         OnPropertyChanged(nameof(HasNoPlaylist));
-        SaveSession();
-        PersistChangeNow(device);
+        WritePlaylistBackIfConnected();
     }
 
     /// <summary>
@@ -100,7 +102,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task<WavNormalizationResult> ConvertOnDropAsync(string displayName, string sourcePath)
     {
-        var targetDevice = _device;
+        var targetDevice = _connectedDevice;
         if (targetDevice is null)
         {
             return WavNormalizationResult.NotNeeded;
@@ -121,17 +123,14 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         // Nothing was prepared, so there's no copy to move.
         if (result.Outcome == WavNormalizationOutcome.NotNeeded)
         {
+            _compatibleDropCount++;
             return result;
         }
 
+        if (result.Outcome == WavNormalizationOutcome.Failed) return result;
         if (result.Outcome == WavNormalizationOutcome.Converted)
         {
             _recentConversions.Add(result);
-        }
-        else
-        {
-            // Any outcome other than NotNeeded or Converted counts as an already-compatible drop.
-            _compatibleDropCount++;
         }
 
         var deviceName = targetDevice.Profile.DisplayName;
@@ -194,7 +193,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 .Where(node => !node.IsUnresolved)
                 .Select(node => Path.Combine(DeviceFolder(device, node.Parent), node.Name))
                 .ToList();
-            var scriptCount = await Task.Run(() => SolraNexScriptIndex.CountScriptsPlaying(paths));
+            var scriptCount = await Task.Run(() => ScriptSoundUsage.CountScriptsPlaying(device, paths));
 
             var single = nodes.Count == 1;
             var message = $"Remove {(single ? "\"" + nodes[0].Name + "\"" : $"these {nodes.Count:N0} sounds")} from the playlist only, or delete {(single ? "its file" : "their files")} from your unit too?\n\n"
@@ -226,7 +225,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         // Deleting takes its own path and returns, skipping the playlist-only removal below.
         if (deleteFiles)
         {
-            await DeleteFromUnitAsync(device, nodes);
+            await DeleteFromDeviceAsync(device, nodes);
             return;
         }
 
@@ -238,15 +237,16 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         }
 
         // The selection is cleared because the selected node may have just been removed.
-        SelectNode(null);
+        SelectPlaylistNode(null);
         MarkDirty();
-        Recompute();
+        RefreshPlaylistSummary();
         OnPropertyChanged(nameof(HasNoPlaylist));
     }
 
+    [RelayCommand]
     private async Task RenameSelectedAsync()
     {
-        var device = _device;
+        var device = _connectedDevice;
         if (device is null)
         {
             return;
@@ -372,7 +372,226 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
 
         device.InvalidateSoundListCache();
         MarkDirty();
-        SaveSession();
-        PersistChangeNow(device);
+        WritePlaylistBackIfConnected();
     }
+    /// <summary>Takes the selected entries (all selected sounds, or the one selected row) out of the playlist, or off the unit.</summary>
+    [RelayCommand]
+    private async Task RemoveSelectedAsync()
+    {
+        var device = _connectedDevice;
+        if (device is null)
+        {
+            return;
+        }
+
+        IReadOnlyList<PlaylistNodeViewModel> nodes = _multiSelection.Count > 0
+            ? GetSelectedSoundsInOrder()
+            : _selectedNode is null ? Array.Empty<PlaylistNodeViewModel>() : new[] { _selectedNode };
+        var locked = nodes.FirstOrDefault(node => node.IsProtected);
+        if (locked is not null)
+        {
+            while (locked.Parent is not null)
+            {
+                locked = locked.Parent;
+            }
+
+            // The locked folder may go only once none of its imported sounds are left on the unit.
+            if (await HasInstalledProHuntFilesAsync(device, locked))
+            {
+                await _inputDialogs.ShowAlertAsync(
+                    "Can't Remove This",
+                    "\"" + locked.Name + "\" holds the sounds your imported SolraNex scripts play. Those scripts find the sounds by their exact names, so they stay in the playlist.");
+                return;
+            }
+        }
+
+        await RemoveNodesAsync(device, nodes);
+    }
+
+    /// <summary>Selects one row (or nothing), dropping any multi-selection.</summary>
+    [RelayCommand]
+    private void SelectPlaylistNode(PlaylistNodeViewModel? node)
+    {
+        ResetPlaylistSelection();
+        _selectedNode = node;
+        _selectionAnchor = node;
+        if (node is not null)
+        {
+            node.IsSelected = true;
+            if (!node.IsDirectory)
+            {
+                _multiSelection.Add(node);
+            }
+        }
+    }
+
+    /// <summary>Ctrl/Cmd-click: adds or removes a sound; a selection only spans one category.</summary>
+    public void ToggleSoundInSelection(PlaylistNodeViewModel node)
+    {
+        if (_selectedNode is null || _selectedNode.IsDirectory || !ReferenceEquals(_selectedNode.Parent, node.Parent))
+        {
+            SelectPlaylistNode(node);
+            return;
+        }
+
+        if (_multiSelection.Remove(node))
+        {
+            node.IsSelected = false;
+            _selectedNode = _multiSelection.LastOrDefault();
+        }
+        else
+        {
+            _multiSelection.Add(node);
+            node.IsSelected = true;
+            _selectedNode = node;
+        }
+
+        _selectionAnchor = node;
+        OnPropertyChanged(nameof(HasMultiSelection));
+    }
+
+    /// <summary>Shift-click: selects the sounds from the last clicked one to this one.</summary>
+    public void ExtendSoundSelectionTo(PlaylistNodeViewModel node)
+    {
+        var anchor = _selectionAnchor;
+        if (anchor is null || !ReferenceEquals(anchor.Parent, node.Parent))
+        {
+            SelectPlaylistNode(node);
+            return;
+        }
+
+        var range = PlaylistMultiSelect.Range(SiblingsOf(node, PlaylistTree), anchor, node, n => !n.IsDirectory);
+        ResetPlaylistSelection();
+        foreach (var sound in range)
+        {
+            sound.IsSelected = true;
+            _multiSelection.Add(sound);
+        }
+
+        _selectedNode = node;
+        _selectionAnchor = anchor;
+        OnPropertyChanged(nameof(HasMultiSelection));
+    }
+
+    public IReadOnlyList<PlaylistNodeViewModel> GetSelectedSoundsInOrder() =>
+        _multiSelection.Count == 0
+            ? Array.Empty<PlaylistNodeViewModel>()
+            : PlaylistMultiSelect.InSiblingOrder(SiblingsOf(_multiSelection[0], PlaylistTree), _multiSelection);
+
+    public bool CanMovePlaylistNode(PlaylistNodeViewModel node, PlaylistNodeViewModel? target) =>
+        CanMovePlaylistNodes(new[] { node }, target);
+
+    /// <summary>
+    /// Entries are rearranged within their own category: dropped on a row of that category they go
+    /// before it, dropped on the category itself (or the blank area, for top-level rows) they go
+    /// to its end. A move never crosses folders, so the files on the unit stay where they are.
+    /// </summary>
+    public bool CanMovePlaylistNodes(PlaylistNodeViewModel[] nodes, PlaylistNodeViewModel? target)
+    {
+        if (IsWorkBlocked || nodes.Length == 0 || target?.IsProtected == true
+            || nodes.Any(node => node.IsProtected || ReferenceEquals(node, target)))
+        {
+            return false;
+        }
+
+        var parent = nodes[0].Parent;
+        if (nodes.Any(node => !ReferenceEquals(node.Parent, parent)))
+        {
+            return false;
+        }
+
+        return target is null
+            ? parent is null
+            : ReferenceEquals(target, parent) || ReferenceEquals(target.Parent, parent);
+    }
+
+    public void MovePlaylistNode(PlaylistNodeViewModel node, PlaylistNodeViewModel? target) =>
+        MovePlaylistNodes(new[] { node }, target);
+
+    public void MovePlaylistNodes(PlaylistNodeViewModel[] nodes, PlaylistNodeViewModel? target)
+    {
+        if (!CanMovePlaylistNodes(nodes, target))
+        {
+            return;
+        }
+
+        var siblings = SiblingsOf(nodes[0], PlaylistTree);
+        var toEnd = target is null || ReferenceEquals(target, nodes[0].Parent);
+        foreach (var node in nodes)
+        {
+            siblings.Remove(node);
+        }
+
+        var targetIndex = toEnd ? 0 : siblings.IndexOf(target!);
+        for (var i = 0; i < nodes.Length; i++)
+        {
+            siblings.Insert(PlaylistMultiSelect.InsertIndex(toEnd, siblings.Count, targetIndex, i), nodes[i]);
+        }
+
+        MarkDirty();
+    }
+
+    /// <summary>
+    /// Shows why a drag or drop touching the locked "ProHunt Imported" folder is refused.
+    /// Returns true when it is refused.
+    /// </summary>
+    public bool ExplainProtectedBlock(PlaylistNodeViewModel? node, PlaylistNodeViewModel? target)
+    {
+        if (node?.IsProtected != true && target?.IsProtected != true)
+        {
+            return false;
+        }
+
+        PlaylistError = "\"ProHunt Imported\" is locked: imported SolraNex scripts find its sounds by their exact places, so nothing in it can be moved and nothing can be added to it.";
+        HasPlaylistError = true;
+        return true;
+    }
+
+    /// <summary>Marks the playlist as changed and schedules the background save.</summary>
+    private void MarkDirty()
+    {
+        IsDirty = true;
+        HasPostSaveSyncMessage = false;
+        ScheduleAutoSave(AutoSaveDelaySeconds);
+    }
+
+    /// <summary>
+    /// Writes the playlist to the unit right away, after a change that already touched the unit's
+    /// files (new category, rename, delete), so PlayList.txt keeps matching them.
+    /// </summary>
+    private void WritePlaylistBackIfConnected()
+    {
+        var device = _connectedDevice;
+        if (device is null)
+        {
+            return;
+        }
+
+        _autoSaveTimer?.Stop();
+        PendingAutoSaveTask = SaveWorkspaceAsync(device, true);
+    }
+
+    /// <summary>Where a new category goes: inside the selected category (or the selected sound's), never below a sub-category.</summary>
+    private (PlaylistNodeViewModel? Parent, string Hint) AddTargetDescription()
+    {
+        var parent = _selectedNode is null ? null : _selectedNode.IsDirectory ? _selectedNode : _selectedNode.Parent;
+        if (parent?.Parent is not null)
+        {
+            parent = parent.Parent;
+        }
+
+        return (parent, parent is null
+            ? "The new category goes at the top level of the playlist."
+            : "The new sub-category goes inside \"" + parent.Name + "\".");
+    }
+
+    /// <summary>The unit folder that holds the entries of <paramref name="folder"/> (the sounds folder for the top level).</summary>
+    private static string DeviceFolder(ConnectedDevice device, PlaylistNodeViewModel? folder) =>
+        folder is null ? device.SoundsPath : device.GetDevicePath(folder.FullPath);
+
+    private static string RemovalConfirmationMessage(PlaylistNodeViewModel node) =>
+        "Remove \"" + node.Name + "\" from the playlist? Its file is already missing from your unit.";
+
+    private bool IsInPlaylist(PlaylistNodeViewModel node) =>
+        SiblingsOf(node, PlaylistTree).Contains(node) && (node.Parent is null || IsInPlaylist(node.Parent));
 }

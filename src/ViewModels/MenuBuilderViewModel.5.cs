@@ -4,9 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using SelsaRa.App.Controls;
 using SelsaRa.App.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Utils;
 using DeviceHid = HidSharp.Device;
 
@@ -15,6 +17,7 @@ namespace SelsaRa.App.ViewModels
 {
     public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     {
+        [RelayCommand]
         public async Task SaveAsync()
         {
             var device = _connectedDevice;
@@ -86,8 +89,8 @@ namespace SelsaRa.App.ViewModels
 
             try
             {
-                var rebuiltLogical = PlaylistTree.Select(n => n.ToLogical()).ToList();
-                await Task.Run(() => PlaylistSaveService.Save(device, rebuiltLogical));
+                var rebuiltLogical = PlaylistTree.Select(n => n.ToModel()).ToList();
+                await Task.Run(() => _treeBuilder.Save(device, rebuiltLogical));
                 // The device's cached sound list no longer matches the drive after writing, so it
                 // is dropped before anything reads it again.
                 device.InvalidateSoundListCache();
@@ -229,6 +232,7 @@ namespace SelsaRa.App.ViewModels
             await PlaySoundAsync(node.FullPath, node.Name, playing => node.IsPlaying = playing);
         }
 
+        [RelayCommand(AllowConcurrentExecutions = true)]
         public async Task PlaySelectedPlaylistNodeAsync()
         {
             if (IsPlayingSound)
@@ -244,14 +248,14 @@ namespace SelsaRa.App.ViewModels
             if (device == null)
                 return;
 
-            var node = _selectedPlaylistNode;
+            var node = _selectedNode;
             if (node == null || node.IsDirectory)
                 return;
 
             // Playlist nodes carry only a name, so the path is rebuilt from the parent's directory
             // on the connected device.
             await PlaySoundAsync(
-                Path.Combine(GetNodeDirectory(device, node.Parent), node.Name),
+                Path.Combine(DeviceFolder(device, node.Parent), node.Name),
                 node.Name,
                 SetSelectedPlaylistNodePlaying);
         }
@@ -291,6 +295,80 @@ namespace SelsaRa.App.ViewModels
             {
                 ErrorLog.Write("Playlist auto-save", ex);
             }
+        }
+            /// <summary>Stops the preview and clears whichever row showed it as playing.</summary>
+        public void StopPlayback()
+        {
+            _audioPreview.Stop();
+            _playbackGeneration++;
+            ClearPlayingIndicator();
+        }
+
+        private void ClearPlayingIndicator()
+        {
+            _setPlayingState?.Invoke(false);
+            _setPlayingState = null;
+            OnPlayingSoundChanged(false);
+        }
+
+        private void SetSelectedPlaylistNodePlaying(bool playing) => OnPlayingSoundChanged(playing);
+
+        /// <summary>Holds the background save back (eject, closing) until ResumeAutoSave.</summary>
+        public void PauseAutoSave()
+        {
+            _autoSavePaused = true;
+            _autoSaveTimer?.Stop();
+        }
+
+        public void ResumeAutoSave()
+        {
+            _autoSavePaused = false;
+            if (IsDirty)
+                ScheduleAutoSave(AutoSaveDelaySeconds);
+        }
+
+        public void ClearUnsyncedSave() => HasUnsyncedSave = false;
+
+        public void MarkUnsyncedSave() => HasUnsyncedSave = true;
+
+        private void ScheduleAutoSave(int delaySeconds)
+        {
+            if (_disposed || _autoSavePaused)
+                return;
+
+            if (_autoSaveTimer is null)
+            {
+                _autoSaveTimer = new DispatcherTimer();
+                _autoSaveTimer.Tick += (_, _) =>
+                {
+                    _autoSaveTimer.Stop();
+                    PendingAutoSaveTask = RunAutoSaveAsync();
+                };
+            }
+
+            // Each edit restarts the wait, so a burst of edits is saved once.
+            _autoSaveTimer.Stop();
+            _autoSaveTimer.Interval = TimeSpan.FromSeconds(delaySeconds);
+            _autoSaveTimer.Start();
+        }
+
+        private bool TryGetAutoSaveDevice(out ConnectedDevice device)
+        {
+            device = _connectedDevice!;
+            return device is not null && IsDirty && !_autoSavePaused;
+        }
+
+        /// <summary>Playlist paths of the entries that match nothing on the unit; saving waits until there are none.</summary>
+        private static IReadOnlyList<string> GetSynthesizedSaveFilePaths(IEnumerable<PlaylistNodeViewModel> roots)
+        {
+            var paths = new List<string>();
+            foreach (var node in roots)
+            {
+                if (node.IsUnresolved)
+                    paths.Add(node.FullPath);
+                paths.AddRange(GetSynthesizedSaveFilePaths(node.Children));
+            }
+            return paths;
         }
     }
 }

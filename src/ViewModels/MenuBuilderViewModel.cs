@@ -1,6 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using SelsaRa.App.Models;
+using SelsaRa.App.Services;
+using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.ViewModels;
 
@@ -48,7 +55,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         loadedPlaylist = null;
         IsDirty = false;
         // The timer may be null, and stopping it drops any pending autosave tick.
-        autoSaveTimer?.Stop();
+        _autoSaveTimer?.Stop();
         AutoSavedText = null;
         HasAutoSaveFailed = false;
         HasUnsyncedSave = false;
@@ -69,6 +76,338 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         ClearCommand.NotifyCanExecuteChanged();
         ExpandAllPlaylistNodesCommand.NotifyCanExecuteChanged();
         CollapseAllPlaylistNodesCommand.NotifyCanExecuteChanged();
+    }
+
+    private const int AutoSaveDelaySeconds = 5;
+
+    private readonly IDeviceDetectionService _deviceDetection;
+    private readonly IDeviceWorkGate _workGate;
+    private readonly IInputDialogService _inputDialogs;
+    private readonly IFolderPickerService _fileDialog;
+    private readonly IAudioConversionService _conversionService;
+    private readonly IPlaylistService _treeBuilder;
+    private readonly IWavNormalizationService _normalizer;
+    private readonly ISoundPreviewService _audioPreview;
+    private readonly INotificationSoundService _feedback;
+
+    private ConnectedDevice? _connectedDevice;
+    private PlaylistLoadResult? loadedPlaylist;
+    private DispatcherTimer? _autoSaveTimer;
+    private bool _autoSavePaused;
+    private bool _disposed;
+    private bool _isImportingDrop;
+    private int _insertSuccessId;
+    private int _compatibleDropCount;
+    private int _playbackGeneration;
+    private Action<bool>? _setPlayingState;
+    private PlaylistNodeViewModel? _selectedNode;
+    private PlaylistNodeViewModel? _selectionAnchor;
+    private readonly List<PlaylistNodeViewModel> _multiSelection = new();
+    private readonly List<SoundFileItem> _selectedSoundFiles = new();
+    private readonly List<WavNormalizationResult> _recentConversions = new();
+
+    [ObservableProperty] private bool _isPlayingSound;
+    [ObservableProperty] private bool _isDeviceConnected;
+    [ObservableProperty] private bool _hasNoSoundsOnDevice;
+    [ObservableProperty] private int _checkedFileCount;
+    [ObservableProperty] private int _filesUsed;
+    [ObservableProperty] private int _categoriesUsed;
+    [ObservableProperty] private string _freeSpaceText = "—";
+    [ObservableProperty] private double _freeSpaceUsedPercent;
+    [ObservableProperty] private bool _isDirty;
+    [ObservableProperty] private string? _autoSavedText;
+    [ObservableProperty] private bool _hasAutoSaveFailed;
+    [ObservableProperty] private bool _hasUnsyncedSave;
+    [ObservableProperty] private int _categoryCount;
+    [ObservableProperty] private int _subCategoryCount;
+    [ObservableProperty] private bool _hasUnresolvedFiles;
+    [ObservableProperty] private string? _unresolvedFilesMessage;
+    [ObservableProperty] private string? _playlistError;
+    [ObservableProperty] private bool _hasPlaylistError;
+    [ObservableProperty] private string? _restoredFromStashMessage;
+    [ObservableProperty] private bool _hasRestoredFromStashMessage;
+    [ObservableProperty] private string? _insertSuccessMessage;
+    [ObservableProperty] private bool _hasInsertSuccessMessage;
+    [ObservableProperty] private bool _isBusy;
+    [ObservableProperty] private bool _isConvertingFile;
+    [ObservableProperty] private string? _insertStatusText;
+    [ObservableProperty] private int _insertProgressPercent;
+    [ObservableProperty] private string? _sourceFolderPath;
+    [ObservableProperty] private string? _currentSourcePath;
+    [ObservableProperty] private string _sourceSearchText = string.Empty;
+    [ObservableProperty] private string? _sourceFolderError;
+    [ObservableProperty] private bool _hasSourceFolderError;
+    [ObservableProperty] private string? _postSaveSyncMessage;
+    [ObservableProperty] private bool _hasPostSaveSyncMessage;
+    [ObservableProperty] private bool _isAutoSaving;
+    [ObservableProperty] private bool _isDragInProgress;
+    [ObservableProperty] private bool _isShowingDeviceTreePanel;
+
+    public MenuBuilderViewModel(
+        IDeviceDetectionService deviceDetection,
+        IDeviceWorkGate workGate,
+        IInputDialogService inputDialogs,
+        IFolderPickerService fileDialog,
+        IAudioConversionService conversionService,
+        IPlaylistService treeBuilder,
+        IWavNormalizationService normalizer,
+        ISoundPreviewService audioPreview,
+        INotificationSoundService feedback)
+    {
+        _deviceDetection = deviceDetection;
+        _workGate = workGate;
+        _inputDialogs = inputDialogs;
+        _fileDialog = fileDialog;
+        _conversionService = conversionService;
+        _treeBuilder = treeBuilder;
+        _normalizer = normalizer;
+        _audioPreview = audioPreview;
+        _feedback = feedback;
+
+        _sourceFolderPath = DefaultSoundsFolder;
+        _currentSourcePath = DefaultSoundsFolder;
+        LoadSourceFolder();
+
+        _deviceDetection.DeviceConnected += OnDeviceConnected;
+        _deviceDetection.DeviceDisconnected += OnDeviceDisconnected;
+        _deviceDetection.DeviceContentChanged += OnDeviceContentChanged;
+        _workGate.Changed += OnWorkGateChanged;
+        _audioPreview.PlaybackFinished += OnPlaybackFinished;
+        if (_deviceDetection.CurrentDevice is { } existing)
+            LoadDevice(existing);
+    }
+
+    public ObservableCollection<PlaylistNodeViewModel> PlaylistTree { get; } = new();
+
+    public ObservableCollection<DeviceTreeNodeViewModel> DeviceTree { get; } = new();
+
+    /// <summary>Rows of the source list: an ".." row when inside a subfolder, folders, then sound files.</summary>
+    public ObservableCollection<SoundFileItem> SourceFiles { get; } = new();
+
+    public bool HasNoPlaylist => PlaylistTree.Count == 0;
+
+    public bool IsWorkBlocked => IsBusy || _isImportingDrop || _workGate.IsHeld;
+
+    public bool HasMultiSelection => _multiSelection.Count > 1;
+
+    /// <summary>The auto-save that is running, or a completed task.</summary>
+    public Task PendingAutoSaveTask { get; private set; } = Task.CompletedTask;
+
+    partial void OnIsBusyChanged(bool value) => OnPropertyChanged(nameof(IsWorkBlocked));
+
+    partial void OnSourceSearchTextChanged(string value) => LoadSourceFolder();
+
+    private void OnWorkGateChanged(object? sender, EventArgs e) =>
+        Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(IsWorkBlocked)));
+
+    private void OnPlaybackFinished(object? sender, EventArgs e)
+    {
+        // A finish that belongs to a sound already replaced by a newer one is ignored.
+        var generation = _playbackGeneration;
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (generation == _playbackGeneration)
+                ClearPlayingIndicator();
+        });
+    }
+
+    private void OnDeviceConnected(object? sender, DeviceConnectedEventArgs e) =>
+        Dispatcher.UIThread.Post(() => LoadDevice(e.Device));
+
+    private void OnDeviceDisconnected(object? sender, EventArgs e) => Dispatcher.UIThread.Post(() =>
+    {
+        _connectedDevice = null;
+        ClearDeviceState();
+    });
+
+    private void OnDeviceContentChanged(object? sender, EventArgs e) =>
+        Dispatcher.UIThread.Post(RefreshDeviceTree);
+
+    /// <summary>
+    /// Takes a newly connected unit: puts back the computer's copy of its playlist when the unit
+    /// has none, loads the playlist and reads the unit's folder tree.
+    /// </summary>
+    private void LoadDevice(ConnectedDevice device)
+    {
+        _connectedDevice = device;
+        IsDeviceConnected = true;
+        var restored = false;
+        try
+        {
+            restored = _treeBuilder.TryRestoreFromLocalStash(device);
+            loadedPlaylist = _treeBuilder.Load(device);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ErrorLog.Write("Menu Builder: couldn't read the playlist", ex);
+            loadedPlaylist = null;
+            PlaylistError = "Couldn't read the playlist on your unit: " + ex.Message;
+            HasPlaylistError = true;
+        }
+
+        RebuildPlaylistTree(loadedPlaylist?.RootNodes ?? Array.Empty<PlaylistNode>());
+        IsDirty = false;
+        RestoredFromStashMessage = restored
+            ? "Your unit had no playlist, so the copy kept on this computer was put back."
+            : null;
+        HasRestoredFromStashMessage = restored;
+        RefreshDeviceTree();
+        NotifyTemplateSettingsChanged();
+    }
+
+    /// <summary>Re-reads the unit's folder tree, usage and free space.</summary>
+    [RelayCommand]
+    private void RefreshDeviceTree()
+    {
+        var device = _connectedDevice;
+        if (device is null)
+            return;
+
+        try
+        {
+            device.InvalidateSoundListCache();
+            var tree = device.BuildTree();
+            DeviceTree.Clear();
+            foreach (var node in tree)
+                DeviceTree.Add(new DeviceTreeNodeViewModel(node));
+            var usage = device.ScanUsage();
+            FilesUsed = usage.FileCount;
+            CategoriesUsed = usage.PrimaryCategoryCount;
+            HasNoSoundsOnDevice = usage.FileCount == 0;
+            FreeSpaceText = ByteSizeFormatter.Format(usage.FreeBytes) + " free";
+            FreeSpaceUsedPercent = usage.TotalBytes > 0 ? 100d * (usage.TotalBytes - usage.FreeBytes) / usage.TotalBytes : 0d;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ErrorLog.Write("Menu Builder: couldn't read the unit's folders", ex);
+        }
+
+        CheckedFileCount = 0;
+        RefreshPlaylistSummary();
+        CheckSoundLimit(device);
+    }
+
+    /// <summary>Reports when the unit holds more sounds than its model can use.</summary>
+    private void CheckSoundLimit(ConnectedDevice device)
+    {
+        var max = device.Profile.CapacityLimits.MaxFiles;
+        var count = device.EnumerateSoundFiles().Count();
+        if (count <= max)
+            return;
+        PlaylistError = $"Your unit holds {count:N0} sounds, more than the {max:N0} your {device.Profile.DisplayName} can use. Delete some sounds from the unit.";
+        HasPlaylistError = true;
+    }
+
+    private void NotifyTemplateSettingsChanged() => OnPropertyChanged(nameof(IsWorkBlocked));
+
+    private void NotifyImportStateChanged() => OnPropertyChanged(nameof(IsWorkBlocked));
+
+    [RelayCommand]
+    private void ToggleDeviceFileChecked(DeviceTreeNodeViewModel node)
+    {
+        node.IsChecked = !node.IsChecked;
+        var checkedNodes = new List<DeviceTreeNodeViewModel>();
+        CollectCheckedNodes(DeviceTree, checkedNodes);
+        CheckedFileCount = checkedNodes.Count;
+    }
+
+    /// <summary>Checked rows of the unit's tree; a checked folder stands for everything in it.</summary>
+    private static void CollectCheckedNodes(IEnumerable<DeviceTreeNodeViewModel> nodes, List<DeviceTreeNodeViewModel> into)
+    {
+        foreach (var node in nodes)
+        {
+            if (node.IsChecked)
+                into.Add(node);
+            else
+                CollectCheckedNodes(node.Children, into);
+        }
+    }
+
+    [RelayCommand]
+    private void ToggleDeviceFilePlayback(DeviceTreeNodeViewModel node) => _ = PlayDeviceNodeAsync(node);
+
+    [RelayCommand]
+    private void ToggleSourceFilePlayback(SoundFileItem item) => _ = PlaySoundFileAsync(item);
+
+    [RelayCommand]
+    private void OpenSourceFolder(SoundFileItem folder)
+    {
+        CurrentSourcePath = folder.FullPath;
+        LoadSourceFolder();
+    }
+
+    public void SetSelectedSourceFiles(IReadOnlyList<SoundFileItem> items)
+    {
+        _selectedSoundFiles.Clear();
+        _selectedSoundFiles.AddRange(items.Where(item => item.FileName != ".."));
+    }
+
+    /// <summary>
+    /// Lists the current source folder. With search text, the matching sound files of the whole
+    /// folder tree are listed instead of the folder's own rows.
+    /// </summary>
+    private void LoadSourceFolder()
+    {
+        SourceFiles.Clear();
+        _selectedSoundFiles.Clear();
+        SourceFolderError = null;
+        HasSourceFolderError = false;
+        var folder = CurrentSourcePath ?? SourceFolderPath;
+        if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
+            return;
+
+        try
+        {
+            var search = SourceSearchText?.Trim() ?? string.Empty;
+            if (search.Length == 0)
+            {
+                var parent = Path.GetDirectoryName(folder);
+                if (SourceFolderPath is not null && parent is not null
+                    && !string.Equals(Path.GetFullPath(folder), Path.GetFullPath(SourceFolderPath), StringComparison.Ordinal))
+                    SourceFiles.Add(new SoundFileItem { FileName = "..", FullPath = parent, IsFolder = true });
+                foreach (var directory in Directory.EnumerateDirectories(folder).Order(StringComparer.OrdinalIgnoreCase))
+                    SourceFiles.Add(new SoundFileItem { FileName = Path.GetFileName(directory), FullPath = directory, IsFolder = true });
+            }
+
+            var files = search.Length == 0
+                ? Directory.EnumerateFiles(folder)
+                : Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+                    .Where(file => Path.GetFileName(file).Contains(search, StringComparison.OrdinalIgnoreCase));
+            var spec = _connectedDevice?.Profile.AudioSpec ?? DeviceAudioSpec.FromFirmware;
+            foreach (var file in files
+                         .Where(file => SoundExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
+                         .OrderBy(file => Path.GetFileName(file), StringComparer.OrdinalIgnoreCase))
+            {
+                var info = new FileInfo(file);
+                SourceFiles.Add(new SoundFileItem
+                {
+                    FileName = info.Name,
+                    FullPath = file,
+                    SizeText = ByteSizeFormatter.Format(info.Length),
+                    ModifiedText = info.LastWriteTime.ToString("g"),
+                    NeedsConversion = A.WaveAnalyzer.IsWideStereo(file) || A.WaveAnalyzer.ExceedsStereoRateLimit(file, spec)
+                });
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            SourceFolderError = $"Couldn't read \"{folder}\": {ex.Message}";
+            HasSourceFolderError = true;
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_disposed)
+            return;
+        _disposed = true;
+        _deviceDetection.DeviceConnected -= OnDeviceConnected;
+        _deviceDetection.DeviceDisconnected -= OnDeviceDisconnected;
+        _deviceDetection.DeviceContentChanged -= OnDeviceContentChanged;
+        _workGate.Changed -= OnWorkGateChanged;
+        _audioPreview.PlaybackFinished -= OnPlaybackFinished;
+        _autoSaveTimer?.Stop();
+        _audioPreview.Stop();
     }
 
     private sealed class ProgressCounter

@@ -25,7 +25,7 @@ namespace SelsaRa.App.ViewModels;
 /// to the right), entered with the FoxFusion button and left with Back/Menu; holding that
 /// button turns FoxFusion off.
 /// </summary>
-public sealed partial class RemoteRecorderViewModel : ObservableObject
+public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposable
 {
     private const int DefaultVolume = 5;
     private const int VisibleRows = 9;
@@ -223,6 +223,15 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
 
     public void RefreshGuide() => Refresh();
 
+    /// <summary>Lets go of the previous unit's remote picture; SetDevice loads the next one.</summary>
+    public void Dispose()
+    {
+        var old = Image;
+        Image = null;
+        Face = null;
+        old?.Dispose();
+    }
+
     /// <summary>
     /// Identifies the unit's sound list as it is on disk (the playlist's size and time, or the
     /// Sounds folder's time), so a change made outside this view can be noticed.
@@ -301,8 +310,8 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
     /// doesn't.
     /// </summary>
     private static string? ChannelOf(ScriptCommand command)
-        => command.Identifier.Equals("S1", StringComparison.OrdinalIgnoreCase) ? "S1"
-            : command.Identifier.Equals("S2", StringComparison.OrdinalIgnoreCase) ? "S2"
+        => string.Equals(command.Identifier, "S1", StringComparison.OrdinalIgnoreCase) ? "S1"
+            : string.Equals(command.Identifier, "S2", StringComparison.OrdinalIgnoreCase) ? "S2"
             : null;
 
     /// <summary>
@@ -515,11 +524,9 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
         var (one, two, decoy1, decoy2) = ReadSurfaces();
         var number = Sel;
 
-        // Mute follows the toggle on the FoxFusion screen, and sound one elsewhere.
+        // Mute follows the sound the screen is showing.
         var sound = number == 2 ? two : one;
-        // Outside FoxFusion the Mute lamp follows sound one, whichever channel the editor has
-        // selected.
-        ScreenMuted = IsFoxFusionView ? sound.IsMuted : one.IsMuted;
+        ScreenMuted = sound.IsMuted;
 
         foreach (var button in Buttons)
         {
@@ -852,7 +859,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
         // Only sound two is stopped, because it plays only while FoxFusion is on.
         if (ReadSurfaces().Two.IsPlaying)
         {
-            Message = editor.AppendStructured(ScriptCommand.Stop("S2")) ? "FoxFusion is off and sound 2 is stopped, as on the unit." : "FoxFusion is off. Sound 2 could not be stopped here (see the message above the steps).";
+            Message = editor.AddCommand(ScriptCommand.Stop("S2")) ? "FoxFusion is off and sound 2 is stopped, as on the unit." : "FoxFusion is off. Sound 2 could not be stopped here (see the message above the steps).";
         }
         else
         {
@@ -888,11 +895,11 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
                 return;
             }
 
-            editor.AppendStructured(ScriptCommand.Pitch($"S{Sel}", pitch));
+            editor.AddCommand(ScriptCommand.Pitch($"S{Sel}", pitch));
             return;
         }
 
-        Message = editor.AdjustPitch($"S{Sel}", change);
+        Message = editor.GetPitchMessage($"S{Sel}", change);
     }
 
     private static IReadOnlyList<FoxFusionSegment> BuildSegments()
@@ -968,18 +975,18 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
 
             // If the PLAY can't be added, the RESUME is not added either, so the script never
             // resumes a sound that has not started.
-            if (needsPlay && !editor.AppendStructured(ScriptCommand.Play($"S{number}")))
+            if (needsPlay && !editor.AddCommand(ScriptCommand.Play($"S{number}")))
             {
                 return;
             }
 
-            editor.AppendStructured(ScriptCommand.Resume($"S{number}"));
+            editor.AddCommand(ScriptCommand.Resume($"S{number}"));
             return;
         }
 
         if (current.IsPlaying)
         {
-            editor.AppendStructured(ScriptCommand.Pause($"S{number}"));
+            editor.AddCommand(ScriptCommand.Pause($"S{number}"));
             return;
         }
 
@@ -1072,7 +1079,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
                 return;
             }
 
-            editor.AppendStructured(command);
+            editor.AddCommand(command);
             return;
         }
 
@@ -1131,7 +1138,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
             return;
         }
 
-        editor.AppendStructured(volume);
+        editor.AddCommand(volume);
     }
 
     /// <summary>
@@ -1156,7 +1163,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
         // The new state is the opposite of the replayed one, so each press adds one alternating
         // step.
         var turnOn = !(decoy == 1 ? decoy1On : decoy2On);
-        editor.AppendStructured(ScriptCommand.Simple(tokenKeyword, turnOn ? "ON" : "OFF"));
+        editor.AddCommand(ScriptCommand.Simple(tokenKeyword, turnOn ? "ON" : "OFF"));
     }
 
     /* ---------- the sound list ---------- */
@@ -1368,7 +1375,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
             if (rewritten.RawLine != selectedCommand.RawLine)
             {
                 editor.CommitCommandEditing(selectedCommand, rewritten, null);
-                editor.RememberSound(rewritten);
+                editor.RefreshSoundInfo(rewritten);
             }
 
             return;
@@ -1388,19 +1395,19 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
         var channel = $"S{Sel}";
         var select = ScriptCommand.SelectSound(channel, target);
         // If the SELECT_SOUND is refused, no PLAY is added after it.
-        if (!editor.AppendStructured(select))
+        if (!editor.AddCommand(select))
         {
             return;
         }
 
-        editor.RememberSound(select);
+        editor.RefreshSoundInfo(select);
         if (muted)
         {
             Message = $"Sound {Sel} is muted, so the new sound waits. It starts when you press Mute again.";
             return;
         }
 
-        editor.AppendStructured(ScriptCommand.Play(channel));
+        editor.AddCommand(ScriptCommand.Play(channel));
     }
 
     /// <summary>Back/Menu: backs out of a value entry, a settings screen, the settings menu or a folder; at the top it opens the settings menu.</summary>
@@ -1661,7 +1668,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
         {
             // The rate step goes in first, and if it is refused the setting is not added either,
             // so FoxFusion is never turned on without the rate in front of it.
-            if (!editor.AppendStructured(RemoteSettingsLogic.DefaultRateStep()))
+            if (!editor.AddCommand(RemoteSettingsLogic.DefaultRateStep()))
             {
                 return;
             }
@@ -1669,7 +1676,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject
             Message = FoxRateNormalisedMessage;
         }
 
-        editor.AppendStructured(step);
+        editor.AddCommand(step);
     }
 
     /// <summary>A row of the sounds list: the Sounds entry, a folder, or a sound file.</summary>

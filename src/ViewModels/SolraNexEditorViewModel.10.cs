@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SelsaRa.Core.SolraNex;
-using SelsaRa.Core.Logging;
 
 namespace SelsaRa.App.ViewModels;
 
@@ -20,14 +18,6 @@ public partial class SolraNexEditorViewModel
     [ObservableProperty]
     private bool _isImportProgressIndeterminate;
 
-    public IAsyncRelayCommand NewScriptCommand { get; }
-
-    public IAsyncRelayCommand RenameScriptCommand { get; }
-
-    public IAsyncRelayCommand DeleteScriptCommand { get; }
-
-    public IRelayCommand RefreshFileListCommand { get; }
-
     [ObservableProperty]
     private bool _isDeviceConnected;
 
@@ -41,8 +31,6 @@ public partial class SolraNexEditorViewModel
 
     [ObservableProperty]
     private string? _selectedFileName;
-
-    public IRelayCommand ToggleScriptListCommand { get; }
 
     /// <summary>
     /// Picks the hint shown next to the script list toggle: while the guide overlay is up the list
@@ -64,47 +52,18 @@ public partial class SolraNexEditorViewModel
     [ObservableProperty]
     private bool _showGuide;
 
-    public IRelayCommand ToggleRemoteViewCommand { get; }
-
-    public IRelayCommand ToggleGuideCommand { get; }
-
     [ObservableProperty]
     private bool _showScriptText;
-
-    public IRelayCommand ToggleScriptTextCommand { get; }
 
     /// <summary>
     /// True only with a drive present, an active command and at least one step. Rename and Delete
     /// in the script list bind their IsEnabled to this.
     /// </summary>
-    public bool HasSelectedScript => IsDeviceConnected && HasActiveCommand && Commands.Count > 0;
-
-    public IRelayCommand MoveCommandUpCommand { get; }
-
-    public IRelayCommand MoveCommandDownCommand { get; }
-
-    public IRelayCommand RemoveSelectedCommandCommand { get; }
+    public bool HasSelectedScript => IsDeviceConnected && HasActiveScript() && Commands.Count > 0;
 
     public IAsyncRelayCommand RemoveAllCommandsCommand { get; }
 
     public IAsyncRelayCommand SaveScriptCommand { get; }
-
-    [ObservableProperty]
-    private bool _isRecording;
-
-    public IAsyncRelayCommand StartPreviewCommand { get; }
-
-    public bool ShowPlainPreview => !IsPreviewRunning;
-
-    public bool ShowPreviewFromHere => ShowPlainPreview;
-
-    public IAsyncRelayCommand StartPreviewFromHereCommand { get; }
-
-    /// <summary>
-    /// SelectedCommandIndex is zero-based, so it is shown plus one; index 2 of 5 steps reads "step
-    /// 3 of 5".
-    /// </summary>
-    public string PreviewFromHereTip => $"preview from this control (step {SelectedCommandIndex + 1} of {Commands.Count})";
 
     [ObservableProperty]
     private bool _isPreviewRunning;
@@ -112,15 +71,7 @@ public partial class SolraNexEditorViewModel
     [ObservableProperty]
     private bool _isPreviewPaused;
 
-    public IRelayCommand PausePreviewCommand { get; }
-
-    public IRelayCommand ResumePreviewCommand { get; }
-
-    public IRelayCommand StopPreviewCommand { get; }
-
     public bool HasScriptHeadsUp => _headsUpLines.Count > 0;
-
-    public IAsyncRelayCommand AnalyzeScriptCommand { get; }
 
     public IRelayCommand StartRecordingCommand { get; }
 
@@ -128,7 +79,7 @@ public partial class SolraNexEditorViewModel
     /// With a script selected, recording inserts after the chosen step; otherwise it starts a new
     /// script.
     /// </summary>
-    public string StartRecordingTip => HasSelectedScript ? $"record after step {SelectedCommandIndex + 1} of {Commands.Count}" : "record a new script";
+    public string StartRecordingTip => HasSelectedScript ? $"record after step {GetSelectedIndex() + 1} of {Commands.Count}" : "record a new script";
 
     public IRelayCommand EndRecordingCommand { get; }
 
@@ -147,12 +98,6 @@ public partial class SolraNexEditorViewModel
     [ObservableProperty]
     private string? _selectedChannel;
 
-    public IRelayCommand<string?> SelectChannelCommand { get; }
-
-    public IAsyncRelayCommand AddSelectSoundCommand { get; }
-
-    public IAsyncRelayCommand AddPlayCommand { get; }
-
     /// <summary>
     /// Toggles the script list overlay. A visible list is marked dismissed, and an empty list is
     /// never reopened, so the overlay cannot show with no entries.
@@ -167,7 +112,7 @@ public partial class SolraNexEditorViewModel
         }
 
         // Nothing to restore when there are no scripts, so the dismissed flag is left as it is.
-        if (_scriptList.Scripts.Count == 0)
+        if (SolraNexFileNames.Count == 0)
         {
             return;
         }

@@ -44,14 +44,13 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// on whether a recording is under review.
     /// </summary>
     [ObservableProperty][NotifyPropertyChangedFor(nameof(ShowGuideOverlay))] private bool _isReviewingRecording;
-    [ObservableProperty] private string _recordingElapsedText;
     [ObservableProperty] private string _recordingSummary;
 
     /// <summary>
     /// Busy state feeds the can-execute checks of the file list, new-script and add commands, so
     /// each must be told to re-query or its buttons keep a stale enabled state.
     /// </summary>
-    partial void OnIsBusyChanged(bool value)
+    partial void OnIsSavingChanged(bool value)
     {
         RefreshFileListCommand.NotifyCanExecuteChanged();
         NewScriptCommand.NotifyCanExecuteChanged();
@@ -62,7 +61,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// The order matters: the file is loaded from disk first so that the remote view, device info
     /// fetch and command guide fetch all see the newly selected script's content.
     /// </summary>
-    partial void OnSelectedScriptFileNameChanged(string value)
+    partial void OnSelectedFileNameChanged(string? value)
     {
         LoadScriptFileFromDisk();
         Remote.OnScriptChanged();
@@ -87,10 +86,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         NotifyCanAddCommandChanged();
     }
     /// <summary>
-    /// The toggle hint text is derived from edit mode and has no field of its own, so its change
+    /// The toggle hint text is derived from the guide's state and has no field of its own, so its change
     /// notice is raised by hand.
     /// </summary>
-    partial void OnScriptListEditModeChanged(bool value) => OnPropertyChanged(nameof(ScriptListToggleHint));
+    partial void OnShowGuideChanged(bool value) => OnPropertyChanged(nameof(ScriptListToggleHint));
     /// <summary>
     /// Showing the remote view refreshes its guide so it reflects any script changes made while it
     /// was hidden.
@@ -100,8 +99,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// Playback and connection state both gate which commands may be added, so a change in either
     /// re-runs those checks.
     /// </summary>
-    partial void OnIsPlayingChanged(bool value) => NotifyCanAddCommandChanged();
-    partial void OnIsConnectedChanged(bool value) => NotifyCanAddCommandChanged();
+    partial void OnIsPreviewRunningChanged(bool value) => NotifyCanAddCommandChanged();
+    partial void OnIsDeviceConnectedChanged(bool value) => NotifyCanAddCommandChanged();
 
     // -------------------------------------------------------------------------
     // Commands
@@ -131,7 +130,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// The async commands prevent overlapping runs by default; the can-execute delegate is
     /// re-checked only when NotifyCanExecuteChanged is raised on the command.
     /// </summary>
-    public IAsyncRelayCommand AnalyzeScriptCommand => _analyzeScriptCommand ??= new AsyncRelayCommand(AnalyzeScriptAsync, CanAnalyzeScript);
+    public IAsyncRelayCommand AnalyzeScriptCommand => _analyzeScriptCommand ??= new AsyncRelayCommand(AnalyzeAsync, CanAnalyzeScript);
 
     private RelayCommand<string>? _selectChannelCommand;
     public IRelayCommand<string> SelectChannelCommand => _selectChannelCommand ??= new RelayCommand<string>(SelectChannel);
@@ -159,17 +158,17 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     public IAsyncRelayCommand ExportBundleCommand => _exportBundleCommand ??= new AsyncRelayCommand(ExportBundleAsync, CanExportBundle);
 
     private AsyncRelayCommand? _deleteScriptCommand;
-    public IAsyncRelayCommand DeleteScriptCommand => _deleteScriptCommand ??= new AsyncRelayCommand(DeleteScriptAsync, CanDeleteScript);
+    public IAsyncRelayCommand DeleteScriptCommand => _deleteScriptCommand ??= new AsyncRelayCommand(DeleteSelectedCoreAsync, CanDeleteScript);
 
     private AsyncRelayCommand<ScriptCommand>? _editCommandCommand;
     /// <summary>
     /// The command being edited is passed as the parameter, and CanEditCommand receives the same
     /// value, which may be null if the binding supplies none.
     /// </summary>
-    public IAsyncRelayCommand<ScriptCommand> EditCommandCommand => _editCommandCommand ??= new AsyncRelayCommand<ScriptCommand>(EditCommandAsync, CanEditCommand);
+    public IAsyncRelayCommand<ScriptCommand> EditCommandCommand => _editCommandCommand ??= new AsyncRelayCommand<ScriptCommand>(EditSelectedCoreAsync, CanEditCommand);
 
     private AsyncRelayCommand? _addSelectSoundCommand;
-    public IAsyncRelayCommand AddSelectSoundCommand => _addSelectSoundCommand ??= new AsyncRelayCommand(AddSelectSoundAsync, CanAddSelectSound);
+    public IAsyncRelayCommand AddSelectSoundCommand => _addSelectSoundCommand ??= new AsyncRelayCommand(AddSoundAsync, CanAddSelectSound);
 
     private RelayCommand? _addPlayCommand;
     public IRelayCommand AddPlayCommand => _addPlayCommand ??= new RelayCommand(AddPlay, CanAddPlay);
@@ -181,16 +180,16 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     public IRelayCommand AddPauseCommand => _addPauseCommand ??= new RelayCommand(AddPause, CanAddPause);
 
     private RelayCommand? _addResumeCommand;
-    public IRelayCommand AddResumeCommand => _addResumeCommand ??= new RelayCommand(AddResume, CanAddResume);
+    public IRelayCommand AddResumeCommand => _addResumeCommand ??= new RelayCommand(ResumeChannel, CanEditScript);
 
     private RelayCommand? _addEndCommand;
-    public IRelayCommand AddEndCommand => _addEndCommand ??= new RelayCommand(AddEnd, CanAddEnd);
+    public IRelayCommand AddEndCommand => _addEndCommand ??= new RelayCommand(EndScript, CanAddEnd);
 
     private AsyncRelayCommand? _addWaitCommand;
     public IAsyncRelayCommand AddWaitCommand => _addWaitCommand ??= new AsyncRelayCommand(AddWaitAsync, CanAddWait);
 
     private AsyncRelayCommand? _addFadeCommand;
-    public IAsyncRelayCommand AddFadeCommand => _addFadeCommand ??= new AsyncRelayCommand(AddFadeAsync, CanAddFade);
+    public IAsyncRelayCommand AddFadeCommand => _addFadeCommand ??= new AsyncRelayCommand(AddFadeAsync, CanEditScript);
 
     private AsyncRelayCommand? _addVolumeCommand;
     public IAsyncRelayCommand AddVolumeCommand => _addVolumeCommand ??= new AsyncRelayCommand(AddVolumeAsync, CanAddVolume);
@@ -199,51 +198,51 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     public IAsyncRelayCommand AddLoopCommand => _addLoopCommand ??= new AsyncRelayCommand(AddLoopAsync, CanAddLoop);
 
     private AsyncRelayCommand? _addMonoStereoModeCommand;
-    public IAsyncRelayCommand AddMonoStereoModeCommand => _addMonoStereoModeCommand ??= new AsyncRelayCommand(AddMonoStereoModeAsync, CanAddMonoStereoMode);
+    public IAsyncRelayCommand AddMonoStereoModeCommand => _addMonoStereoModeCommand ??= new AsyncRelayCommand(SetAudioMode, HasActiveScript);
 
     private AsyncRelayCommand? _addAdvX360SpeedCommand;
-    public IAsyncRelayCommand AddAdvX360SpeedCommand => _addAdvX360SpeedCommand ??= new AsyncRelayCommand(AddAdvX360SpeedAsync, CanAddAdvX360Speed);
+    public IAsyncRelayCommand AddAdvX360SpeedCommand => _addAdvX360SpeedCommand ??= new AsyncRelayCommand(SetMotionSpeed, HasActiveScript);
 
     private AsyncRelayCommand? _addAdvX360OnOffCommand;
-    public IAsyncRelayCommand AddAdvX360OnOffCommand => _addAdvX360OnOffCommand ??= new AsyncRelayCommand(AddAdvX360OnOffAsync, CanAddAdvX360OnOff);
+    public IAsyncRelayCommand AddAdvX360OnOffCommand => _addAdvX360OnOffCommand ??= new AsyncRelayCommand(SetMotionOnOff, HasActiveScript);
 
     private AsyncRelayCommand? _addVolOverrideCommand;
-    public IAsyncRelayCommand AddVolOverrideCommand => _addVolOverrideCommand ??= new AsyncRelayCommand(AddVolOverrideAsync, CanAddVolOverride);
+    public IAsyncRelayCommand AddVolOverrideCommand => _addVolOverrideCommand ??= new AsyncRelayCommand(SetVolumeOverride, HasActiveScript);
 
     private AsyncRelayCommand? _addSpkrBottomOnOffCommand;
-    public IAsyncRelayCommand AddSpkrBottomOnOffCommand => _addSpkrBottomOnOffCommand ??= new AsyncRelayCommand(AddSpkrBottomOnOffAsync, CanAddSpkrBottomOnOff);
+    public IAsyncRelayCommand AddSpkrBottomOnOffCommand => _addSpkrBottomOnOffCommand ??= new AsyncRelayCommand(SetBottomSpeaker, HasActiveScript);
 
     private AsyncRelayCommand? _addExtJackOnOffCommand;
-    public IAsyncRelayCommand AddExtJackOnOffCommand => _addExtJackOnOffCommand ??= new AsyncRelayCommand(AddExtJackOnOffAsync, CanAddExtJackOnOff);
+    public IAsyncRelayCommand AddExtJackOnOffCommand => _addExtJackOnOffCommand ??= new AsyncRelayCommand(SetExternalJack, HasActiveScript);
 
     private AsyncRelayCommand? _addAuxModeCommand;
-    public IAsyncRelayCommand AddAuxModeCommand => _addAuxModeCommand ??= new AsyncRelayCommand(AddAuxModeAsync, CanAddAuxMode);
+    public IAsyncRelayCommand AddAuxModeCommand => _addAuxModeCommand ??= new AsyncRelayCommand(SetAuxMode, HasActiveScript);
 
     private AsyncRelayCommand? _addAuxPressCommand;
-    public IAsyncRelayCommand AddAuxPressCommand => _addAuxPressCommand ??= new AsyncRelayCommand(AddAuxPressAsync, CanAddAuxPress);
+    public IAsyncRelayCommand AddAuxPressCommand => _addAuxPressCommand ??= new AsyncRelayCommand(PressAux, HasActiveScript);
 
     private AsyncRelayCommand? _addDecoy1OnOffCommand;
-    public IAsyncRelayCommand AddDecoy1OnOffCommand => _addDecoy1OnOffCommand ??= new AsyncRelayCommand(AddDecoy1OnOffAsync, CanAddDecoy1OnOff);
+    public IAsyncRelayCommand AddDecoy1OnOffCommand => _addDecoy1OnOffCommand ??= new AsyncRelayCommand(SetDecoy1OnOff, HasActiveScript);
 
     private AsyncRelayCommand? _addDecoy2OnOffCommand;
-    public IAsyncRelayCommand AddDecoy2OnOffCommand => _addDecoy2OnOffCommand ??= new AsyncRelayCommand(AddDecoy2OnOffAsync, CanAddDecoy2OnOff);
+    public IAsyncRelayCommand AddDecoy2OnOffCommand => _addDecoy2OnOffCommand ??= new AsyncRelayCommand(SetDecoy2OnOff, HasActiveScript);
 
     private AsyncRelayCommand? _addAudioLimOnOffCommand;
-    public IAsyncRelayCommand AddAudioLimOnOffCommand => _addAudioLimOnOffCommand ??= new AsyncRelayCommand(AddAudioLimOnOffAsync, CanAddAudioLimOnOff);
+    public IAsyncRelayCommand AddAudioLimOnOffCommand => _addAudioLimOnOffCommand ??= new AsyncRelayCommand(SetAudioLimiter, HasActiveScript);
 
     private AsyncRelayCommand? _addDecoy1LedEnableCommand;
     /// <summary>
     /// The four decoy LED and speed commands share one can-execute check, so changing
     /// CanAddDecoyCommand affects all four together.
     /// </summary>
-    public IAsyncRelayCommand AddDecoy1LedEnableCommand => _addDecoy1LedEnableCommand ??= new AsyncRelayCommand(AddDecoy1LedEnableAsync, CanAddDecoyCommand);
+    public IAsyncRelayCommand AddDecoy1LedEnableCommand => _addDecoy1LedEnableCommand ??= new AsyncRelayCommand(SetDecoy1Light, CanUseDecoyLedAndSpeed);
 
     private AsyncRelayCommand? _addDecoy2LedEnableCommand;
-    public IAsyncRelayCommand AddDecoy2LedEnableCommand => _addDecoy2LedEnableCommand ??= new AsyncRelayCommand(AddDecoy2LedEnableAsync, CanAddDecoyCommand);
+    public IAsyncRelayCommand AddDecoy2LedEnableCommand => _addDecoy2LedEnableCommand ??= new AsyncRelayCommand(SetDecoy2Light, CanUseDecoyLedAndSpeed);
 
     private AsyncRelayCommand? _addDecoy1SpeedCommand;
-    public IAsyncRelayCommand AddDecoy1SpeedCommand => _addDecoy1SpeedCommand ??= new AsyncRelayCommand(AddDecoy1SpeedAsync, CanAddDecoyCommand);
+    public IAsyncRelayCommand AddDecoy1SpeedCommand => _addDecoy1SpeedCommand ??= new AsyncRelayCommand(SetDecoy1Speed, CanUseDecoyLedAndSpeed);
 
     private AsyncRelayCommand? _addDecoy2SpeedCommand;
-    public IAsyncRelayCommand AddDecoy2SpeedCommand => _addDecoy2SpeedCommand ??= new AsyncRelayCommand(AddDecoy2SpeedAsync, CanAddDecoyCommand);
+    public IAsyncRelayCommand AddDecoy2SpeedCommand => _addDecoy2SpeedCommand ??= new AsyncRelayCommand(SetDecoy2Speed, CanUseDecoyLedAndSpeed);
 }

@@ -54,9 +54,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         OnPropertyChanged(nameof(ScriptText));
         UpdateUnresolvedSoundFilesWarning();
-        // Renumbering runs after the warning update but before the duration estimate, so the
-        // estimate sees the renumbered list.
-        AutoRenumberNumberedSounds();
+        // The step numbers in the preview texts follow the new order.
+        RaisePreviewPropertiesChanged();
         EstimatedDurationText = SummarizeDuration(EstimatedDuration(Commands));
         RemoveAllCommandsCommand.NotifyCanExecuteChanged();
     }

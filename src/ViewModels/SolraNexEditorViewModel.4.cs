@@ -18,7 +18,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 {
     public void SetDevice(ConnectedDevice? device)
     {
-        _device = device;
+        _connectedDevice = device;
         // Tears down any remote state bound to the previous device before rebinding, so a stale
         // device is never left attached when switching or disconnecting.
         Remote.Dispose();
@@ -55,6 +55,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             SupportsIndividualSpeakers = device.Profile.Features.SupportsIndividualSpeakers;
             SupportsDecoyLedAndSpeed = device.Profile.Features.SupportsDecoyLedAndSpeed;
             SetSoundFiles(sounds);
+            LoadFromDevice(device);
             RefreshFileListCommand.NotifyCanExecuteChanged();
         });
     }
@@ -67,7 +68,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            await PreviewAsync(command, CancellationToken.None);
+            await PreviewStepAsync(command, CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -75,7 +76,6 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
     }
 
-    [RelayCommand]
     private async Task AddLoopAsync()
     {
         EditError = null;
@@ -88,7 +88,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        var text = await _host.ShowTextInputAsync(
+        var text = await _dialogService.ShowTextInputAsync(
             "Repeat",
             "After playing once, repeat everything back to the start of the script how many more times? (1-100)",
             "Add");
@@ -107,7 +107,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        Add(ScriptCommand.Loop(count));
+        AddCommand(ScriptCommand.Loop(count));
     }
 
     [RelayCommand]
@@ -115,7 +115,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         EditError = null;
         HasEditError = false;
-        var text = await _host.ShowTextInputAsync(
+        var text = await _dialogService.ShowTextInputAsync(
             "Limiter Level",
             "Set the audio limiter level (-30 to 21).",
             "Add");
@@ -131,10 +131,9 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             HasEditError = true;
             return;
         }
-        Add(ScriptCommand.Simple("AGL_THRESHOLD", level.ToString()));
+        AddCommand(ScriptCommand.Simple("AGL_THRESHOLD", level.ToString()));
     }
 
-    [RelayCommand]
     private async Task AddFadeAsync()
     {
         EditError = null;
@@ -153,7 +152,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             }
         }
 
-        var sound = CurrentSoundName();
+        var sound = GetTargetChannel();
         int? volume = null;
         // The nearest VOLUME row above the insertion point for this sound gives the fade's
         // starting level; null means none was set.
@@ -171,7 +170,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         var (placement, playRow, playAt) = SolraNexPlacement.Find(Commands, index, sound);
         FadePlacement offered;
         // A sound that is always playing needs no Play row, so no placement choice is offered.
-        if (SoundStateFor(sound).IsAlwaysPlaying())
+        if (GetPlacement(sound).Playing)
         {
             offered = FadePlacement.None;
         }
@@ -192,8 +191,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             : index;
         var maxPitch = PitchLimits.MaxAt(Commands, pitchAt, sound);
 
-        var result = await _host.ShowFadeDialogAsync(new FadeContext(
-            sound, SoundLabel(sound), volume, Commands.Count, placement, playAt, offered, pitch, maxPitch));
+        var result = await _dialogService.ShowFadeDialogAsync(new FadeContext(
+            sound, DescribeChannel(sound), volume, Commands.Count, placement, playAt, offered, pitch, maxPitch));
         // A null result or an empty step list means the dialog was cancelled, so nothing is added.
         if (result?.Steps is not { Count: > 0 })
         {
@@ -218,7 +217,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             case FadePlacement.PlayBelow:
                 // Add returning false stops the whole sequence so a half-built fade is not left
                 // behind.
-                if (result.RowBeforePlay is { } belowRow && !Add(belowRow))
+                if (result.RowBeforePlay is { } belowRow && !AddCommand(belowRow))
                 {
                     return;
                 }
@@ -229,7 +228,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 }
                 break;
             case FadePlacement.AddedPlay:
-                if (result.RowBeforePlay is { } addedRow && !Add(addedRow))
+                if (result.RowBeforePlay is { } addedRow && !AddCommand(addedRow))
                 {
                     return;
                 }
@@ -238,7 +237,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         foreach (var step in result.Steps)
         {
-            if (!Add(step))
+            if (!AddCommand(step))
             {
                 return;
             }
@@ -250,14 +249,14 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         EditError = null;
         HasEditError = false;
-        var sound = CurrentSoundName();
-        var label = SoundLabel(sound);
+        var sound = GetTargetChannel();
+        var label = DescribeChannel(sound);
         var selected = SelectedCommand;
         var index = selected is not null ? Commands.IndexOf(selected) : Commands.Count - 1;
         var placement = FadePlacement.None;
         ScriptCommand? playRow = null;
         var message = "Set the pitch for this sound.";
-        if (!SoundStateFor(sound).IsAlwaysPlaying())
+        if (!GetPlacement(sound).Playing)
         {
             (placement, playRow, _) = SolraNexPlacement.Find(Commands, index, sound);
             switch (placement)
@@ -279,7 +278,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             : index;
         var maxPitch = PitchLimits.MaxAt(Commands, pitchAt, sound);
         // For .32b files maxPitch is 0, so the dialog range becomes -10 to 0 and shows a note.
-        var picked = await _host.ShowPitchDialogAsync(
+        var picked = await _dialogService.ShowPitchDialogAsync(
             "Pitch", message, maxPitch < 10 ? PitchLimits.LowerOnlyNote(label) : null, -10, maxPitch, 0, "Add");
         if (picked is not int value)
         {
@@ -311,19 +310,19 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     SetError($"A Play and a Pitch need 2 steps, and this script only has room for {1024 - Commands.Count:N0} more.");
                     return;
                 }
-                if (!Add(ScriptCommand.Play(sound)))
+                if (!AddCommand(ScriptCommand.Play(sound)))
                 {
                     return;
                 }
                 break;
         }
 
-        Add(ScriptCommand.Pitch(sound, value));
+        AddCommand(ScriptCommand.Pitch(sound, value));
     }
 
-    private async Task PromptChoiceStepAsync(string title, string prompt, IReadOnlyList<string> choices, string keyword)
+    private async Task ApplySetting(string keyword, string title, string prompt, IReadOnlyList<string> choices)
     {
-        var selected = await _host.ShowChoiceDialogAsync(title, prompt, choices);
+        var selected = await _dialogService.ShowChoiceDialogAsync(title, prompt, choices);
         if (selected is null)
         {
             return;
@@ -331,12 +330,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         // Shown choices can still be rejected against the current script state, so this check runs
         // before adding.
-        if (IsChoiceRejected(keyword, selected, out var error))
+        if (TryGetAlreadySetMessage(keyword, selected, out var error))
         {
             SetError(error);
             return;
         }
 
-        Add(ScriptCommand.Simple(keyword, selected));
+        AddCommand(ScriptCommand.Simple(keyword, selected));
     }
 }

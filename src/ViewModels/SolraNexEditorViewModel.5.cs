@@ -23,7 +23,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
         EditError = null;
         HasEditError = false;
-        string soundPath = await _filePicker.PickFileAsync("Select a sound", device.SoundsPath, AudioFormats.CompatibleExtensions.Select((string e) => "." + e).ToList(), "Sound files");
+        string soundPath = await _fileDialogService.PickFileAsync("Select a sound", device.SoundsPath, AudioFormats.CompatibleExtensions.Select((string e) => "." + e).ToList(), "Sound files");
         if (soundPath == null)
         {
             return;
@@ -46,8 +46,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         EditError = null;
         HasEditError = false;
-        string channel = ActiveChannel();
-        string channelName = ChannelDisplayName(channel);
+        string channel = GetTargetChannel();
+        string channelName = DescribeChannel(channel);
         ScriptCommand selectedCommand = SelectedCommand;
         // With no selection the volume is placed relative to the last step.
         int index = selectedCommand != null ? Commands.IndexOf(selectedCommand) : Commands.Count - 1;
@@ -86,7 +86,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             // falls back to inserting or appending.
             if (existing != null && Commands.Contains(existing))
             {
-                ReplaceCommand(existing, volume, SelectedCommand);
+                CommitCommandEditing(existing, volume, SelectedCommand);
                 return;
             }
         }
@@ -103,6 +103,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         AddCommand(volume);
     }
 
+    [RelayCommand]
     private async Task AddPlayForAsync()
     {
         ScriptCommand selectedCommand = SelectedCommand;
@@ -110,7 +111,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         // A Wait directly above the END step has no effect because playback stops there.
         if (index >= 0 && index + 1 < Commands.Count && Commands[index + 1].Keyword == "END")
         {
-            ShowEditError("A Wait right before \"End of script\" does nothing, because the script stops there. Put the Wait earlier, or add it before a Stop.");
+            SetError("A Wait right before \"End of script\" does nothing, because the script stops there. Put the Wait earlier, or add it before a Stop.");
             return;
         }
         PlayForContext context = await GetPlayForContextAsync();
@@ -123,7 +124,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         // requested waits. With 1020 steps and 5 waits it refuses and reports room for 4.
         if (Commands.Count + waits.Count > 1024)
         {
-            ShowEditError($"That needs {waits.Count} wait steps, and this script only has room for {1024 - Commands.Count:N0} more.");
+            SetError($"That needs {waits.Count} wait steps, and this script only has room for {1024 - Commands.Count:N0} more.");
             return;
         }
         foreach ((string channel, int amount) in waits)
@@ -163,8 +164,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         ScriptCommand selectedCommand = SelectedCommand;
         int index = selectedCommand != null ? Commands.IndexOf(selectedCommand) : Commands.Count - 1;
-        string channel = ActiveChannel();
-        string channelName = ChannelDisplayName(channel);
+        string channel = GetTargetChannel();
+        string channelName = DescribeChannel(channel);
         int playIndex = -1;
         // Math.Min keeps the scan inside the list; with nothing selected index is already the last
         // step, and with an empty list the loop never runs.

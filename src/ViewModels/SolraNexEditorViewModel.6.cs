@@ -40,7 +40,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // A missing or unparsable identifier leaves current at 0, which the dialog
                 // receives as no preset value.
                 int.TryParse(selected.Identifier, out var current);
-                var result = await _dialogs.ShowWaitDialogAsync(kind, current > 0 ? current : null, "Change");
+                var result = await _dialogService.ShowWaitDialogAsync(kind, current > 0 ? current : null, "Change");
                 updated = result is (var waitKind, var minutes) ? ScriptCommand.Wait(waitKind, minutes) : null;
                 break;
             }
@@ -56,19 +56,19 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // row's own index rather than once for the whole script.
                 var limit = PitchLimits.MaxAt(Commands, Commands.IndexOf(selected), preSelectedToken);
                 int.TryParse(selected.Value, out var current);
-                var result = await _dialogs.ShowPitchDialogAsync(
+                var result = await _dialogService.ShowPitchDialogAsync(
                     "Pitch",
-                    $"Set the pitch for {ChannelLabel(preSelectedToken)}.",
-                    lowerOnlyNote: limit < 10 ? PitchLimits.LowerOnlyNote(ChannelLabel(preSelectedToken)) : null,
+                    $"Set the pitch for {DescribeChannel(preSelectedToken)}.",
+                    note: limit < 10 ? PitchLimits.LowerOnlyNote(DescribeChannel(preSelectedToken)) : null,
                     min: -10,
                     max: limit,
-                    currentValue: Math.Clamp(current, -10, limit),
-                    confirmLabel: "Change");
+                    initial: Math.Clamp(current, -10, limit),
+                    confirmText: "Change");
                 updated = result is { } semitones ? ScriptCommand.Pitch(preSelectedToken, semitones) : null;
                 break;
             }
             case "AGL_THRESHOLD":
-                updated = await EditNumberCommandAsync(selected, "Limiter Level", "Set the audio limiter level (-30 to 21).", -30, 21, "Limiter level must be a whole number between -30 and 21.", selected.Identifier, number => ScriptCommand.AglThreshold(number));
+                updated = await EditNumberCommandAsync(selected, "Limiter Level", "Set the audio limiter level (-30 to 21).", -30, 21, "Limiter level must be a whole number between -30 and 21.", selected.Identifier, number => ScriptCommand.Simple("AGL_THRESHOLD", number.ToString()));
                 break;
             case "LOOP":
                 updated = await EditNumberCommandAsync(selected, "Repeat", "After playing once, repeat everything back to the start of the script how many more times? (1-100)", 1, 100, "Repeat count must be a whole number between 1 and 100.", selected.Identifier, ScriptCommand.Loop);
@@ -88,8 +88,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        ApplyCommandChange(selected, updated, null);
-        PlayPreview(updated);
+        CommitCommandEditing(selected, updated, null);
+        _ = PreviewStepAsync(updated);
     }
 
     /// <summary>
@@ -103,7 +103,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
 
         var current = selected.Identifier ?? string.Empty;
-        var pick = await _dialogs.ShowChoiceDialogAsync(title, $"Currently: {current}. Pick a new value.", options);
+        var pick = await _dialogService.ShowChoiceDialogAsync(title, $"Currently: {current}. Pick a new value.", options);
         return pick == null ? null : ScriptCommand.Simple(selected.Keyword, pick);
     }
 
@@ -113,7 +113,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task<ScriptCommand?> EditNumberCommandAsync(ScriptCommand current, string title, string description, int min, int max, string validationMessage, string? currentValue, Func<int, ScriptCommand> make)
     {
-        var input = await _dialogs.ShowTextInputAsync(title, description, "Change", currentValue);
+        var input = await _dialogService.ShowTextInputAsync(title, description, "Change", currentValue);
         // A blank or cancelled input returns null without setting an error, so the row stays as it
         // was.
         if (string.IsNullOrEmpty(input))
@@ -139,7 +139,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task<ScriptCommand?> PickDifferentSoundAsync(ScriptCommand selected)
     {
-        var device = _device;
+        var device = _connectedDevice;
         if (device == null)
         {
             return null;
@@ -154,7 +154,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             startDirectory = device.SoundsPath;
         }
 
-        var picked = await _fileDialogs.PickFileAsync("Choose a different sound", startDirectory, AudioFormats.CompatibleExtensions.Select(ext => "*" + ext).ToList(), "Sound files");
+        var picked = await _fileDialogService.PickFileAsync("Choose a different sound", startDirectory, AudioFormats.CompatibleExtensions.Select(ext => "*" + ext).ToList(), "Sound files");
         if (picked == null)
         {
             return null;
@@ -181,7 +181,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task DeleteSelectedCoreAsync()
     {
-        if (_device is not { } device || SelectedFileName is not { } name)
+        if (_connectedDevice is not { } device || SelectedFileName is not { } name)
         {
             return;
         }
@@ -189,7 +189,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         EditError = null;
         HasEditError = false;
 
-        var confirm = await _dialogs.ShowConfirmAsync(
+        var confirm = await _dialogService.ShowConfirmAsync(
             "Delete Script",
             $"Delete \"{name}\" from your unit? This can't be undone." + (IsDirty ? " Your unsaved changes to it will be lost." : string.Empty),
             "Delete");
@@ -200,10 +200,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         // The lock is taken only after the user confirms, so an open confirmation never holds the
         // unit; it is released when the method exits on any path.
-        using var transfer = _transferLock.TryAcquire("deleting a SolraNex script");
+        using var transfer = _operationGate.TryAcquire("deleting a SolraNex script");
         if (transfer == null)
         {
-            EditError = $"Please wait: {_transferLock.Reason ?? "another operation"} is using your unit. Try deleting again when it finishes.";
+            EditError = $"Please wait: {_operationGate.Reason ?? "another operation"} is using your unit. Try deleting again when it finishes.";
             HasEditError = true;
             return;
         }
@@ -227,7 +227,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         // The deleted file's edits can no longer be saved, so the dirty flag is cleared before the
         // selection changes and no unsaved-changes handling triggers.
         IsDirty = false;
-        RefreshScriptLibrary(device);
+        LoadFromDevice(device);
         // Clearing the selection first ensures the neighbour assignment below still counts as a
         // change even when the same name comes back.
         SelectedFileName = null;

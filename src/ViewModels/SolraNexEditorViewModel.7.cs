@@ -42,12 +42,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 PreviewStatus = DescribeChannel(channel) + ": choosing \"" + fileName + "\"…";
                 // With no connected device, or a path that doesn't resolve, this throws. The
                 // exception escapes the preview instead of being reported in PreviewStatus.
-                string path = _deviceConnection?.ResolveScriptPath(value) ?? throw new InvalidOperationException("\"" + value + "\" isn't a device sound path.");
+                string path = _connectedDevice?.ResolveScriptPath(value) ?? throw new InvalidOperationException("\"" + value + "\" isn't a device sound path.");
                 try
                 {
                     await Task.Run(delegate
                     {
-                        _audioEngine.Preload(channel, path);
+                        _audioEngine.SelectSound(channel, path);
                     }, token);
                 }
                 catch (FileNotFoundException)
@@ -130,7 +130,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             case "WAIT_HOURS":
                 // All three wait units share one path, and SolraNexTimeline converts the command
                 // to a duration. Cancelling the token ends the wait early.
-                await DelayAsync(SolraNexTimeline.StepDuration(command), token);
+                await CountDownAsync(SolraNexTimeline.StepDuration(command), token);
                 break;
         }
     }
@@ -141,7 +141,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task ExportBundleAsync()
     {
-        ConnectedDevice device = _deviceConnection;
+        ConnectedDevice device = _connectedDevice;
         string fileName = SelectedFileName;
         if (device == null || fileName == null)
         {
@@ -167,7 +167,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     // missing. For example, 7 missing sounds show the first five followed by ",
                     // ...".
                     string missingSummary = string.Join<string>(", ", plan.Missing.Take(5)) + ((plan.Missing.Count > 5) ? ", ..." : string.Empty);
-                    if (!(await _inputDialogService.ShowConfirmAsync("Export Pro-Hunt Bundle", $"{plan.Missing.Count} sound{((plan.Missing.Count == 1) ? "" : "s")} this script uses can't be found on your unit ({missingSummary}), so {((plan.Missing.Count == 1) ? "it" : "they")} won't be in the bundle. Export anyway?", "Export Anyway")))
+                    if (!(await _dialogService.ShowConfirmAsync("Export Pro-Hunt Bundle", $"{plan.Missing.Count} sound{((plan.Missing.Count == 1) ? "" : "s")} this script uses can't be found on your unit ({missingSummary}), so {((plan.Missing.Count == 1) ? "it" : "they")} won't be in the bundle. Export anyway?", "Export Anyway")))
                     {
                         return;
                     }
@@ -207,7 +207,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     }
                     // The counts and sizes come from the plan made before the confirm dialog, not
                     // from what Export actually wrote.
-                    await _inputDialogService.ShowAlertAsync("Export Pro-Hunt Bundle", $"Saved \"{Path.GetFileName(destination)}\" with the script and {plan.Sounds.Count} sound{((plan.Sounds.Count == 1) ? "" : "s")} ({ByteSizeFormatter.Format(plan.TotalBytes)}).");
+                    await _dialogService.ShowAlertAsync("Export Pro-Hunt Bundle", $"Saved \"{Path.GetFileName(destination)}\" with the script and {plan.Sounds.Count} sound{((plan.Sounds.Count == 1) ? "" : "s")} ({ByteSizeFormatter.Format(plan.TotalBytes)}).");
                 }
                 finally
                 {
@@ -227,7 +227,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task ImportBundleAsync()
     {
-        ConnectedDevice deviceConnection = _deviceConnection;
+        ConnectedDevice deviceConnection = _connectedDevice;
         if (deviceConnection == null)
         {
             return;
@@ -247,7 +247,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             IsSaving = true;
             try
             {
-                await ShowImportStatusAsync("Reading the bundle...", true);
+                await SetImportStatusAsync("Reading the bundle...", true);
                 ProHuntBundle.PrepareResult preparation = await Task.Run(() => ProHuntBundle.Prepare(deviceConnection, selectedPath));
                 // Clears the "Reading" status before a dialog appears, so no progress text sits
                 // behind it.
@@ -265,7 +265,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // file. Otherwise a plain confirm is shown and addToPlaylist stays false.
                 if (!(plan.AddedCount + plan.Sounds.Count((ProHuntBundle.ImportSound sound) => sound.PlanChange == "added") > 0 && File.Exists(deviceConnection.PlaylistPath)))
                 {
-                    if (!(await _inputDialogService.ShowConfirmAsync("Import Pro-Hunt Bundle", BundleSummary(plan), "Import")))
+                    if (!(await _dialogService.ShowConfirmAsync("Import Pro-Hunt Bundle", BundleSummary(plan), "Import")))
                     {
                         return;
                     }
@@ -273,7 +273,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 else
                 {
                     string[] buttons = new string[2] { "Import and add to playlist", "Import only" };
-                    string text = await _inputDialogService.ShowChoiceDialogAsync("Import Pro-Hunt Bundle", BundleSummary(plan) + "\n\nAdd the sounds to your playlist under \"" + plan.CategoryName + "\"?\nIf not, they won't show in the remote's menu until you add them on the Current Playlist screen. The script plays them either way.", buttons);
+                    string text = await _dialogService.ShowChoiceDialogAsync("Import Pro-Hunt Bundle", BundleSummary(plan) + "\n\nAdd the sounds to your playlist under \"" + plan.CategoryName + "\"?\nIf not, they won't show in the remote's menu until you add them on the Current Playlist screen. The script plays them either way.", buttons);
                     // A null choice means the dialog was dismissed, which cancels the import.
                     if (text == null)
                     {
@@ -296,11 +296,11 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                         // Otherwise the status is a simple saving message.
                         if (plan.NewBytes > 0)
                         {
-                            await ShowImportStatusAsync("Copying sounds to your unit... 0%", false);
+                            await SetImportStatusAsync("Copying sounds to your unit... 0%", false);
                         }
                         else
                         {
-                            await ShowImportStatusAsync("Saving the script to your unit...", true);
+                            await SetImportStatusAsync("Saving the script to your unit...", true);
                         }
                         // Progress<T> captures the current synchronization context, so reports
                         // from the worker thread update ImportStatus on the UI thread.
@@ -338,7 +338,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     {
                         try
                         {
-                            await ShowImportStatusAsync("Adding the sounds to your playlist...", true);
+                            await SetImportStatusAsync("Adding the sounds to your playlist...", true);
                             playlistWarning = await Task.Run(() => ProHuntBundle.AddToPlaylist(deviceConnection, plan));
                             // AddToPlaylist returns null on success or a warning message
                             // otherwise.
@@ -360,15 +360,15 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     ImportStatus = null;
                     // Open reloads the script list so the imported file exists in it before it is
                     // selected.
-                    Open(deviceConnection);
+                    LoadFromDevice(deviceConnection);
                     SelectedFileName = plan.ScriptFileName;
                     if (playlistUpdated)
                     {
-                        await _inputDialogService.ShowAlertAsync("Import Pro-Hunt Bundle", $"Imported \"{Path.GetFileNameWithoutExtension(plan.ScriptFileName)}\" and added its sounds to your playlist under \"{plan.CategoryName}\". To get them on the remote: eject the unit, wait for the green light to stop blinking, power-cycle it, then run the sync from the TX2000.");
+                        await _dialogService.ShowAlertAsync("Import Pro-Hunt Bundle", $"Imported \"{Path.GetFileNameWithoutExtension(plan.ScriptFileName)}\" and added its sounds to your playlist under \"{plan.CategoryName}\". To get them on the remote: eject the unit, wait for the green light to stop blinking, power-cycle it, then run the sync from the TX2000.");
                     }
                     else if (playlistWarning != null)
                     {
-                        await _inputDialogService.ShowAlertAsync("Import Pro-Hunt Bundle", playlistWarning);
+                        await _dialogService.ShowAlertAsync("Import Pro-Hunt Bundle", playlistWarning);
                     }
                 }
                 finally

@@ -13,7 +13,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 {
     private async Task NewScriptAsync()
     {
-        var myDevice = _origDevice;
+        var myDevice = _connectedDevice;
         if (myDevice == null)
         {
             return;
@@ -46,10 +46,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         // The lease is held until the method returns. While another operation holds the unit,
         // nothing is written to it.
-        using var revalidationLease = _busy.TryAcquire("creating a SolraNex script");
+        using var revalidationLease = _operationGate.TryAcquire("creating a SolraNex script");
         if (revalidationLease is null)
         {
-            EditError = $"Please wait: {_busy.Reason ?? "another operation"} is using your unit. Try again when it finishes.";
+            EditError = $"Please wait: {_operationGate.Reason ?? "another operation"} is using your unit. Try again when it finishes.";
             HasEditError = true;
             return;
         }
@@ -145,27 +145,27 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         // every run.
         foreach (ScriptCommand cmd in selected.Values.OrderBy(static command => command.Value, StringComparer.Ordinal))
         {
-            await ApplyAudioActionAsync(cmd, cancellationToken);
+            await PreviewStepAsync(cmd, cancellationToken);
         }
         foreach ((string slot, int volume) in selectedVolume)
         {
-            _audioHost.SetVolume(slot, volume);
+            _audioEngine.SetVolume(slot, volume);
         }
         // Playing slots start in ordinal name order. Pitch is set after Play, and only when it is
         // not zero, because zero is the value a PLAY leaves behind.
         foreach (string slot in playing.OrderBy(static name => name, StringComparer.Ordinal))
         {
-            _audioHost.Play(slot);
+            _audioEngine.Play(slot);
             if (selectedPitch.TryGetValue(slot, out int pitch) && pitch != 0)
             {
-                _audioHost.SetPitch(slot, pitch);
+                _audioEngine.SetPitch(slot, pitch);
             }
         }
         // Pause runs last, on slots that may have just started, so a slot that was paused and not
         // stopped ends up paused.
         foreach (string slot in paused)
         {
-            _audioHost.Pause(slot);
+            _audioEngine.Pause(slot);
         }
 
         // startIndex is zero-based and the status counts from one: startIndex 3 shows "step 4".
@@ -199,12 +199,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         IsDirty = true;
         EditError = null;
         HasEditError = false;
-        NotifyEditStateChanged();
+        NotifyCanAddCommandChanged();
     }
 
     private async Task RenameScriptAsync()
     {
-        var myDevice = _origDevice;
+        var myDevice = _connectedDevice;
         if (myDevice == null)
         {
             return;
@@ -254,10 +254,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        using var myRevalidationLease = _busy.TryAcquire("renaming a SolraNex script");
+        using var myRevalidationLease = _operationGate.TryAcquire("renaming a SolraNex script");
         if (myRevalidationLease is null)
         {
-            EditError = $"Please wait: {_busy.Reason ?? "another operation"} is using your unit. Try renaming again when it finishes.";
+            EditError = $"Please wait: {_operationGate.Reason ?? "another operation"} is using your unit. Try renaming again when it finishes.";
             HasEditError = true;
             return;
         }
@@ -283,14 +283,14 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         SelectedFileName = myNewName;
     }
 
-    private async Task PreviewFromStepAsync(int startIndex)
+    internal async Task PreviewFromStepAsync(int startIndex)
     {
         PreviewError = null;
         HasPreviewError = false;
         PreviewStatus = null;
         // Any sound still playing is stopped before the start state is rebuilt, so an earlier
         // preview cannot carry over into this one.
-        _audioHost.StopAll();
+        _audioEngine.StopAll();
         _previewCancellation = new CancellationTokenSource();
         IsPreviewRunning = true;
         IsPreviewPaused = false;
@@ -304,18 +304,18 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             {
                 await ApplyScriptStartStateAsync(myCommands, startIndex, _previewCancellation.Token);
             }
-            await PlayCommandsAsync(myCommands, startIndex, myCommands.Count, _previewCancellation.Token);
-            _audioHost.StopAll();
+            await RunPreviewAsync(myCommands, startIndex, myCommands.Count, _previewCancellation.Token);
+            _audioEngine.StopAll();
             PreviewStatus = "Finished.";
         }
         catch (OperationCanceledException)
         {
-            _audioHost.StopAll();
+            _audioEngine.StopAll();
             PreviewStatus = "Stopped.";
         }
         catch (Exception ex)
         {
-            _audioHost.StopAll();
+            _audioEngine.StopAll();
             PreviewError = "The preview stopped because of a problem playing the sounds. (" + ex.Message + ")";
             HasPreviewError = true;
         }

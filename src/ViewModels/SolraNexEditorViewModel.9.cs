@@ -26,7 +26,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             await WaitWhilePausedAsync(token);
 
             var command = commands[index];
-            HighlightPreviewLine(command);
+            SetPreviewedCommand(command);
 
             if (command.Keyword == "LOOP")
             {
@@ -39,11 +39,11 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // LOOP line, so the nested call never reaches this LOOP again.
                 for (var pass = 0; pass < repeats && loopStart < index; pass++)
                 {
-                    await DelayBetweenStepsAsync(token);
+                    await WaitOneSecondPollingAsync(token);
                     await RunPreviewAsync(commands, loopStart, index, token);
                 }
 
-                await DelayBetweenStepsAsync(token);
+                await WaitOneSecondPollingAsync(token);
                 index++;
                 continue;
             }
@@ -54,12 +54,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 return;
             }
 
-            await PreviewCommandAsync(command, token);
+            await PreviewStepAsync(command, token);
             // WAIT_ commands already spend their own time, so the usual step delay is skipped to
             // avoid doubling the pause.
             if (!command.Keyword.StartsWith("WAIT_", StringComparison.Ordinal))
             {
-                await DelayBetweenStepsAsync(token);
+                await WaitOneSecondPollingAsync(token);
             }
 
             index++;
@@ -89,12 +89,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         // The lease is taken before any write so other work can't touch the unit mid-save; a null
         // lease means someone else holds it, and the outer finally still runs, where
         // lease?.Dispose() releases only a lease actually obtained.
-        var lease = _unitLock.TryAcquire("saving a SolraNex script");
+        var lease = _operationGate.TryAcquire("saving a SolraNex script");
         try
         {
             if (lease is null)
             {
-                EditError = "Please wait: " + (_unitLock.Reason ?? "another operation") + " is using your unit. Click Save again when it finishes.";
+                EditError = "Please wait: " + (_operationGate.Reason ?? "another operation") + " is using your unit. Click Save again when it finishes.";
                 HasEditError = true;
                 return;
             }

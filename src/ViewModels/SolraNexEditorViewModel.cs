@@ -15,9 +15,9 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     [RelayCommand(CanExecute = nameof(HasActiveScript))]
     private void ResumeChannel()
     {
-        if (!GetPlacement(SelectedChannel).IsPaused())
+        if (!GetPlacement(SelectedChannel).Paused)
         {
-            string channelName = ChannelDisplayName(SelectedChannel);
+            string channelName = DescribeChannel(SelectedChannel);
             // channelName[0] throws on an empty name, so display names must be non-empty. This
             // capitalizes only the first letter, so "front" becomes "Front".
             SetError($"{char.ToUpperInvariant(channelName[0])}{channelName.Substring(1, channelName.Length - 1)} isn't paused at this point, so there is nothing to resume. Add a Pause first.");
@@ -99,7 +99,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
     [RelayCommand(CanExecute = nameof(HasActiveScript))]
     private async Task SetMotionOnOff() =>
-        await ApplySetting(connectedDevice?.Profile.RemoteSettings?.MotionKeyword ?? "ADVX360_ON_OFF", MotionName,
+        await ApplySetting(_connectedDevice?.Profile.RemoteSettings?.MotionKeyword ?? "ADVX360_ON_OFF", MotionName,
                            $"Turn {MotionName} on or off.", ["OFF", "ON"]);
 
     public string MotionSpeedButtonText => $"{MotionName} Speed…";
@@ -158,12 +158,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     [RelayCommand(CanExecute = nameof(CanUseDecoyLedAndSpeed))]
     private async Task SetDecoy1Speed() =>
         await ApplySetting("DECOY_1_SPEED", "Decoy 1 Speed", "Choose Decoy 1's speed.",
-                           SpeedChoices);
+                           DecoySpeedNames);
 
     [RelayCommand(CanExecute = nameof(CanUseDecoyLedAndSpeed))]
     private async Task SetDecoy2Speed() =>
         await ApplySetting("DECOY_2_SPEED", "Decoy 2 Speed", "Choose Decoy 2's speed.",
-                           SpeedChoices);
+                           DecoySpeedNames);
 
     private bool CanUseIndividualSpeakers() => HasActiveScript() && SupportsIndividualSpeakers;
 
@@ -211,12 +211,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         const int maxSteps = 1024;
 
-        string channelName = ChannelName(channel);
+        string channelName = DescribeChannel(channel);
         int selectedCommandIndex = SelectedCommand is null
                                        ? Commands.Count - 1
                                        : Commands.IndexOf(SelectedCommand);
 
-        bool hasSound = GetPlacement(channel).HasSound();
+        bool hasSound = GetPlacement(channel).HasSound;
         // A channel with no sound yet is treated as starting from pitch 0.
         int currentPitch = hasSound ? SolraNexPlacement.PitchInEffect(Commands, selectedCommandIndex, channel) : 0;
         int limitIndex = selectedCommandIndex;
@@ -314,7 +314,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         Commands.Move(index , index - 1);
         SelectAndRefresh(command);
         IsDirty = true;
-        HandleCommandChanges();
+        NotifyCanAddCommandChanged();
     }
 
     /// <summary>
@@ -333,7 +333,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         Commands.Move(index , index + 1);
         SelectAndRefresh(command);
         IsDirty = true;
-        HandleCommandChanges();
+        NotifyCanAddCommandChanged();
     }
 
     /// <summary>
@@ -390,10 +390,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand(CanExecute = nameof(CanStartPreview))]
-    private Task StartPreview() => StartPreviewAt(0);
+    private Task StartPreview() => PreviewFromStepAsync(0);
 
     [RelayCommand(CanExecute = nameof(CanPreviewFromHere))]
-    private Task StartPreviewFromHere() => StartPreviewAt(GetSelectedIndex());
+    private Task StartPreviewFromHere() => PreviewFromStepAsync(GetSelectedIndex());
 
     private bool CanPausePreview() => IsPreviewRunning && !IsPreviewPaused;
 
@@ -402,7 +402,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         // Pausing keeps the preview running and its cancellation intact. Only Stop cancels it.
         IsPreviewPaused = true;
-        audioPlayer.PauseAllForPreviewPause();
+        _audioEngine.PauseAllForPreviewPause();
     }
 
     private bool CanResumePreview() => IsPreviewRunning && IsPreviewPaused;
@@ -411,16 +411,16 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     private void ResumePreview()
     {
         IsPreviewPaused = false;
-        audioPlayer.ResumeAllForPreviewPause();
+        _audioEngine.ResumeAllForPreviewPause();
     }
 
     private bool CanStopPreview() => IsPreviewRunning;
 
     /// <summary>
-    /// With no preview started, previewCancellation is null and this does nothing.
+    /// With no preview started, _previewCancellation is null and this does nothing.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanStopPreview))]
-    private void StopPreview() => previewCancellation?.Cancel();
+    private void StopPreview() => _previewCancellation?.Cancel();
 
     // ------------------------------------------------------------------
     // Connection
@@ -433,5 +433,5 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// A newly connected device has its files loaded so the script can refer to the sounds it
     /// holds.
     /// </summary>
-    private void OnDeviceConnected(object? sender , DeviceConnectedEventArgs e) => LoadDeviceFiles(e.Device);
+    private void OnDeviceConnected(object? sender , DeviceConnectedEventArgs e) => SetDevice(e.Device);
 }

@@ -6,6 +6,8 @@ namespace SelsaRa.App.Views;
 
 public partial class AcknowledgeDialog : Window
 {
+    public AcknowledgeDialog() => InitializeComponent();
+
     /// <summary>
     /// The dialog returns true only through Confirm and false on Cancel or Escape.
     /// </summary>

@@ -7,6 +7,8 @@ namespace SelsaRa.App.Views;
 
 public partial class AlertDialog : Window
 {
+    public AlertDialog() => InitializeComponent();
+
     public void Configure(string title, string message)
     {
         Title = title;

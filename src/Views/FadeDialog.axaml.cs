@@ -62,6 +62,12 @@ public partial class FadeDialog : Window
             pair.Slider.ValueChanged += (_, _) => pair.Box.Text = pair.Slider.Value.ToString(CultureInfo.InvariantCulture);
             pair.Box.TextChanged += (_, _) =>
             {
+                // The same boxes hold volume percentages in volume mode; only a pitch is clamped.
+                if (_kind != FadeKind.Pitch)
+                {
+                    return;
+                }
+
                 // Half-typed text such as "-" or an empty box is left alone until it parses as a
                 // whole number.
                 if (!int.TryParse(pair.Box.Text, NumberStyles.AllowLeadingSign,

@@ -7,6 +7,8 @@ namespace SelsaRa.App.Views;
 
 public partial class ListPickerDialog : Window
 {
+    public ListPickerDialog() => InitializeComponent();
+
     public void Configure(string title, string description, IReadOnlyList<string> options)
     {
         Title = title;

@@ -98,7 +98,7 @@ public partial class RemoteUpdateDialog : Window
     /// Falls back to gray when the theme lacks the key, so a missing resource never leaves a dot
     /// unpainted.
     /// </summary>
-    private IBrush Brush(string key) => TryFindResource(key, out var resource) && resource is IBrush brush
+    private IBrush Brush(string key) => this.TryFindResource(key, out var resource) && resource is IBrush brush
         ? brush
         : Brushes.Gray;
 

@@ -115,9 +115,11 @@ public partial class ScriptAnalysisDialog : Window
         // the wrapping text the rest of the width.
         var grid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions(
+            ColumnDefinitions =
+            {
                 new ColumnDefinition(leftWidth, GridUnitType.Pixel),
-                new ColumnDefinition(1, GridUnitType.Star))
+                new ColumnDefinition(1, GridUnitType.Star)
+            }
         };
 
         grid.Children.Add(new TextBlock

@@ -1,0 +1,8 @@
+using System;
+
+namespace A;
+
+/// <summary>
+/// Receives a block of interleaved float samples produced by the resampler.
+/// </summary>
+public delegate void G(ReadOnlySpan<float> samples);

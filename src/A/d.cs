@@ -1,0 +1,21 @@
+namespace A;
+
+/// <summary>
+/// .xfp files are WAV files with every byte nibble-swapped.
+/// </summary>
+internal static class d
+{
+    /// <summary>
+    /// Returns a decoded copy of an .xfp header (each byte's nibbles swapped).
+    /// </summary>
+    public static byte[] A(byte[] header)
+    {
+        byte[] decoded = new byte[header.Length];
+        for (int i = 0; i < header.Length; i++)
+        {
+            decoded[i] = (byte)(header[i] << 4 | header[i] >> 4);
+        }
+
+        return decoded;
+    }
+}

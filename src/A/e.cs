@@ -1,0 +1,27 @@
+using System;
+
+namespace A;
+
+/// <summary>
+/// Per-byte decoders by file extension.
+/// </summary>
+internal static class e
+{
+    /// <summary>
+    /// The decoder for .wav (unchanged) or .xfp (nibble swap); null for any other extension.
+    /// </summary>
+    public static Func<byte, byte>? B(string extension)
+    {
+        if (extension.Equals(".wav", StringComparison.OrdinalIgnoreCase))
+        {
+            return b => b;
+        }
+
+        if (extension.Equals(".xfp", StringComparison.OrdinalIgnoreCase))
+        {
+            return b => (byte)(b << 4 | b >> 4);
+        }
+
+        return null;
+    }
+}

@@ -1,0 +1,6 @@
+namespace SelsaRa.App.Models;
+
+/// <summary>
+/// Outcome of a backup.
+/// </summary>
+public sealed record BackupResult();

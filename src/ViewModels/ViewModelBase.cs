@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace SelsaRa.App.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}

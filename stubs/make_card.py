@@ -1,0 +1,51 @@
+#!/usr/bin/env python3
+"""Stand-in for the unit's SD card: fills a folder with a small sample card (sounds, playlist, scripts, settings).
+
+Usage: make_card.py <card root>. Sound files are generated here, at run time: short 16-bit mono sine WAVs,
+and .xfp files (a WAV with every byte's two nibbles swapped).
+"""
+import math, os, struct, sys
+
+def wav(freq, seconds=1.0, rate=44100):
+    n = int(rate * seconds)
+    data = b"".join(struct.pack("<h", int(12000 * math.sin(2 * math.pi * freq * i / rate))) for i in range(n))
+    fmt = struct.pack("<HHIIHH", 1, 1, rate, rate * 2, 2, 16)
+    return (b"RIFF" + struct.pack("<I", 4 + 8 + len(fmt) + 8 + len(data)) + b"WAVE"
+            + b"fmt " + struct.pack("<I", len(fmt)) + fmt + b"data" + struct.pack("<I", len(data)) + data)
+
+def xfp(data):
+    return bytes(((b & 0x0F) << 4) | (b >> 4) for b in data)
+
+root = sys.argv[1]
+sounds = {
+    ("Coyote", "Howls", "Lone Howl.wav"): 440,
+    ("Coyote", "Howls", "Pup Distress.wav"): 660,
+    ("Coyote", "Barks", "Challenge Bark.xfp"): 550,
+    ("Prey", "Rabbit", "Cottontail Distress.wav"): 880,
+    ("Prey", "Birds", "Woodpecker.xfp"): 990,
+}
+for (cat, sub, name), freq in sounds.items():
+    folder = os.path.join(root, "Sounds", cat, sub)
+    os.makedirs(folder, exist_ok=True)
+    data = wav(freq)
+    with open(os.path.join(folder, name), "wb") as f:
+        f.write(xfp(data) if name.endswith(".xfp") else data)
+
+playlist = "Coyote\n\tHowls\n\t\tLone Howl.wav\n\t\tPup Distress.wav\n\tBarks\n\t\tChallenge Bark.xfp\nPrey\n\tRabbit\n\t\tCottontail Distress.wav\n"
+with open(os.path.join(root, "Sounds", "PlayList.txt"), "wb") as f:
+    f.write(playlist.replace("\n", "\r\n").encode("latin-1"))
+
+scripts = {
+    "Howl Sequence.ph": ['SELECT_SOUND S1 "Sounds\\Coyote\\Howls\\Lone Howl.wav"', "PLAY S1", "WAIT_SECONDS 5", "STOP S1", "END"],
+    "Distress Mix.ph": ['SELECT_SOUND S1 "Sounds\\Prey\\Rabbit\\Cottontail Distress.wav"',
+                        'SELECT_SOUND S2 "Sounds\\Coyote\\Barks\\Challenge Bark.xfp"',
+                        "VOLUME S1 25", "PLAY S1", "WAIT_SECONDS 3", "PLAY S2", "WAIT_SECONDS 2", "END"],
+}
+os.makedirs(os.path.join(root, "SOLRANEX"), exist_ok=True)
+for name, lines in scripts.items():
+    with open(os.path.join(root, "SOLRANEX", name), "wb") as f:
+        f.write("\r\n".join(lines).encode("latin-1") + b"\r\n")
+
+os.makedirs(os.path.join(root, "settings"), exist_ok=True)
+with open(os.path.join(root, "settings", "settings.dat"), "wb") as f:
+    f.write(b"ADDR 5\r\nCONTRST 5\r\nBCKLGHT 2\r\nFLLSTFMT 0\r\nLANG 0\r\nVOLLMT 0\r\nBATTYPE 2\r\nAOFFINDX 1\r\n")
