@@ -39,13 +39,16 @@ public partial class CategoriesViewModel : ViewModelBase
         }
         StatusText = device is null ? "Connect your unit to see its categories."
             : Categories.Count == 0 ? "Your unit has no category folders yet."
-            : $"{Categories.Count} categories, {Categories.Sum(c => c.SoundCount + c.SubCategories.Sum(s => s.SoundCount))} sounds.";
+            : $"{Categories.Count} categories, {Categories.Sum(c => c.SoundCount)} sounds.";
     }
 
     private static CategoryFolderItem ToItem(DeviceTreeNode node) => new(
         node.Name,
-        node.Children.Count(c => !c.IsDirectory),
+        CountSounds(node),
         node.Children.Where(c => c.IsDirectory).Select(ToItem).ToList());
+
+    /// <summary>Sound files anywhere under the folder.</summary>
+    private static int CountSounds(DeviceTreeNode node) => node.Children.Sum(c => c.IsDirectory ? CountSounds(c) : 1);
 
     [RelayCommand]
     private Task SaveAsync() => Task.CompletedTask;

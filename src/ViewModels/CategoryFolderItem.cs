@@ -1,6 +1,6 @@
 namespace SelsaRa.App.ViewModels;
 
 /// <summary>
-/// One category (or sub-category) folder on the unit's card with the sound files directly inside it.
+/// One category (or sub-category) folder on the unit's card with the number of sound files anywhere under it.
 /// </summary>
 public sealed record CategoryFolderItem(string Name, int SoundCount, IReadOnlyList<CategoryFolderItem> SubCategories);

@@ -2,7 +2,7 @@ namespace SelsaRa.App.ViewModels;
 
 public sealed class FoxDataViewModel : PlaceholderViewModel
 {
-    public FoxDataViewModel() : base("FoxData", "Nothing to show here yet.")
+    public FoxDataViewModel() : base("Fox Data", "Nothing to show here yet.")
     {
     }
 }

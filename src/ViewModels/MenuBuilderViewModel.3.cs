@@ -330,9 +330,12 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
             depth++;
         var deviceFolder = DeviceFolder(device, parent);
         var skipped = new List<string>();
+        _dropProgress = new ProgressCounter
+        {
+            Total = entries.Sum(e => e.IsDirectory ? Directory.EnumerateFiles(e.Path, "*", SearchOption.AllDirectories).Count() : 1)
+        };
         var context = new DropImportContext
         {
-            Total = entries.Sum(e => e.IsDirectory ? Directory.EnumerateFiles(e.Path, "*", SearchOption.AllDirectories).Count() : 1),
             FilesOnUnit = device.EnumerateSoundFiles().Count(),
             MaxFiles = device.Profile.CapacityLimits.MaxFiles
         };
@@ -406,9 +409,10 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         ObservableCollection<PlaylistNodeViewModel> siblings, PlaylistNodeViewModel? parent, DropImportContext context)
     {
         var name = Path.GetFileName(sourceFile);
-        context.Processed++;
+        var progress = _dropProgress ??= new ProgressCounter();
+        progress.Processed++;
         InsertStatusText = $"Adding \"{name}\"…";
-        InsertProgressPercent = context.Total > 0 ? Math.Min(100, context.Processed * 100 / context.Total) : 0;
+        InsertProgressPercent = progress.Total > 0 ? Math.Min(100, progress.Processed * 100 / progress.Total) : 0;
         if (!SoundExtensions.Contains(Path.GetExtension(name), StringComparer.OrdinalIgnoreCase))
         {
             skipped.Add($"\"{name}\" isn't a sound file your unit plays");

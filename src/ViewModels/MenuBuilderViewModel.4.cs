@@ -551,7 +551,6 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     private void MarkDirty()
     {
         IsDirty = true;
-        HasPostSaveSyncMessage = false;
         ScheduleAutoSave(AutoSaveDelaySeconds);
     }
 

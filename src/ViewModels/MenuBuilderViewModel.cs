@@ -100,6 +100,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     private int _compatibleDropCount;
     private int _playbackGeneration;
     private Action<bool>? _setPlayingState;
+    private ProgressCounter? _dropProgress;
     private PlaylistNodeViewModel? _selectedNode;
     private PlaylistNodeViewModel? _selectionAnchor;
     private readonly List<PlaylistNodeViewModel> _multiSelection = new();
@@ -220,8 +221,14 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         ClearDeviceState();
     });
 
-    private void OnDeviceContentChanged(object? sender, EventArgs e) =>
-        Dispatcher.UIThread.Post(RefreshDeviceTree);
+    // Another page changed the unit; without unsaved edits here its playlist is read again too.
+    private void OnDeviceContentChanged(object? sender, EventArgs e) => Dispatcher.UIThread.Post(() =>
+    {
+        if (_connectedDevice is { } device && !IsDirty)
+            LoadDevice(device);
+        else
+            RefreshDeviceTree();
+    });
 
     /// <summary>
     /// Takes a newly connected unit: puts back the computer's copy of its playlist when the unit

@@ -241,13 +241,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         string myNewName = myName.EndsWith(".ph", StringComparison.OrdinalIgnoreCase) ? myName : myName + ".ph";
         // This comparison is case-sensitive, so a name that only changes letter case goes on to
-        // the duplicate check. That check ignores case and refuses it, because the old name is
-        // still in the list.
+        // the duplicate check, which skips the script being renamed.
         if (string.Equals(myNewName, myOldName, StringComparison.Ordinal))
         {
             return;
         }
-        if (SolraNexFileNames.Any(existingName => string.Equals(existingName, myNewName, StringComparison.OrdinalIgnoreCase)))
+        if (SolraNexFileNames.Any(existingName => !string.Equals(existingName, myOldName, StringComparison.OrdinalIgnoreCase) && string.Equals(existingName, myNewName, StringComparison.OrdinalIgnoreCase)))
         {
             EditError = $"\"{myNewName}\" already exists.";
             HasEditError = true;

@@ -433,5 +433,5 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// A newly connected device has its files loaded so the script can refer to the sounds it
     /// holds.
     /// </summary>
-    private void OnDeviceConnected(object? sender , DeviceConnectedEventArgs e) => SetDevice(e.Device);
+    private void OnDeviceConnected(object? sender , DeviceConnectedEventArgs e) => Avalonia.Threading.Dispatcher.UIThread.Post(() => SetDevice(e.Device));
 }
