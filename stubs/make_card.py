@@ -1,7 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the unit's SD card: fills a folder with a small sample card (sounds, playlist, scripts, settings).
 
-Usage: make_card.py <card root>. Sound files are generated here, at run time: short 16-bit mono sine WAVs,
+Usage: make_card.py <card root> [label]. Label XWAVE (any older unit's) gives that unit's storage instead: numbered
+sounds `001 Name.wav` and a categories.txt in Sounds/; TX2000 gives the remote's drive: sound.db, the card's
+OrderedList.txt as the remote keeps it after a sync. Sound files are generated here, at run time: short 16-bit mono sine WAVs,
 and .xfp files (a WAV with every byte's two nibbles swapped).
 """
 import math, os, struct, sys
@@ -17,6 +19,22 @@ def xfp(data):
     return bytes(((b & 0x0F) << 4) | (b >> 4) for b in data)
 
 root = sys.argv[1]
+kind = sys.argv[2] if len(sys.argv) > 2 else "X360"
+playlist = "Coyote\n\tHowls\n\t\tLone Howl.wav\n\t\tPup Distress.wav\n\tBarks\n\t\tChallenge Bark.xfp\nPrey\n\tRabbit\n\t\tCottontail Distress.wav\n"
+numbers = iter(range(1, 1000))
+ordered = "".join(l + (f",{next(numbers)}" if l.endswith((".wav", ".xfp")) else "") + "\r\n" for l in playlist.splitlines())
+if kind == "TX2000":
+    with open(os.path.join(root, "sound.db"), "wb") as f:
+        f.write(ordered.encode("latin-1"))
+    sys.exit()
+if kind not in ("X360", "X48"):
+    os.makedirs(os.path.join(root, "Sounds"), exist_ok=True)
+    for i, (name, freq) in enumerate([("Coyote Howl", 440), ("Coyote Pup", 660), ("Rabbit Squeal", 880), ("Crow Call", 990)], 1):
+        with open(os.path.join(root, "Sounds", f"{i:03d} {name}.wav"), "wb") as f:
+            f.write(wav(freq, 0.5))
+    with open(os.path.join(root, "Sounds", "categories.txt"), "wb") as f:
+        f.write(b"COYOTE\r\n000\r\n001\r\nPREY\r\n002\r\n")
+    sys.exit()
 sounds = {
     ("Coyote", "Howls", "Lone Howl.wav"): 440,
     ("Coyote", "Howls", "Pup Distress.wav"): 660,
@@ -31,9 +49,10 @@ for (cat, sub, name), freq in sounds.items():
     with open(os.path.join(folder, name), "wb") as f:
         f.write(xfp(data) if name.endswith(".xfp") else data)
 
-playlist = "Coyote\n\tHowls\n\t\tLone Howl.wav\n\t\tPup Distress.wav\n\tBarks\n\t\tChallenge Bark.xfp\nPrey\n\tRabbit\n\t\tCottontail Distress.wav\n"
 with open(os.path.join(root, "Sounds", "PlayList.txt"), "wb") as f:
     f.write(playlist.replace("\n", "\r\n").encode("latin-1"))
+with open(os.path.join(root, "Sounds", "OrderedList.txt"), "wb") as f:  # written by the unit from the playlist
+    f.write(ordered.encode("latin-1"))
 
 scripts = {
     "Howl Sequence.ph": ['SELECT_SOUND S1 "Sounds\\Coyote\\Howls\\Lone Howl.wav"', "PLAY S1", "WAIT_SECONDS 5", "STOP S1", "END"],

@@ -2,18 +2,23 @@
 """Stand-in for the maker's web services (sound library export, update check, unit and remote firmware,
 sound checksum lists, sound store), bound to 127.0.0.1 only.
 
-Usage: server.py [port]   (default: $SELSARA_STUB_PORT or 8765; 0 picks a free port). Prints its origin when ready.
+Usage: server.py [port] [--stdin]   (port: default $SELSARA_STUB_PORT or 8765; 0 picks a free port). Prints its origin
+when ready. With --stdin it stops when its standard input closes (the tests use that, so it never outlives them).
 Answers are computed from stubs/server-data/*.json and from the sample card's sounds (stubs/make_card.py, generated
 into a temporary folder at start): hashes from the bytes served, zips built from folders on request, firmware files
 generated from the version they carry. The store lists no purchases until `POST /test/purchases {"dlc_id": ...}`
-(called by tests only) adds one.
+(called by tests only) adds one. Tests may also replace a data file's content for a while (`POST /test/data/<name>`
+with the JSON) and undo that and the purchases with `POST /test/reset`.
 """
-import datetime, hashlib, io, json, os, re, signal, subprocess, sys, tempfile, zipfile
+import datetime, hashlib, io, json, os, re, signal, subprocess, sys, tempfile, threading, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlsplit
 
 HERE = os.path.dirname(os.path.abspath(__file__))
+OVERRIDES = {}
 def data(name):
+    if name in OVERRIDES:
+        return json.loads(OVERRIDES[name])
     with open(os.path.join(HERE, "server-data", name), encoding="utf-8") as f:
         return json.load(f)
 
@@ -139,11 +144,21 @@ class Handler(BaseHTTPRequestHandler):
             PURCHASES.append({"invoice_number": f"INV-{len(PURCHASES) + 1:04}", "purchase_date": datetime.date.today().isoformat(),
                               "dlc_id": body["dlc_id"], "download_count": 0})
             return self.send(200, envelope("purchase", PURCHASES[-1]))
+        if self.path.startswith("/test/data/"):
+            OVERRIDES[self.path[len("/test/data/"):]] = json.dumps(body)
+            return self.send(200, {})
+        if self.path == "/test/reset":
+            OVERRIDES.clear()
+            PURCHASES.clear()
+            return self.send(200, {})
         self.send(404, envelope("error", error="Not found."))
 
 if __name__ == "__main__":
-    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1] if len(sys.argv) > 1 else os.environ.get("SELSARA_STUB_PORT", 8765))), Handler)
+    args = [a for a in sys.argv[1:] if a != "--stdin"]
+    server = ThreadingHTTPServer(("127.0.0.1", int(args[0] if args else os.environ.get("SELSARA_STUB_PORT", 8765))), Handler)
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+    if "--stdin" in sys.argv:
+        threading.Thread(target=lambda: (sys.stdin.read(), server.shutdown()), daemon=True).start()
     print(f"stand-in server on http://127.0.0.1:{server.server_port}", flush=True)
     try:
         server.serve_forever()

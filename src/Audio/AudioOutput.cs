@@ -8,6 +8,8 @@ using SoundFlow.Enums;
 using SoundFlow.Interfaces;
 using SoundFlow.Structs;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SelsaRa.App.Tests")]
+
 namespace SelsaRa.App.Audio
 {
     /// <summary>

@@ -101,10 +101,12 @@ public sealed class ConnectedDevice
     /// <summary>Sound files the unit can't play as they are (wide stereo, or stereo above the rate limit).</summary>
     public IReadOnlyList<string> ScanIncompatibleFiles()
     {
-        return EnumerateSoundFiles()
-            .Where(f => A.WaveAnalyzer.IsWideStereo(f) || A.WaveAnalyzer.ExceedsStereoRateLimit(f, Profile.AudioSpec))
-            .ToList();
+        return EnumerateSoundFiles().Where(IsIncompatible).ToList();
     }
+
+    /// <summary>Whether the unit can't play the sound file as it is (wide stereo, or stereo above the rate limit).</summary>
+    public bool IsIncompatible(string path) =>
+        A.WaveAnalyzer.IsWideStereo(path) || A.WaveAnalyzer.ExceedsStereoRateLimit(path, Profile.AudioSpec);
 
     /// <summary>
     /// A script path ("Sounds\Cat\Sub\x.wav", relative to the card root) as a host path, or null

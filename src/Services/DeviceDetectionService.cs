@@ -17,6 +17,8 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
 
     private readonly IPlaylistService playlistService;
 
+    private readonly object pollGate = new();
+
     private CancellationTokenSource? cancellationTokenSource;
     private Task? pollingTask;
 
@@ -73,7 +75,12 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
             {
                 try
                 {
-                    Poll();
+                    // A loop stopped while polling may still be finishing its poll when a new loop
+                    // starts, so one poll runs at a time.
+                    lock (pollGate)
+                    {
+                        Poll();
+                    }
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
@@ -93,7 +100,9 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
         var current = CurrentDevice;
         DriveInfo? found = null;
         DeviceProfile? profile = null;
-        foreach (var drive in DriveInfo.GetDrives())
+        // The last match wins: drives are listed in mount order on Linux, so a unit plugged in next
+        // to another one is the one shown.
+        foreach (var drive in DriveInfo.GetDrives().Reverse())
         {
             // Pseudo file systems (proc, sysfs, ...) never carry a model's label, so the match
             // itself leaves them out.
@@ -135,7 +144,7 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
             if (load.FileExists)
             {
                 var roots = load.RootNodes.ToList();
-                Drop(roots, device, ref droppedIncompatible, ref droppedUnresolved);
+                Drop(roots, device.SoundsPath, device, ref droppedIncompatible, ref droppedUnresolved);
                 if (droppedIncompatible || droppedUnresolved)
                 {
                     playlistService.Save(device, roots);
@@ -159,24 +168,25 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
             RepairedIncompleteOrderedList: repairedOrderedList);
     }
 
-    private static void Drop(List<PlaylistNode> nodes, ConnectedDevice device, ref bool droppedIncompatible, ref bool droppedUnresolved)
+    private static void Drop(List<PlaylistNode> nodes, string folder, ConnectedDevice device, ref bool droppedIncompatible, ref bool droppedUnresolved)
     {
         for (var i = nodes.Count - 1; i >= 0; i--)
         {
             var node = nodes[i];
+            var path = Path.Combine(folder, node.Name);
             if (node.IsUnresolved)
             {
                 nodes.RemoveAt(i);
                 droppedUnresolved = true;
             }
-            else if (!node.IsDirectory && !device.IsSoundFile(node.Name))
+            else if (!node.IsDirectory && device.IsIncompatible(path))
             {
                 nodes.RemoveAt(i);
                 droppedIncompatible = true;
             }
             else
             {
-                Drop(node.Children, device, ref droppedIncompatible, ref droppedUnresolved);
+                Drop(node.Children, path, device, ref droppedIncompatible, ref droppedUnresolved);
             }
         }
     }

@@ -96,11 +96,13 @@ public sealed class LoadoutService(IBackupService backupService) : ILoadoutServi
         }
         catch (OperationCanceledException)
         {
+            DeletePartial(folder);
             return new LoadoutSaveResult(false, true, folder, 0, 0, []);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             ErrorLog.Write("Loadouts: save", ex);
+            DeletePartial(folder);
             return new LoadoutSaveResult(false, false, folder, 0, 0, [ex.Message]);
         }
     }
@@ -294,14 +296,32 @@ public sealed class LoadoutService(IBackupService backupService) : ILoadoutServi
             }
             catch (OperationCanceledException)
             {
+                DeletePartial(folder);
                 return new LoadoutOperationResult(false, true, string.Empty, inspection.Name);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 ErrorLog.Write("Loadouts: import", ex);
+                DeletePartial(folder);
                 return new LoadoutOperationResult(false, false, ex.Message, inspection.Name);
             }
         });
+    }
+
+    // A save or import that stops part-way leaves no folder behind: listed, it would load as a loadout missing files.
+    private static void DeletePartial(string folder)
+    {
+        try
+        {
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, recursive: true);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ErrorLog.Write("Loadouts: couldn't remove the unfinished " + folder, ex);
+        }
     }
 
     private static LoadoutInfo ReadInfo(string folder)

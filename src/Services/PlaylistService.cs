@@ -121,7 +121,7 @@ namespace SelsaRa.App.Services
             }
 
             // A device playlist that exists but is empty still loads as found, with no entries.
-            IReadOnlyList<PlaylistNode> rootNodes = PlaylistFileFormat.Parse(File.ReadLines(device.PlaylistPath));
+            IReadOnlyList<PlaylistNode> rootNodes = PlaylistFileFormat.Parse(File.ReadLines(device.PlaylistPath, System.Text.Encoding.Latin1));
 
             List<string> unresolvedNames = [];
             // Each entry is checked against the sounds folder, nested under its parent's path; a
@@ -145,7 +145,7 @@ namespace SelsaRa.App.Services
             // then an error is raised.
             for (int attempt = 1; attempt <= 2; attempt++)
             {
-                DeviceFlush.WriteAllText(device.PlaylistPath, written);
+                DeviceFlush.WriteAllText(device.PlaylistPath, written, System.Text.Encoding.Latin1);
 
                 // The comparison is ordinal and covers the whole text, so any changed character
                 // counts as a failure.
@@ -167,7 +167,7 @@ namespace SelsaRa.App.Services
         {
             try
             {
-                string actual = File.ReadAllText(devicePath);
+                string actual = File.ReadAllText(devicePath, System.Text.Encoding.Latin1);
                 bool identical = string.Equals(actual, expected, StringComparison.Ordinal);
                 string detail = $"expected {expected.Length} chars, read back {actual.Length} chars, {(identical ? "identical" : "DIFFERENT")}";
                 OperationVerifyLog.Record("PlayList.txt save", identical, detail);

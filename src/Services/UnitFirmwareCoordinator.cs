@@ -17,7 +17,7 @@ namespace SelsaRa.App.Services;
 public sealed class UnitFirmwareCoordinator
 {
     // BELTELIX's advice: update the unit and the remote at the same time.
-    internal const string PairWarning =
+    public const string PairWarning =
         "Tip: update your unit and your remote at the same time. If only one of them is updated, "
         + "they may stop talking to each other until the other one is updated too.";
 

@@ -26,6 +26,8 @@ public static class LegacyImportPlanner
         foreach (var file in files)
         {
             string extension = Path.GetExtension(file.Name);
+            // The unit's categories file and other text files are not sounds.
+            if (extension.Equals(".txt", StringComparison.OrdinalIgnoreCase)) continue;
             if (!AudioFormats.CompatibleExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase)
                 && !extension.Equals(".mp3", StringComparison.OrdinalIgnoreCase))
             {

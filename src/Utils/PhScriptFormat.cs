@@ -24,6 +24,9 @@ public static class PhScriptFormat
         };
     }
 
+    /// <summary>The script's text: each command's line, ended by CR LF.</summary>
+    public static string Write(IEnumerable<ScriptCommand> commands) => string.Concat(commands.Select(c => c.RawLine + "\r\n"));
+
     private static string Unquote(string text) =>
         text.Length >= 2 && text[0] == '"' && text[^1] == '"' ? text[1..^1] : text;
 }

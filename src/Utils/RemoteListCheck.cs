@@ -40,7 +40,8 @@ public static class RemoteListCheck
                 if (!drive.IsReady) continue;
                 string root = drive.RootDirectory.FullName;
                 if (!File.Exists(Path.Combine(root, RemoteListFileName))) continue;
-                bool labelled = string.Equals(drive.VolumeLabel, RemoteLabel, StringComparison.OrdinalIgnoreCase);
+                // On Linux the volume label is the mount path, so the mount folder's own name stands in for it.
+                bool labelled = string.Equals(OperatingSystem.IsLinux() ? Path.GetFileName(Path.TrimEndingDirectorySeparator(drive.VolumeLabel)) : drive.VolumeLabel, RemoteLabel, StringComparison.OrdinalIgnoreCase);
                 bool noRemoteTree = File.Exists(Path.Combine(root, "foxdata.csv"))
                                     && !Directory.Exists(Path.Combine(root, "Sounds"));
                 if (labelled || noRemoteTree) return drive;

@@ -1,3 +1,5 @@
+using System.Text.Json;
+using Avalonia.Platform;
 using SelsaRa.App.Models;
 
 namespace SelsaRa.App.Utils;
@@ -67,4 +69,54 @@ public sealed class PlannedStage
 
     /// <summary>The pool's titles the unit doesn't have, named for the plan's text.</summary>
     public List<string> NotOnUnit { get; } = new();
+}
+
+/// <summary>
+/// Rolls a plan from the recipes shipped with the program (<c>assets/roll-recipes.json</c>).
+/// </summary>
+public static class RemoteScriptRoll
+{
+    public static IReadOnlyList<RecipeSeason> LoadSeasons()
+    {
+        using var stream = AssetLoader.Open(new Uri("avares://SelsaRa.App/assets/roll-recipes.json"));
+        return JsonSerializer.Deserialize<List<RecipeSeason>>(stream) ?? [];
+    }
+
+    /// <summary>
+    /// Draws with the knobs' seed: a season, then for each stage its share of the minutes (weighed by
+    /// its role), a volume in the terrain's range, and sounds from the part of its pool the unit has,
+    /// as many as the stage's seconds give <see cref="RollKnobs.MinSecondsPerSound"/> each.
+    /// </summary>
+    public static RollPlan Roll(IReadOnlyList<RecipeSeason> seasons, RollKnobs knobs, ConnectedDevice? device)
+    {
+        var random = new Random(knobs.Seed);
+        var plan = new RollPlan { Season = seasons[random.Next(seasons.Count)], Knobs = knobs };
+        double weights = plan.Season.Stages.Sum(s => knobs.TimeWeight(s.Role));
+        var (minVolume, maxVolume) = knobs.VolumePercent;
+        foreach (var stage in plan.Season.Stages)
+        {
+            var planned = new PlannedStage { Stage = stage, PoolSize = stage.Pool.Count };
+            planned.Seconds = Math.Max(knobs.MinSecondsPerSound, (int)Math.Round(knobs.TotalMinutes * 60 * knobs.TimeWeight(stage.Role) / weights));
+            planned.VolumePercent = random.Next(minVolume, maxVolume + 1);
+            planned.VolumeLevel = (int)Math.Round(planned.VolumePercent * 40 / 100.0);
+            var onUnit = new List<PlannedSound>();
+            foreach (var entry in stage.Pool)
+            {
+                if (Find(device, entry) is { } found) onUnit.Add(found);
+                else planned.NotOnUnit.Add(entry.DisplayName);
+            }
+            planned.PoolOnUnit = onUnit.Count;
+            planned.Sounds.AddRange(onUnit.OrderBy(_ => random.Next()).Take(Math.Max(1, planned.Seconds / knobs.MinSecondsPerSound)));
+            if (onUnit.Count == 0) planned.Note = "None of this stage's sounds are on your unit.";
+            plan.Stages.Add(planned);
+        }
+        return plan;
+    }
+
+    /// <summary>The entry's sound on the unit, in the first of the unit's formats it is there in.</summary>
+    private static PlannedSound? Find(ConnectedDevice? device, RecipeSoundEntry entry) =>
+        device?.Profile.PreferredAudioExtensions.Select(extension => entry.Path + extension)
+            .FirstOrDefault(scriptPath => device.ResolveScriptPath(scriptPath) is { } path && File.Exists(path)) is { } found
+            ? new PlannedSound(entry, found, Path.GetExtension(found))
+            : null;
 }

@@ -7,9 +7,15 @@ namespace SelsaRa.App.Utils;
 /// </summary>
 public static class UnitVersionFile
 {
-    /// <summary>The version the unit reports, or null when it reports none.</summary>
-    public static string? Read(ConnectedDevice device) =>
-        throw new NotImplementedException("Unit tools: erase, clean-up names, unit firmware, auto sort, import from an older unit, remote list check");
+    /// <summary>The file at the card's root where the unit's firmware writes its version; older firmware writes none.</summary>
+    public const string FileName = "Version.txt";
+
+    /// <summary>The version the unit reports (the file's first non-blank line), or null when it reports none.</summary>
+    public static string? Read(ConnectedDevice device)
+    {
+        var path = Directory.EnumerateFiles(device.RootPath, FileName, new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).FirstOrDefault();
+        return path is null ? null : File.ReadLines(path).Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);
+    }
 
     /// <summary>Compares dotted version numbers part by part: below 0 when a is older, 0 when equal, above 0 when newer.</summary>
     public static int Compare(string a, string b)

@@ -271,10 +271,10 @@ public partial class BackupViewModel : ViewModelBase
             _deviceDetection.NotifyDeviceContentChanged();
 
             StatusText = Wording.Apply(result.WasInterrupted
-                ? $"Loading \"{loadout.Name}\" stopped before it finished ({result.FilesRestored:N0} files written)."
+                ? $"Loading \"{loadout.Name}\" stopped before it finished ({result.FilesRestored:N0} files written): {string.Join("; ", result.Failures)}"
                 : result.Failures.Count == 0
                     ? $"Loaded \"{loadout.Name}\" onto your unit ({result.FilesRestored:N0} files written)."
-                    : $"Loaded \"{loadout.Name}\" with {result.Failures.Count} problem(s): {string.Join("; ", result.Failures.Take(3))}");
+                    : $"\"{loadout.Name}\" wasn't fully loaded ({result.FilesRestored:N0} files written), {result.Failures.Count} problem(s): {string.Join("; ", result.Failures.Take(3))}");
         }
         finally
         {

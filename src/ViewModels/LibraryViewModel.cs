@@ -104,6 +104,7 @@ public partial class LibraryViewModel : ViewModelBase
             return;
         }
 
+        device.InvalidateSoundListCache();
         IsScanningForProblems = true;
         _scanCancellation = new CancellationTokenSource();
         ScanProgressPercent = 0;
@@ -156,6 +157,7 @@ public partial class LibraryViewModel : ViewModelBase
             return;
         }
 
+        device.InvalidateSoundListCache();
         IsCheckingIncompatibleFiles = true;
         IncompatibleFilesProgressPercent = 0;
         IncompatibleFilesStatusText = "Looking for files your unit can't play…";

@@ -44,7 +44,7 @@ public partial class SolraNexEditorViewModel
     [ObservableProperty]
     private string? _estimatedDurationText;
 
-    public bool IsRemoteViewActive => ShowGuide;
+    public bool IsRemoteViewActive => RemoteViewVisible || IsRecording;
 
     [ObservableProperty]
     private bool _isRemoteViewAvailable;

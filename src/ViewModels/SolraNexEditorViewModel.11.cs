@@ -23,6 +23,7 @@ public sealed partial class SolraNexEditorViewModel
     private ConnectedDevice? _connectedDevice;
     private CancellationTokenSource? _previewCancellation;
     private Stopwatch? recordingStopwatch;
+    private List<ScriptCommand> _stepsAfterRecording = [];
     private bool _scriptListDismissed;
 
     public SolraNexEditorViewModel(ISolraNexAudioPlayer audioPlayer, IInputDialogService dialogService, IFolderPickerService folderPicker,
@@ -401,14 +402,21 @@ public sealed partial class SolraNexEditorViewModel
     private Task PollAsync(CancellationToken token) => WaitWhilePausedAsync(token);
 
     private static void WriteScriptFile(string path, List<ScriptCommand> commands) =>
-        DeviceFlush.WriteAllText(path, string.Concat(commands.Select(c => c.RawLine + "\r\n")));
+        DeviceFlush.WriteAllText(path, PhScriptFormat.Write(commands));
 
     private static string BundleSummary(ProHuntBundle.ImportPlan plan) =>
         $"\"{Path.GetFileNameWithoutExtension(plan.ScriptFileName)}\" uses {plan.Sounds.Count} sound{(plan.Sounds.Count == 1 ? "" : "s")}; " +
         $"{plan.AddedCount} {(plan.AddedCount == 1 ? "is" : "are")} new to your unit ({ByteSizeFormatter.Format(plan.NewBytes)}) and go{(plan.AddedCount == 1 ? "es" : "")} under \"{plan.CategoryName}\".";
 
+    /// <summary>
+    /// Recording goes after the selected step (after the last when none is): the steps below it are set
+    /// aside while the remote appends, and put back after the recorded ones when recording ends.
+    /// </summary>
     private void StartRecording()
     {
+        int split = SelectedCommand is null ? Commands.Count : Commands.IndexOf(SelectedCommand) + 1;
+        _stepsAfterRecording = Commands.Skip(split).ToList();
+        while (Commands.Count > split) Commands.RemoveAt(split);
         recordingStopwatch = Stopwatch.StartNew();
         RecordingElapsedText = FormatElapsed(TimeSpan.Zero);
         _recordingTimer.Start();
@@ -421,9 +429,13 @@ public sealed partial class SolraNexEditorViewModel
         RecordingSummary = $"Recorded for {FormatElapsed(recordingStopwatch?.Elapsed ?? TimeSpan.Zero)}.";
         recordingStopwatch = null;
         IsRecording = false;
+        foreach (var step in _stepsAfterRecording) Commands.Add(step);
+        _stepsAfterRecording = [];
     }
 
-    public Task RollTheDiceAsync() => throw new NotImplementedException("SolraNex editor page: every job works");
+    /// <summary>Rolls a random plan for a stand from the recipes shipped with the program and shows it (Ctrl+F10).</summary>
+    public Task RollTheDiceAsync() =>
+        _dialogService.ShowAlertAsync("Dice Roll", RemoteScriptRoll.Roll(RemoteScriptRoll.LoadSeasons(), new RollKnobs(), _connectedDevice).ToText());
 
     public void Dispose()
     {

@@ -23,7 +23,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
         EditError = null;
         HasEditError = false;
-        string soundPath = await _fileDialogService.PickFileAsync("Select a sound", device.SoundsPath, AudioFormats.CompatibleExtensions.Select((string e) => "." + e).ToList(), "Sound files");
+        string soundPath = await _fileDialogService.PickFileAsync("Select a sound", device.SoundsPath, AudioFormats.CompatibleExtensions.ToList(), "Sound files");
         if (soundPath == null)
         {
             return;

@@ -38,6 +38,8 @@ public partial class LegacyImportDialog : Window
 
     public void ShowProgress(double? percent, string headline, string detail, bool showCancel)
     {
+        // A copy's last progress reports can arrive after the result is shown; they don't bring the progress back.
+        if (ResultText.IsVisible) return;
         locked = true;
         QuestionPanel.IsVisible = false;
         NoButton.IsVisible = false;

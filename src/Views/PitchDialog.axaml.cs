@@ -40,5 +40,5 @@ public partial class PitchDialog : Window
     }
 
     private void OnOpened(object? sender, System.EventArgs e) =>
-        PitchPicker.Focus(); // hand keyboard control to the picker
+        PitchPicker.Track.Focus(); // hand keyboard control to the picker's slider
 }

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using SelsaRa.App.ViewModels;
 
 namespace SelsaRa.App.Views;
@@ -11,7 +12,15 @@ namespace SelsaRa.App.Views;
 /// </summary>
 public partial class SolraNexEditorView : UserControl
 {
-    public SolraNexEditorView() => InitializeComponent();
+    public SolraNexEditorView()
+    {
+        InitializeComponent();
+        // Space and Esc are taken before a focused button or list in the page can use them.
+        AddHandler(KeyDownEvent, SolraNexEditorView_KeyDown, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>The Preview buttons hide once pressed, so the page keeps the focus for Space and Esc.</summary>
+    private void FocusPage(object? sender, RoutedEventArgs e) => Focus();
 
     private SolraNexEditorViewModel? _vm => DataContext as SolraNexEditorViewModel;
 

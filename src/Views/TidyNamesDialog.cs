@@ -95,6 +95,7 @@ public partial class TidyNamesDialog : Window
         CancelButton.IsVisible = false;
         RenameButton.IsVisible = false;
         CancelBackupButton.IsVisible = false;
+        KeepOpenText.IsVisible = false;
         ResultText.Text = message;
         ResultText.IsVisible = true;
         OkButton.IsVisible = true;

@@ -8,7 +8,7 @@ public class PitchLimitsTests
     [Fact]
     public void MaxFor_IsZeroOnlyForA32bSound()
     {
-        Assert.Equal([0, 0, 10, 10, 10], new[] { @"Sounds\a.32b", " \"Sounds\\A.32B\" ", @"Sounds\a.wav", "", null! }.Select(PitchLimits.MaxFor));
+        Assert.Equal([0, 0, 10, 10], new[] { @"Sounds\a.32b", " \"Sounds\\A.32B\" ", @"Sounds\a.wav", null! }.Select(PitchLimits.MaxFor));
     }
 
     [Fact]

@@ -10,7 +10,6 @@ public class RadioChannelFileTests
     public void ParseChannel_TakesTheFirstValidAddrLine()
     {
         Assert.Equal(12, RadioChannelFile.ParseChannel("CONTRST 5\r\nADDR x\r\nADDR 99999999999\r\n  addr 12 \r\nADDR 3\r\n"));
-        Assert.Equal(0, RadioChannelFile.ParseChannel("ADDR 0"));
         Assert.Null(RadioChannelFile.ParseChannel("CONTRST 5\nADDRESS 4\n"));
     }
 

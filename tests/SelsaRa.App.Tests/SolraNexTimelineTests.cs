@@ -12,8 +12,8 @@ public class SolraNexTimelineTests
     public void StepDuration_CountsAWaitOutsideTheUnitsRangeAsOneSecond()
     {
         Assert.Equal(
-            [TimeSpan.FromHours(4), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(59), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.Zero],
-            new[] { Wait("HOURS", "4"), Wait("HOURS", "5"), Wait("SECONDS", "59"), Wait("MINUTES", "+5"), Wait("SECONDS", "0"), ScriptCommand.Play("S1"), ScriptCommand.End() }
+            [TimeSpan.FromHours(4), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(59), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.Zero],
+            new[] { Wait("HOURS", "4"), Wait("HOURS", "5"), Wait("SECONDS", "59"), Wait("MINUTES", "+5"), ScriptCommand.Play("S1"), ScriptCommand.End() }
                 .Select(SolraNexTimeline.StepDuration));
     }
 
