@@ -698,6 +698,14 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
+        // The click that ends a long press still arrives after LongPressFoxFusion ran; this
+        // swallows it once so it doesn't reopen FoxFusion or clear what the long press said.
+        if (foxFusionLongPressed && button.Spec.Action == RemoteAction.FoxFusion)
+        {
+            foxFusionLongPressed = false;
+            return;
+        }
+
         Message = null;
         if (button.Spec.Action is not { } action)
         {
@@ -794,14 +802,6 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                 ChangeVolume(volumeStep);
                 break;
             case RemoteAction.FoxFusion:
-                // The click that ends a long press still arrives after LongPressFoxFusion ran;
-                // this swallows it once so it doesn't reopen FoxFusion.
-                if (foxFusionLongPressed)
-                {
-                    foxFusionLongPressed = false;
-                    break;
-                }
-
                 if (!IsFoxFusionView)
                 {
                     IsFoxFusionView = true;

@@ -23,7 +23,7 @@ public class AudioServicesTests
             preview.PlaybackFinished += done;
             await preview.PlayAsync(path);
             Assert.True(preview.IsPlaying);
-            await finished.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await finished.Task.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken);
             Assert.False(preview.IsPlaying);
             preview.PlaybackFinished -= done;
         }
@@ -33,7 +33,7 @@ public class AudioServicesTests
         await preview.PlayAsync(dir.Write("b.wav", TestSound.Wav(44100, 1, 16, 1)));
         preview.Stop();
         Assert.False(preview.IsPlaying);
-        await Task.Delay(1500);
+        await Task.Delay(1500, TestContext.Current.CancellationToken);
         Assert.False(raised);
     }
 
@@ -85,7 +85,7 @@ public class AudioServicesTests
         player.Play("S1");
         player.Play("S2");
         player.Pause("S2");
-        await Task.Delay(500);
+        await Task.Delay(500, TestContext.Current.CancellationToken);
         Assert.Equal((PlaybackState.Playing, PlaybackState.Paused), (s1.State, s2.State));
         player.PauseAllForPreviewPause();
         Assert.Equal((PlaybackState.Paused, PlaybackState.Paused), (s1.State, s2.State));

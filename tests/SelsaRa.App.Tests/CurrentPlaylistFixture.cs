@@ -73,7 +73,7 @@ internal sealed class PlaylistCard : IDisposable
 }
 
 /// <summary>Answers the program's own dialogs (opened over the main window) by using their controls.</summary>
-internal static class Dialogs
+internal static class PlaylistDialogs
 {
     /// <summary>
     /// Starts the job over a shown main window, waits until it opens a dialog, answers it, then waits for the job to end.

@@ -144,7 +144,7 @@ public class CurrentPlaylistTests : IDisposable
         Open(card.Vm, folder);
         card.Vm.SetSelectedSourceFiles(card.Vm.SourceFiles.Where(f => f.FileName is "Drop.wav" or "Old").ToList());
 
-        await Dialogs.Answer(() => card.Vm.DeleteSelectedSourceItemsCommand.ExecuteAsync(null), Dialogs.Confirm);
+        await PlaylistDialogs.Answer(() => card.Vm.DeleteSelectedSourceItemsCommand.ExecuteAsync(null), PlaylistDialogs.Confirm);
 
         Assert.Equal(new[] { "Keep.wav" }, Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName));
         Assert.Equal(new[] { "..", "Keep.wav" }, card.Vm.SourceFiles.Select(f => f.FileName));
@@ -242,7 +242,7 @@ public class CurrentPlaylistTests : IDisposable
         using var card = new PlaylistCard();
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Prey/Cottontail.wav"));
 
-        await Dialogs.Answer(() => card.Vm.AddFolderCommand.ExecuteAsync(null), Dialogs.Type("Hares"));
+        await PlaylistDialogs.Answer(() => card.Vm.AddFolderCommand.ExecuteAsync(null), PlaylistDialogs.Type("Hares"));
         await card.Vm.PendingAutoSaveTask;
 
         Assert.True(Directory.Exists(card.Sounds("Prey/Hares")));
@@ -256,7 +256,7 @@ public class CurrentPlaylistTests : IDisposable
         using var card = new PlaylistCard();
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Coyote/Howls/Pup Distress.wav"));
 
-        await Dialogs.Answer(() => card.Vm.RenameSelectedCommand.ExecuteAsync(null), Dialogs.Type("Pup Cry"));
+        await PlaylistDialogs.Answer(() => card.Vm.RenameSelectedCommand.ExecuteAsync(null), PlaylistDialogs.Type("Pup Cry"));
         await card.Vm.PendingAutoSaveTask;
 
         Assert.True(File.Exists(card.Sounds("Coyote/Howls/Pup Cry.wav")));
@@ -271,7 +271,7 @@ public class CurrentPlaylistTests : IDisposable
         using var card = new PlaylistCard();
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Prey/Cottontail.wav"));
 
-        await Dialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), Dialogs.Choose("Remove from playlist only"));
+        await PlaylistDialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), PlaylistDialogs.Choose("Remove from playlist only"));
 
         Assert.Empty(card.Node("Prey").Children);
         Assert.True(File.Exists(card.Sounds("Prey/Cottontail.wav")));
@@ -285,7 +285,7 @@ public class CurrentPlaylistTests : IDisposable
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Coyote/Howls/Lone Howl.wav"));
         card.Vm.ExtendSoundSelectionTo(card.Node("Coyote/Howls/Pup Distress.wav"));
 
-        await Dialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), Dialogs.Choose("Delete from unit"));
+        await PlaylistDialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), PlaylistDialogs.Choose("Delete from unit"));
         await card.Vm.PendingAutoSaveTask;
 
         Assert.Empty(Directory.EnumerateFiles(card.Sounds("Coyote/Howls")));
@@ -300,7 +300,7 @@ public class CurrentPlaylistTests : IDisposable
         using var card = new PlaylistCard("Prey\r\n");
         Directory.CreateDirectory(card.Sounds("Elk"));
 
-        await Dialogs.Answer(() => card.Vm.AutoBuildCommand.ExecuteAsync(null), Dialogs.Confirm);
+        await PlaylistDialogs.Answer(() => card.Vm.AutoBuildCommand.ExecuteAsync(null), PlaylistDialogs.Confirm);
 
         Assert.Equal(new[] { "Coyote", "Elk", "Prey" }, card.Vm.PlaylistTree.Select(n => n.Name));
         Assert.Equal(new[] { "Barks", "Howls" }, card.Node("Coyote").Children.Select(n => n.Name));
@@ -314,7 +314,7 @@ public class CurrentPlaylistTests : IDisposable
     {
         using var card = new PlaylistCard();
 
-        await Dialogs.Answer(() => card.Vm.ClearCommand.ExecuteAsync(null), Dialogs.Confirm);
+        await PlaylistDialogs.Answer(() => card.Vm.ClearCommand.ExecuteAsync(null), PlaylistDialogs.Confirm);
 
         Assert.True(card.Vm.HasNoPlaylist);
         Assert.True(card.Vm.IsDirty);
@@ -339,7 +339,7 @@ public class CurrentPlaylistTests : IDisposable
     public async Task M15_save_writes_PlayList_txt_as_latin1_tab_indented_and_reads_it_back()
     {
         using var card = new PlaylistCard("", "Bécasse/Aigü.wav");
-        await Dialogs.Answer(() => card.Vm.AutoBuildCommand.ExecuteAsync(null), Dialogs.Confirm);
+        await PlaylistDialogs.Answer(() => card.Vm.AutoBuildCommand.ExecuteAsync(null), PlaylistDialogs.Confirm);
 
         await card.Vm.SaveCommand.ExecuteAsync(null);
 
@@ -433,8 +433,8 @@ public class CurrentPlaylistTests : IDisposable
         Assert.False(card.Vm.CanMovePlaylistNode(scream, calls));
         Assert.False(card.Vm.CanMovePlaylistNode(card.Node("Prey"), card.Node("ProHunt Imported")));
         Assert.False(card.Vm.CanMovePlaylistNodes([card.Node("Prey"), card.Node("ProHunt Imported")], null));
-        await Dialogs.Answer(() => card.Vm.RenameSelectedCommand.ExecuteAsync(null), d => Dialogs.Click(d, "OkButton"));
-        await Dialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), d => Dialogs.Click(d, "OkButton"));
+        await PlaylistDialogs.Answer(() => card.Vm.RenameSelectedCommand.ExecuteAsync(null), d => PlaylistDialogs.Click(d, "OkButton"));
+        await PlaylistDialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), d => PlaylistDialogs.Click(d, "OkButton"));
         Assert.True(File.Exists(card.Sounds("ProHunt Imported/Calls/Scream.wav")));
         Assert.Same(scream, card.Node("ProHunt Imported/Calls/Scream.wav"));
         Assert.False(card.Vm.IsDirty);
@@ -476,7 +476,7 @@ public class CurrentPlaylistTests : IDisposable
 
         // Once it is removed (a plain confirm, as its file is gone) the save goes through.
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Prey/Ghost.wav"));
-        await Dialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), Dialogs.Confirm);
+        await PlaylistDialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), PlaylistDialogs.Confirm);
         await card.Vm.SaveCommand.ExecuteAsync(null);
         Assert.Equal("Prey\r\n\tCottontail.wav\r\n", card.PlaylistText);
     }

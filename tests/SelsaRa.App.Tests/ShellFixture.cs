@@ -136,16 +136,7 @@ internal static class Ui
     {
         box.Focus();
         box.SelectAll();
-        var top = TopLevel.GetTopLevel(box)!;
-        if (text.Length == 0)
-        {
-            Press(top, PhysicalKey.Delete);
-        }
-        else
-        {
-            top.KeyTextInput(text);
-        }
-
+        TopLevel.GetTopLevel(box)!.KeyTextInput(text);
         Settle();
     }
 }

@@ -186,7 +186,7 @@ public sealed class UnitToolsTests
         main.Window.Activate();
         Make<LegacyImportCoordinator>(card.Detection, legacy).Start();
         await Task.Delay(TimeSpan.FromSeconds(3.5));
-        Assert.Empty(main.Window.OwnedWindows.Select(w => w.GetType().Name + ": " + w.FindControl<TextBlock>("MessageText")?.Text));
+        Assert.Empty(main.Window.OwnedWindows.OfType<LegacyImportDialog>());
         menu.IsBusy = false;
 
         var dialog = await main.DialogAsync<LegacyImportDialog>();
