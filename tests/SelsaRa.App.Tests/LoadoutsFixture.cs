@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -66,6 +67,8 @@ internal sealed class LoadoutsFixture : IDisposable
 
     public async Task<LoadoutItemViewModel> RowAsync(string name)
     {
+        // Device events a poll has posted run first, so the refresh below is the newest and its rows are the ones read.
+        Dispatcher.UIThread.RunJobs();
         await Vm.RefreshCommand.ExecuteAsync(null);
         return Vm.Loadouts.Single(r => r.Name == name);
     }
