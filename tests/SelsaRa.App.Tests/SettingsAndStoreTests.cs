@@ -132,7 +132,7 @@ public sealed class SettingsAndStoreTests(StandInServer server) : IDisposable
 
         store.Password = "stand-in";
         await store.SignInCommand.ExecuteAsync(null);
-        Assert.True(store.IsSignedIn);
+        Assert.True(store.IsSignedIn, store.StatusText);
 
         var restarted = new SoundStoreViewModel(Get<ISoundStoreApiService>(), Get<ISoundStoreCredentialStore>());
         Assert.True(restarted.IsSignedIn);
