@@ -53,7 +53,9 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
         }
 
         cancellationTokenSource = new CancellationTokenSource();
-        pollingTask = Task.Run(() => PollLoopAsync(cancellationTokenSource.Token));
+        // The token is taken here: a Stop right after Start clears the field before the pool thread runs.
+        var token = cancellationTokenSource.Token;
+        pollingTask = Task.Run(() => PollLoopAsync(token));
     }
 
     // Stops background polling; a no-op when not running. CurrentDevice is kept, so a later Start

@@ -82,8 +82,7 @@ internal sealed class LoadoutsFixture : IDisposable
         var detection = Get<IDeviceDetectionService>();
         var polling = (Task?)typeof(DeviceDetectionService).GetField("pollingTask", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(detection);
         detection.Stop();
-        // Only its end matters here: a poll stopped right after it started may fault (DeviceDetectionService.Start
-        // reads the token source on the pool thread, after Stop has cleared it).
+        // Only its end matters here, not how it ended.
         polling?.ContinueWith(_ => { }, TaskScheduler.Default).Wait(TimeSpan.FromSeconds(30));
         typeof(DeviceDetectionService).GetProperty(nameof(IDeviceDetectionService.CurrentDevice))!.SetValue(detection, device);
     }
