@@ -166,11 +166,9 @@ internal static class CardUi
         var vm = Get<MainWindowViewModel>();
         if (Application.Current!.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: not null })
         {
-            // Avalonia's headless test session runs the app without a lifetime and refuses to set one once the app is
-            // initialized, so the desktop lifetime App expects is put in its place directly.
-            var lifetime = new ClassicDesktopStyleApplicationLifetime { MainWindow = new MainWindow { DataContext = vm } };
-            typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Application.Current, lifetime);
-            lifetime.MainWindow.Show();
+            var window = new MainWindow { DataContext = vm };
+            TestApp.UseMainWindow(window);
+            window.Show();
         }
         return vm;
     }

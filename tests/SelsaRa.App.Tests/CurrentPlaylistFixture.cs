@@ -1,8 +1,6 @@
 using System.Reflection;
 using System.Text;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
@@ -80,12 +78,8 @@ internal static class PlaylistDialogs
     /// </summary>
     public static async Task Answer(Func<Task> start, Action<Window> answer)
     {
-        // The headless session fixes the lifetime at null once set up; its field is set directly instead.
-        var field = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        var app = Application.Current!;
-        var lifetime = app.ApplicationLifetime;
         var owner = new Window();
-        field.SetValue(app, new ClassicDesktopStyleApplicationLifetime { MainWindow = owner });
+        using var mainWindow = TestApp.UseMainWindow(owner);
         owner.Show();
         try
         {
@@ -101,7 +95,6 @@ internal static class PlaylistDialogs
         }
         finally
         {
-            field.SetValue(app, lifetime);
             owner.Close();
         }
     }

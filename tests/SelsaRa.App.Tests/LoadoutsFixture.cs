@@ -1,8 +1,6 @@
 using Avalonia.Threading;
 using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
@@ -25,7 +23,9 @@ internal sealed class LoadoutsFixture : IDisposable
 
     public LoadoutsFixture()
     {
-        Owner = ShowMainWindow();
+        Owner = new Window();
+        _mainWindow = TestApp.UseMainWindow(Owner);
+        Owner.Show();
         Directory.CreateDirectory(CardRoot);
         Card = new ConnectedDevice(new DriveInfo(CardRoot), DeviceProfileCatalog.X360);
         Put(@"Sounds/Coyote/Howls/Lone Howl.wav", "howl");
@@ -124,19 +124,8 @@ internal sealed class LoadoutsFixture : IDisposable
         return text;
     }
 
-    private static readonly FieldInfo LifetimeField =
-        typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
-
-    private readonly object? _lifetime = LifetimeField.GetValue(Application.Current);
-
-    /// <summary>A shown window as the desktop lifetime's main window (the program's dialogs open over it).</summary>
-    private static Window ShowMainWindow()
-    {
-        var window = new Window();
-        LifetimeField.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = window });
-        window.Show();
-        return window;
-    }
+    /// <summary>Keeps a shown window as the desktop lifetime's main window (the program's dialogs open over it).</summary>
+    private readonly IDisposable _mainWindow;
 
     public void Dispose()
     {
@@ -147,7 +136,7 @@ internal sealed class LoadoutsFixture : IDisposable
         SetCurrentUnit(null);
         Settings.Current.BackupDestinationPath = null;
         Owner.Close();
-        LifetimeField.SetValue(Application.Current, _lifetime);
+        _mainWindow.Dispose();
         _dir.Dispose();
     }
 

@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
@@ -49,16 +46,13 @@ internal sealed class SampleCard : IDisposable
 /// <summary>A shown window standing in as the program's main window (dialogs, clipboard, pickers) until disposed.</summary>
 internal sealed class MainWindowStandIn : IDisposable
 {
-    // The headless session runs without a lifetime and Avalonia refuses to set one after start-up, so the field is written.
-    private static readonly FieldInfo LifetimeField = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
-
-    private readonly object? _lifetime = LifetimeField.GetValue(Application.Current);
+    private readonly IDisposable _mainWindow;
 
     public MainWindowStandIn(Window? window = null)
     {
         Window = window ?? new Window();
         Window.Show();
-        LifetimeField.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = Window });
+        _mainWindow = TestApp.UseMainWindow(Window);
     }
 
     public Window Window { get; }
@@ -70,7 +64,7 @@ internal sealed class MainWindowStandIn : IDisposable
 
     public void Dispose()
     {
-        LifetimeField.SetValue(Application.Current, _lifetime);
+        _mainWindow.Dispose();
         Window.Close();
     }
 }

@@ -1,7 +1,4 @@
-using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using HidSharp;
@@ -26,10 +23,8 @@ public sealed class RemoteUpdateTests
         RemoteBootloaderDevice.Devices = new StandInDeviceList(remote);
         var owner = new Window();
         owner.Show();
-        // The headless session has no desktop lifetime and refuses to be given one; the coordinator finds its owner there.
-        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        var before = Application.Current!.ApplicationLifetime;
-        lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = owner });
+        // The coordinator finds its dialog's owner in the desktop lifetime.
+        var mainWindow = TestApp.UseMainWindow(owner);
         try
         {
             var run = App.Services!.GetRequiredService<RemoteUpdateCoordinator>().RunAsync();
@@ -52,7 +47,7 @@ public sealed class RemoteUpdateTests
         }
         finally
         {
-            lifetime.SetValue(Application.Current, before);
+            mainWindow.Dispose();
             RemoteBootloaderDevice.Devices = DeviceList.Local;
             owner.Close();
         }

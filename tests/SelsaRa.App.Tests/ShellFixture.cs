@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -18,15 +17,11 @@ namespace SelsaRa.App.Tests;
 /// </summary>
 internal class MainWindowHost : IDisposable
 {
-    // The headless session fixes the lifetime once set up (its setter throws); the field is set directly instead.
-    private static readonly FieldInfo LifetimeField =
-        typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
-
-    private readonly object? _lifetime = LifetimeField.GetValue(Application.Current);
+    private readonly IDisposable _mainWindow;
 
     public MainWindowHost(Window window)
     {
-        LifetimeField.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = window });
+        _mainWindow = TestApp.UseMainWindow(window);
         window.Show();
         Ui.Settle();
     }
@@ -39,12 +34,12 @@ internal class MainWindowHost : IDisposable
         StandInServer.Until(() => LifetimeWindow.OwnedWindows.OfType<T>().FirstOrDefault(w => w.IsVisible && (title is null || w.Title == title)));
 
     private static Window LifetimeWindow =>
-        ((ClassicDesktopStyleApplicationLifetime)LifetimeField.GetValue(Application.Current)!).MainWindow!;
+        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
 
     public void Dispose()
     {
         var window = LifetimeWindow;
-        LifetimeField.SetValue(Application.Current, _lifetime);
+        _mainWindow.Dispose();
         window.Close();
     }
 }

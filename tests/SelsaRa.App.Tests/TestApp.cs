@@ -1,5 +1,8 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using SelsaRa.App.Tests;
 
@@ -23,6 +26,26 @@ public static class TestApp
         Environment.SetEnvironmentVariable("HOME", Home);
         Directory.CreateDirectory(Path.Combine(Home, "Documents"));
         Directory.CreateDirectory(Path.Combine(Home, ".config"));
+    }
+
+    private static readonly FieldInfo LifetimeField =
+        typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+    /// <summary>
+    /// Makes <paramref name="window"/> the desktop lifetime's main window, where the program's dialogs, pickers and
+    /// clipboard find their owner, until the result is disposed. The headless session runs without a lifetime and refuses
+    /// one after start-up, so the field is set.
+    /// </summary>
+    public static IDisposable UseMainWindow(Window window)
+    {
+        var before = LifetimeField.GetValue(Application.Current);
+        LifetimeField.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = window });
+        return new Restore(() => LifetimeField.SetValue(Application.Current, before));
+    }
+
+    private sealed class Restore(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
     }
 
     public static AppBuilder BuildAvaloniaApp() =>

@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Microsoft.Extensions.DependencyInjection;
@@ -43,7 +41,7 @@ public sealed class UnitToolsTests
     }
 
     /// <summary>The alert a job opens instead of running.</summary>
-    private static async Task<string> RefusalAsync(Owner main, Task job)
+    private static async Task<string> RefusalAsync(MainWindowStandIn main, Task job)
     {
         var alert = await main.DialogAsync<AlertDialog>();
         var text = Text(alert, "MessageText");
@@ -57,7 +55,7 @@ public sealed class UnitToolsTests
     {
         Assert.NotNull(App.Services);
         using var card = new SampleCard();
-        using var main = new Owner();
+        using var main = new MainWindowStandIn();
         using var backup = new TempDir();
         string result;
         File.WriteAllText(card.Sound("SoundsList.txt"), "Coyote\r\n");
@@ -85,7 +83,7 @@ public sealed class UnitToolsTests
     public async Task CleanUpFileNames_StripsPrefixes_ScriptsAndPlaylistFollow_ProtectedFolderAndClashesStay()
     {
         using var card = new SampleCard();
-        using var main = new Owner();
+        using var main = new MainWindowStandIn();
         File.Move(card.Sound("Coyote/Howls/Lone Howl.wav"), card.Sound("Coyote/Howls/LX Lone Howl.wav"));
         var script = Path.Combine(card.Device.SolraNexPath, "Howl Sequence.ph");
         foreach (var file in new[] { script, card.Device.PlaylistPath })
@@ -115,7 +113,7 @@ public sealed class UnitToolsTests
     public async Task UpdateUnitFirmware_ReadsTheUnitsVersion_PutsTheVerifiedFileAtTheRoot_AndRemovesACopyThatDoesntMatch()
     {
         using var card = new SampleCard();
-        using var main = new Owner();
+        using var main = new MainWindowStandIn();
         File.WriteAllText(Path.Combine(card.Device.RootPath, UnitVersionFile.FileName), "2.13.1\r\n");
 
         var job = Make<UnitFirmwareCoordinator>(card.Detection).RunAsync();
@@ -143,7 +141,7 @@ public sealed class UnitToolsTests
     public async Task AutoSort_MovesSoundsToTheLibrarysFolders_PicksAFreeName_AndLeavesProHuntImportedAlone()
     {
         using var card = new SampleCard();
-        using var main = new Owner();
+        using var main = new MainWindowStandIn();
         Directory.CreateDirectory(card.Sound("Coyote/Distress"));
         File.Copy(card.Sound("Prey/Rabbit/Cottontail Distress.wav"), card.Sound("Coyote/Distress/Pup Distress.wav"));
         Directory.CreateDirectory(card.Sound("ProHunt Imported"));
@@ -171,7 +169,7 @@ public sealed class UnitToolsTests
     public async Task ImportFromAnOlderUnit_WaitsWhileBusy_ThenCopiesItsCategoriesUnderItsName_AndPreflightRefusesPastTheFileLimit()
     {
         using var card = new SampleCard();
-        using var main = new Owner();
+        using var main = new MainWindowStandIn();
         using var old = new TempDir();
         foreach (var name in new[] { "001 Coyote Howl.wav", "002 Coyote Pup.wav", "003 Rabbit Squeal.wav", "004 Crow Call.wav" })
             old.Write("Sounds/" + name, File.ReadAllBytes(card.Sound("Coyote/Howls/Lone Howl.wav")));
@@ -225,7 +223,7 @@ public sealed class UnitToolsTests
     public async Task EachJob_RefusesWhileTheUnitIsGoneBusyOrInUse_AndNamesOrSortNotWithUnsavedEdits()
     {
         using var card = new SampleCard();
-        using var main = new Owner();
+        using var main = new MainWindowStandIn();
         var gone = new DeviceDetectionService(Get<IPlaylistService>());
         var menu = Get<MenuBuilderViewModel>();
         Func<IDeviceDetectionService, Task>[] jobs =
@@ -256,31 +254,5 @@ public sealed class UnitToolsTests
             menu.IsDirty = false;
         }
         Assert.True(Directory.Exists(card.Sound("Coyote/Howls")));
-    }
-
-    /// <summary>A shown window standing in as the program's main window, owning the jobs' dialogs, until disposed.</summary>
-    private sealed class Owner : IDisposable
-    {
-        // The headless session keeps the lifetime at null and refuses a new one, so its field is set directly.
-        private static readonly System.Reflection.FieldInfo Lifetime =
-            typeof(Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-
-        private readonly object? _before = Lifetime.GetValue(Application.Current);
-
-        public Owner()
-        {
-            Lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = Window });
-            Window.Show();
-        }
-
-        public Window Window { get; } = new();
-
-        public Task<T> DialogAsync<T>() where T : Window => StandInServer.Until(() => Window.OwnedWindows.OfType<T>().FirstOrDefault());
-
-        public void Dispose()
-        {
-            Lifetime.SetValue(Application.Current, _before);
-            Window.Close();
-        }
     }
 }
