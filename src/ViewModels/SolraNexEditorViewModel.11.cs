@@ -140,7 +140,11 @@ public sealed partial class SolraNexEditorViewModel
 
     /// <summary>Reads everything from the unit again: its sounds, its remote and its scripts.</summary>
     [RelayCommand(CanExecute = nameof(CanRefreshFileList))]
-    private void ReloadDevice() => SetDevice(_connectedDevice);
+    private void ReloadDevice()
+    {
+        _connectedDevice?.InvalidateSoundListCache();
+        SetDevice(_connectedDevice);
+    }
 
     private void LoadFromDevice(ConnectedDevice device)
     {
@@ -428,9 +432,9 @@ public sealed partial class SolraNexEditorViewModel
         _recordingTimer.Stop();
         RecordingSummary = $"Recorded for {FormatElapsed(recordingStopwatch?.Elapsed ?? TimeSpan.Zero)}.";
         recordingStopwatch = null;
-        IsRecording = false;
         foreach (var step in _stepsAfterRecording) Commands.Add(step);
         _stepsAfterRecording = [];
+        IsRecording = false;
     }
 
     /// <summary>Rolls a random plan for a stand from the recipes shipped with the program and shows it (Ctrl+F10).</summary>

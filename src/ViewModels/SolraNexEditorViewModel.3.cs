@@ -58,6 +58,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         RaisePreviewPropertiesChanged();
         EstimatedDurationText = SummarizeDuration(EstimatedDuration(Commands));
         RemoveAllCommandsCommand.NotifyCanExecuteChanged();
+        AnalyzeScriptCommand.NotifyCanExecuteChanged();
     }
 
     internal static string PlaylistCountText(int count) => $"{count} sound{(count == 1 ? "" : "s")}";

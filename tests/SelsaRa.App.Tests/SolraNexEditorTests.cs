@@ -129,15 +129,19 @@ public class SolraNexEditorTests
     public async Task E9_OffersToFixMovedSounds_AndWarnsOfMissingOnes()
     {
         using var card = new EditorCard();
-        card.Dir.Write("SOLRANEX/Moved.ph", "SELECT_SOUND S1 \"Sounds\\Old\\Place\\Lone Howl.wav\"\r\nSELECT_SOUND S2 \"Sounds\\Nowhere\\Gone.wav\"\r\n");
-        card.Vm.RefreshFileListCommand.Execute(null);
+        card.Dir.Write("SOLRANEX/Moved.ph", $"SELECT_SOUND S1 \"{Howl}\"\r\nSELECT_SOUND S2 \"Sounds\\Nowhere\\Gone.wav\"\r\n");
+        // The sound moves while the card stays in; Reload reads the unit's sounds again.
+        card.Dir.Write("Sounds/Coyote/Calls/Lone Howl.wav", File.ReadAllBytes(card.Dir.PathOf("Sounds/Coyote/Howls/Lone Howl.wav")));
+        File.Delete(card.Dir.PathOf("Sounds/Coyote/Howls/Lone Howl.wav"));
+        card.Vm.ReloadDeviceCommand.Execute(null);
 
         var texts = await card.Run(() => { card.Vm.SelectedFileName = "Moved.ph"; return Task.CompletedTask; }, Confirm);
         await Until(() => card.Vm.IsDirty && card.Vm.HasUnresolvedSoundFilesWarning);
 
-        Assert.Contains(@"Sounds\Old\Place\Lone Howl.wav → " + Howl, texts[0]);
-        Assert.Equal($"SELECT_SOUND S1 \"{Howl}\"", card.Lines[0]);
+        Assert.Contains(Howl + @" → Sounds\Coyote\Calls\Lone Howl.wav", texts[0]);
         Assert.StartsWith("Couldn't find on your unit: Gone.wav.", card.Vm.UnresolvedSoundFilesWarning);
+        await card.Run(card.Vm.SaveScriptCommand);
+        Assert.StartsWith("SELECT_SOUND S1 \"Sounds\\Coyote\\Calls\\Lone Howl.wav\"", card.Script("Moved.ph"));
     }
 
     [AvaloniaFact]
@@ -327,7 +331,13 @@ public class SolraNexEditorTests
     [AvaloniaFact]
     public async Task E26_AnalysesTheScript()
     {
-        using var card = new EditorCard().Open("Howl.ph");
+        // Analyze is usable as soon as another script with steps opens, whatever was selected before.
+        using var card = new EditorCard().Open("Quiet.ph", ScriptCommand.Play("S1"));
+        card.Vm.SelectedCommand = card.Vm.Commands[0];
+        var enabled = false;
+        card.Vm.AnalyzeScriptCommand.CanExecuteChanged += (_, _) => enabled = card.Vm.AnalyzeScriptCommand.CanExecute(null);
+        card.Open("Howl.ph");
+        Assert.True(enabled);
         var texts = await card.Run(card.Vm.AnalyzeScriptCommand, Ok);
         Assert.Contains("Lone Howl", texts[0]);
     }
