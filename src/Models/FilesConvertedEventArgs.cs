@@ -1,9 +1,6 @@
 namespace SelsaRa.App.Models;
 
 /// <summary>
-/// Raised after sound files were converted in place; lists the paths the conversion produced.
+/// Raised after sound files were converted in place.
 /// </summary>
-public sealed class FilesConvertedEventArgs(IReadOnlyList<string> convertedFilePaths) : EventArgs
-{
-    public IReadOnlyList<string> ConvertedFilePaths { get; } = convertedFilePaths;
-}
+public sealed class FilesConvertedEventArgs : EventArgs;

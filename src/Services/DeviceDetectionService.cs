@@ -42,7 +42,7 @@ public sealed class DeviceDetectionService : IDeviceDetectionService, IDisposabl
     public void NotifyDeviceContentChanged() => DeviceContentChanged?.Invoke(this, EventArgs.Empty);
 
     public void NotifyFilesConverted(IReadOnlyList<string> convertedFilePaths) =>
-        FilesConverted?.Invoke(this, new FilesConvertedEventArgs(convertedFilePaths));
+        FilesConverted?.Invoke(this, new FilesConvertedEventArgs());
 
     // Starts background polling; a no-op while already running.
     public void Start()

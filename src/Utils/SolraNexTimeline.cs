@@ -132,9 +132,6 @@ public static class SolraNexTimeline
     public static long RepetitionWaitSeconds(TimeSpan soundLength, int repetitions, long secondsAlreadyPlayed) =>
         (long)Math.Ceiling(soundLength.TotalSeconds * repetitions - 0.01) - secondsAlreadyPlayed;
 
-    private static long Seconds(ScriptCommand command) =>
-        long.TryParse(command.Identifier, out var value) ? value : 0;
-
     public static TimelineResult Build(IEnumerable<TimedAction> actions, int existingSteps = 0, int maxSteps = MaxSteps, long startElapsedSeconds = 0)
     {
         var ordered = new List<(int order, TimedAction action)>();

@@ -21,7 +21,7 @@ public sealed record RemoteListDamage(string UnitLine, string RemoteLine, bool L
 /// <param name="MissingCount">How many entries the backup's copy of the list is shorter than the unit's one by.</param>
 /// <param name="ExtraCount">How many the backup's copy of the list has past the end of the unit's one.</param>
 /// <param name="LooksOutOfDate">The backup's copy looks like an older list rather than a damaged one.</param>
-/// <param name="Truncated">The remote's copy is cut off: it stops short of the unit's list's last lines.</param>
+/// <param name="Truncated">The comparison couldn't be completed because the unit's copy is shorter.</param>
 /// <param name="TailMissingCount">How many of the unit's entries the backup's copy is short of at the end.</param>
 public sealed record RemoteListResult(
     string UnitListName,

@@ -24,9 +24,6 @@ public partial class SolraNexEditorView : UserControl
 
     private SolraNexEditorViewModel? _vm => DataContext as SolraNexEditorViewModel;
 
-    /// <summary>Plays the script from startIndex.</summary>
-    private Task RunPreviewFromAsync(int startIndex) => _vm?.PreviewFromStepAsync(startIndex) ?? Task.CompletedTask;
-
     private void PausePreview() => _vm?.PausePreviewCommand.Execute(null);
 
     private void ResumePreview() => _vm?.ResumePreviewCommand.Execute(null);
@@ -52,16 +49,6 @@ public partial class SolraNexEditorView : UserControl
             PausePreview();
         }
     }
-
-    private void LoadSelectedSolraNexFile() => _vm?.LoadScriptFileFromDisk();
-
-    private Task RenameScriptAsync() => _vm?.RenameScriptCommand.ExecuteAsync(null) ?? Task.CompletedTask;
-
-    private Task DeleteScriptAsync() => _vm?.DeleteScriptCommand.ExecuteAsync(null) ?? Task.CompletedTask;
-
-    private Task SaveEditsAsync() => _vm?.SaveScriptCommand.ExecuteAsync(null) ?? Task.CompletedTask;
-
-    private void RefreshBelteLixState() => _vm?.RefreshFileListCommand.Execute(null);
 
     private void SolraNexEditorView_KeyDown(object? sender, KeyEventArgs e)
     {

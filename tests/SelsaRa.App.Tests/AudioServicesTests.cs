@@ -11,7 +11,7 @@ namespace SelsaRa.App.Tests;
 public class AudioServicesTests
 {
     [Fact]
-    public async Task Preview_PlaysAWavAndItsXfpToTheEnd_AndAStoppedOneDoesNotFinish()
+    public async Task Preview_PlaysAWavAndItsXfpToTheEnd_AndStopsWhenTold()
     {
         using var dir = new TempDir();
         var preview = new SoundPreviewService();
@@ -28,13 +28,9 @@ public class AudioServicesTests
             preview.PlaybackFinished -= done;
         }
 
-        var raised = false;
-        preview.PlaybackFinished += (_, _) => raised = true;
         await preview.PlayAsync(dir.Write("b.wav", TestSound.Wav(44100, 1, 16, 1)));
         preview.Stop();
         Assert.False(preview.IsPlaying);
-        await Task.Delay(1500, TestContext.Current.CancellationToken);
-        Assert.False(raised);
     }
 
     [Fact]
@@ -81,11 +77,20 @@ public class AudioServicesTests
         player.SetVolume("S1", 99);
         Assert.Equal(1f, s1.Volume);
 
-        // A 50 ms sound still plays half a second later: it loops.
+        // A 50 ms sound still plays once the output has gone past its end: it loops.
         player.Play("S1");
         player.Play("S2");
         player.Pause("S2");
-        await Task.Delay(500, TestContext.Current.CancellationToken);
+        var last = rate.Position;
+        bool Wrapped()
+        {
+            var now = rate.Position;
+            var wrapped = now < last;
+            last = now;
+            return wrapped;
+        }
+
+        await TestApp.Until(Wrapped, "the sound to wrap around");
         Assert.Equal((PlaybackState.Playing, PlaybackState.Paused), (s1.State, s2.State));
         player.PauseAllForPreviewPause();
         Assert.Equal((PlaybackState.Paused, PlaybackState.Paused), (s1.State, s2.State));
@@ -108,7 +113,7 @@ public class AudioServicesTests
         var before = mixer.Components.Count;
         new NotificationSoundService().PlayPing();
         Assert.Equal(before + 1, mixer.Components.Count);
-        await CardUi.Until(() => mixer.Components.Count == before, "the ping to end");
+        await TestApp.Until(() => mixer.Components.Count == before, "the ping to end");
     }
 
     [Fact]

@@ -5,13 +5,13 @@ using System.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Interactivity;
 using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
 using SelsaRa.App.ViewModels;
 using SelsaRa.App.Views;
 using Xunit.v3;
+using static SelsaRa.App.Tests.TestApp;
 
 [assembly: SelsaRa.App.Tests.StopsCardDetection]
 
@@ -154,8 +154,6 @@ internal static class TestSound
 /// </summary>
 internal static class CardUi
 {
-    public static T Get<T>() where T : notnull => App.Services!.GetRequiredService<T>();
-
     public static MainWindow Window =>
         (MainWindow)((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
 
@@ -195,30 +193,7 @@ internal static class CardUi
         await Until(() => detection.CurrentDevice?.DriveLetter == other, "the card to disconnect");
     }
 
-    /// <summary>Lets the UI thread run until the condition holds (the card poll runs every 2 s).</summary>
-    public static async Task Until(Func<bool> condition, string what, double seconds = 10)
-    {
-        var stopwatch = Stopwatch.StartNew();
-        while (!condition() && stopwatch.Elapsed.TotalSeconds < seconds) await Task.Delay(50);
-        Assert.True(condition(), "Timed out waiting for " + what);
-    }
-
-    public static async Task<T> Dialog<T>() where T : Window
-    {
-        T? dialog = null;
-        await Until(() => (dialog = Window.OwnedWindows.OfType<T>().FirstOrDefault()) is not null, typeof(T).Name);
-        return dialog!;
-    }
-
-    /// <summary>Waits for the alert, presses OK and returns "title: message".</summary>
-    public static async Task<string> Alert()
-    {
-        var alert = await Dialog<AlertDialog>();
-        var text = alert.Title + ": " + alert.FindControl<TextBlock>("MessageText")!.Text;
-        Click(alert, "OkButton");
-        await Until(() => !alert.IsVisible, "the alert to close");
-        return text;
-    }
+    public static Task<T> Dialog<T>() where T : Window => Until(() => Window.OwnedWindows.OfType<T>().FirstOrDefault(), typeof(T).Name);
 
     /// <summary>Waits for the list picker, picks the option and returns (description, options).</summary>
     public static async Task<(string Description, IReadOnlyList<string> Options)> Pick(string option)
@@ -231,7 +206,4 @@ internal static class CardUi
         await Until(() => !picker.IsVisible, "the picker to close");
         return shown;
     }
-
-    public static void Click(Window window, string button) =>
-        window.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }

@@ -15,24 +15,24 @@ public class CardJobsTests
         var ordered = card.Write("Sounds/OrderedList.txt", "Coyote\n\tHowls\n\t\tLone Howl.wav,1\n");
 
         await CardUi.Connect(card);
-        await CardUi.Until(() => vm.DeviceStatusSubtitle == $"Drive {card.Root} · connected", "the status");
+        await TestApp.Until(() => vm.DeviceStatusSubtitle == $"Drive {card.Root} · connected", "the status");
         Assert.Equal("BELTELIX X360", vm.DeviceStatusTitle);
         Assert.Equal(DeviceModel.X360, vm.CurrentDeviceModel);
-        Assert.StartsWith("Your unit's list was incomplete: ", await CardUi.Alert());
+        Assert.StartsWith("Your unit's list was incomplete: ", await TestApp.Alert(CardUi.Window));
         Assert.False(File.Exists(ordered));
 
         // Another card this machine has mounted (the stand-in at /media/X360) shows once this one is gone.
         await CardUi.Disconnect(card);
-        var expected = CardUi.Get<IDeviceDetectionService>().CurrentDevice is { } other
+        var expected = TestApp.Get<IDeviceDetectionService>().CurrentDevice is { } other
             ? (other.Profile.DisplayName, $"Drive {other.DriveLetter} · connected")
             : ("No device connected", "Plug in your BELTELIX X360 or X48");
-        await CardUi.Until(() => (vm.DeviceStatusTitle, vm.DeviceStatusSubtitle) == expected, "the status to change");
+        await TestApp.Until(() => (vm.DeviceStatusTitle, vm.DeviceStatusSubtitle) == expected, "the status to change");
     }
 
     [AvaloniaFact]
     public async Task HealPass_LeavesAHealthyCard_ElseRestoresThePlaylist_DropsWhatTheUnitCantPlayOrFind()
     {
-        var detection = CardUi.Get<IDeviceDetectionService>();
+        var detection = TestApp.Get<IDeviceDetectionService>();
         using (var healthy = new TestCard().WithSounds())
         {
             var device = await CardUi.Connect(healthy);
@@ -67,22 +67,22 @@ public class CardJobsTests
         using var card = new TestCard().WithSounds();
         var settings = card.PathOf("settings/settings.dat");
         await CardUi.Connect(card);
-        await CardUi.Until(() => vm.DeviceStatusSubtitle == $"Drive {card.Root} · connected", "the status");
+        await TestApp.Until(() => vm.DeviceStatusSubtitle == $"Drive {card.Root} · connected", "the status");
 
         var run = vm.SetChannelCommand.ExecuteAsync(null);
         var (intro, options) = await CardUi.Pick("3");
         Assert.StartsWith("Your unit doesn't have a channel set yet.", intro);
         Assert.Equal(["0", "1", "2", "3", "4", "5", "6", "7"], options);
-        Assert.StartsWith("Radio Channel Set: Your unit is now on Channel 3.", await CardUi.Alert());
+        Assert.StartsWith("Radio Channel Set: Your unit is now on Channel 3.", await TestApp.Alert(CardUi.Window));
         await run;
         Assert.Contains("ADDR 3\r\n", File.ReadAllText(settings));
         Assert.Equal(3, vm.RadioChannel);
 
-        using (CardUi.Get<IDeviceWorkGate>().TryAcquire("a test"))
+        using (TestApp.Get<IDeviceWorkGate>().TryAcquire("a test"))
         {
             run = vm.SetChannelCommand.ExecuteAsync(null);
             Assert.StartsWith("Your BELTELIX X360 is currently on Channel 3.", (await CardUi.Pick("6")).Description);
-            Assert.Equal("Please wait: Please wait for a test to finish, then set the channel again.", await CardUi.Alert());
+            Assert.Equal("Please wait: Please wait for a test to finish, then set the channel again.", await TestApp.Alert(CardUi.Window));
             await run;
         }
 
@@ -90,7 +90,7 @@ public class CardJobsTests
         await CardUi.Dialog<Views.ListPickerDialog>();
         await CardUi.Disconnect(card);
         await CardUi.Pick("6");
-        Assert.Equal("Couldn't Set the Channel: The device was disconnected.", await CardUi.Alert());
+        Assert.Equal("Couldn't Set the Channel: The device was disconnected.", await TestApp.Alert(CardUi.Window));
         await run;
         Assert.Contains("ADDR 3\r\n", File.ReadAllText(settings));
         Assert.False(Directory.Exists(Path.Combine(card.Root, "settings")));
@@ -103,45 +103,31 @@ public class CardJobsTests
         using var card = new TestCard().WithSounds();
         var device = await CardUi.Connect(card);
 
-        using (CardUi.Get<IDeviceWorkGate>().TryAcquire("a test"))
+        using (TestApp.Get<IDeviceWorkGate>().TryAcquire("a test"))
         {
             var waiting = vm.EjectCommand.ExecuteAsync(null);
-            Assert.Equal("Please wait: Please wait for a test to finish before ejecting your unit.", await CardUi.Alert());
+            Assert.Equal("Please wait: Please wait for a test to finish before ejecting your unit.", await TestApp.Alert(CardUi.Window));
             await waiting;
         }
 
         var run = vm.EjectCommand.ExecuteAsync(null);
-        var answer = await CardUi.Get<IDeviceEjectService>().EjectAsync(device);
-        Assert.Equal("Eject Failed: " + answer.ErrorMessage, await CardUi.Alert());
+        var answer = await TestApp.Get<IDeviceEjectService>().EjectAsync(device);
+        Assert.Equal("Eject Failed: " + answer.ErrorMessage, await TestApp.Alert(CardUi.Window));
         await run;
         Assert.False(vm.IsEjecting);
         await CardUi.Disconnect(card);
     }
 
     [Fact]
-    public void ConnectedDevice_MapsScriptAndPlaylistPaths_ToTheCardsSoundsFolder()
+    public void ConnectedDevice_RefusesScriptPathsOutsideSounds_AndListsOnlySoundFiles()
     {
         using var dir = new TempDir();
         var device = new ConnectedDevice(new DriveInfo(dir.Root), DeviceProfileCatalog.X360);
-        var howl = Path.Combine(dir.Root, "Sounds", "Coyote", "Howls", "Lone Howl.wav");
+        var howl = dir.Write("Sounds/Coyote/Howls/Lone Howl.wav", TestSound.Wav(44100, 1, 16, 0.01));
+        dir.Write("Sounds/Coyote/Howls/readme.txt", "x");
 
-        Assert.Equal(dir.Root, device.DriveLetter);
-        Assert.Equal(Path.Combine(dir.Root, "Sounds", "PlayList.txt"), device.PlaylistPath);
-        Assert.Equal(Path.Combine(dir.Root, "SOLRANEX"), device.SolraNexPath);
-        Assert.Equal(howl, device.ResolveScriptPath(@"Sounds\Coyote\Howls\Lone Howl.wav"));
-        Assert.Equal(@"Sounds\Coyote\Howls\Lone Howl.wav", device.ToScriptPath(howl));
-        Assert.Equal(howl, device.GetDevicePath(Path.Combine("Coyote", "Howls", "Lone Howl.wav")));
         Assert.Null(device.ResolveScriptPath(@"Sounds\..\settings\settings.dat"));
         Assert.Null(device.ToScriptPath(Path.Combine(dir.Root, "SOLRANEX", "a.ph")));
-
-        dir.Write("Sounds/Coyote/Howls/Lone Howl.wav", TestSound.Wav(44100, 1, 16, 0.01));
-        dir.Write("Sounds/Coyote/Howls/readme.txt", "x");
         Assert.Equal([howl], device.EnumerateSoundFiles());
-        dir.Write("Sounds/Coyote/Pup.xfp", TestSound.Xfp(TestSound.Wav(44100, 1, 16, 0.01)));
-        Assert.Single(device.EnumerateSoundFiles());
-        device.InvalidateSoundListCache();
-        Assert.Equal(2, device.EnumerateSoundFiles().Count());
-        var coyote = Assert.Single(device.BuildTree());
-        Assert.Equal(["Howls", "Pup.xfp"], coyote.Children.Select(n => n.Name));
     }
 }

@@ -1,11 +1,11 @@
 using System.Reflection;
 using System.Text;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.ViewModels;
+using static SelsaRa.App.Tests.TestApp;
 
 namespace SelsaRa.App.Tests;
 
@@ -84,11 +84,7 @@ internal static class PlaylistDialogs
         try
         {
             var job = start();
-            for (var i = 0; i < 500 && owner.OwnedWindows.Count == 0 && !job.IsCompleted; i++)
-            {
-                Dispatcher.UIThread.RunJobs();
-                await Task.Delay(10);
-            }
+            await Until(() => owner.OwnedWindows.Count > 0 || job.IsCompleted, "a dialog");
             answer(Assert.Single(owner.OwnedWindows));
             await job.WaitAsync(TimeSpan.FromSeconds(30));
             Dispatcher.UIThread.RunJobs();
@@ -98,9 +94,6 @@ internal static class PlaylistDialogs
             owner.Close();
         }
     }
-
-    public static void Click(Window dialog, string button) =>
-        dialog.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     public static Action<Window> Confirm => d => Click(d, "ConfirmButton");
 

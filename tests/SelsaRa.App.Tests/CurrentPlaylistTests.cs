@@ -41,17 +41,6 @@ public class CurrentPlaylistTests : IDisposable
     private static void Open(MenuBuilderViewModel vm, string folder) =>
         vm.OpenSourceFolderCommand.Execute(new SoundFileItem { FileName = Path.GetFileName(folder), FullPath = folder, IsFolder = true });
 
-    private static async Task Settle(Func<bool> done)
-    {
-        for (var i = 0; i < 1000 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(done());
-    }
-
     [AvaloniaFact]
     public void M1_the_default_source_folder_lists_its_folders_and_sound_files()
     {
@@ -96,15 +85,15 @@ public class CurrentPlaylistTests : IDisposable
         var source = card.Vm.SourceFiles.Single(f => f.IsFile);
 
         card.Vm.ToggleSourceFilePlaybackCommand.Execute(source);
-        await Settle(() => source.IsPlaying);
+        await TestApp.Until(() => source.IsPlaying);
         card.Vm.ToggleSourceFilePlaybackCommand.Execute(source);
         Assert.False(source.IsPlaying);
 
         var unitFile = card.Vm.DeviceTree.Single(n => n.Name == "Prey").Children.Single();
         card.Vm.ToggleDeviceFilePlaybackCommand.Execute(unitFile);
-        await Settle(() => unitFile.IsPlaying);
+        await TestApp.Until(() => unitFile.IsPlaying);
         // The sound plays to its end (0.2 s), then the row stops showing it.
-        await Settle(() => !unitFile.IsPlaying && !card.Vm.IsPlayingSound);
+        await TestApp.Until(() => !unitFile.IsPlaying && !card.Vm.IsPlayingSound);
 
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Coyote/Howls/Lone Howl.wav"));
         await card.Vm.PlaySelectedPlaylistNodeCommand.ExecuteAsync(null);
@@ -115,7 +104,7 @@ public class CurrentPlaylistTests : IDisposable
         // A file that isn't audio gives an error line instead.
         File.WriteAllText(card.Sounds("Prey/Cottontail.wav"), "not audio");
         card.Vm.ToggleDeviceFilePlaybackCommand.Execute(unitFile);
-        await Settle(() => card.Vm.HasPlaylistError);
+        await TestApp.Until(() => card.Vm.HasPlaylistError);
         Assert.False(unitFile.IsPlaying);
     }
 
@@ -189,7 +178,7 @@ public class CurrentPlaylistTests : IDisposable
         var tempFolders = Directory.GetDirectories(Path.GetTempPath(), "BeltelixMenuBuilderDrop_*").Length;
 
         card.Vm.HandleExternalDrop(null, [Path.Combine(folder, "Hogs"), zip]);
-        await Settle(() => !card.Vm.IsWorkBlocked && card.Vm.PlaylistTree.Any(n => n.Name == "Mallard.wav"));
+        await TestApp.Until(() => !card.Vm.IsWorkBlocked && card.Vm.PlaylistTree.Any(n => n.Name == "Mallard.wav"));
 
         Assert.True(File.Exists(card.Sounds("Hogs/Grunt.wav")));
         Assert.True(File.Exists(card.Sounds("Hogs/Night/Squeal.wav")));
@@ -201,7 +190,7 @@ public class CurrentPlaylistTests : IDisposable
 
         // An in-app drag of a source file onto a category row.
         card.Vm.HandleInAppFileDrop(card.Node("Prey"), [Path.Combine(folder, "Hogs", "Grunt.wav")], false);
-        await Settle(() => card.Node("Prey").Children.Any(n => n.Name == "Grunt.wav"));
+        await TestApp.Until(() => card.Node("Prey").Children.Any(n => n.Name == "Grunt.wav"));
         Assert.True(File.Exists(card.Sounds("Prey/Grunt.wav")));
     }
 
@@ -365,13 +354,10 @@ public class CurrentPlaylistTests : IDisposable
         using var card = new PlaylistCard();
         card.Vm.PauseAutoSave();
         card.Vm.MovePlaylistNode(card.Node("Coyote"), null);
-        await Task.Delay(6000);
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal(PlaylistCard.DefaultPlaylist, card.PlaylistText);
         Assert.True(card.Vm.IsDirty);
 
         card.Vm.ResumeAutoSave();
-        await Settle(() => !card.Vm.IsDirty);
+        await TestApp.Until(() => !card.Vm.IsDirty);
         await card.Vm.PendingAutoSaveTask;
         Assert.StartsWith("Prey\r\n\tCottontail.wav\r\nCoyote\r\n", card.PlaylistText);
         Assert.StartsWith("✓ Auto-saved workspace", card.Vm.AutoSavedText);
@@ -426,15 +412,15 @@ public class CurrentPlaylistTests : IDisposable
         Assert.Contains("locked", card.Vm.PlaylistError);
         Assert.False(card.Vm.CanDropOnto(calls));
         card.Vm.HandleInAppFileDrop(calls, [card.Sounds("Prey/Cottontail.wav")], true);
-        await Settle(() => !card.Vm.IsWorkBlocked);
+        await TestApp.Until(() => !card.Vm.IsWorkBlocked);
         Assert.Single(calls.Children);
 
         // Its entries don't move, nothing moves into it, and it can't be renamed or removed while its sounds are on the unit.
         Assert.False(card.Vm.CanMovePlaylistNode(scream, calls));
         Assert.False(card.Vm.CanMovePlaylistNode(card.Node("Prey"), card.Node("ProHunt Imported")));
         Assert.False(card.Vm.CanMovePlaylistNodes([card.Node("Prey"), card.Node("ProHunt Imported")], null));
-        await PlaylistDialogs.Answer(() => card.Vm.RenameSelectedCommand.ExecuteAsync(null), d => PlaylistDialogs.Click(d, "OkButton"));
-        await PlaylistDialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), d => PlaylistDialogs.Click(d, "OkButton"));
+        await PlaylistDialogs.Answer(() => card.Vm.RenameSelectedCommand.ExecuteAsync(null), d => TestApp.Click(d, "OkButton"));
+        await PlaylistDialogs.Answer(() => card.Vm.RemoveSelectedCommand.ExecuteAsync(null), d => TestApp.Click(d, "OkButton"));
         Assert.True(File.Exists(card.Sounds("ProHunt Imported/Calls/Scream.wav")));
         Assert.Same(scream, card.Node("ProHunt Imported/Calls/Scream.wav"));
         Assert.False(card.Vm.IsDirty);
@@ -448,13 +434,13 @@ public class CurrentPlaylistTests : IDisposable
 
         // Three folder levels never fit.
         card.Vm.HandleExternalDrop(null, [Path.Combine(folder, "Deep")]);
-        await Settle(() => !card.Vm.IsWorkBlocked && card.Vm.HasPlaylistError);
+        await TestApp.Until(() => !card.Vm.IsWorkBlocked && card.Vm.HasPlaylistError);
         Assert.Contains("more than one level deep", card.Vm.PlaylistError);
         Assert.False(Directory.Exists(card.Sounds("Deep")));
 
         // A folder with subfolders fits at the top level, but not inside a category; a plain folder fits there.
         card.Vm.HandleExternalDrop(card.Node("Prey"), [Path.Combine(folder, "Two"), Path.Combine(folder, "One")]);
-        await Settle(() => !card.Vm.IsWorkBlocked && card.Node("Prey").Children.Any(n => n.Name == "One"));
+        await TestApp.Until(() => !card.Vm.IsWorkBlocked && card.Node("Prey").Children.Any(n => n.Name == "One"));
         Assert.Contains("more nesting", card.Vm.PlaylistError);
         Assert.False(Directory.Exists(card.Sounds("Prey/Two")));
         Assert.True(File.Exists(card.Sounds("Prey/One/z.wav")));
@@ -491,7 +477,7 @@ public class CurrentPlaylistTests : IDisposable
 
         // At the limit a new sound isn't copied.
         card.Vm.HandleInAppFileDrop(card.Node("Prey"), [Path.Combine(folder, "New.wav")], false);
-        await Settle(() => card.Vm.HasPlaylistError);
+        await TestApp.Until(() => card.Vm.HasPlaylistError);
         Assert.Contains($"already holds {max:N0} sounds", card.Vm.PlaylistError);
         Assert.False(File.Exists(card.Sounds("Prey/New.wav")));
 

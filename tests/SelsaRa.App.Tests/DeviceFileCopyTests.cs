@@ -30,7 +30,7 @@ public class DeviceFileCopyTests
         using var dir = new TempDir();
         var destination = dir.Write("b.wav", "keep");
 
-        // slips.md M4: nothing was written to the destination, so nothing there is deleted.
+        // Nothing was written to the destination, so nothing there is deleted.
         Assert.ThrowsAny<IOException>(() => DeviceFileCopy.CopyFileWithProgress(dir.PathOf("missing.wav"), destination, new Reports()));
         Assert.Equal("keep", File.ReadAllText(destination));
     }

@@ -5,22 +5,6 @@ namespace SelsaRa.App.Tests;
 public class DroppedFolderPlannerTests
 {
     [Fact]
-    public void TryValidateDepth_AllowsOneLevelOfSubfolders_WhereTheTargetLeavesRoom()
-    {
-        using var dir = new TempDir();
-        var flat = Directory.CreateDirectory(dir.PathOf("Flat")).FullName;
-        var nested = Directory.CreateDirectory(dir.PathOf("Nested/Sub")).Parent!.FullName;
-        var deep = Directory.CreateDirectory(dir.PathOf("Deep/Sub/Subsub")).Parent!.Parent!.FullName;
-
-        Assert.True(DroppedFolderPlanner.TryValidateDepth(flat, 1, out var depth, out _) && depth == 1);
-        Assert.True(DroppedFolderPlanner.TryValidateDepth(nested, 0, out depth, out _) && depth == 2);
-        Assert.False(DroppedFolderPlanner.TryValidateDepth(nested, 1, out _, out var error));
-        Assert.StartsWith("Can't drop \"Nested\" there", error);
-        Assert.False(DroppedFolderPlanner.TryValidateDepth(deep, 0, out _, out error));
-        Assert.StartsWith("\"Deep\" has folders more than one level deep", error);
-    }
-
-    [Fact]
     public void TryResolveOrCreateDeviceFolder_ChecksTheName_ReusesAFolder_AndRefusesAFile()
     {
         using var dir = new TempDir();

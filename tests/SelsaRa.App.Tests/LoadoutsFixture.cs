@@ -1,13 +1,12 @@
 using Avalonia.Threading;
 using System.Reflection;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
-using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
 using SelsaRa.App.ViewModels;
+using static SelsaRa.App.Tests.TestApp;
 
 namespace SelsaRa.App.Tests;
 
@@ -50,8 +49,6 @@ internal sealed class LoadoutsFixture : IDisposable
     public static ISettingsService Settings => Get<ISettingsService>();
 
     public static BackupViewModel Vm => Get<BackupViewModel>();
-
-    public static T Get<T>() where T : notnull => App.Services!.GetRequiredService<T>();
 
     public string Put(string cardPath, string text) => _dir.Write(Path.Combine("card", cardPath), text);
 
@@ -96,33 +93,10 @@ internal sealed class LoadoutsFixture : IDisposable
     }
 
     /// <summary>Waits for a dialog of type T over the main window.</summary>
-    public async Task<T> DialogAsync<T>() where T : Window
-    {
-        for (var i = 0; i < 1000; i++)
-        {
-            if (Owner.OwnedWindows.OfType<T>().FirstOrDefault() is { } dialog)
-            {
-                return dialog;
-            }
-            await Task.Delay(10);
-        }
-        throw new TimeoutException($"No {typeof(T).Name} opened.");
-    }
+    public Task<T> DialogAsync<T>() where T : Window => Until(() => Owner.OwnedWindows.OfType<T>().FirstOrDefault(), typeof(T).Name);
 
     public static TControl Find<TControl>(Window dialog, string name) where TControl : Control =>
         dialog.GetLogicalDescendants().OfType<TControl>().Single(c => c.Name == name);
-
-    public static void Click(Window dialog, string buttonName) =>
-        Find<Button>(dialog, buttonName).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    /// <summary>The text of an alert dialog's message, after closing it with OK.</summary>
-    public async Task<string> AlertAsync()
-    {
-        var alert = await DialogAsync<Views.AlertDialog>();
-        var text = alert.Title + ": " + Find<TextBlock>(alert, "MessageText").Text;
-        Click(alert, "OkButton");
-        return text;
-    }
 
     /// <summary>Keeps a shown window as the desktop lifetime's main window (the program's dialogs open over it).</summary>
     private readonly IDisposable _mainWindow;

@@ -7,6 +7,7 @@ using SelsaRa.App.Services;
 using SelsaRa.App.ViewModels;
 using SelsaRa.App.Views;
 using static SelsaRa.App.Tests.LoadoutsFixture;
+using static SelsaRa.App.Tests.TestApp;
 
 namespace SelsaRa.App.Tests;
 
@@ -134,7 +135,7 @@ public class LoadoutsTests
         dialog = await f.DialogAsync<TextInputDialog>();
         Find<TextBox>(dialog, "NameTextBox").Text = "Opening Day";
         Click(dialog, "ConfirmButton");
-        Assert.Contains("already exists", await f.AlertAsync());
+        Assert.Contains("already exists", await Alert(f.Owner));
         await rename;
         Assert.True(Directory.Exists(Path.Combine(f.Destination, "Late Season")));
     }
@@ -160,7 +161,7 @@ public class LoadoutsTests
         using var f = new LoadoutsFixture();
         var saved = await f.SaveAsync("Opening Day");
         (await f.RowAsync("Opening Day")).ShowInFolderCommand.Execute(null);
-        Assert.Contains(saved.FolderPath, await f.AlertAsync());
+        Assert.Contains(saved.FolderPath, await Alert(f.Owner));
     }
 
     [AvaloniaFact]
@@ -187,7 +188,7 @@ public class LoadoutsTests
         }
         f.AnswerPicker(zip);
         import = Vm.ImportLoadoutCommand.ExecuteAsync(null);
-        Assert.Contains("it has no loadout.json", await f.AlertAsync());
+        Assert.Contains("it has no loadout.json", await Alert(f.Owner));
         await import;
         Assert.Equal(2, Directory.GetDirectories(f.Destination).Length);
     }
@@ -205,16 +206,16 @@ public class LoadoutsTests
         try
         {
             shell.NavigateToCommand.Execute(NavSection.Library);
-            Assert.Contains("Please wait for it to finish before using this screen", await f.AlertAsync());
+            Assert.Contains("Please wait for it to finish before using this screen", await Alert(f.Owner));
             Assert.Equal(NavSection.Settings, shell.CurrentSection);
 
             var eject = shell.EjectCommand.ExecuteAsync(null);
-            Assert.Contains("before closing", await f.AlertAsync());
+            Assert.Contains("before closing", await Alert(f.Owner));
             await eject;
             Assert.Same(f.Card, Get<IDeviceDetectionService>().CurrentDevice);
 
             window.Close();
-            Assert.Contains("(or cancel it) before closing", await f.AlertAsync());
+            Assert.Contains("(or cancel it) before closing", await Alert(f.Owner));
             Assert.True(window.IsVisible);
         }
         finally
@@ -231,7 +232,7 @@ public class LoadoutsTests
         using var f = new LoadoutsFixture();
         Vm.NewLoadoutName = "Dawn: Coyotes";
         var save = Vm.SaveLoadoutCommand.ExecuteAsync(null);
-        Assert.Contains("can't contain", await f.AlertAsync());
+        Assert.Contains("can't contain", await Alert(f.Owner));
         await save;
         Assert.False(Directory.Exists(f.Destination));
 

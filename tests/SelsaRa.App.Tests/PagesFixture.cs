@@ -58,7 +58,7 @@ internal sealed class MainWindowStandIn : IDisposable
     public Window Window { get; }
 
     /// <summary>Waits for the dialog of type T that the program opens over the main window.</summary>
-    public Task<T> DialogAsync<T>() where T : Window => StandInServer.Until(() => Window.OwnedWindows.OfType<T>().FirstOrDefault());
+    public Task<T> DialogAsync<T>() where T : Window => TestApp.Until(() => Window.OwnedWindows.OfType<T>().FirstOrDefault());
 
     public async Task<string?> ClipboardTextAsync() => await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(Window.Clipboard!);
 

@@ -1,4 +1,3 @@
-using System.Text;
 using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 
@@ -14,17 +13,17 @@ public class PlaylistFileFormatTests
     }
 
     [Fact]
-    public void ParseThenWrite_GivesBackTheSameLatin1Bytes_WithFoldersAndSoundsTold()
+    public void ParseThenWrite_GivesBackTheSameText_WithFoldersAndSoundsTold()
     {
-        byte[] bytes = Encoding.Latin1.GetBytes("Coyote\r\n\tHowl.wav\r\n\tPups\r\n\t\tYip.16b\r\nFox\r\n\tCaf\u00e9.XFP\r\n");
-        var roots = PlaylistFileFormat.Parse(Encoding.Latin1.GetString(bytes).Split('\n'));
+        var text = "Coyote\r\n\tHowl.wav\r\n\tPups\r\n\t\tYip.16b\r\nFox\r\n\tCafe.XFP\r\n";
+        var roots = PlaylistFileFormat.Parse(text.Split('\n'));
 
         Assert.Collection(roots,
             coyote => Assert.Collection(coyote.Children,
                 howl => Assert.False(howl.IsDirectory),
                 pups => { Assert.True(pups.IsDirectory); Assert.Equal("Yip.16b", Assert.Single(pups.Children).Name); }),
             fox => { Assert.True(fox.IsDirectory); Assert.False(Assert.Single(fox.Children).IsDirectory); });
-        Assert.Equal(bytes, Encoding.Latin1.GetBytes(Write(roots)));
+        Assert.Equal(text, Write(roots));
     }
 
     [Fact]

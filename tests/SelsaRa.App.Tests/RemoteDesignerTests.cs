@@ -10,7 +10,7 @@ using static SelsaRa.App.Tests.EditorCard;
 namespace SelsaRa.App.Tests;
 
 /// <summary>
-/// The on-screen remote (issue 9, E27 and E28): presses on RemoteRecorderViewModel's buttons build the script open in
+/// The on-screen remote: presses on RemoteRecorderViewModel's buttons build the script open in
 /// the SolraNex editor over a temporary X360 card (<see cref="EditorCard"/>), then the rules those presses rest on.
 /// </summary>
 public class RemoteDesignerTests
@@ -30,12 +30,6 @@ public class RemoteDesignerTests
     private static string[] Rows(EditorCard card) => card.Vm.Remote.Rows.Select(r => (r.Text.Trim() + " " + r.ValueText).Trim()).ToArray();
 
     private static string Screen(EditorCard card) => card.Vm.Remote.ScreenTitle + ": " + string.Join(", ", Rows(card));
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 500 && !condition(); i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
-        Assert.True(condition());
-    }
 
     /// <summary>Quiet.ph opened beside the remote, with Lone Howl picked for sound 1 on the remote's screen.</summary>
     private static async Task<EditorCard> Playing()
@@ -68,7 +62,7 @@ public class RemoteDesignerTests
         File.Delete(card.Dir.PathOf("Sounds/PlayList.txt"));
         remote.InvalidateSounds();
         card.Vm.SelectedCommand = card.Vm.Commands[0];
-        await Until(() => remote.ScreenTitle == "Howls");
+        await TestApp.Until(() => remote.ScreenTitle == "Howls");
         await Press(card, "back", "back", "down", "play");
         Assert.Equal("Prey: + Birds, + Rabbit", Screen(card));
         await Press(card, "down", "play", "play");

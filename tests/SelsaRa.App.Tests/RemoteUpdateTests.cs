@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using HidSharp;
 using Microsoft.Extensions.DependencyInjection;
 using RemoteStandIn;
@@ -11,7 +10,7 @@ using SelsaRa.App.Views;
 
 namespace SelsaRa.App.Tests;
 
-/// <summary>Updating the TX2000 remote (jobs.md T4) with the stand-in server's firmware and the stand-in remote.</summary>
+/// <summary>Updating the TX2000 remote with the stand-in server's firmware and the stand-in remote.</summary>
 public sealed class RemoteUpdateTests
 {
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
@@ -28,21 +27,21 @@ public sealed class RemoteUpdateTests
         try
         {
             var run = App.Services!.GetRequiredService<RemoteUpdateCoordinator>().RunAsync();
-            var dialog = await StandInServer.Until(() => owner.OwnedWindows.OfType<RemoteUpdateDialog>().FirstOrDefault());
+            var dialog = await TestApp.Until(() => owner.OwnedWindows.OfType<RemoteUpdateDialog>().FirstOrDefault());
             dialog.FindControl<RadioButton>("X48Radio")!.IsChecked = true;
             var start = dialog.FindControl<Button>("StartButton")!;
-            await StandInServer.Until(() => start.IsEnabled);
+            await TestApp.Until(() => start.IsEnabled);
             Assert.StartsWith("Latest X48 TX2000 firmware: 3.07.02 (August 30, 2026).", dialog.FindControl<TextBlock>("FirmwareStatusText")!.Text);
             Assert.Equal("Your remote is connected and ready.", dialog.FindControl<TextBlock>("RemoteStatusText")!.Text);
 
-            start.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            TestApp.Click(dialog, "StartButton");
             var result = dialog.FindControl<TextBlock>("ResultText")!;
-            await StandInServer.Until(() => result.IsVisible);
+            await TestApp.Until(() => result.IsVisible);
             Assert.StartsWith("Done.", result.Text);
             Assert.EndsWith("its screen should show V3.07.02.", result.Text);
             Assert.True(remote.Started);
 
-            dialog.FindControl<Button>("OkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            TestApp.Click(dialog, "OkButton");
             await run;
         }
         finally

@@ -17,7 +17,7 @@ public class RollPlanTests
 
         var text = plan.ToText();
 
-        // slips.md M6: 100 s over 3 sounds is 0:34 + 0:33 + 0:33, matching the stage's 1:40 total.
+        // 100 s over 3 sounds is 0:34 + 0:33 + 0:33, matching the stage's 1:40 total.
         Assert.Contains("   - Howl (0:34)", text);
         Assert.Contains("   - Bark (0:33)", text);
         Assert.Contains("   - Yip (0:33)", text);

@@ -3,20 +3,18 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
-using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 using SelsaRa.App.ViewModels;
+using static SelsaRa.App.Tests.TestApp;
 
 namespace SelsaRa.App.Tests;
 
-/// <summary>The Settings and Sound Store pages (jobs.md §6.5, §6.6) with the program's services and the stand-in server.</summary>
+/// <summary>The Settings and Sound Store pages with the program's services and the stand-in server.</summary>
 public sealed class SettingsAndStoreTests(StandInServer server) : IDisposable
 {
     public void Dispose() => server.Post("/test/reset", new { });
-
-    private static T Get<T>() where T : notnull => App.Services!.GetRequiredService<T>();
 
     private static readonly string SoundsFolder = Path.Combine(TestApp.Home, "Documents", "BELTELIX", "Sounds");
 
@@ -136,7 +134,7 @@ public sealed class SettingsAndStoreTests(StandInServer server) : IDisposable
 
         var restarted = new SoundStoreViewModel(Get<ISoundStoreApiService>(), Get<ISoundStoreCredentialStore>());
         Assert.True(restarted.IsSignedIn);
-        await StandInServer.Until(() => !restarted.IsBusy);
+        await TestApp.Until(() => !restarted.IsBusy);
         Assert.Equal("", restarted.StatusText);
     }
 
@@ -178,7 +176,7 @@ public sealed class SettingsAndStoreTests(StandInServer server) : IDisposable
         Get<ISoundStoreCredentialStore>().SaveApiKey("key-no-longer-valid");
 
         var store = new SoundStoreViewModel(Get<ISoundStoreApiService>(), Get<ISoundStoreCredentialStore>());
-        await StandInServer.Until(() => !store.IsSignedIn);
+        await TestApp.Until(() => !store.IsSignedIn);
 
         Assert.Equal("Your sign-in has expired. Please sign in again.", store.StatusText);
         Assert.Null(Get<ISoundStoreCredentialStore>().LoadApiKey());

@@ -31,7 +31,7 @@ internal class MainWindowHost : IDisposable
     /// window. Titles tell a job's dialog from others that a card found by detection may bring up meanwhile.
     /// </summary>
     public Task<T> DialogAsync<T>(string? title = null) where T : Window =>
-        StandInServer.Until(() => LifetimeWindow.OwnedWindows.OfType<T>().FirstOrDefault(w => w.IsVisible && (title is null || w.Title == title)));
+        TestApp.Until(() => LifetimeWindow.OwnedWindows.OfType<T>().FirstOrDefault(w => w.IsVisible && (title is null || w.Title == title)));
 
     private static Window LifetimeWindow =>
         ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;

@@ -2,20 +2,18 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
-using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 using SelsaRa.App.ViewModels;
 using SelsaRa.App.Views;
+using static SelsaRa.App.Tests.TestApp;
 
 namespace SelsaRa.App.Tests;
 
-/// <summary>The main window's own jobs (jobs.md §1: S1, S5, S6, S7), driven by clicks and keys on the real window.</summary>
+/// <summary>The main window's own jobs, driven by clicks and keys on the real window.</summary>
 public class ShellTests
 {
-    private static T Get<T>() where T : notnull => App.Services!.GetRequiredService<T>();
-
     private static Button Nav(Shell shell, NavSection section) =>
         shell.Window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.CommandParameter, section));
 
@@ -80,7 +78,7 @@ public class ShellTests
         {
             using (var shell = await Shell.OpenAsync())
             {
-                await StandInServer.Until(() => shell.ViewModel.IsUpdateAvailable);
+                await TestApp.Until(() => shell.ViewModel.IsUpdateAvailable);
                 Assert.Contains("Version 1.1.0 is available", shell.ViewModel.UpdateMessage);
                 Ui.Click(shell.Window, "Dismiss");
                 Assert.False(shell.ViewModel.IsUpdateAvailable);
@@ -88,10 +86,10 @@ public class ShellTests
 
             // What the next start reads from disk.
             Assert.Equal("1.1.0", new SettingsService().Current.DismissedUpdateVersion);
-            using (var restarted = await Shell.OpenAsync(new SettingsService()))
+            var check = new AnsweredUpdateCheck(server);
+            using (var restarted = await Shell.OpenAsync(new SettingsService(), check))
             {
-                await server.CheckAsync();
-                await Task.Delay(300);
+                await check.Answered.Task;
                 Ui.Settle();
                 Assert.False(restarted.ViewModel.IsUpdateAvailable);
             }
@@ -100,7 +98,7 @@ public class ShellTests
             await http.PostAsync(Environment.GetEnvironmentVariable("SELSARA_SERVER_URL") + "/test/data/update.json",
                 new StringContent("""{"version": "1.2.0"}"""));
             using var newer = await Shell.OpenAsync(new SettingsService());
-            await StandInServer.Until(() => newer.ViewModel.IsUpdateAvailable);
+            await TestApp.Until(() => newer.ViewModel.IsUpdateAvailable);
             Assert.Contains("1.2.0", newer.ViewModel.UpdateMessage);
         }
         finally
@@ -196,5 +194,25 @@ public class ShellTests
             settings.Current.UseLoadoutWording = before;
             settings.Save();
         }
+    }
+
+    /// <summary>The program's update check, telling the test when the window's own check has had its answer.</summary>
+    private sealed class AnsweredUpdateCheck(IUpdateCheckService check) : IUpdateCheckService
+    {
+        public TaskCompletionSource Answered { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public async Task<UpdateCheckResult> CheckAsync()
+        {
+            try
+            {
+                return await check.CheckAsync();
+            }
+            finally
+            {
+                Answered.TrySetResult();
+            }
+        }
+
+        public bool TryOpenDownloadPage(string url) => check.TryOpenDownloadPage(url);
     }
 }

@@ -1,7 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Controls;
@@ -21,8 +19,8 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
     public const string Howl = @"Sounds\Coyote\Howls\Lone Howl.wav";
     public const string Rabbit = @"Sounds\Prey\Rabbit\Cottontail Distress.wav";
 
-    private readonly IApplicationLifetime? _lifetime = Application.Current!.ApplicationLifetime;
     private readonly Window _owner = new();
+    private readonly IDisposable _mainWindow;
     private readonly HashSet<Window> _seen = [];
 
     public TempDir Dir { get; } = new();
@@ -39,7 +37,7 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
         Dir.Write("SOLRANEX/Howl.ph", $"SELECT_SOUND S1 \"{Howl}\"\r\nPLAY S1\r\nWAIT_SECONDS 1\r\nEND\r\n");
         Dir.Write("SOLRANEX/Quiet.ph", "");
         Device = new ConnectedDevice(new DriveInfo(Dir.Root), DeviceProfileCatalog.X360);
-        SetLifetime(new ClassicDesktopStyleApplicationLifetime { MainWindow = _owner });
+        _mainWindow = TestApp.UseMainWindow(_owner);
         _owner.Show();
         var s = App.Services ?? throw new InvalidOperationException("App.Services wasn't built.");
         Vm = new SolraNexEditorViewModel(s.GetRequiredService<ISolraNexAudioPlayer>(), s.GetRequiredService<IInputDialogService>(), this,
@@ -86,19 +84,7 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
             return Task.CompletedTask;
         }, answers);
 
-    private async Task<Window> NextDialog()
-    {
-        for (var i = 0; i < 1000; i++)
-        {
-            if (_owner.OwnedWindows.FirstOrDefault(w => w.IsVisible && _seen.Add(w)) is { } dialog)
-            {
-                Dispatcher.UIThread.RunJobs();
-                return dialog;
-            }
-            await Task.Delay(10);
-        }
-        throw new TimeoutException("No dialog opened.");
-    }
+    private Task<Window> NextDialog() => TestApp.Until(() => _owner.OwnedWindows.FirstOrDefault(w => w.IsVisible && _seen.Add(w)), "a dialog");
 
     // Answers: type into a text box, pick from a list, click a button.
     public static Action<Window> Type(string text, string box = "NameTextBox", string button = "ConfirmButton") => w =>
@@ -119,8 +105,7 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
         Click("ConfirmButton")(w);
     };
 
-    public static Action<Window> Click(string button) => w =>
-        w.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    public static Action<Window> Click(string button) => w => TestApp.Click(w, button);
 
     public static readonly Action<Window> Confirm = Click("ConfirmButton");
     public static readonly Action<Window> Ok = Click("OkButton");
@@ -138,17 +123,9 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
         Vm.StopPreviewCommand.Execute(null);
         Vm.Dispose();
         _owner.Close();
-        SetLifetime(_lifetime);
+        _mainWindow.Dispose();
         Dir.Dispose();
     }
-
-    /// <summary>
-    /// The dialogs open over the desktop lifetime's main window, which the headless test session doesn't have; Avalonia
-    /// refuses to set a lifetime once the app is initialised, so it is put in place here for the test's time.
-    /// </summary>
-    private static void SetLifetime(IApplicationLifetime? lifetime) =>
-        typeof(Application).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .Single(f => f.FieldType == typeof(IApplicationLifetime)).SetValue(Application.Current, lifetime);
 
     /// <summary>A 16-bit mono 8 kHz sine WAV of the given length.</summary>
     public static byte[] Wav(double seconds)

@@ -8,17 +8,10 @@ using static SelsaRa.App.Tests.EditorCard;
 
 namespace SelsaRa.App.Tests;
 
-/// <summary>The SolraNex editor's jobs (issue 8, E1–E30) through SolraNexEditorViewModel over a temporary card, then its rules.</summary>
+/// <summary>The SolraNex editor's jobs through SolraNexEditorViewModel over a temporary card, then its rules.</summary>
 public class SolraNexEditorTests
 {
     private static readonly ScriptCommand PickHowl = ScriptCommand.SelectSound("S1", Howl);
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 1000 && !condition(); i++) await Task.Delay(10);
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(condition());
-    }
 
     [AvaloniaFact]
     public void E1_ListsRefreshesAndReloadsTheScriptsOnTheCard()
@@ -136,7 +129,7 @@ public class SolraNexEditorTests
         card.Vm.ReloadDeviceCommand.Execute(null);
 
         var texts = await card.Run(() => { card.Vm.SelectedFileName = "Moved.ph"; return Task.CompletedTask; }, Confirm);
-        await Until(() => card.Vm.IsDirty && card.Vm.HasUnresolvedSoundFilesWarning);
+        await TestApp.Until(() => card.Vm.IsDirty && card.Vm.HasUnresolvedSoundFilesWarning);
 
         Assert.Contains(Howl + @" → Sounds\Coyote\Calls\Lone Howl.wav", texts[0]);
         Assert.StartsWith("Couldn't find on your unit: Gone.wav.", card.Vm.UnresolvedSoundFilesWarning);
@@ -308,7 +301,7 @@ public class SolraNexEditorTests
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl, ScriptCommand.Play("S1"), ScriptCommand.Wait("SECONDS", 30), ScriptCommand.Stop("S1"));
         var preview = card.Vm.StartPreviewCommand.ExecuteAsync(null);
-        await Until(() => card.Vm.PreviewCommand?.Keyword == "WAIT_SECONDS");
+        await TestApp.Until(() => card.Vm.PreviewCommand?.Keyword == "WAIT_SECONDS");
         card.Vm.PausePreviewCommand.Execute(null);
         Assert.True(card.Vm.IsPreviewPaused);
         card.Vm.ResumePreviewCommand.Execute(null);
@@ -321,7 +314,7 @@ public class SolraNexEditorTests
         card.Vm.SelectedCommand = card.Vm.Commands[2];
         Assert.True(card.Vm.ShowPreviewFromHere);
         preview = card.Vm.StartPreviewFromHereCommand.ExecuteAsync(null);
-        await Until(() => card.Vm.PreviewCommand?.Keyword == "WAIT_SECONDS");
+        await TestApp.Until(() => card.Vm.PreviewCommand?.Keyword == "WAIT_SECONDS");
         Assert.Same(card.Vm.Commands[2], card.Vm.PreviewCommand);
         card.Vm.StopPreviewCommand.Execute(null);
         await preview;

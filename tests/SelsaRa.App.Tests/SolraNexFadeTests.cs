@@ -50,7 +50,7 @@ public class SolraNexFadeTests
         Assert.Equal("The time must be at least 1 second.", SolraNexFade.Ramp(Ctx(), 0, 5, 0, null, false).Error);
         Assert.Equal("Use between 1 and 4 steps. The unit can only change volume once a second, and From and To are only 10 apart.",
             SolraNexFade.Ramp(Ctx(), 0, 10, 4, 5, false).Error);
-        // slips.md M2: one level apart is not cured by a longer time.
+        // One level apart is not cured by a longer time.
         Assert.Equal("From and To are only 1 apart, so only 1 step fits.", SolraNexFade.Ramp(Ctx(), 20, 21, 30, 2, false).Error);
         Assert.Equal("With this time only 1 step fits. Try a longer time.", SolraNexFade.Ramp(Ctx(), 0, 10, 1, 2, false).Error);
         Assert.StartsWith("A pitch changes a sound while it plays. Choose a sound for Sound 1 first",
@@ -81,7 +81,7 @@ public class SolraNexFadeTests
             Assert.Equal(expected, seconds);
         }
 
-        // slips.md M3: a part too long for a long, or a total that wraps one, is refused rather than thrown or wrapped.
+        // A part too long for a long, or a total that wraps one, is refused rather than thrown or wrapped.
         foreach (var text in new[] { "", "5:", "5s 1m", "596524:00:00",
                      "99999999999999999999:00", "99999999999999999999s", "9999999999999999:00:00" })
         {

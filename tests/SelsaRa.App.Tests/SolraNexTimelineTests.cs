@@ -36,7 +36,7 @@ public class SolraNexTimelineTests
     [Fact]
     public void SecondsPlayed_CountsOnlyTheWaitsTheUnitPerforms()
     {
-        // slips.md M7: out-of-range or unreadable waits last one second, as StepDuration says.
+        // Out-of-range or unreadable waits last one second, as StepDuration says.
         Assert.Equal(124, SolraNexTimeline.SecondsPlayed([ScriptCommand.Play("S1"), Wait("HOURS", "5"), Wait("SECONDS", "90"), Wait("SECONDS", "x"), Wait("MINUTES", "2")]));
         Assert.Equal(3, SolraNexTimeline.RepetitionWaitSeconds(TimeSpan.FromSeconds(2.005), 2, 1));
     }

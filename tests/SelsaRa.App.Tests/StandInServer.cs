@@ -46,7 +46,7 @@ public sealed class StandInServer : IDisposable
     public IDisposable Pointing(string? origin)
     {
         Environment.SetEnvironmentVariable("SELSARA_SERVER_URL", origin);
-        return new Restore(() => Environment.SetEnvironmentVariable("SELSARA_SERVER_URL", Origin));
+        return new TestApp.Restore(() => Environment.SetEnvironmentVariable("SELSARA_SERVER_URL", Origin));
     }
 
     /// <summary>An origin where nothing listens.</summary>
@@ -59,22 +59,6 @@ public sealed class StandInServer : IDisposable
         return $"http://127.0.0.1:{port}";
     }
 
-    /// <summary>Lets the UI thread run until <paramref name="probe"/> gives a value.</summary>
-    public static async Task<T> Until<T>(Func<T?> probe, int seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        T? value;
-        while ((value = probe()) is null)
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
-            await Task.Delay(50);
-        }
-
-        return value;
-    }
-
-    public static Task Until(Func<bool> condition, int seconds = 30) => Until(() => condition() ? "" : null, seconds);
-
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("SELSARA_SERVER_URL", null);
@@ -82,18 +66,5 @@ public sealed class StandInServer : IDisposable
         _process.StandardInput.Close();
         _process.WaitForExit();
         _process.Dispose();
-    }
-
-    private sealed class Restore(Action action) : IDisposable
-    {
-        public void Dispose() => action();
-    }
-
-    /// <summary>Collects reported progress values as they come.</summary>
-    public sealed class Progress : IProgress<double>
-    {
-        public List<double> Values { get; } = [];
-
-        public void Report(double value) => Values.Add(value);
     }
 }

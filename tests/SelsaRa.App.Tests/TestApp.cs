@@ -4,7 +4,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Tests;
+using SelsaRa.App.Views;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
 // Tests share process-wide state (environment variables, the device list, App.Services): one at a time.
@@ -43,9 +47,45 @@ public static class TestApp
         return new Restore(() => LifetimeField.SetValue(Application.Current, before));
     }
 
-    private sealed class Restore(Action undo) : IDisposable
+    /// <summary>Undoes a change when disposed.</summary>
+    internal sealed class Restore(Action undo) : IDisposable
     {
         public void Dispose() => undo();
+    }
+
+    public static T Get<T>() where T : notnull => App.Services!.GetRequiredService<T>();
+
+    /// <summary>Lets the UI thread (when called on it) run until <paramref name="probe"/> gives a value.</summary>
+    public static async Task<T> Until<T>(Func<T?> probe, string what = "the condition", double seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        T? value;
+        while ((value = probe()) is null)
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
+            await Task.Delay(10);
+            if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
+        }
+
+        if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
+        return value;
+    }
+
+    public static Task Until(Func<bool> condition, string what = "the condition", double seconds = 30) =>
+        Until(() => condition() ? "" : null, what, seconds);
+
+    /// <summary>Clicks the button of that name in the window.</summary>
+    public static void Click(Window window, string button) =>
+        window.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Waits for the alert over <paramref name="owner"/>, presses OK and returns "title: message".</summary>
+    public static async Task<string> Alert(Window owner)
+    {
+        var alert = await Until(() => owner.OwnedWindows.OfType<AlertDialog>().FirstOrDefault(w => w.IsVisible), "an alert");
+        var text = alert.Title + ": " + alert.FindControl<TextBlock>("MessageText")!.Text;
+        Click(alert, "OkButton");
+        await Until(() => !alert.IsVisible, "the alert to close");
+        return text;
     }
 
     public static AppBuilder BuildAvaloniaApp() =>

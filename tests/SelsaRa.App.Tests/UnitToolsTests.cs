@@ -1,13 +1,13 @@
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 using SelsaRa.App.ViewModels;
 using SelsaRa.App.Views;
+using static SelsaRa.App.Tests.TestApp;
 
 namespace SelsaRa.App.Tests;
 
@@ -17,15 +17,11 @@ namespace SelsaRa.App.Tests;
 /// </summary>
 public sealed class UnitToolsTests
 {
-    private static T Get<T>() where T : notnull => App.Services!.GetRequiredService<T>();
-
     /// <summary>The coordinator as App builds it, but watching the given detection service.</summary>
     private static T Make<T>(IDeviceDetectionService detection, params object[] more) =>
         ActivatorUtilities.CreateInstance<T>(App.Services!, [detection, .. more]);
 
-    private static void Click(Window dialog, string button) => dialog.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static Task Shown(Window dialog, string control) => StandInServer.Until(() => dialog.FindControl<Control>(control)!.IsVisible);
+    private static Task Shown(Window dialog, string control) => Until(() => dialog.FindControl<Control>(control)!.IsVisible);
 
     private static string Text(Window dialog, string block) => dialog.FindControl<TextBlock>(block)!.Text!;
 
@@ -40,14 +36,12 @@ public sealed class UnitToolsTests
         return text;
     }
 
-    /// <summary>The alert a job opens instead of running.</summary>
+    /// <summary>The message of the alert a job opens instead of running.</summary>
     private static async Task<string> RefusalAsync(MainWindowStandIn main, Task job)
     {
-        var alert = await main.DialogAsync<AlertDialog>();
-        var text = Text(alert, "MessageText");
-        Click(alert, "OkButton");
+        var text = await Alert(main.Window);
         await job;
-        return text;
+        return text.Split(": ", 2)[1];
     }
 
     [AvaloniaFact]
@@ -182,8 +176,11 @@ public sealed class UnitToolsTests
         var menu = Get<MenuBuilderViewModel>();
         menu.IsBusy = true;
         main.Window.Activate();
-        Make<LegacyImportCoordinator>(card.Detection, legacy).Start();
-        await Task.Delay(TimeSpan.FromSeconds(3.5));
+        var importer = Make<LegacyImportCoordinator>(card.Detection, legacy);
+        importer.Start();
+        // A retry finds the playlist page busy and holds the offer back.
+        var deferral = typeof(LegacyImportCoordinator).GetField("_loggedDeferral", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        await Until(() => (string?)deferral.GetValue(importer) == "Menu Builder is busy", "the offer to wait");
         Assert.Empty(main.Window.OwnedWindows.OfType<LegacyImportDialog>());
         menu.IsBusy = false;
 
