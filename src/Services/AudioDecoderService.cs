@@ -48,8 +48,7 @@ public sealed class AudioDecoderService : IAudioDecoderService, IDisposable
             }
 
             if (dataBytes == 0) throw new InvalidDataException("No audio could be decoded from this file.");
-            output.Position = 0;
-            output.Write(WavHeader(channels, rate, dataBytes));
+            WavNormalizationService.PatchWavSizes(output, channels, rate, dataBytes, 2);
             return true;
         }
         catch (Exception ex)
@@ -58,24 +57,6 @@ public sealed class AudioDecoderService : IAudioDecoderService, IDisposable
             try { File.Delete(outputWavPath); } catch (Exception ioError) when (ioError is IOException or UnauthorizedAccessException) { }
             return false;
         }
-    }
-
-    private static byte[] WavHeader(int channels, int rate, long dataBytes)
-    {
-        var header = new byte[44];
-        "RIFF"u8.CopyTo(header);
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(4), (int)(36 + dataBytes));
-        "WAVEfmt "u8.CopyTo(header.AsSpan(8));
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(16), 16);
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(20), 1);
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(22), (short)channels);
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(24), rate);
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(28), rate * channels * 2);
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(32), (short)(channels * 2));
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(34), 16);
-        "data"u8.CopyTo(header.AsSpan(36));
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(40), (int)dataBytes);
-        return header;
     }
 
     public void Dispose()

@@ -21,32 +21,44 @@ public sealed class RemoteFirmwareService : IRemoteFirmwareService
 
     public async Task<RemoteFirmwareLookup> LookupAsync(DeviceModel model, CancellationToken cancellationToken)
     {
-        if (Http.ServerPath($"/firmware/remote/{model}.json") is not { } url)
+        var (status, info, message) = await FetchFirmwareInfoAsync<RemoteFirmwareInfo>(_http, $"/firmware/remote/{model}.json",
+            JsonSerializerOptions.Web, i => i is { Firmware.Length: > 0, Sha256.Length: > 0, Url.Length: > 0 }, cancellationToken);
+        return new RemoteFirmwareLookup(status, info, message);
+    }
+
+    /// <summary>
+    /// Reads a firmware description from the server: Available with the info when it is complete, NotAvailable when the
+    /// server has none, Invalid when it is incomplete or unreadable, ServerUnreachable when there is no server to ask.
+    /// </summary>
+    internal static async Task<(RemoteFirmwareStatus Status, T? Info, string? Message)> FetchFirmwareInfoAsync<T>(HttpClient http, string path,
+        JsonSerializerOptions json, Func<T, bool> isComplete, CancellationToken cancellationToken) where T : class
+    {
+        if (Http.ServerPath(path) is not { } url)
         {
-            return new RemoteFirmwareLookup(RemoteFirmwareStatus.ServerUnreachable, null, "No firmware server is configured.");
+            return (RemoteFirmwareStatus.ServerUnreachable, null, "No firmware server is configured.");
         }
 
         try
         {
-            using var response = await _http.GetAsync(url, cancellationToken);
+            using var response = await http.GetAsync(url, cancellationToken);
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
-                return new RemoteFirmwareLookup(RemoteFirmwareStatus.NotAvailable, null, null);
+                return (RemoteFirmwareStatus.NotAvailable, null, null);
             }
 
             response.EnsureSuccessStatusCode();
-            var info = await response.Content.ReadFromJsonAsync<RemoteFirmwareInfo>(JsonSerializerOptions.Web, cancellationToken);
-            return info is { Firmware.Length: > 0, Sha256.Length: > 0, Url.Length: > 0 }
-                ? new RemoteFirmwareLookup(RemoteFirmwareStatus.Available, info, null)
-                : new RemoteFirmwareLookup(RemoteFirmwareStatus.Invalid, null, "The firmware information from BELTELIX's server was incomplete.");
+            var info = await response.Content.ReadFromJsonAsync<T>(json, cancellationToken);
+            return info is not null && isComplete(info)
+                ? (RemoteFirmwareStatus.Available, info, null)
+                : (RemoteFirmwareStatus.Invalid, null, "The firmware information from BELTELIX's server was incomplete.");
         }
         catch (JsonException)
         {
-            return new RemoteFirmwareLookup(RemoteFirmwareStatus.Invalid, null, "The firmware information from BELTELIX's server wasn't usable.");
+            return (RemoteFirmwareStatus.Invalid, null, "The firmware information from BELTELIX's server wasn't usable.");
         }
         catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
-            return new RemoteFirmwareLookup(RemoteFirmwareStatus.ServerUnreachable, null, ex.Message);
+            return (RemoteFirmwareStatus.ServerUnreachable, null, ex.Message);
         }
     }
 

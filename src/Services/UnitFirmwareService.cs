@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -21,33 +19,9 @@ public sealed class UnitFirmwareService : IUnitFirmwareService
 
     public async Task<UnitFirmwareLookup> LookupAsync(DeviceModel model, CancellationToken cancellationToken)
     {
-        if (Http.ServerPath($"/firmware/unit/{model}.json") is not { } url)
-        {
-            return new UnitFirmwareLookup(RemoteFirmwareStatus.ServerUnreachable, null, "No firmware server is configured.");
-        }
-
-        try
-        {
-            using var response = await _http.GetAsync(url, cancellationToken);
-            if (response.StatusCode == HttpStatusCode.NotFound)
-            {
-                return new UnitFirmwareLookup(RemoteFirmwareStatus.NotAvailable, null, null);
-            }
-
-            response.EnsureSuccessStatusCode();
-            var info = await response.Content.ReadFromJsonAsync<UnitFirmwareInfo>(Json, cancellationToken);
-            return info is { Version.Length: > 0, Sha256.Length: > 0, Url.Length: > 0, FileName.Length: > 0 } && info.Model == model
-                ? new UnitFirmwareLookup(RemoteFirmwareStatus.Available, info, null)
-                : new UnitFirmwareLookup(RemoteFirmwareStatus.Invalid, null, "The firmware information from BELTELIX's server was incomplete.");
-        }
-        catch (JsonException)
-        {
-            return new UnitFirmwareLookup(RemoteFirmwareStatus.Invalid, null, "The firmware information from BELTELIX's server wasn't usable.");
-        }
-        catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
-        {
-            return new UnitFirmwareLookup(RemoteFirmwareStatus.ServerUnreachable, null, ex.Message);
-        }
+        var (status, info, message) = await RemoteFirmwareService.FetchFirmwareInfoAsync<UnitFirmwareInfo>(_http, $"/firmware/unit/{model}.json", Json,
+            i => i is { Version.Length: > 0, Sha256.Length: > 0, Url.Length: > 0, FileName.Length: > 0 } && i.Model == model, cancellationToken);
+        return new UnitFirmwareLookup(status, info, message);
     }
 
     public async Task<UnitFirmwareStageResult> StageAsync(UnitFirmwareInfo info, IProgress<double>? progress, CancellationToken cancellationToken)

@@ -322,7 +322,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
     /// <summary>
     /// Writes the final RIFF/WAVE PCM header over the placeholder at the start of the stream.
     /// </summary>
-    private static void PatchWavSizes(Stream destination, int channels, int rate, long dataBytes, int bytesPerSample)
+    internal static void PatchWavSizes(Stream destination, int channels, int rate, long dataBytes, int bytesPerSample)
     {
         var header = new byte[WavHeaderSize];
         "RIFF"u8.CopyTo(header);
