@@ -18,7 +18,7 @@ public class InputDialogServiceTests
 {
     private static IInputDialogService Service => App.Services!.GetRequiredService<IInputDialogService>();
 
-    private static async Task<TResult> Answer<TDialog, TResult>(MainWindowHost host, Task<TResult> asked, Action<TDialog> answer, string? title = null)
+    private static async Task<TResult> Answer<TDialog, TResult>(MainWindowStandIn host, Task<TResult> asked, Action<TDialog> answer, string? title = null)
         where TDialog : Window
     {
         var dialog = await host.DialogAsync<TDialog>(title);
@@ -31,7 +31,7 @@ public class InputDialogServiceTests
     [AvaloniaFact]
     public async Task AlertConfirmAndAcknowledge_ShowTheirWords_AndReturnTheAnswer()
     {
-        using var host = new MainWindowHost(new Window());
+        using var host = new MainWindowStandIn();
         await Answer<AlertDialog, bool>(host, Service.ShowAlertAsync("Radio Channel Set", "Your unit is now on Channel 3.").ContinueWith(_ => true), d =>
         {
             Assert.Equal(("Radio Channel Set", "Your unit is now on Channel 3."), (d.Title, d.MessageText.Text));
@@ -68,7 +68,7 @@ public class InputDialogServiceTests
     [AvaloniaFact]
     public async Task TextInput_ReturnsTheTrimmedName_AndKeepsAskingWhileItIsEmptyOrUnfit()
     {
-        using var host = new MainWindowHost(new Window());
+        using var host = new MainWindowStandIn();
         Task<string?> Ask() => Service.ShowTextInputAsync("Rename Category", "A new name for Coyote.", "Rename", "Coyote", 20, isFolderName: true);
         Assert.Equal("Red Fox", await Answer<TextInputDialog, string?>(host, Ask(), d =>
         {
@@ -98,7 +98,7 @@ public class InputDialogServiceTests
     [AvaloniaFact]
     public async Task ChoiceAndListPicker_ReturnThePickedOption_OrNullWhenCancelled()
     {
-        using var host = new MainWindowHost(new Window());
+        using var host = new MainWindowStandIn();
         Assert.Equal("2", await Answer<ListPickerDialog, string?>(host,
             Service.ShowChoiceDialogAsync("Set Radio Channel", "Pick the channel.", ["1", "2", "3"], buttonsPerRow: 5), d =>
             {
@@ -130,7 +130,7 @@ public class InputDialogServiceTests
     [AvaloniaFact]
     public async Task Pitch_ReturnsTheValueSetWithTheArrowKeys_WithinItsRange()
     {
-        using var host = new MainWindowHost(new Window());
+        using var host = new MainWindowStandIn();
         Task<int?> Ask() => Service.ShowPitchDialogAsync("Add Pitch", "How high should Sound 1 play?", "This sound can't go above normal pitch.", -10, 0, -3, "Add");
         Assert.Equal(0, await Answer<PitchDialog, int?>(host, Ask(), d =>
         {
@@ -153,7 +153,7 @@ public class InputDialogServiceTests
     [AvaloniaFact]
     public async Task WaitAndPlayFor_ReturnTheWaitTyped_AndRefuseAnAmountOutOfRange()
     {
-        using var host = new MainWindowHost(new Window());
+        using var host = new MainWindowStandIn();
         Task<(string Unit, int Amount)?> Wait() => Service.ShowWaitDialogAsync("MINUTES", 5, "Update");
         Assert.Equal(("HOURS", 2), await Answer<WaitDialog, (string, int)?>(host, Wait(), d =>
         {
@@ -187,7 +187,7 @@ public class InputDialogServiceTests
     [AvaloniaFact]
     public async Task Fade_ReturnsThePlannedSteps_OnlyOnceEveryBoxIsFilled()
     {
-        using var host = new MainWindowHost(new Window());
+        using var host = new MainWindowStandIn();
         var context = new FadeContext("S1", "Sound 1", null, 0, FadePlacement.None, null, FadePlacement.Unavailable, 0, 10);
         var result = await Answer<FadeDialog, FadeResult?>(host, Service.ShowFadeDialogAsync(context), d =>
         {
@@ -210,7 +210,7 @@ public class InputDialogServiceTests
     [AvaloniaFact]
     public async Task ScriptAnalysis_ShowsVerdictIssuesTipsAndSteps_AndClosesOnEscape()
     {
-        using var host = new MainWindowHost(new Window());
+        using var host = new MainWindowStandIn();
         var analysis = new ScriptAnalysis(true, "1 problem found", ["Sound 2 never plays."], ["Add a Play for Sound 2."],
             "Sound 1 starts at full volume.\n1. [Play] Sound 1 plays Lone Howl\r\n2. [Wait] 5 seconds");
         await Answer<ScriptAnalysisDialog, bool>(host, Service.ShowScriptAnalysisAsync("Check Script", analysis).ContinueWith(_ => true), d =>

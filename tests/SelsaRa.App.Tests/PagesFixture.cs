@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
@@ -41,30 +40,4 @@ internal sealed class SampleCard : IDisposable
     public string Sound(string relative) => Path.Combine(Device.SoundsPath, relative);
 
     public void Dispose() => _dir.Dispose();
-}
-
-/// <summary>A shown window standing in as the program's main window (dialogs, clipboard, pickers) until disposed.</summary>
-internal sealed class MainWindowStandIn : IDisposable
-{
-    private readonly IDisposable _mainWindow;
-
-    public MainWindowStandIn(Window? window = null)
-    {
-        Window = window ?? new Window();
-        Window.Show();
-        _mainWindow = TestApp.UseMainWindow(Window);
-    }
-
-    public Window Window { get; }
-
-    /// <summary>Waits for the dialog of type T that the program opens over the main window.</summary>
-    public Task<T> DialogAsync<T>() where T : Window => TestApp.Until(() => Window.OwnedWindows.OfType<T>().FirstOrDefault());
-
-    public async Task<string?> ClipboardTextAsync() => await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(Window.Clipboard!);
-
-    public void Dispose()
-    {
-        _mainWindow.Dispose();
-        Window.Close();
-    }
 }

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
@@ -13,34 +12,35 @@ namespace SelsaRa.App.Tests;
 
 /// <summary>
 /// A shown window standing in as the program's main window (IClassicDesktopStyleApplicationLifetime.MainWindow, which
-/// owns every dialog) until disposed.
+/// owns every dialog and gives the clipboard and pickers) until disposed.
 /// </summary>
-internal class MainWindowHost : IDisposable
+internal class MainWindowStandIn : IDisposable
 {
     private readonly IDisposable _mainWindow;
 
-    public MainWindowHost(Window window)
+    public MainWindowStandIn(Window? window = null)
     {
-        _mainWindow = TestApp.UseMainWindow(window);
-        window.Show();
+        Window = window ?? new Window();
+        _mainWindow = TestApp.UseMainWindow(Window);
+        Window.Show();
         Ui.Settle();
     }
+
+    public Window Window { get; }
 
     /// <summary>
     /// Waits for the dialog of type T (titled <paramref name="title"/> if given) that the program opens over the main
     /// window. Titles tell a job's dialog from others that a card found by detection may bring up meanwhile.
     /// </summary>
     public Task<T> DialogAsync<T>(string? title = null) where T : Window =>
-        TestApp.Until(() => LifetimeWindow.OwnedWindows.OfType<T>().FirstOrDefault(w => w.IsVisible && (title is null || w.Title == title)));
+        TestApp.Until(() => Window.OwnedWindows.OfType<T>().FirstOrDefault(w => w.IsVisible && (title is null || w.Title == title)));
 
-    private static Window LifetimeWindow =>
-        ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
+    public async Task<string?> ClipboardTextAsync() => await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(Window.Clipboard!);
 
     public void Dispose()
     {
-        var window = LifetimeWindow;
         _mainWindow.Dispose();
-        window.Close();
+        Window.Close();
     }
 }
 
@@ -48,7 +48,7 @@ internal class MainWindowHost : IDisposable
 /// The program's main window on screen as App opens it, with a view model of its own built from the real services
 /// (closing the window disposes it, so App.Services' own stays untouched).
 /// </summary>
-internal sealed class Shell : MainWindowHost
+internal sealed class Shell : MainWindowStandIn
 {
     private Shell(params object[] services) : this(ActivatorUtilities.CreateInstance<MainWindowViewModel>(App.Services!, services))
     {
@@ -72,11 +72,13 @@ internal sealed class Shell : MainWindowHost
     {
     }
 
-    private Shell(MainWindow window) : base(window) => Window = window;
+    private Shell(MainWindow window) : base(window)
+    {
+    }
 
     public MainWindowViewModel ViewModel => (MainWindowViewModel)Window.DataContext!;
 
-    public MainWindow Window { get; }
+    public new MainWindow Window => (MainWindow)base.Window;
 }
 
 /// <summary>What a user does: clicks and key presses, sent through the headless platform's input.</summary>
