@@ -172,9 +172,9 @@ namespace SelsaRa.App.Audio
                     buffer[frame * channels + channel] = current + (next - current) * fraction;
                 }
                 readPosition += currentRate;
-                // The rate never exceeds 1.3 and a frame count is at least 1, so a single
-                // subtraction returns the position into range; with 100 frames, 100.6 becomes 0.6.
-                if (readPosition >= frameCount)
+                // With 100 frames, 100.6 becomes 0.6; a rate above 1 over a single frame can need
+                // more than one subtraction.
+                while (readPosition >= frameCount)
                 {
                     readPosition -= frameCount;
                 }

@@ -41,7 +41,9 @@ public sealed class LegacyUnitDetectionService : ILegacyUnitDetectionService, ID
         }
 
         cancellationTokenSource = new CancellationTokenSource();
-        pollingTask = Task.Run(() => PollLoopAsync(cancellationTokenSource.Token));
+        // The token is taken here: a Stop right after Start clears the field before the pool thread runs.
+        var token = cancellationTokenSource.Token;
+        pollingTask = Task.Run(() => PollLoopAsync(token));
     }
 
     // Stops background drive polling. Calling Stop when polling is not running is a no-op.

@@ -374,13 +374,13 @@ public sealed class RestoreService : IRestoreService
 
         FileComparison library;
         FileComparison scripts;
+        // A folder whose name differs only in case is removed, so the restore writes it back with the loadout's name.
+        HashSet<string> renamedFolders = new(StringComparer.Ordinal);
         try
         {
             Dictionary<string, FileStamp> deviceState = ScanDevice(device);
             library = Compare(loadoutState, deviceState);
 
-            // A folder whose name differs only in case is removed, so the restore writes it back with the loadout's name.
-            HashSet<string> renamedFolders = new(StringComparer.Ordinal);
             foreach ((string path, FileStamp state) in loadoutState)
             {
                 if (deviceState.TryGetValue(path, out FileStamp existing))
@@ -393,20 +393,22 @@ public sealed class RestoreService : IRestoreService
                 }
             }
 
-            // The device is scanned again after the deletes, because the files in the removed
-            // folders now have to be counted as new copies rather than unchanged.
+            // The files in those folders are counted as new copies rather than unchanged, and their
+            // space as freed. The folders themselves are deleted only once the space check passes.
             if (renamedFolders.Count > 0)
             {
-                foreach (string folder in renamedFolders)
+                long renamedBytes = 0;
+                foreach (string path in deviceState.Keys.ToList())
                 {
-                    string fullPath = Path.Combine(device.SoundsPath, folder);
-                    if (Directory.Exists(fullPath))
+                    if (renamedFolders.Any(folder => path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
                     {
-                        DeviceDelete.Directory(fullPath);
+                        renamedBytes += deviceState[path].Length;
+                        deviceState.Remove(path);
                     }
                 }
 
-                library = Compare(loadoutState, ScanDevice(device));
+                library = Compare(loadoutState, deviceState);
+                library.BytesFreed += renamedBytes;
             }
 
             scripts = Compare(scriptState, ScanTree(device.SolraNexPath));
@@ -456,6 +458,15 @@ public sealed class RestoreService : IRestoreService
         progress?.Report(new BackupProgress(0, "Removing what's no longer in the loadout…"));
         try
         {
+            foreach (string folder in renamedFolders)
+            {
+                string fullPath = Path.Combine(device.SoundsPath, folder);
+                if (Directory.Exists(fullPath))
+                {
+                    DeviceDelete.Directory(fullPath);
+                }
+            }
+
             // Changed files are in ToRemove as well as ToCopy, so the old copy, which may be named
             // in a different case, is deleted before the new one is written.
             foreach (string name in library.ToRemove)

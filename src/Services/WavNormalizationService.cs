@@ -174,14 +174,22 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
     /// </summary>
     private WavNormalizationResult PrepareXfp(string sourcePath, DeviceAudioSpec spec, Action? conversionStarting)
     {
+        bool converting = false;
         try
         {
-            return WaveAnalyzer.ExceedsStereoRateLimit(sourcePath, spec)
+            return (converting = WaveAnalyzer.ExceedsStereoRateLimit(sourcePath, spec))
                 ? ConvertXfp(sourcePath, spec, conversionStarting)
                 : WavNormalizationResult.NotNeeded;
         }
         catch (Exception unreadable) when (unreadable is IOException or UnauthorizedAccessException)
         {
+            // A clip that fails while being converted is reported rather than sent unchanged.
+            if (converting)
+            {
+                ErrorLog.Write("XFP conversion failed", unreadable);
+                return WavNormalizationResult.Failure("XFP", [], unreadable.Message);
+            }
+
             return WavNormalizationResult.NotNeeded;
         }
     }

@@ -190,9 +190,12 @@ public static class CopyVerifyLog
                     string[] fields = line.Split('\t');
                     if (fields.Length >= 6)
                     {
-                        // The pending log is read second, so its line replaces a main-log line for
-                        // the same destination.
-                        entries[fields[2]] = fields;
+                        // A destination can be in both logs, so a line replaces an earlier one for
+                        // the same destination only when its time is the same or later.
+                        if (!entries.TryGetValue(fields[2], out string[]? known) || string.CompareOrdinal(fields[0], known[0]) >= 0)
+                        {
+                            entries[fields[2]] = fields;
+                        }
                     }
                 }
             }

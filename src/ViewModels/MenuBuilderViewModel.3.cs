@@ -153,22 +153,27 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 entries.Add(new DropItem(path, false, false));
         }
 
-        if (entries.Count > 0)
+        try
         {
-            var (parent, index) = ResolveInsertionPoint(target);
-            await AddEntriesToPlaylistAsync(device, parent, entries, index);
-        }
-
-        // Temporary folders are removed only after the entries have been added, because the import
-        // reads files from them. An exception from the add skips this cleanup.
-        foreach (var dir in tempDirs)
-        {
-            try
+            if (entries.Count > 0)
             {
-                Directory.Delete(dir, true);
+                var (parent, index) = ResolveInsertionPoint(target);
+                await AddEntriesToPlaylistAsync(device, parent, entries, index);
             }
-            catch (IOException)
+        }
+        finally
+        {
+            // Temporary folders are removed only after the entries have been added, because the
+            // import reads files from them, and also when the add fails.
+            foreach (var dir in tempDirs)
             {
+                try
+                {
+                    Directory.Delete(dir, true);
+                }
+                catch (IOException)
+                {
+                }
             }
         }
     }

@@ -547,7 +547,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         // falls back to the sounds list.
         var layout = screen == ScreenMode.Browse ? null : Settings;
         var showingSettings = layout is not null && (screen == ScreenMode.SettingsMenu || openScreen is not null);
-        ScreenTitle = !showingSettings ? (IsFoxFusionOn ? "FoxFusion" : title) : screen == ScreenMode.SettingsMenu ? MenuTitle : openScreen!.Title;
+        ScreenTitle = !showingSettings ? (IsFoxFusionView ? "FoxFusion" : title) : screen == ScreenMode.SettingsMenu ? MenuTitle : openScreen!.Title;
         // The counter is 1-based; an empty list shows "0/0" instead of "1/0".
         ScreenCounter = !showingSettings ? items.Count == 0 ? "0/0" : $"{selected + 1}/{items.Count}"
             : screen != ScreenMode.SettingsMenu ? $"{rowIndex + 1}/{openScreen!.Rows.Count}"

@@ -131,7 +131,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             HasEditError = true;
             return;
         }
-        AddCommand(ScriptCommand.Simple("AGL_THRESHOLD", level.ToString()));
+        AddCommand(ScriptCommand.Simple("AGL_THRESHOLD", level.ToString(CultureInfo.InvariantCulture)));
     }
 
     private async Task AddFadeAsync()
@@ -159,7 +159,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         for (int i = Math.Min(index, Commands.Count - 1); i >= 0; i--)
         {
             var row = Commands[i];
-            if (row is not null && row.Keyword == "VOLUME" && row.Identifier == sound
+            if (row is not null && row.Keyword == "VOLUME" && SameIdentifier(row, sound)
                 && int.TryParse(row.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var level))
             {
                 volume = level;

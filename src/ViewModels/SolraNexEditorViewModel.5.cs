@@ -172,7 +172,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         for (int i = Math.Min(index, Commands.Count - 1); i >= 0; i--)
         {
             ScriptCommand scriptCommand = Commands[i];
-            if (scriptCommand != null && scriptCommand.Keyword == "PLAY" && scriptCommand.Identifier == channel)
+            if (scriptCommand != null && scriptCommand.Keyword == "PLAY" && SameIdentifier(scriptCommand, channel))
             {
                 playIndex = i;
                 break;
@@ -186,7 +186,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         // for other channels do not end this channel's sound.
         for (int i = playIndex + 1; i <= index && i < Commands.Count; i++)
         {
-            if (Commands[i] is { Keyword: "RESET" } || (Commands[i] is { Keyword: "STOP" } stop && stop.Identifier == channel))
+            if (Commands[i] is { Keyword: "RESET" } || (Commands[i] is { Keyword: "STOP" } stop && SameIdentifier(stop, channel)))
             {
                 return PlayForContext.Unavailable(channelName + " is stopped before this spot, so there is nothing playing to repeat.");
             }
@@ -197,7 +197,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         for (int i = playIndex - 1; i >= 0; i--)
         {
             ScriptCommand scriptCommand = Commands[i];
-            if (scriptCommand != null && scriptCommand.Keyword == "SELECT_SOUND" && scriptCommand.Value != null && scriptCommand.Identifier == channel)
+            if (scriptCommand != null && scriptCommand.Keyword == "SELECT_SOUND" && scriptCommand.Value != null && SameIdentifier(scriptCommand, channel))
             {
                 selectSound = scriptCommand;
                 break;
@@ -244,12 +244,17 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         if (resolution.Resolvable.Count > 0)
         {
             string text = string.Join("\n", resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => r.OldScriptPath + " → " + r.NewScriptPath));
+            // The steps are held by themselves, not by index, so steps added, removed or moved
+            // while the dialog is open don't make the update land on another step.
+            List<ScriptCommand> movedSteps = resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => Commands[r.CommandIndex]).ToList();
             string text2 = ((resolution.Resolvable.Count == 1) ? "A sound this script uses has" : $"{resolution.Resolvable.Count} sounds this script uses have") + " moved on your unit. Suggested fixes:\n\n" + text + "\n\nUpdate this script to match? Nothing is saved until you Save.";
             if (await _dialogService.ShowConfirmAsync("Sound Files Moved", text2, "Update References"))
             {
-                foreach (SolraNexFileResolver.Resolution item in resolution.Resolvable)
+                for (int i = 0; i < movedSteps.Count; i++)
                 {
-                    ScriptCommand scriptCommand = Commands[item.CommandIndex];
+                    SolraNexFileResolver.Resolution item = resolution.Resolvable[i];
+                    int index = Commands.IndexOf(movedSteps[i]);
+                    ScriptCommand scriptCommand = index >= 0 ? Commands[index] : null;
                     if (scriptCommand != null)
                     {
                         string identifier = scriptCommand.Identifier;
@@ -258,7 +263,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                             ScriptCommand scriptCommand2 = ScriptCommand.SelectSound(identifier, item.NewScriptPath);
                             // The step is replaced with a new object rather than edited, so the
                             // Commands collection raises a change for that index.
-                            Commands[item.CommandIndex] = scriptCommand2;
+                            Commands[index] = scriptCommand2;
                             RefreshSoundInfo(scriptCommand2);
                         }
                     }

@@ -357,10 +357,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     private int GetSelectedIndex() => SelectedCommand is null ? -1 : Commands.IndexOf(SelectedCommand);
 
     /// <summary>
-    /// Preview from here is offered only past the first step. Starting at step 0 is the plain
-    /// Preview.
+    /// Preview from here is offered only past the first step, and not while a preview runs.
+    /// Starting at step 0 is the plain Preview.
     /// </summary>
-    private bool CanPreviewFromHere() => CanSaveScript() && GetSelectedIndex() > 0;
+    private bool CanPreviewFromHere() => CanStartPreview() && GetSelectedIndex() > 0;
 
     /// <summary>
     /// Only offered when a step is selected and the script doesn't start at its first step;

@@ -265,9 +265,16 @@ public partial class MenuBuilderView : UserControl
             || border.DataContext is not PlaylistNodeViewModel node)
             return;
 
-        // This handler is never removed. The lambda captures the row border so the selected node
-        // can scroll its row into view. Loaded priority waits until layout has settled.
+        // The handler captures the row border so the selected node can scroll its row into view,
+        // and is removed when the row unloads. Loaded priority waits until layout has settled.
         node.PropertyChanged += NodeOnPropertyChanged;
+        border.Unloaded += OnBorderUnloaded;
+
+        void OnBorderUnloaded(object? sender, RoutedEventArgs e)
+        {
+            node.PropertyChanged -= NodeOnPropertyChanged;
+            border.Unloaded -= OnBorderUnloaded;
+        }
 
         void NodeOnPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
@@ -405,7 +412,8 @@ public partial class MenuBuilderView : UserControl
 
     private void OnPlaylistRowDragLeave(object? sender, DragEventArgs e)
     {
-        UpdatePlaylistDragFeedback(sender, e);
+        if (sender is Border border)
+            border.ClearValue(Border.BackgroundProperty);
     }
 
     private void OnPlaylistListExited(object? sender, DragEventArgs e)

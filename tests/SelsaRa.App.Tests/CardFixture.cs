@@ -92,7 +92,7 @@ internal sealed class TestCard : IDisposable
         Directory.Delete(_parent, recursive: true);
     }
 
-    private static void Run(string file, params string[] args)
+    internal static void Run(string file, params string[] args)
     {
         using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardError = true })!;
         var error = process.StandardError.ReadToEnd();

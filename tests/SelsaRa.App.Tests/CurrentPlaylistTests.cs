@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
 using SelsaRa.App.Models;
@@ -552,6 +553,24 @@ public class CurrentPlaylistTests : IDisposable
 
         Click("Calls");
         Assert.Equal(Path.Combine(folder, "Calls"), card.Vm.CurrentSourcePath);
+
+        // A sound dragged over a row highlights it; moving on to another row takes the highlight off.
+        var drag = new DataTransfer();
+        drag.Add(DataTransferItem.Create(DataFormat.CreateInProcessFormat<string[]>("beltelix-menu-builder-source-file-paths"), [Path.Combine(folder, "Calls", "Fox Bark.wav")]));
+        var row = window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Lone Howl.wav").FindAncestorOfType<Border>()!;
+        var plain = row.Background;
+        window.DragDrop(At("Lone Howl.wav"), RawDragEventType.DragEnter, drag, DragDropEffects.Copy);
+        window.DragDrop(At("Lone Howl.wav"), RawDragEventType.DragOver, drag, DragDropEffects.Copy);
+        Assert.NotSame(plain, row.Background);
+        window.DragDrop(At("Prey"), RawDragEventType.DragOver, drag, DragDropEffects.Copy);
+        Assert.Same(plain, row.Background);
+        window.DragDrop(At("Prey"), RawDragEventType.DragLeave, drag, DragDropEffects.Copy);
+
+        // Once the rows are gone, the sounds no longer hold on to them.
         window.Close();
+        Dispatcher.UIThread.RunJobs();
+        var handlers = (Delegate?)typeof(CommunityToolkit.Mvvm.ComponentModel.ObservableObject)
+            .GetField("PropertyChanged", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(card.Node("Coyote/Howls/Lone Howl.wav"));
+        Assert.DoesNotContain(handlers?.GetInvocationList() ?? [], d => d.Method.DeclaringType?.DeclaringType == typeof(MenuBuilderView));
     }
 }

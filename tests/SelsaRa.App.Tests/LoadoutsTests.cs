@@ -286,6 +286,32 @@ public class LoadoutsTests
     }
 
     [Fact]
+    public async Task Restore_WithoutRoomForIt_KeepsAFolderWhoseNameDiffersOnlyInCase()
+    {
+        using var dir = new TempDir();
+        dir.Write("loadout/Sounds/Coyote/Howls/1.wav", "1");
+        dir.Write("loadout/Sounds/Coyote/Howls/Big.wav", new byte[200_000]);
+        var root = Directory.CreateDirectory(dir.PathOf("card")).FullName;
+        TestCard.Run("mount", "-t", "tmpfs", "-o", "size=64k", "tmpfs", root);
+        try
+        {
+            var kept = Path.Combine(root, "Sounds", "coyote", "Howls", "1.wav");
+            Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
+            File.WriteAllText(kept, "1");
+            var card = new ConnectedDevice(new DriveInfo(root), DeviceProfileCatalog.X360);
+
+            var result = await new RestoreService().RunAsync(card, dir.PathOf("loadout"), null);
+
+            Assert.StartsWith("Not enough free space on the device", Assert.Single(result.Failures));
+            Assert.True(File.Exists(kept));
+        }
+        finally
+        {
+            TestCard.Run("umount", root);
+        }
+    }
+
+    [Fact]
     public async Task CancelledSave_LeavesNoPartLoadoutBehind()
     {
         using var dir = new TempDir();

@@ -128,13 +128,15 @@ public class SolraNexEditorTests
         File.Delete(card.Dir.PathOf("Sounds/Coyote/Howls/Lone Howl.wav"));
         card.Vm.ReloadDeviceCommand.Execute(null);
 
-        var texts = await card.Run(() => { card.Vm.SelectedFileName = "Moved.ph"; return Task.CompletedTask; }, Confirm);
+        // A step added above it while the dialog is open doesn't take the fix in its place.
+        var texts = await card.Run(() => { card.Vm.SelectedFileName = "Moved.ph"; return Task.CompletedTask; },
+            w => { card.Vm.Commands.Insert(0, ScriptCommand.Wait("SECONDS", 1)); Confirm(w); });
         await TestApp.Until(() => card.Vm.IsDirty && card.Vm.HasUnresolvedSoundFilesWarning);
 
         Assert.Contains(Howl + @" → Sounds\Coyote\Calls\Lone Howl.wav", texts[0]);
         Assert.StartsWith("Couldn't find on your unit: Gone.wav.", card.Vm.UnresolvedSoundFilesWarning);
         await card.Run(card.Vm.SaveScriptCommand);
-        Assert.StartsWith("SELECT_SOUND S1 \"Sounds\\Coyote\\Calls\\Lone Howl.wav\"", card.Script("Moved.ph"));
+        Assert.StartsWith("WAIT_SECONDS 1\r\nSELECT_SOUND S1 \"Sounds\\Coyote\\Calls\\Lone Howl.wav\"", card.Script("Moved.ph"));
     }
 
     [AvaloniaFact]
@@ -316,6 +318,8 @@ public class SolraNexEditorTests
         preview = card.Vm.StartPreviewFromHereCommand.ExecuteAsync(null);
         await TestApp.Until(() => card.Vm.PreviewCommand?.Keyword == "WAIT_SECONDS");
         Assert.Same(card.Vm.Commands[2], card.Vm.PreviewCommand);
+        // A running preview can't be started again from the selected step.
+        Assert.False(card.Vm.ShowPreviewFromHere || card.Vm.StartPreviewFromHereCommand.CanExecute(null));
         card.Vm.StopPreviewCommand.Execute(null);
         await preview;
         Assert.Equal("Stopped.", card.Vm.PreviewStatus);

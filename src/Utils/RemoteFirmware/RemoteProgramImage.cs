@@ -78,9 +78,9 @@ public sealed class RemoteProgramImage
 
                     break;
                 case HexRecord.ExtendedSegmentType:
-                    // Bytes 0x12 and 0x34 give a base of 0x0012_3400; this base replaces any
-                    // linear base.
-                    base2 = (uint)record.Data[0] << 16 | (uint)record.Data[1] << 8;
+                    // Bytes 0x12 and 0x34 give segment 0x1234, a base of 0x0001_2340; this base
+                    // replaces any linear base.
+                    base2 = ((uint)record.Data[0] << 8 | record.Data[1]) << 4;
                     base1 = 0;
                     break;
                 case HexRecord.ExtendedLinearType:
