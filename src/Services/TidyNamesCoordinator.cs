@@ -203,9 +203,9 @@ public sealed class TidyNamesCoordinator
             string.Join(" ", notes),
             backupTip);
 
-        // allowClose decides whether the backup step runs. When it is false there is no auto-save,
+        // backUpBeforeRenaming decides whether the backup step runs. When it is false there is no auto-save,
         // so no pruning happens and the summary names no backup.
-        var (proceed, allowClose) = await dialog.WaitForDecisionAsync();
+        var (proceed, backUpBeforeRenaming) = await dialog.WaitForDecisionAsync();
         if (!proceed)
         {
             dialog.Close();
@@ -236,13 +236,13 @@ public sealed class TidyNamesCoordinator
         try
         {
             // Auto-save a backup loadout first, so the rename is reversible.
-            if (allowClose)
+            if (backUpBeforeRenaming)
             {
                 // The time is captured once so the loadout name carries a single timestamp, given
                 // to the second, for example "Auto-saved 2024-05-01_09-30-00".
                 DateTime now = DateTime.Now;
                 autoSaveName = $"Auto-saved before cleaning up file names on your {device.Profile.DisplayName}";
-                string destination = ResolveWorkingDirectory();
+                string destination = ResolveBackupDestination();
                 dialog.ShowProgress(0, "Step 1 of 2: backing up your unit", "Starting…",
                     allowCancel: true, keepOpenNote: "Please keep your unit connected until this finishes.");
                 var progress = new Progress<BackupProgress>(p =>
@@ -290,7 +290,7 @@ public sealed class TidyNamesCoordinator
             phaseIsRenaming = true;
             phaseWatch.Restart();
 
-            string renameTitle = allowClose ? "Step 2 of 2: renaming your files" : "Renaming your files";
+            string renameTitle = backUpBeforeRenaming ? "Step 2 of 2: renaming your files" : "Renaming your files";
             dialog.ShowProgress(0, renameTitle, "Starting…", allowCancel: false,
                 keepOpenNote: "Please keep your unit connected until this finishes.");
             var renameProgress = new Progress<NameTidyProgress>(p =>
@@ -335,14 +335,14 @@ public sealed class TidyNamesCoordinator
 
             // Keep the rename's auto-save, but only the three most recent. Done after
             // the rename so the save above can never have thinned the older ones.
-            if (allowClose)
+            if (backUpBeforeRenaming)
             {
                 try
                 {
                     // Pruning keeps the AutoSaveKeepCount (3) newest auto-saves. A failure here is
                     // logged but does not hide the rename result, because the renames are already
                     // done.
-                    await _loadoutService.PruneAutoSavedAsync(ResolveWorkingDirectory(), AutoSaveKeepCount, null);
+                    await _loadoutService.PruneAutoSavedAsync(ResolveBackupDestination(), AutoSaveKeepCount, null);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
@@ -363,7 +363,7 @@ public sealed class TidyNamesCoordinator
         }
     }
 
-    private string ResolveWorkingDirectory()
+    private string ResolveBackupDestination()
     {
         var s = _settings.Current;
         // When no backup folder is set, the fallback path is built under the user's Documents
