@@ -304,14 +304,14 @@ public sealed class LegacyImportCoordinator
         var overall = Stopwatch.StartNew();
         // Restarted on every progress report, so it measures time since the last report; the stall
         // hint shows once this passes 20 seconds.
-        var fileCount = Stopwatch.StartNew();
+        var sinceLastReport = Stopwatch.StartNew();
         dialog.SetElapsed(TimeSpan.Zero);
         var clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         clock.Tick += (_, _) =>
         {
             dialog.SetElapsed(overall.Elapsed);
 
-            if (fileCount.Elapsed >= TimeSpan.FromSeconds(20))
+            if (sinceLastReport.Elapsed >= TimeSpan.FromSeconds(20))
             {
                 dialog.ShowStallHint(dialog.IsCancelling
                     ? "Stopping as soon as the sound being read finishes. If your card is slow this can take a few minutes; your unit will be put back as it was."
@@ -324,7 +324,7 @@ public sealed class LegacyImportCoordinator
         // dialog on the UI thread.
         var progress = new Progress<LegacyImportProgress>(p =>
         {
-            fileCount.Restart();
+            sinceLastReport.Restart();
 
             // One-based position clamped to the total: with Done 12 of 12 it shows "12 of 12", not
             // 13; with Total 0 it shows 1.
