@@ -120,12 +120,12 @@ public sealed partial class RemoteUpdateCoordinator
                                 break;
                             }
 
-                            if (result.Staged is { } result0)
+                            if (result.Staged is { } stagedFirmware)
                             {
-                                staged = result0;
-                                image = result0.Image;
+                                staged = stagedFirmware;
+                                image = stagedFirmware.Image;
                                 Status(
-                                    $"Latest {modelText} firmware: {result0.Version}{FormatReleaseDate(info.Release)}. " +
+                                    $"Latest {modelText} firmware: {stagedFirmware.Version}{FormatReleaseDate(info.Release)}. " +
                                     "Downloaded and checked, ready to install.",
                                     canStart: true);
                             }
