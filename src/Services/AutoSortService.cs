@@ -23,7 +23,7 @@ public sealed class AutoSortService : IAutoSortService, IDisposable
 
     /// <summary>Last known-good copy of the library, saved after each successful load and reused
     /// whenever the download fails or comes back empty.</summary>
-    private static readonly string LibraryCachePath = Path.Combine(SelsaRa.App.Utils.AppDataPaths.GetAppDataDirectory(), "sound-library-cache.json");
+    private static readonly string LibraryCachePath = Path.Combine(AppDataPaths.GetAppDataDirectory(), "sound-library-cache.json");
 
     public AutoSortService(IPlaylistService playlistService) { _playlist = playlistService; }
 
@@ -52,7 +52,7 @@ public sealed class AutoSortService : IAutoSortService, IDisposable
     {
         try
         {
-            Directory.CreateDirectory(SelsaRa.App.Utils.AppDataPaths.GetAppDataDirectory());
+            Directory.CreateDirectory(AppDataPaths.GetAppDataDirectory());
             using var stream = File.Create(LibraryCachePath);
             using var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = false });
             writer.WriteStartObject();
@@ -142,18 +142,18 @@ public sealed class AutoSortService : IAutoSortService, IDisposable
         var eligible = device.EnumerateSoundFiles().Where(path =>
             !path.StartsWith(importedRoot, StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(path + Path.DirectorySeparatorChar, importedRoot, StringComparison.OrdinalIgnoreCase)).ToList();
-        var existingFolders = Directory.Exists(device.SoundsPath)
+        var existingFiles = Directory.Exists(device.SoundsPath)
             ? Directory.EnumerateFiles(device.SoundsPath, "*", SearchOption.AllDirectories)
                 .Where(path => !path.StartsWith(importedRoot, StringComparison.OrdinalIgnoreCase) &&
                     !string.Equals(path + Path.DirectorySeparatorChar, importedRoot, StringComparison.OrdinalIgnoreCase)).ToList()
             : new List<string>();
-        var emptyFolders = Directory.Exists(device.SoundsPath)
+        var allFolders = Directory.Exists(device.SoundsPath)
             ? Directory.EnumerateDirectories(device.SoundsPath, "*", SearchOption.AllDirectories)
                 .Where(path => !path.StartsWith(importedRoot, StringComparison.OrdinalIgnoreCase) &&
                     !string.Equals(path + Path.DirectorySeparatorChar, importedRoot, StringComparison.OrdinalIgnoreCase)).ToList()
             : new List<string>();
         // The first build places files by name only.
-        var plan = AutoSortPlanner.Build(device.SoundsPath, eligible, existingFolders, emptyFolders, library, mode);
+        var plan = AutoSortPlanner.Build(device.SoundsPath, eligible, existingFiles, allFolders, library, mode);
 
         if (checksums is null) return plan;
 
@@ -161,7 +161,7 @@ public sealed class AutoSortService : IAutoSortService, IDisposable
         // rebuilt only if that found something, with the same inputs plus the identities.
         var identities = IdentifyByChecksum(plan.UnresolvedFiles, checksums, status);
         if (identities.Count == 0) return plan;
-        return AutoSortPlanner.Build(device.SoundsPath, eligible, existingFolders, emptyFolders, library, mode, identities);
+        return AutoSortPlanner.Build(device.SoundsPath, eligible, existingFiles, allFolders, library, mode, identities);
     }
 
     /// <summary>Reads the actual contents of what the file-name match couldn't place, so a renamed copy
