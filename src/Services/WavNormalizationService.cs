@@ -132,12 +132,12 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
                 ], "No audio could be read from this file.");
             }
 
-            var stream = new byte[WavHeaderSize];
-            using (var output = File.OpenRead(outputPath)) output.ReadExactly(stream);
+            var headerBytes = new byte[WavHeaderSize];
+            using (var output = File.OpenRead(outputPath)) output.ReadExactly(headerBytes);
             // A non-.wav container keeps its own byte order; read the header little-endian.
-            if (!wav) stream = Rifx.ToLittleEndianHeader(stream);
-            var format = BinaryPrimitives.ReadUInt16LittleEndian(stream.AsSpan(20));
-            var rate = (int)BinaryPrimitives.ReadUInt32LittleEndian(stream.AsSpan(24));
+            if (!wav) headerBytes = Rifx.ToLittleEndianHeader(headerBytes);
+            var format = BinaryPrimitives.ReadUInt16LittleEndian(headerBytes.AsSpan(20));
+            var rate = (int)BinaryPrimitives.ReadUInt32LittleEndian(headerBytes.AsSpan(24));
             sourceConfig = Wav.DescribeAudio(format, rate, 2, 32);
 
             // The downmix keeps the source rate, so a result the device still can't play
@@ -363,7 +363,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name)).FullName;
         }
-        catch (Exception system) when (system is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // An environment whose temp location is not writable (or not creatable) falls back
             // to the app's own data directory.
@@ -379,7 +379,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
         {
             Directory.Delete(path, recursive: true);
         }
-        catch (Exception ioSystem) when (ioSystem is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Best effort: a leftover temp directory is harmless.
         }
