@@ -1,4 +1,5 @@
 using SelsaRa.App.Audio;
+using SelsaRa.App.Models;
 using SoundFlow.Components;
 using SoundFlow.Enums;
 
@@ -53,7 +54,7 @@ public sealed class SolraNexAudioPlayer : ISolraNexAudioPlayer
     {
         lock (_gate)
         {
-            _volumes[channel] = Math.Clamp(level, 0, 40);
+            _volumes[channel] = Math.Clamp(level, ScriptCommand.MinVolume, ScriptCommand.MaxVolume);
             Apply(channel);
         }
     }
@@ -132,6 +133,6 @@ public sealed class SolraNexAudioPlayer : ISolraNexAudioPlayer
     {
         if (!_channels.TryGetValue(channel, out var c)) return;
         c.Provider.SetDetent(_pitches.GetValueOrDefault(channel));
-        if (c.Player is not null) c.Player.Volume = _volumes.GetValueOrDefault(channel, 40) / 40f;
+        if (c.Player is not null) c.Player.Volume = _volumes.GetValueOrDefault(channel, ScriptCommand.MaxVolume) / (float)ScriptCommand.MaxVolume;
     }
 }
