@@ -12,7 +12,6 @@ using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 using SelsaRa.App.ViewModels;
 using SelsaRa.App.Views;
-using Wording = SelsaRa.App.Utils.Wording;
 
 namespace SelsaRa.App.Services;
 

@@ -87,13 +87,13 @@ public sealed class LegacyUnitDetectionService : ILegacyUnitDetectionService, ID
         var deviceRoot = deviceDetection.CurrentDevice?.Drive.Name;
 
         // A candidate is any other drive whose volume label matches a known legacy unit.
-        var candidate = System.Array.Empty<System.IO.DriveInfo>();
+        var candidate = Array.Empty<DriveInfo>();
         // Drives are listed only while a programming-capable device is connected. With none, no
         // candidate is found, which clears notedUnitKey and reports removal of any unit seen
         // earlier.
         if (deviceRoot != null)
         {
-            candidate = System.IO.DriveInfo.GetDrives();
+            candidate = DriveInfo.GetDrives();
         }
 
         string? driveKey = null;
@@ -101,7 +101,7 @@ public sealed class LegacyUnitDetectionService : ILegacyUnitDetectionService, ID
         string? rootPath = null;
         foreach (var drive in candidate)
         {
-            if (string.Equals(drive.Name, deviceRoot, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(drive.Name, deviceRoot, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
