@@ -50,7 +50,7 @@ public static class LegacyPlaylistStep
                 .Where(existing => !string.Equals(
                     existing.Name,
                     result.ParentName,
-                    System.StringComparison.OrdinalIgnoreCase))
+                    StringComparison.OrdinalIgnoreCase))
                 .ToList();
             replacedWithDefault = true;
         }
@@ -88,7 +88,7 @@ public static class LegacyPlaylistStep
 
         // Only a directory root counts as the parent; a file with the same name does not.
         var root = load.RootNodes.FirstOrDefault(node => node.IsDirectory
-            && string.Equals(node.Name, plan.ParentName, System.StringComparison.OrdinalIgnoreCase));
+            && string.Equals(node.Name, plan.ParentName, StringComparison.OrdinalIgnoreCase));
         if (root == null)
         {
             return false;
@@ -99,11 +99,11 @@ public static class LegacyPlaylistStep
             var target = folder.Name == null
                 ? root
                 : root.Children.FirstOrDefault(node => node.IsDirectory
-                    && string.Equals(node.Name, folder.Name, System.StringComparison.OrdinalIgnoreCase));
+                    && string.Equals(node.Name, folder.Name, StringComparison.OrdinalIgnoreCase));
             // As in Merge, a child of any kind whose name matches, ignoring case, counts as the
             // sound being present.
             if (target == null || folder.Sounds.Any(sound =>
-                !target.Children.Any(node => string.Equals(node.Name, sound.DestName, System.StringComparison.OrdinalIgnoreCase))))
+                !target.Children.Any(node => string.Equals(node.Name, sound.DestName, StringComparison.OrdinalIgnoreCase))))
             {
                 return false;
             }
@@ -121,7 +121,7 @@ public static class LegacyPlaylistStep
     public static void Merge(List<PlaylistNode> roots, LegacyImportResult result)
     {
         var parent = roots.FirstOrDefault(existing => existing.IsDirectory
-            && string.Equals(existing.Name, result.ParentName, System.StringComparison.OrdinalIgnoreCase));
+            && string.Equals(existing.Name, result.ParentName, StringComparison.OrdinalIgnoreCase));
         if (parent == null)
         {
             parent = new PlaylistNode { Name = result.ParentName, IsDirectory = true };
@@ -134,7 +134,7 @@ public static class LegacyPlaylistStep
             if (folder.Name != null)
             {
                 target = parent.Children.FirstOrDefault(node => node.IsDirectory
-                    && string.Equals(node.Name, folder.Name, System.StringComparison.OrdinalIgnoreCase));
+                    && string.Equals(node.Name, folder.Name, StringComparison.OrdinalIgnoreCase));
                 if (target == null)
                 {
                     target = new PlaylistNode { Name = folder.Name, IsDirectory = true };
@@ -146,7 +146,7 @@ public static class LegacyPlaylistStep
             {
                 // Any child with the same name, file or directory and in any letter case, counts
                 // as present, so the file is not added again.
-                if (target.Children.Any(node => string.Equals(node.Name, fileName, System.StringComparison.OrdinalIgnoreCase)))
+                if (target.Children.Any(node => string.Equals(node.Name, fileName, StringComparison.OrdinalIgnoreCase)))
                 {
                     continue;
                 }
