@@ -40,7 +40,7 @@ public sealed class LegacyImportCoordinator
     private LegacyUnitScan? _offered;
 
     // The drive root the last offer was made for, so the same mounting isn't offered twice.
-    private string? _connectedRoot;
+    private string? _offeredRoot;
 
     // The last reason the offer was held back, so the wait is logged once rather than on every retry.
     private string? _loggedDeferral;
@@ -102,11 +102,11 @@ public sealed class LegacyImportCoordinator
             return;
         }
 
-        // _offered and _connectedRoot are only touched on the UI thread (events are posted there),
+        // _offered and _offeredRoot are only touched on the UI thread (events are posted there),
         // so these checks and the later writes don't race. A unit whose drive root already got an
         // offer is skipped until ClearOffer runs on removal, whatever the answer was.
         var unit = _offered;
-        if (unit is null || string.Equals(_connectedRoot, unit.DriveRoot, StringComparison.OrdinalIgnoreCase))
+        if (unit is null || string.Equals(_offeredRoot, unit.DriveRoot, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -203,7 +203,7 @@ public sealed class LegacyImportCoordinator
 
         // Marked before the dialog opens, so declining, a blocking message or a failure all count
         // as the one offer for this mounting.
-        _connectedRoot = unit.DriveRoot;
+        _offeredRoot = unit.DriveRoot;
 
         var dialog = new LegacyImportDialog();
         // The dialog is shown without awaiting so the same window can move through question,
@@ -527,7 +527,7 @@ public sealed class LegacyImportCoordinator
     private void ClearOffer()
     {
         _offered = null;
-        _connectedRoot = null;
+        _offeredRoot = null;
     }
 
     private void OnDeviceConnected(object? sender, DeviceConnectedEventArgs e)
