@@ -71,11 +71,11 @@ public sealed class DiagnosticsService : IDiagnosticsService
         }
 
         int? missingReferencedFiles = null;
-        bool? playlistDbPresent = null;
+        bool? playlistFound = null;
         try
         {
             var load = playlistService.Load(device);
-            playlistDbPresent = load.FileExists;
+            playlistFound = load.FileExists;
             missingReferencedFiles = load.UnresolvedFileNames.Count;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
@@ -100,7 +100,7 @@ public sealed class DiagnosticsService : IDiagnosticsService
             MaxFiles: device.Profile.CapacityLimits.MaxFiles,
             Usage: usage,
             UsageError: usageError,
-            PlaylistExists: playlistDbPresent,
+            PlaylistExists: playlistFound,
             UnresolvedPlaylistEntries: missingReferencedFiles,
             IncompatibleFiles: incompatibleCount,
             Heal: heal,
