@@ -268,7 +268,7 @@ public sealed class EraseUnitCoordinator
                 dialog.ShowProgress(0, "Step 1 of 2: backing up your unit", "Starting…",
                     true, "Please keep your unit connected until this finishes.");
 
-                var backendProgress = new Progress<BackupProgress>(progress =>
+                var backupProgress = new Progress<BackupProgress>(progress =>
                 {
                     stallClock.Restart();
                     dialog.ShowProgress(progress.PercentComplete, "Step 1 of 2: backing up your unit",
@@ -282,7 +282,7 @@ public sealed class EraseUnitCoordinator
                     autoSaveName,
                     null,
                     true,
-                    backendProgress,
+                    backupProgress,
                     dialog.CancelToken);
 
                 // Cancellation is checked on both the dialog and the save result, since either can
