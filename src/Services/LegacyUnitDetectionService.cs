@@ -87,19 +87,19 @@ public sealed class LegacyUnitDetectionService : ILegacyUnitDetectionService, ID
         var deviceRoot = deviceDetection.CurrentDevice?.Drive.Name;
 
         // A candidate is any other drive whose volume label matches a known legacy unit.
-        var candidate = Array.Empty<DriveInfo>();
+        var candidateDrives = Array.Empty<DriveInfo>();
         // Drives are listed only while a programming-capable device is connected. With none, no
         // candidate is found, which clears notedUnitKey and reports removal of any unit seen
         // earlier.
         if (deviceRoot != null)
         {
-            candidate = DriveInfo.GetDrives();
+            candidateDrives = DriveInfo.GetDrives();
         }
 
         string? driveKey = null;
         LegacyUnitProfile? profile = null;
         string? rootPath = null;
-        foreach (var drive in candidate)
+        foreach (var drive in candidateDrives)
         {
             if (string.Equals(drive.Name, deviceRoot, StringComparison.OrdinalIgnoreCase))
             {
