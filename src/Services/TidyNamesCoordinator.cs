@@ -365,10 +365,10 @@ public sealed class TidyNamesCoordinator
 
     private string ResolveBackupDestination()
     {
-        var s = _settings.Current;
+        var settings = _settings.Current;
         // When no backup folder is set, the fallback path is built under the user's Documents
         // folder.
-        return s.BackupDestinationPath
+        return settings.BackupDestinationPath
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BELTELIX", "Backup");
     }
 
