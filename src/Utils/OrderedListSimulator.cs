@@ -12,13 +12,12 @@ namespace SelsaRa.App.Utils;
 /// </summary>
 public static class OrderedListSimulator {
     /// <summary>
-    /// Only SlotLength and RepeatedSlotLimit are used in matching; MaxExceedingSlots sets when a
+    /// Only SlotLength and MaxFolderDepth are used in matching; LongNameThreshold sets when a
     /// name is shortened, for lines longer than 37 characters.
     /// </summary>
-    private const int IndexedSlots = 32;
-    private const int MaxExceedingSlots = 36;
+    private const int LongNameThreshold = 36;
     private const int SlotLength = 32;
-    private const int RepeatedSlotLimit = 5;
+    private const int MaxFolderDepth = 5;
 
     /// <returns>
     /// The predicted lines and the number of playlist lines. When a sound line has no
@@ -30,10 +29,10 @@ public static class OrderedListSimulator {
 
         // Folder paths, five levels deep at most: one set from SoundsList.txt and one from
         // Playlist.txt. Empty means the level is not set.
-        var lineFileFirstLines = new string[RepeatedSlotLimit];
-        var comparisonSlots = new string[RepeatedSlotLimit];
-        Array.Fill(lineFileFirstLines, "");
-        Array.Fill(comparisonSlots, "");
+        var soundsListFolders = new string[MaxFolderDepth];
+        var playlistFolders = new string[MaxFolderDepth];
+        Array.Fill(soundsListFolders, "");
+        Array.Fill(playlistFolders, "");
 
         var written = new List<string>();
         int? stoppedAt = null;
@@ -42,13 +41,13 @@ public static class OrderedListSimulator {
             // Separators are swapped before the length check, so shortening sees the name as it
             // will be written.
             var playlistEntry = SwapSeparators(playlistLines[playlistIndex]);
-            if (playlistEntry.Length > MaxExceedingSlots + 1) {
+            if (playlistEntry.Length > LongNameThreshold + 1) {
                 playlistEntry = ShortenLongName(playlistEntry);
             }
-            if (!IsEligible(playlistEntry)) {
+            if (!IsSoundLine(playlistEntry)) {
                 // Folder lines are written as they are and set the playlist's current folder.
                 written.Add(playlistEntry);
-                AddThirtyTwoSlot(playlistEntry, comparisonSlots);
+                SetFolderSlot(playlistEntry, playlistFolders);
                 continue;
             }
             string? comparison = null;
@@ -56,10 +55,10 @@ public static class OrderedListSimulator {
             // over from the previous scan instead of being reset.
             foreach (var sound in soundList) {
                 if (sound.IndexOf(',') < 0) {
-                    AddThirtyTwoSlot(sound, lineFileFirstLines);
+                    SetFolderSlot(sound, soundsListFolders);
                     continue;
                 }
-                if (TryMatch(sound, lineFileFirstLines, playlistEntry, comparisonSlots, out var found)) {
+                if (TryMatch(sound, soundsListFolders, playlistEntry, playlistFolders, out var found)) {
                     comparison = found;
                     break;
                 }
@@ -84,7 +83,7 @@ public static class OrderedListSimulator {
     /// SoundsList.txt must equal the playlist's folder at the same depth. On a match,
     /// <paramref name="comparison"/> is the field that follows the name.
     /// </summary>
-    private static bool TryMatch(string sound, string[] lineFileFirstLines, string playlistEntry, string[] comparisonSlots, out string comparison) {
+    private static bool TryMatch(string sound, string[] soundsListFolders, string playlistEntry, string[] playlistFolders, out string comparison) {
         comparison = "";
         var from = 0;
         while (from < sound.Length && sound[from] == ',') {
@@ -98,13 +97,13 @@ public static class OrderedListSimulator {
             return false;
         }
 
-        for (var depth = 0; depth < RepeatedSlotLimit; depth++) {
+        for (var depth = 0; depth < MaxFolderDepth; depth++) {
             // Only folders set in SoundsList.txt are compared; a deeper playlist folder never
             // prevents a match.
-            if (lineFileFirstLines[depth].Length == 0) {
+            if (soundsListFolders[depth].Length == 0) {
                 break;
             }
-            if (!string.Equals(lineFileFirstLines[depth], comparisonSlots[depth], StringComparison.Ordinal)) {
+            if (!string.Equals(soundsListFolders[depth], playlistFolders[depth], StringComparison.Ordinal)) {
                 return false;
             }
         }
@@ -120,12 +119,12 @@ public static class OrderedListSimulator {
     /// Stores a folder line at the depth given by its leading tabs, cut to 32 characters,
     /// and clears all deeper folders. Lines nested too deeply are ignored.
     /// </summary>
-    private static void AddThirtyTwoSlot(string line, string[] slots) {
+    private static void SetFolderSlot(string line, string[] slots) {
         var depth = 0;
-        while (depth < Math.Min(line.Length, RepeatedSlotLimit) && line[depth] == '\t') {
+        while (depth < Math.Min(line.Length, MaxFolderDepth) && line[depth] == '\t') {
             depth++;
         }
-        if (depth >= RepeatedSlotLimit) {
+        if (depth >= MaxFolderDepth) {
             return;
         }
         var name = line[Math.Min(depth, line.Length)..];
@@ -133,7 +132,7 @@ public static class OrderedListSimulator {
         // 40-character name it keeps 32 characters.
         var maxLength = Math.Min(line.Length, SlotLength);
         slots[depth] = name.Length > maxLength ? name[..maxLength] : name;
-        for (var i = depth + 1; i < RepeatedSlotLimit; i++) {
+        for (var i = depth + 1; i < MaxFolderDepth; i++) {
             slots[i] = "";
         }
     }
@@ -199,7 +198,7 @@ public static class OrderedListSimulator {
     }
 
     /// <summary>Whether a playlist line is a sound (as opposed to a folder line).</summary>
-    private static bool IsEligible(string line) {
+    private static bool IsSoundLine(string line) {
         if (line.Length <= 4) {
             return false;
         }
