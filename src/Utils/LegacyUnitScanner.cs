@@ -32,7 +32,7 @@ public static class LegacyUnitScanner
     /// Sound files start with a 3-digit id and a space (<c>001 S2.wav</c>); a folder with none of
     /// them isn't a unit's storage folder.
     /// </summary>
-    private static readonly Regex OptionLiveSoundName = new(@"^\d{3} ", RegexOptions.Compiled);
+    private static readonly Regex NumberedSoundName = new(@"^\d{3} ", RegexOptions.Compiled);
 
     /// <summary>
     /// Scans <paramref name="driveRoot"/> for <paramref name="profile"/>'s storage folder, trying
@@ -85,7 +85,7 @@ public static class LegacyUnitScanner
         }
 
         //No sound-shaped file at all means this folder doesn't count, even if its name matched.
-        if (!files.Any(f => OptionLiveSoundName.IsMatch(f.Name)))
+        if (!files.Any(f => NumberedSoundName.IsMatch(f.Name)))
         {
             return null;
         }
