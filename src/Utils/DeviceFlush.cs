@@ -78,7 +78,7 @@ public static class DeviceFlush
     /// <summary>
     /// Renames a file on the device and flushes it there.
     /// </summary>
-    public static void MoveToRecyclable(string oldPath, string newPath)
+    public static void MoveAndFlush(string oldPath, string newPath)
     {
         System.IO.File.Move(oldPath, newPath);
         File(newPath);

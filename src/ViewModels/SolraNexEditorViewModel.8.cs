@@ -265,7 +265,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         string myNewPath = Path.Combine(myDevice.SolraNexPath, myNewName);
         try
         {
-            await Task.Run(() => DeviceFlush.MoveToRecyclable(myOldPath, myNewPath));
+            await Task.Run(() => DeviceFlush.MoveAndFlush(myOldPath, myNewPath));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
