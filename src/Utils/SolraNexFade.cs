@@ -31,14 +31,14 @@ public static class SolraNexFade
     /// Maps a percentage to the unit's 0-40 level scale.
     /// </summary>
     public static int PercentToLevel(double percent) =>
-        Math.Clamp((int)Math.Round(percent / 100 * 40, MidpointRounding.AwayFromZero), 0, 40);
+        Math.Clamp((int)Math.Round(percent / 100 * ScriptCommand.MaxVolume, MidpointRounding.AwayFromZero), 0, ScriptCommand.MaxVolume);
 
     /// <summary>
     /// Inverse of PercentToLevel on the 0-40 scale, e.g. level 13 gives 32.5, rounded away from
     /// zero to 33.
     /// </summary>
     public static int LevelToPercent(int level) =>
-        (int)Math.Round(level * 100.0 / 40, MidpointRounding.AwayFromZero);
+        (int)Math.Round(level * 100.0 / ScriptCommand.MaxVolume, MidpointRounding.AwayFromZero);
 
     /// <summary>
     /// The most steps a ramp from <paramref name="startLevel"/> to <paramref name="endLevel"/>
@@ -106,7 +106,7 @@ public static class SolraNexFade
             actions.Add(new TimedAction(at, [One(kind, context.Channel, level)]));
         }
 
-        return FinishRamp(context, actions, addPlay, kind, silentLeadIn);
+        return FinishFade(context, actions, addPlay, kind, silentLeadIn);
     }
 
     private static string UnitFor(FadeKind kind) => kind == FadeKind.Pitch ? "pitch" : "volume";
@@ -185,7 +185,7 @@ public static class SolraNexFade
         // Closes the last cycle on the low level, at the time the next cycle would have started.
         actions.Add(new TimedAction(TimeSpan.FromSeconds(step * moment), [One(kind, context.Channel, lowLevel)]));
 
-        return FinishRamp(context, actions, addPlay, kind, silentLeadIn);
+        return FinishFade(context, actions, addPlay, kind, silentLeadIn);
     }
 
     /// <summary>
@@ -194,7 +194,7 @@ public static class SolraNexFade
     /// the lead-in, adds a PLAY when one is added, and checks the result against the unit's
     /// step cap.
     /// </summary>
-    private static FadePlan FinishRamp(
+    private static FadePlan FinishFade(
         FadeContext context,
         List<TimedAction> actions,
         bool addPlay,
@@ -348,13 +348,13 @@ public static class SolraNexFade
             return false;
         }
 
-        var total2 = checked(Val("h", 3600) + Val("m", 60) + Val("s", 1));
-        if (total2 > int.MaxValue)
+        var unitTotal = checked(Val("h", 3600) + Val("m", 60) + Val("s", 1));
+        if (unitTotal > int.MaxValue)
         {
             return false;
         }
 
-        seconds = (int)total2;
+        seconds = (int)unitTotal;
         return true;
 
         long Val(string group, int unit) => m.Groups[group].Success ? checked(long.Parse(m.Groups[group].Value, CultureInfo.InvariantCulture) * unit) : 0;
