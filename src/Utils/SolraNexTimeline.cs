@@ -58,7 +58,7 @@ public static class SolraNexTimeline
     }
 
     // Each command's start offset, in the same walk as ScriptDuration. Only the
-    // first pass through a loop gets a timestamp (M015); the LOOP itself adds
+    // first pass through a loop gets a timestamp; the LOOP itself adds
     // Dwell plus its repeated body.
     public static TimeSpan?[] StartTimes(IReadOnlyList<ScriptCommand> commands)
     {
@@ -136,7 +136,7 @@ public static class SolraNexTimeline
     {
         var ordered = new List<(int order, TimedAction action)>();
         var order = 0;
-        foreach (var na in actions) ordered.Add((order++, na));
+        foreach (var timedAction in actions) ordered.Add((order++, timedAction));
         // This is a stable sort by At. Equal times keep their input order, and that input position
         // is what TimelineLate reports.
         ordered.Sort((x, y) =>
@@ -161,7 +161,7 @@ public static class SolraNexTimeline
             else if (target < elapsed)
             {
                 // A recording is not interrupted because the previous one ran long;
-                // the next one begins as soon as the unit can play it (TM017)
+                // the next one begins as soon as the unit can play it.
                 late.Add(new TimelineLate(index, action.At, TimeSpan.FromSeconds(elapsed)));
             }
 
