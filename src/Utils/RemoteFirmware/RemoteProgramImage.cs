@@ -10,10 +10,10 @@ public sealed class RemoteProgramImage
     public const uint BootSectorBegin = 0x9FC0_0000;
 
     /// <summary>The address the first byte of the image stands for.</summary>
-    private const uint BootloaderBegin = 0x9D00_1E00;
+    private const uint ImageBaseAddress = 0x9D00_1E00;
 
     /// <summary>The size of the image in bytes.</summary>
-    private const int PendingSourceSize = 5_000_000;
+    private const int ImageSize = 5_000_000;
 
     private readonly IReadOnlyList<HexRecord> _records;
     private readonly uint _begin;
@@ -42,12 +42,12 @@ public sealed class RemoteProgramImage
 
     public static RemoteProgramImage FromRecords(IReadOnlyList<HexRecord> records)
     {
-        var image = new byte[PendingSourceSize];
+        var image = new byte[ImageSize];
         // Bytes the file never writes stay 0xFF, as in erased flash, and the checksum covers them
         // too.
         Array.Fill(image, (byte)0xFF);
 
-        uint base1 = 0, base2 = 0;
+        uint linearBase = 0, segmentBase = 0;
         // These start values mean "no data seen yet"; the check after the loop relies on them.
         uint end = 0, begin = uint.MaxValue;
 
@@ -58,7 +58,7 @@ public sealed class RemoteProgramImage
                 case HexRecord.DataType:
                     // The sum is taken first, then the top bit is forced on, so 0x1D00_0000 +
                     // 0x1E00 becomes 0x9D00_1E00.
-                    var address = record.Address + base1 + base2 | 0x8000_0000;
+                    var address = record.Address + linearBase + segmentBase | 0x8000_0000;
                     if (address < BootSectorBegin)
                     {
                         var lastByte = address + (uint)record.DataLength;
@@ -66,11 +66,11 @@ public sealed class RemoteProgramImage
                         end = Math.Max(end, lastByte);
                         begin = Math.Min(begin, address);
 
-                        // An address below BootloaderBegin wraps to a very large value, so the
+                        // An address below ImageBaseAddress wraps to a very large value, so the
                         // range check below rejects it.
-                        var offset = address - BootloaderBegin;
+                        var offset = address - ImageBaseAddress;
 
-                        if (offset + record.DataLength > PendingSourceSize)
+                        if (offset + record.DataLength > ImageSize)
                             throw new InvalidOperationException("The file has program data outside the range this updater supports.");
 
                         record.Data.CopyTo(image.AsSpan((int)offset));
@@ -80,19 +80,19 @@ public sealed class RemoteProgramImage
                 case HexRecord.ExtendedSegmentType:
                     // Bytes 0x12 and 0x34 give segment 0x1234, a base of 0x0001_2340; this base
                     // replaces any linear base.
-                    base2 = ((uint)record.Data[0] << 8 | record.Data[1]) << 4;
-                    base1 = 0;
+                    segmentBase = ((uint)record.Data[0] << 8 | record.Data[1]) << 4;
+                    linearBase = 0;
                     break;
                 case HexRecord.ExtendedLinearType:
                     // Bytes 0x1D and 0x00 give 0x1D00_0000, which becomes 0x9D00_0000 once the top
                     // bit is set.
-                    base1 = (uint)record.Data[0] << 24 | (uint)record.Data[1] << 16;
-                    base2 = 0;
+                    linearBase = (uint)record.Data[0] << 24 | (uint)record.Data[1] << 16;
+                    segmentBase = 0;
                     break;
                 default:
                     // Any other record type clears both bases, so later data records use their
                     // 16-bit address alone.
-                    base2 = base1 = 0;
+                    segmentBase = linearBase = 0;
                     break;
             }
         }
@@ -109,7 +109,7 @@ public sealed class RemoteProgramImage
 
         // The checksum runs over the image from the rounded start, including any 0xFF gap bytes
         // inside the range.
-        var crc = BootloaderProtocol.Crc16(image.AsSpan((int)(begin - BootloaderBegin), (int)length));
+        var crc = BootloaderProtocol.Crc16(image.AsSpan((int)(begin - ImageBaseAddress), (int)length));
 
         return new RemoteProgramImage(records, begin, length, crc);
     }
