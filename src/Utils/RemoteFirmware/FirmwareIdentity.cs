@@ -20,9 +20,9 @@ public sealed record FirmwareIdentity(string? Model, string? Version)
         {
             // A type 4 record sets the upper 16 bits for the data records after it; two bytes
             // 0x00, 0x01 give base 0x00010000.
-            if (record.Type == 4)
+            if (record.Type == HexRecord.ExtendedLinearType)
                 upper = (uint)(record.Data[0] << 24) | (uint)record.Data[1] << 16;
-            else if (record.Type == 0)
+            else if (record.Type == HexRecord.DataType)
                 for (int i = 0; i < record.DataLength; i++)
                     bytes[upper + (uint)record.Address + (uint)i] = record.Data[i];
         }
