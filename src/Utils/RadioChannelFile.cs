@@ -64,7 +64,7 @@ public static partial class RadioChannelFile
     /// at the top if the file doesn't have one.</summary>
     public static string WithChannel(string text, int channel)
     {
-        var line = ParsedChannelLine();
+        var line = ReplaceableChannelLine();
 
         // A file whose ADDR lines are all damaged gets a fresh line prepended. ParseChannel takes
         // the first valid line, so the new one wins on the next read.
@@ -112,7 +112,7 @@ public static partial class RadioChannelFile
     [GeneratedRegex(
         @"^(?<before>[ \t]*ADDR[ \t]+)\d+(?=[ \t]*\r?$)",
         RegexOptions.IgnoreCase | RegexOptions.Multiline)]
-    private static partial Regex ParsedChannelLine();
+    private static partial Regex ReplaceableChannelLine();
 
     /// <summary>From whatever is mounted at <paramref name="rootPath"/>.</summary>
     public static RadioChannelReading Read(string rootPath)
