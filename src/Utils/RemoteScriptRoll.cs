@@ -98,7 +98,7 @@ public static class RemoteScriptRoll
             var planned = new PlannedStage { Stage = stage, PoolSize = stage.Pool.Count };
             planned.Seconds = Math.Max(knobs.MinSecondsPerSound, (int)Math.Round(knobs.TotalMinutes * 60 * knobs.TimeWeight(stage.Role) / weights));
             planned.VolumePercent = random.Next(minVolume, maxVolume + 1);
-            planned.VolumeLevel = (int)Math.Round(planned.VolumePercent * 40 / 100.0);
+            planned.VolumeLevel = (int)Math.Round(planned.VolumePercent * ScriptCommand.MaxVolume / 100.0);
             var onUnit = new List<PlannedSound>();
             foreach (var entry in stage.Pool)
             {

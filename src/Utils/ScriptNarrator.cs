@@ -257,8 +257,8 @@ public static class ScriptNarrator
             Issue($"{Label(id)} has a sound chosen but is never played, so you will not hear it. Add a Play for it.");
 
         // Reported from the raw step count, including steps after END.
-        if (commands.Count > 1024)
-            Issue($"This script has {commands.Count:N0} steps. The unit's limit is {1024:N0}, so the rest will not run.");
+        if (commands.Count > SolraNexTimeline.MaxSteps)
+            Issue($"This script has {commands.Count:N0} steps. The unit's limit is {SolraNexTimeline.MaxSteps:N0}, so the rest will not run.");
 
         return (issues, hints);
     }
