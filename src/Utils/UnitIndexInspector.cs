@@ -58,14 +58,14 @@ public static class UnitIndexInspector
             OrderedListPrediction prediction = OrderedListSimulator.Predict(
                 ReadText(device.PlaylistPath), ReadText(soundsListPath));
 
-            int? ActualLines = null;
-            int? FirstDifferent = null;
+            int? actualLineCount = null;
+            int? firstDifference = null;
             // Without an ordered list on the unit, the prediction counts are still reported, and
             // the actual count and first difference stay null.
             if (File.Exists(orderedPath))
             {
                 List<string> actualLines = OrderedListSimulator.ReadLines(ReadText(orderedPath));
-                ActualLines = actualLines.Count;
+                actualLineCount = actualLines.Count;
                 // Only the overlapping lines are compared here; a length mismatch is handled
                 // below.
                 int compared = Math.Min(actualLines.Count, prediction.Lines.Count);
@@ -74,23 +74,23 @@ public static class UnitIndexInspector
                     if (!string.Equals(actualLines[index], prediction.Lines[index], StringComparison.Ordinal))
                     {
                         // Line numbers are 1-based, so a mismatch at the first line reports 1.
-                        FirstDifferent = index + 1;
+                        firstDifference = index + 1;
                         break;
                     }
                 }
 
                 // The shorter side also "differs" from its first missing line.
-                if (FirstDifferent is null && actualLines.Count != prediction.Lines.Count)
+                if (firstDifference is null && actualLines.Count != prediction.Lines.Count)
                 {
                     // Example: 5 lines on the unit and 7 predicted, with the first 5 equal,
                     // reports line 6.
-                    FirstDifferent = compared + 1;
+                    firstDifference = compared + 1;
                 }
             }
 
             return new OrderedListCheck(
                 prediction.Lines.Count, prediction.PlaylistLines,
-                prediction.StoppedAtPlaylistLine, ActualLines, FirstDifferent);
+                prediction.StoppedAtPlaylistLine, actualLineCount, firstDifference);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
