@@ -39,7 +39,7 @@ public static class LegacyImportPresence
         var parent = Path.Combine(soundsRoot, plan.ParentName);
         // If the plan's parent folder is missing, nothing can be in place, so the per-folder
         // checks are skipped.
-        if (!System.IO.Directory.Exists(parent))
+        if (!Directory.Exists(parent))
         {
             return found;
         }
@@ -48,7 +48,7 @@ public static class LegacyImportPresence
         {
             // A folder with no name puts its sounds straight into the parent folder.
             var dir = folder.Name is null ? parent : Path.Combine(parent, folder.Name);
-            if (!System.IO.Directory.Exists(dir))
+            if (!Directory.Exists(dir))
             {
                 continue;
             }

@@ -182,7 +182,7 @@ public static class MacDiskInfoReader {
                 DtdProcessing = DtdProcessing.Ignore,
                 XmlResolver = null,
             };
-            using var reader = XmlReader.Create(new System.IO.StringReader(plistXml), settings);
+            using var reader = XmlReader.Create(new StringReader(plistXml), settings);
             document = XDocument.Load(reader);
         } catch (XmlException) {
             return null;

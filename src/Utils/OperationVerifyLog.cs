@@ -52,7 +52,7 @@ public static class OperationVerifyLog {
                     writer.Write(prefix + line + Environment.NewLine);
                     return;
                 } catch (IOException) when (attempt < 2) {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 } catch (Exception ex) {
                     ErrorLog.Write($"Operation verify (writing log), line: {line}", ex);
                     return;

@@ -138,7 +138,7 @@ public static class ScriptCommandCatalog
         // Outputs are set to empty rather than null so callers can use them without checking the
         // return value.
         label = string.Empty;
-        options = System.Array.Empty<string>();
+        options = Array.Empty<string>();
         return false;
     }
 }

@@ -15,7 +15,7 @@ public static class ScriptSoundUsage
 		// Nothing to match, so no files are read.
 		if (soundFullPaths.Count == 0) return 0;
 		// Paths compare without case, so both sides must be resolved to the same full-path form.
-		var wanted = new HashSet<string>(soundFullPaths, System.StringComparer.OrdinalIgnoreCase);
+		var wanted = new HashSet<string>(soundFullPaths, StringComparer.OrdinalIgnoreCase);
 		int scripts = 0;
 		try
 		{
@@ -29,10 +29,10 @@ public static class ScriptSoundUsage
 						.Any(c => c?.Keyword == "SELECT_SOUND" && c.Value is { Length: > 0 } v &&
 							device.ResolveScriptPath(v) is { } path && wanted.Contains(path))) scripts++;
 				}
-				catch (System.Exception ex) when (ex is IOException or System.UnauthorizedAccessException) { }
+				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 			}
 		}
-		catch (System.Exception ex) when (ex is IOException or System.UnauthorizedAccessException) { }
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 		return scripts;
 	}
 }

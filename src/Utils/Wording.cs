@@ -39,7 +39,7 @@ public static class Wording
     /// </summary>
     public static void Set(bool useLoadouts)
     {
-        if (!(UseLoadouts == useLoadouts))
+        if (UseLoadouts != useLoadouts)
         {
             UseLoadouts = useLoadouts;
             Revision++;
