@@ -135,7 +135,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
             var stream = new byte[WavHeaderSize];
             using (var output = File.OpenRead(outputPath)) output.ReadExactly(stream);
             // A non-.wav container keeps its own byte order; read the header little-endian.
-            if (!wav) stream = Rifx.ToLittleEndianHeader(stream);
+            if (!wav) stream = XfpFile.ToLittleEndianHeader(stream);
             var format = BinaryPrimitives.ReadUInt16LittleEndian(stream.AsSpan(20));
             var rate = (int)BinaryPrimitives.ReadUInt32LittleEndian(stream.AsSpan(24));
             sourceConfig = Wav.DescribeAudio(format, rate, 2, 32);
@@ -204,7 +204,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
         try
         {
             var wavPath = Path.Combine(tempDir, Path.GetFileNameWithoutExtension(sourcePath) + ".wav");
-            Rifx.Convert(sourcePath, wavPath);
+            XfpFile.Convert(sourcePath, wavPath);
 
             var result = PrepareCore(wavPath, spec, conversionStarting);
             // NotNeeded or Failure carry no file inside tempDir, so they are returned as they are
@@ -220,7 +220,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
                 // The XFP output goes next to the converted WAV in that conversion's own temp
                 // directory, not in tempDir, so the finally block below does not delete it.
                 var namedOutput = Path.Combine(Path.GetDirectoryName(result.OutputPath)!, Path.GetFileName(sourcePath));
-                Rifx.Convert(result.OutputPath, namedOutput);
+                XfpFile.Convert(result.OutputPath, namedOutput);
                 File.Delete(result.OutputPath);
                 return result.WithOutput(namedOutput);
             }

@@ -4,7 +4,7 @@ namespace SelsaRa.App.Utils;
 /// The .xfp container is a WAV with every byte nibble-swapped; the swap is its own inverse,
 /// so the same call turns .xfp into .wav and back.
 /// </summary>
-public static class Rifx
+public static class XfpFile
 {
     /// <summary>The header read from an .xfp file, as the plain WAV header.</summary>
     public static byte[] ToLittleEndianHeader(byte[] header) => A.d.A(header);
