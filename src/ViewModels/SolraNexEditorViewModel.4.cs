@@ -26,7 +26,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         {
             // The command catalog is reset only when a new device arrives, so per-device names
             // such as the motion and bottom speaker labels are rebuilt for this unit's profile.
-            ScriptCommandRecipe.ResetCatalog();
+            ScriptCommandCatalogDefaults.ResetCatalog();
         }
         Remote.SetDevice(device);
         if (device is null)

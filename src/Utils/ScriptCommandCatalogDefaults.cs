@@ -3,7 +3,7 @@ namespace SelsaRa.App.Utils;
 /// <summary>
 /// Keeps the per-device names in <see cref="ScriptCommandCatalog"/>.
 /// </summary>
-public static class ScriptCommandRecipe
+public static class ScriptCommandCatalogDefaults
 {
     /// <summary>Puts the motion and bottom speaker names back to their defaults.</summary>
     public static void ResetCatalog()
