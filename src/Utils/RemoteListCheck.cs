@@ -116,7 +116,7 @@ public static class RemoteListCheck
 
             // Damage is tested only after no exact match turns up nearby, so an exact line ahead
             // wins over a shortened one here.
-            if (r < remoteLines.Count && IsVictimOf(ul, remoteLines[r]))
+            if (r < remoteLines.Count && IsDamagedCopyOf(ul, remoteLines[r]))
             {
                 // The last flag is true when the damaged remote line no longer ends in a number
                 // after its comma.
@@ -175,7 +175,7 @@ public static class RemoteListCheck
     /// Is <paramref name="corrupted"/> this unit line with a few characters dropped - and nothing
     /// added or rearranged?
     /// </summary>
-    private static bool IsVictimOf(string unitLine, string corrupted)
+    private static bool IsDamagedCopyOf(string unitLine, string corrupted)
     {
         // Only a line 1 to 6 characters shorter than the unit line can count as damaged; equal or
         // longer lines never do.
