@@ -25,7 +25,7 @@ public static class SolraNexFade
     /// The unit's limit on script steps; a fade is refused when the existing steps plus the new
     /// ones would go past it.
     /// </summary>
-    private const int StepCap = 1024;
+    private const int StepCap = SolraNexTimeline.MaxSteps;
 
     /// <summary>
     /// Maps a percentage to the unit's 0-40 level scale.

@@ -8,7 +8,7 @@ public static class SolraNexTimeline
     public const int DwellSeconds = 1;
     public const int MaxSteps = 1024;
 
-    private static readonly TimeSpan Dwell = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan Dwell = TimeSpan.FromSeconds(DwellSeconds);
 
     /// <summary>
     /// A step with any other keyword, unknown ones included, counts as one Dwell. END adds nothing.
@@ -170,7 +170,7 @@ public static class SolraNexTimeline
                 commands.Add(command);
                 // Only non-wait commands advance the clock, by one Dwell each. Waits inside an
                 // action add 0.
-                elapsed += IsWait(command) ? 0 : 1;
+                elapsed += IsWait(command) ? 0 : DwellSeconds;
             }
         }
 
