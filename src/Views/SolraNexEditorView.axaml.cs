@@ -33,7 +33,7 @@ public partial class SolraNexEditorView : UserControl
     /// <summary>
     /// Space toggles between pause and resume, and only while a preview is running.
     /// </summary>
-    private void RefreshPreviewCommandView()
+    private void TogglePreviewPause()
     {
         if (_vm is null || !_vm.IsPreviewRunning)
         {
@@ -60,7 +60,7 @@ public partial class SolraNexEditorView : UserControl
         e.Handled = true;
         if (e.Key == Key.Space)
         {
-            RefreshPreviewCommandView();
+            TogglePreviewPause();
         }
         else
         {
@@ -69,7 +69,7 @@ public partial class SolraNexEditorView : UserControl
     }
 
     /// <summary>A tap in the guide closes it and goes back to the editor.</summary>
-    private void GuideGridOnPointerReleased(object? sender, PointerReleasedEventArgs e) => _vm?.ToggleGuideCommand.Execute(null);
+    private void GuideOnPointerReleased(object? sender, PointerReleasedEventArgs e) => _vm?.ToggleGuideCommand.Execute(null);
 
     /// <summary>Opens the script picked in the script list and closes the list.</summary>
     private void ScriptListRowReleased(object? sender, PointerReleasedEventArgs e)
