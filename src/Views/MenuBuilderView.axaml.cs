@@ -28,7 +28,7 @@ public partial class MenuBuilderView : UserControl
 {
     private static readonly DataFormat<string[]> SourceFilePathsFormat = DataFormat.CreateInProcessFormat<string[]>("beltelix-menu-builder-source-file-paths");
 
-    private static readonly DataFormat<DeviceTreeNodeViewModel> DeviceFilePathFormat = DataFormat.CreateInProcessFormat<DeviceTreeNodeViewModel>("beltelix-menu-builder-device-file");
+    private static readonly DataFormat<DeviceTreeNodeViewModel> DeviceFileNodeFormat = DataFormat.CreateInProcessFormat<DeviceTreeNodeViewModel>("beltelix-menu-builder-device-file");
 
     private static readonly DataFormat<PlaylistNodeViewModel> MenuBuilderNodeFormat = DataFormat.CreateInProcessFormat<PlaylistNodeViewModel>("beltelix-menu-builder-playlist-node");
 
@@ -166,7 +166,7 @@ public partial class MenuBuilderView : UserControl
         viewModel.SetSelectedSourceFiles(listBox.SelectedItems?.Cast<SoundFileItem>().ToList() ?? []);
     }
 
-    private void OnDeviceTreeFileRowPressed(object? sender, PointerPressedEventArgs e)
+    private void OnDeviceFilePlayPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is Control { DataContext: DeviceTreeNodeViewModel node } control
             && DataContext is MenuBuilderViewModel viewModel
@@ -184,7 +184,7 @@ public partial class MenuBuilderView : UserControl
         e.Handled = true;
     }
 
-    private void OnDeviceTreeSourcePressed(object? sender, PointerPressedEventArgs e)
+    private void OnSourceFilePlayPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is Control { DataContext: SoundFileItem node } control
             && DataContext is MenuBuilderViewModel viewModel
@@ -248,7 +248,7 @@ public partial class MenuBuilderView : UserControl
         _pendingDeviceDragNode = null;
 
         var transfer = new DataTransfer();
-        transfer.Add(CreateTransferItem(DeviceFilePathFormat, node));
+        transfer.Add(CreateTransferItem(DeviceFileNodeFormat, node));
         await BeginPlaylistDragAsync(pressedEventArgs, transfer, DragDropEffects.Copy);
     }
 
@@ -259,7 +259,7 @@ public partial class MenuBuilderView : UserControl
         viewModel.SelectPlaylistNodeCommand.Execute(null);
     }
 
-    private void InstallMenuBuilderNodeFullPathHandler(object? sender, RoutedEventArgs e)
+    private void InstallScrollIntoViewHandler(object? sender, RoutedEventArgs e)
     {
         if (sender is not Border border
             || border.DataContext is not PlaylistNodeViewModel node)
@@ -416,7 +416,7 @@ public partial class MenuBuilderView : UserControl
             border.ClearValue(Border.BackgroundProperty);
     }
 
-    private void OnPlaylistListExited(object? sender, DragEventArgs e)
+    private void OnPinnedRootDragLeave(object? sender, DragEventArgs e)
     {
         if (sender is Border border)
             border.ClearValue(Border.BackgroundProperty);
@@ -513,7 +513,7 @@ public partial class MenuBuilderView : UserControl
 
         if (viewModel.CanDropOnto(targetNode))
         {
-            if (e.DataTransfer.Contains(SourceFilePathsFormat) || e.DataTransfer.Contains(DeviceFilePathFormat) || e.DataTransfer.Contains(DataFormat.File))
+            if (e.DataTransfer.Contains(SourceFilePathsFormat) || e.DataTransfer.Contains(DeviceFileNodeFormat) || e.DataTransfer.Contains(DataFormat.File))
                 return DragDropEffects.Copy;
         }
         return DragDropEffects.None;
@@ -582,7 +582,7 @@ public partial class MenuBuilderView : UserControl
             return;
         }
 
-        var node = e.DataTransfer.TryGetValue(DeviceFilePathFormat);
+        var node = e.DataTransfer.TryGetValue(DeviceFileNodeFormat);
         if (node is not null)
         {
             // A device file is passed as a one-element path list, with the flag marking it as
