@@ -30,7 +30,7 @@ public partial class ListPickerDialog : Window
         ConfirmButton.IsEnabled = OptionsList.SelectedItem is not null;
     }
 
-    private void ListBoxItemTapped(object? sender, TappedEventArgs e) => ConfirmSelection();
+    private void OptionsListDoubleTapped(object? sender, TappedEventArgs e) => ConfirmSelection();
 
     private void WindowKeyDown(object? sender, KeyEventArgs e)
     {
