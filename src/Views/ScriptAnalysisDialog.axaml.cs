@@ -45,7 +45,7 @@ public partial class ScriptAnalysisDialog : Window
         IssuesPanel.Children.Clear();
         foreach (var issue in analysis.Issues)
         {
-            AddTipRow(IssuesPanel, "•", issue,
+            AddTwoColumnRow(IssuesPanel, "•", issue,
                 14, ResolveBrush("WarningBrush", Avalonia.Media.Brushes.Orange),
                 ResolveBrush("WarningBrush", Avalonia.Media.Brushes.Orange),
                 12);
@@ -56,7 +56,7 @@ public partial class ScriptAnalysisDialog : Window
         TipsPanel.Children.Clear();
         foreach (var tip in analysis.Tips)
         {
-            AddTipRow(TipsPanel, "•", tip,
+            AddTwoColumnRow(TipsPanel, "•", tip,
                 14, ResolveBrush("InfoBrush", Avalonia.Media.Brushes.LightBlue),
                 ResolveBrush("InfoBrush", Avalonia.Media.Brushes.LightBlue),
                 12);
@@ -77,7 +77,7 @@ public partial class ScriptAnalysisDialog : Window
             // "Write file"; any line not in that shape goes to the footer instead.
             if (m is { Success: true })
             {
-                AddTipRow(StepsPanel,
+                AddTwoColumnRow(StepsPanel,
                     $"{m.Groups[1].Value}.  {m.Groups[2].Value}",
                     m.Groups[3].Value,
                     104,
@@ -108,7 +108,7 @@ public partial class ScriptAnalysisDialog : Window
     /// <summary>
     /// Adds a two-column row (label | description) to the given panel.
     /// </summary>
-    private static void AddTipRow(Panel parent, string leftLabel, string rightText,
+    private static void AddTwoColumnRow(Panel parent, string leftLabel, string rightText,
         double leftWidth, IBrush leftBrush, IBrush rightBrush, double fontSize)
     {
         // A fixed-pixel left column keeps labels aligned across rows, and the star column gives
@@ -169,7 +169,7 @@ public partial class ScriptAnalysisDialog : Window
         }
     }
 
-    private void OkButton_OnLoaded(object? sender, System.EventArgs e)
+    private void Dialog_OnOpened(object? sender, System.EventArgs e)
     {
         // Focusing OK once it loads lets Enter or Space dismiss the dialog without a mouse.
         OkButton.Focus(NavigationMethod.Unspecified);
