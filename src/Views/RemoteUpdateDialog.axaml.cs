@@ -182,8 +182,8 @@ public partial class RemoteUpdateDialog : Window
         if (_chosen is { } model)
             ModelChosen?.Invoke(model);
     }
-    private void X48Clicked(object? sender, RoutedEventArgs e) => OnModelToggled(X48Radio, DeviceModel.X48);
-    private void X360Clicked(object? sender, RoutedEventArgs e) => OnModelToggled(X360Radio, DeviceModel.X360);
+    private void X48Toggled(object? sender, RoutedEventArgs e) => OnModelToggled(X48Radio, DeviceModel.X48);
+    private void X360Toggled(object? sender, RoutedEventArgs e) => OnModelToggled(X360Radio, DeviceModel.X360);
     private void OnKey(object? sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape && !_busy)
