@@ -20,7 +20,7 @@ public partial class FadeDialog : Window
         FadePlacement.None, null, FadePlacement.None, 0, 10);
 
     // Whether the rise-and-fall control is being shown rather than the one-way fade.
-    private bool _playControl;
+    private bool _oscillating;
 
     // Whether the volume or the pitch is being changed.
     private FadeKind _kind;
@@ -218,24 +218,24 @@ public partial class FadeDialog : Window
             && _context.StartLevel is > 0;
         StartPlayCheck.Content = "Start " + _context.ChannelName + " with the fade (adds a Play step)";
         // SetMode also rebuilds the hint and the preview, so any change of kind refreshes both.
-        SetMode(_playControl);
+        SetMode(_oscillating);
     }
 
-    private void SetMode(bool playControl)
+    private void SetMode(bool oscillating)
     {
-        _playControl = playControl;
-        FadeModeButton.Background = playControl ? _buttonNormal : _fadeTabBrush;
-        OscillateModeButton.Background = playControl ? _fadeTabBrush : _buttonNormal;
-        FadePanel.IsVisible = !playControl;
-        OscillatePanel.IsVisible = playControl;
+        _oscillating = oscillating;
+        FadeModeButton.Background = oscillating ? _buttonNormal : _fadeTabBrush;
+        OscillateModeButton.Background = oscillating ? _fadeTabBrush : _buttonNormal;
+        FadePanel.IsVisible = !oscillating;
+        OscillatePanel.IsVisible = oscillating;
         HintText.Text = _kind == FadeKind.Pitch
-            ? PitchTabHintText(playControl) : ClickTabHintText(playControl);
+            ? PitchTabHintText(oscillating) : VolumeTabHintText(oscillating);
         PreviewRamp();
     }
 
-    private string ClickTabHintText(bool playControl)
+    private string VolumeTabHintText(bool oscillating)
     {
-        if (playControl)
+        if (oscillating)
         {
             return "The volume rises from low to high and falls back again, over and over, and ends on "
                 + "low. Every change is its own step in the script, and a script can hold "
@@ -253,9 +253,9 @@ public partial class FadeDialog : Window
             + "From to start somewhere else.";
     }
 
-    private string PitchTabHintText(bool playControl)
+    private string PitchTabHintText(bool oscillating)
     {
-        string hint = playControl
+        string hint = oscillating
             ? "The pitch rises from low to high and falls back again, over and over, and ends on low, like a "
               + "siren. "
             : _context.PitchMax < 10
@@ -330,14 +330,14 @@ public partial class FadeDialog : Window
     {
         // Oscillate mode starts at Low. Fade mode starts at From unless From is already filled
         // from the script, in which case To is the value the user most likely wants to change.
-        TextBox first = _playControl ? LowBox : string.IsNullOrEmpty(FromBox.Text) ? FromBox : ToBox;
+        TextBox first = _oscillating ? LowBox : string.IsNullOrEmpty(FromBox.Text) ? FromBox : ToBox;
         first.Focus();
         first.SelectAll();
     }
 
     private void PreviewRamp()
     {
-        Evaluation previewState = FadePreview();
+        Evaluation previewState = EvaluateBoxes();
         FadePlan? plan = previewState.Plan;
         string? error = previewState.Problem;
         string? summary = previewState.Summary;
@@ -357,7 +357,7 @@ public partial class FadeDialog : Window
 
     private void ConfirmButton_OnClick(object? sender, RoutedEventArgs? e)
     {
-        Evaluation finishState = FadePreview();
+        Evaluation finishState = EvaluateBoxes();
         FadePlan? plan = finishState.Plan;
         string? error = finishState.Problem;
         if (plan == null)
@@ -372,7 +372,7 @@ public partial class FadeDialog : Window
             plan.Commands.ToList(), plan.Placement));
     }
 
-    private Evaluation FadePreview()
+    private Evaluation EvaluateBoxes()
     {
         // A pitch can't be changed without a sound to play, so no boxes are read in that case.
         if (_kind == FadeKind.Pitch && _context.PitchPlacement == FadePlacement.Unavailable)
@@ -382,7 +382,7 @@ public partial class FadeDialog : Window
                     + _context.ChannelName + " first, then add the glide.");
         }
 
-        return _playControl ? ReadOscillateBoxes() : ReadFadeBoxes();
+        return _oscillating ? ReadOscillateBoxes() : ReadFadeBoxes();
     }
 
     private Evaluation ReadFadeBoxes()
@@ -397,8 +397,8 @@ public partial class FadeDialog : Window
 
         // The placeholder shows how many steps Auto would use, but only when all three values are
         // valid and the count is above 0.
-        StepsBox.PlaceholderText = from.Level is int fpm && to.Level is int tpm && time is int t
-            && SolraNexFade.MaxRampSteps(fpm, tpm, t) is var max && max > 0
+        StepsBox.PlaceholderText = from.Level is int autoFrom && to.Level is int autoTo && time is int autoSeconds
+            && SolraNexFade.MaxRampSteps(autoFrom, autoTo, autoSeconds) is var max && max > 0
             ? $"Auto ({max})"
             : "Auto";
 
@@ -408,13 +408,13 @@ public partial class FadeDialog : Window
             return new Evaluation(null, null);
         }
 
-        string loopSteps = StepsBox.Text?.Trim() ?? string.Empty;
+        string stepsText = StepsBox.Text?.Trim() ?? string.Empty;
         int? chosenSteps = null;
-        if (loopSteps.Length > 0)
+        if (stepsText.Length > 0)
         {
             // NumberStyles.None rejects signs, spaces and decimals, so "-3" and "2.5" fail here
             // rather than later.
-            if (!int.TryParse(loopSteps, NumberStyles.None, CultureInfo.InvariantCulture, out int typed) || typed < 1)
+            if (!int.TryParse(stepsText, NumberStyles.None, CultureInfo.InvariantCulture, out int typed) || typed < 1)
             {
                 return new Evaluation(null, "Steps must be a whole number of 1 or more, or left empty.");
             }
@@ -445,7 +445,7 @@ public partial class FadeDialog : Window
         Reading high = ReadEnd(HighBox, "High");
         var (step, stepProblem) = ReadStepSize();
         var (oneSwing, swingProblem) = ReadTime(CycleBox, "One cycle takes");
-        var (swings, swingsProblem) = ReadLoopIterations(CyclesBox, "Number of cycles");
+        var (swings, swingsProblem) = ReadWholeCount(CyclesBox, "Number of cycles");
 
         // Only the first problem, in box order, is shown.
         string? error = low.Problem ?? high.Problem ?? stepProblem ?? swingProblem ?? swingsProblem;
@@ -586,7 +586,7 @@ public partial class FadeDialog : Window
     {
         if (_kind == FadeKind.Pitch)
         {
-            return ReadLoopIterations(StepSizeBox, "Step size");
+            return ReadWholeCount(StepSizeBox, "Step size");
         }
 
         string typed = StepSizeBox.Text?.Trim().TrimEnd('%').Trim() ?? string.Empty;
@@ -628,7 +628,7 @@ public partial class FadeDialog : Window
     }
 
     // A whole number of 1 or more. A box left empty gives no value and no problem.
-    private static (int? Level, string? Problem) ReadLoopIterations(TextBox box, string name)
+    private static (int? Level, string? Problem) ReadWholeCount(TextBox box, string name)
     {
         string typed = box.Text?.Trim() ?? string.Empty;
         if (typed.Length == 0)
@@ -652,7 +652,7 @@ public partial class FadeDialog : Window
         int hours = seconds / 3600;
         // 3750 seconds gives 1 h 2 min 30 s. A part that is 0 is left out, so 3600 gives "1 h".
         int minutes = seconds % 3600 / 60;
-        int days = seconds % 60;
+        int restSeconds = seconds % 60;
         if (hours > 0)
         {
             parts.Add($"{hours} h");
@@ -664,9 +664,9 @@ public partial class FadeDialog : Window
         }
 
         // Zero seconds still prints "0 s", so the text is never empty.
-        if (days > 0 || parts.Count == 0)
+        if (restSeconds > 0 || parts.Count == 0)
         {
-            parts.Add($"{days} s");
+            parts.Add($"{restSeconds} s");
         }
 
         return string.Join(" ", parts);
