@@ -674,9 +674,8 @@ public partial class FadeDialog : Window
 
     private void ShowError(string text)
     {
-        var errorText = ErrorText;
-        errorText.Text = text;
-        errorText.IsVisible = true;
+        ErrorText.Text = text;
+        ErrorText.IsVisible = true;
     }
 
     /// <summary>
