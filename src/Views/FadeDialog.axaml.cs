@@ -79,7 +79,7 @@ public partial class FadeDialog : Window
                 // Typing a value outside the range rewrites the box. That rewrite raises this
                 // handler again with the kept value, which then moves the slider. So a typed 14
                 // with a pitch limit of 10 ends as 10 in both the box and the slider.
-                int keptLevel = Math.Clamp(typedLevel, -10, _context.PitchMax);
+                int keptLevel = Math.Clamp(typedLevel, PitchLimits.Min, _context.PitchMax);
                 if (keptLevel != typedLevel)
                 {
                     pair.Box.Text = keptLevel.ToString(CultureInfo.InvariantCulture);
@@ -119,7 +119,7 @@ public partial class FadeDialog : Window
         // The sliders take -10 up to the highest pitch the sound allows.
         foreach (var pair in PitchControlPairs())
         {
-            pair.Slider.Configure(-10, context.PitchMax, 0);
+            pair.Slider.Configure(PitchLimits.Min, context.PitchMax, 0);
         }
 
         // Each array has one slot per box, in the same order as RampBoxes: 0 From, 1 To, 4 Low, 5
@@ -239,7 +239,7 @@ public partial class FadeDialog : Window
         {
             return "The volume rises from low to high and falls back again, over and over, and ends on "
                 + "low. Every change is its own step in the script, and a script can hold "
-                + $"{1024:N0} steps, so very long runs use that up.";
+                + $"{SolraNexTimeline.MaxSteps:N0} steps, so very long runs use that up.";
         }
 
         if (_context.StartLevel is not int startLevel)
@@ -258,7 +258,7 @@ public partial class FadeDialog : Window
         string hint = oscillating
             ? "The pitch rises from low to high and falls back again, over and over, and ends on low, like a "
               + "siren. "
-            : _context.PitchMax < 10
+            : _context.PitchMax < PitchLimits.Max
                 ? $"{_context.ChannelName}'s sound is a .32b file, which can only go lower: 0 is normal and "
                   + "-10 is 30% lower. Each step changes the pitch by about 3%. From starts at the sound's "
                   + $"pitch here ({_context.PitchStart}); move it to start somewhere else. "
@@ -274,7 +274,7 @@ public partial class FadeDialog : Window
             FadePlacement.CanAddPlay => _context.ChannelName
                 + " isn't playing here, so a Play is added first: every Play resets the pitch.",
             _ => "Every change is its own step in the script, and a script can hold "
-                + $"{1024:N0} steps, so very long runs use that up."
+                + $"{SolraNexTimeline.MaxSteps:N0} steps, so very long runs use that up."
         };
 
         return hint + placement;
@@ -549,10 +549,10 @@ public partial class FadeDialog : Window
             // The pitch range is checked here too, because this reading also gates a confirm made
             // before the sliders have moved.
             if (!int.TryParse(typed, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int chosenLevel) ||
-                chosenLevel < -10 || chosenLevel > _context.PitchMax)
+                chosenLevel < PitchLimits.Min || chosenLevel > _context.PitchMax)
             {
                 return new Reading(null, null,
-                    _context.PitchMax < 10
+                    _context.PitchMax < PitchLimits.Max
                         ? $"{name} must be from -10 to 0 (0 is normal pitch; this sound can't go above it)."
                         : $"{name} must be a whole number from -10 to 10 (0 is normal pitch).");
             }
