@@ -36,7 +36,7 @@ public partial class ScriptAnalysisDialog : Window
                 : "SuccessBrush";
         // HasIssues is checked first, so a result with issues shows the warning colour even if
         // IsEmpty is also set; the fixed brush is used only when the theme has no such key.
-        VerdictText.Foreground = ResolveBrush(verdictKey, Avalonia.Media.Brushes.White);
+        VerdictText.Foreground = ResolveBrush(verdictKey, Brushes.White);
 
         // Issues section only when there is at least one issue.
         IssuesBorder.IsVisible = analysis.HasIssues;
@@ -46,8 +46,8 @@ public partial class ScriptAnalysisDialog : Window
         foreach (var issue in analysis.Issues)
         {
             AddTwoColumnRow(IssuesPanel, "•", issue,
-                14, ResolveBrush("WarningBrush", Avalonia.Media.Brushes.Orange),
-                ResolveBrush("WarningBrush", Avalonia.Media.Brushes.Orange),
+                14, ResolveBrush("WarningBrush", Brushes.Orange),
+                ResolveBrush("WarningBrush", Brushes.Orange),
                 12);
         }
 
@@ -57,8 +57,8 @@ public partial class ScriptAnalysisDialog : Window
         foreach (var tip in analysis.Tips)
         {
             AddTwoColumnRow(TipsPanel, "•", tip,
-                14, ResolveBrush("InfoBrush", Avalonia.Media.Brushes.LightBlue),
-                ResolveBrush("InfoBrush", Avalonia.Media.Brushes.LightBlue),
+                14, ResolveBrush("InfoBrush", Brushes.LightBlue),
+                ResolveBrush("InfoBrush", Brushes.LightBlue),
                 12);
         }
 
@@ -81,8 +81,8 @@ public partial class ScriptAnalysisDialog : Window
                     $"{m.Groups[1].Value}.  {m.Groups[2].Value}",
                     m.Groups[3].Value,
                     104,
-                    ResolveBrush("TextMutedBrush", Avalonia.Media.Brushes.Gray),
-                    ResolveBrush("TextPrimaryBrush", Avalonia.Media.Brushes.White),
+                    ResolveBrush("TextMutedBrush", Brushes.Gray),
+                    ResolveBrush("TextPrimaryBrush", Brushes.White),
                     13);
             }
             else
@@ -134,7 +134,7 @@ public partial class ScriptAnalysisDialog : Window
             Text = rightText,
             FontSize = fontSize,
             Foreground = rightBrush,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         };
         Grid.SetColumn(rightTextBlock, 1);
         grid.Children.Add(rightTextBlock);
