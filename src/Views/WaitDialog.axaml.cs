@@ -165,7 +165,7 @@ public partial class WaitDialog : Window
         // or negative when earlier steps already cover every repetition.
         long remaining = SolraNexTimeline.RepetitionWaitSeconds(duration, repetitions,
             context.SecondsAlreadyPlayed);
-        string planRate = repetitions == 1 ? "once" : $"{repetitions} times";
+        string timesText = repetitions == 1 ? "once" : $"{repetitions} times";
         string rule = $"{FormatSeconds(duration.TotalSeconds)} x {repetitions} = {FormatSeconds(duration.TotalSeconds * repetitions)}, " +
                       $"rounded up to {coveredInFull} s so the last time finishes.";
 
@@ -174,7 +174,7 @@ public partial class WaitDialog : Window
         if (remaining < 1)
         {
             return (null, $"The steps since Play already cover {context.SecondsAlreadyPlayed} s, " +
-                          $"enough for {planRate}. No wait is needed.", rule);
+                          $"enough for {timesText}. No wait is needed.", rule);
         }
 
         var steps = SolraNexTimeline.WaitSteps(remaining);
