@@ -28,5 +28,5 @@ public partial class ConfirmDialog : Window
 
     private void OnConfirm(object? sender, RoutedEventArgs e) => Close(true);
 
-    private void OnOpened(object? sender, System.EventArgs e) => ConfirmButton.Focus();
+    private void OnOpened(object? sender, EventArgs e) => ConfirmButton.Focus();
 }

@@ -38,6 +38,6 @@ public partial class PitchDialog : Window
             Close(null);
     }
 
-    private void OnOpened(object? sender, System.EventArgs e) =>
+    private void OnOpened(object? sender, EventArgs e) =>
         PitchPicker.Track.Focus(); // hand keyboard control to the picker's slider
 }

@@ -169,7 +169,7 @@ public partial class ScriptAnalysisDialog : Window
         }
     }
 
-    private void Dialog_OnOpened(object? sender, System.EventArgs e)
+    private void Dialog_OnOpened(object? sender, EventArgs e)
     {
         // Focusing OK once it loads lets Enter or Space dismiss the dialog without a mouse.
         OkButton.Focus(NavigationMethod.Unspecified);

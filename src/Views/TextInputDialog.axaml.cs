@@ -110,7 +110,7 @@ public partial class TextInputDialog : Window
     }
 
     /// <summary>Selects the existing name on open, so typing replaces it (a rename intent).</summary>
-    private void OnOpened(object? sender, System.EventArgs e)
+    private void OnOpened(object? sender, EventArgs e)
     {
         NameTextBox.Focus();
         NameTextBox.SelectAll();
