@@ -36,7 +36,7 @@ public partial class ScriptAnalysisDialog : Window
                 : "SuccessBrush";
         // HasIssues is checked first, so a result with issues shows the warning colour even if
         // IsEmpty is also set; the fixed brush is used only when the theme has no such key.
-        VerdictText.Foreground = ResolveBrush(verdictKey, Avalonia.Media.Brushes.White);
+        VerdictText.Foreground = ResolveBrush(verdictKey, Brushes.White);
 
         // Issues section only when there is at least one issue.
         IssuesBorder.IsVisible = analysis.HasIssues;
@@ -45,9 +45,9 @@ public partial class ScriptAnalysisDialog : Window
         IssuesPanel.Children.Clear();
         foreach (var issue in analysis.Issues)
         {
-            AddTipRow(IssuesPanel, "•", issue,
-                14, ResolveBrush("WarningBrush", Avalonia.Media.Brushes.Orange),
-                ResolveBrush("WarningBrush", Avalonia.Media.Brushes.Orange),
+            AddTwoColumnRow(IssuesPanel, "•", issue,
+                14, ResolveBrush("WarningBrush", Brushes.Orange),
+                ResolveBrush("WarningBrush", Brushes.Orange),
                 12);
         }
 
@@ -56,9 +56,9 @@ public partial class ScriptAnalysisDialog : Window
         TipsPanel.Children.Clear();
         foreach (var tip in analysis.Tips)
         {
-            AddTipRow(TipsPanel, "•", tip,
-                14, ResolveBrush("InfoBrush", Avalonia.Media.Brushes.LightBlue),
-                ResolveBrush("InfoBrush", Avalonia.Media.Brushes.LightBlue),
+            AddTwoColumnRow(TipsPanel, "•", tip,
+                14, ResolveBrush("InfoBrush", Brushes.LightBlue),
+                ResolveBrush("InfoBrush", Brushes.LightBlue),
                 12);
         }
 
@@ -77,12 +77,12 @@ public partial class ScriptAnalysisDialog : Window
             // "Write file"; any line not in that shape goes to the footer instead.
             if (m is { Success: true })
             {
-                AddTipRow(StepsPanel,
+                AddTwoColumnRow(StepsPanel,
                     $"{m.Groups[1].Value}.  {m.Groups[2].Value}",
                     m.Groups[3].Value,
                     104,
-                    ResolveBrush("TextMutedBrush", Avalonia.Media.Brushes.Gray),
-                    ResolveBrush("TextPrimaryBrush", Avalonia.Media.Brushes.White),
+                    ResolveBrush("TextMutedBrush", Brushes.Gray),
+                    ResolveBrush("TextPrimaryBrush", Brushes.White),
                     13);
             }
             else
@@ -108,7 +108,7 @@ public partial class ScriptAnalysisDialog : Window
     /// <summary>
     /// Adds a two-column row (label | description) to the given panel.
     /// </summary>
-    private static void AddTipRow(Panel parent, string leftLabel, string rightText,
+    private static void AddTwoColumnRow(Panel parent, string leftLabel, string rightText,
         double leftWidth, IBrush leftBrush, IBrush rightBrush, double fontSize)
     {
         // A fixed-pixel left column keeps labels aligned across rows, and the star column gives
@@ -134,7 +134,7 @@ public partial class ScriptAnalysisDialog : Window
             Text = rightText,
             FontSize = fontSize,
             Foreground = rightBrush,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         };
         Grid.SetColumn(rightTextBlock, 1);
         grid.Children.Add(rightTextBlock);
@@ -169,7 +169,7 @@ public partial class ScriptAnalysisDialog : Window
         }
     }
 
-    private void OkButton_OnLoaded(object? sender, System.EventArgs e)
+    private void Dialog_OnOpened(object? sender, EventArgs e)
     {
         // Focusing OK once it loads lets Enter or Space dismiss the dialog without a mouse.
         OkButton.Focus(NavigationMethod.Unspecified);
