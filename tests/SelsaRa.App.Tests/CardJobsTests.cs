@@ -4,11 +4,11 @@ using SelsaRa.App.Services;
 
 namespace SelsaRa.App.Tests;
 
-/// <summary>The unit's card: plug in and out (A1) with the heal pass, Set Channel (S3), Eject (S2).</summary>
+/// <summary>The unit's card: plug in and out with the heal pass, Set Channel, Eject.</summary>
 public class CardJobsTests
 {
     [AvaloniaFact]
-    public async Task A1_PluggingTheCard_ShowsIt_RemovesAShortOrderedList_AndUnpluggingClearsTheStatus()
+    public async Task PluggingTheCard_ShowsIt_RemovesAShortOrderedList_AndUnpluggingClearsTheStatus()
     {
         var vm = CardUi.MainWindow();
         using var card = new TestCard().WithSounds();
@@ -61,7 +61,7 @@ public class CardJobsTests
     }
 
     [AvaloniaFact]
-    public async Task S3_SetChannel_ShowsTheChannel_WritesAddr_CreatingTheSettings_AndRefusesWhenBusyOrGone()
+    public async Task SetChannel_ShowsTheChannel_WritesAddr_CreatingTheSettings_AndRefusesWhenBusyOrGone()
     {
         var vm = CardUi.MainWindow();
         using var card = new TestCard().WithSounds();
@@ -97,7 +97,7 @@ public class CardJobsTests
     }
 
     [AvaloniaFact]
-    public async Task S2_Eject_WaitsForWorkOnTheCard_ThenShowsThePlatformsAnswer_AndKeepsWatching()
+    public async Task Eject_WaitsForWorkOnTheCard_ThenShowsThePlatformsAnswer_AndKeepsWatching()
     {
         var vm = CardUi.MainWindow();
         using var card = new TestCard().WithSounds();

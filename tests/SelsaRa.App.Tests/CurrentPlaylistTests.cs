@@ -17,7 +17,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace SelsaRa.App.Tests;
 
-/// <summary>The Current Playlist page's jobs (M1–M17), through MenuBuilderViewModel with the real services over a temporary card.</summary>
+/// <summary>The Current Playlist page's jobs, through MenuBuilderViewModel with the real services over a temporary card.</summary>
 public class CurrentPlaylistTests : IDisposable
 {
     private static readonly string SourceRoot = Path.Combine(TestApp.Home, "Documents", "BELTELIX", "Sounds");
@@ -43,22 +43,22 @@ public class CurrentPlaylistTests : IDisposable
         vm.OpenSourceFolderCommand.Execute(new SoundFileItem { FileName = Path.GetFileName(folder), FullPath = folder, IsFolder = true });
 
     [AvaloniaFact]
-    public void M1_the_default_source_folder_lists_its_folders_and_sound_files()
+    public void The_default_source_folder_lists_its_folders_and_sound_files()
     {
         Assert.NotNull(App.Services);
-        MakeSource("M1", "Elk Bugle.wav", "notes.txt", "Deer/Grunt.xfp");
+        MakeSource("Listing", "Elk Bugle.wav", "notes.txt", "Deer/Grunt.xfp");
         using var card = new PlaylistCard();
 
         Assert.Equal(SourceRoot, card.Vm.SourceFolderPath);
-        Open(card.Vm, Path.Combine(SourceRoot, "M1"));
+        Open(card.Vm, Path.Combine(SourceRoot, "Listing"));
         Assert.Equal(new[] { "..", "Deer", "Elk Bugle.wav" }, card.Vm.SourceFiles.Select(f => f.FileName));
         Assert.True(card.Vm.SourceFiles.Single(f => f.FileName == "Deer").IsFolder);
     }
 
     [AvaloniaFact]
-    public async Task M2_open_subfolders_search_and_select_sources()
+    public async Task Open_subfolders_search_and_select_sources()
     {
-        var folder = MakeSource("M2", "Fox Squall.wav", "Calls/Fox Bark.wav", "Calls/Owl Hoot.wav");
+        var folder = MakeSource("Browse", "Fox Squall.wav", "Calls/Fox Bark.wav", "Calls/Owl Hoot.wav");
         using var card = new PlaylistCard();
         Open(card.Vm, folder);
         Open(card.Vm, card.Vm.SourceFiles.Single(f => f.FileName == "Calls").FullPath);
@@ -78,9 +78,9 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M3_listen_to_a_source_a_unit_and_a_playlist_sound()
+    public async Task Listen_to_a_source_a_unit_and_a_playlist_sound()
     {
-        var folder = MakeSource("M3", "Crow.wav");
+        var folder = MakeSource("Listen", "Crow.wav");
         using var card = new PlaylistCard();
         Open(card.Vm, folder);
         var source = card.Vm.SourceFiles.Single(f => f.IsFile);
@@ -110,9 +110,9 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M4_convert_a_source_file_the_unit_cannot_play()
+    public async Task Convert_a_source_file_the_unit_cannot_play()
     {
-        var folder = MakeSource("M4", "wide Howl.wav");
+        var folder = MakeSource("Convert", "wide Howl.wav");
         using var card = new PlaylistCard();
         Open(card.Vm, folder);
         var item = card.Vm.SourceFiles.Single(f => f.IsFile);
@@ -127,9 +127,9 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M5_delete_selected_source_files_and_folders()
+    public async Task Delete_selected_source_files_and_folders()
     {
-        var folder = MakeSource("M5", "Keep.wav", "Drop.wav", "Old/Gone.wav");
+        var folder = MakeSource("Delete", "Keep.wav", "Drop.wav", "Old/Gone.wav");
         using var card = new PlaylistCard();
         Open(card.Vm, folder);
         card.Vm.SetSelectedSourceFiles(card.Vm.SourceFiles.Where(f => f.FileName is "Drop.wav" or "Old").ToList());
@@ -141,9 +141,9 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M6_add_button_copies_selected_sources_and_checked_unit_files()
+    public async Task Add_button_copies_selected_sources_and_checked_unit_files()
     {
-        var folder = MakeSource("M6", "Snow Goose.wav", "wide Gobble.wav");
+        var folder = MakeSource("Add", "Snow Goose.wav", "wide Gobble.wav");
         using var card = new PlaylistCard();
         Open(card.Vm, folder);
         card.Vm.SetSelectedSourceFiles(card.Vm.SourceFiles.Where(f => f.IsFile).ToList());
@@ -170,9 +170,9 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M6_drop_folders_and_zips_from_outside()
+    public async Task Drop_folders_and_zips_from_outside()
     {
-        var folder = MakeSource("M6drop", "Hogs/Grunt.wav", "Hogs/Night/Squeal.wav", "Ducks.zip.src/Mallard.wav");
+        var folder = MakeSource("Drop", "Hogs/Grunt.wav", "Hogs/Night/Squeal.wav", "Ducks.zip.src/Mallard.wav");
         var zip = Path.Combine(folder, "Ducks.zip");
         ZipFile.CreateFromDirectory(Path.Combine(folder, "Ducks.zip.src"), zip);
         using var card = new PlaylistCard();
@@ -196,7 +196,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void M7_select_and_rearrange_within_a_category()
+    public void Select_and_rearrange_within_a_category()
     {
         using var card = new PlaylistCard();
         var howls = card.Node("Coyote/Howls");
@@ -227,7 +227,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M8_new_category_is_created_on_the_card_and_in_the_playlist()
+    public async Task New_category_is_created_on_the_card_and_in_the_playlist()
     {
         using var card = new PlaylistCard();
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Prey/Cottontail.wav"));
@@ -241,7 +241,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M9_rename_a_sound_keeps_its_extension_on_the_card_and_in_the_playlist()
+    public async Task Rename_a_sound_keeps_its_extension_on_the_card_and_in_the_playlist()
     {
         using var card = new PlaylistCard();
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Coyote/Howls/Pup Distress.wav"));
@@ -256,7 +256,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M10_remove_from_the_playlist_only_keeps_the_file()
+    public async Task Remove_from_the_playlist_only_keeps_the_file()
     {
         using var card = new PlaylistCard();
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Prey/Cottontail.wav"));
@@ -269,7 +269,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M11_delete_from_the_unit_removes_the_files_and_rewrites_the_playlist()
+    public async Task Delete_from_the_unit_removes_the_files_and_rewrites_the_playlist()
     {
         using var card = new PlaylistCard();
         card.Vm.SelectPlaylistNodeCommand.Execute(card.Node("Coyote/Howls/Lone Howl.wav"));
@@ -285,7 +285,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M12_auto_build_mirrors_the_units_folders()
+    public async Task Auto_build_mirrors_the_units_folders()
     {
         using var card = new PlaylistCard("Prey\r\n");
         Directory.CreateDirectory(card.Sounds("Elk"));
@@ -300,7 +300,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M13_clear_empties_the_playlist_until_saved()
+    public async Task Clear_empties_the_playlist_until_saved()
     {
         using var card = new PlaylistCard();
 
@@ -312,7 +312,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void M14_expand_and_collapse_the_whole_playlist()
+    public void Expand_and_collapse_the_whole_playlist()
     {
         using var card = new PlaylistCard();
         var folders = new[] { card.Node("Coyote"), card.Node("Coyote/Howls"), card.Node("Coyote/Barks"), card.Node("Prey") };
@@ -326,7 +326,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M15_save_writes_PlayList_txt_as_latin1_tab_indented_and_reads_it_back()
+    public async Task Save_writes_PlayList_txt_as_latin1_tab_indented_and_reads_it_back()
     {
         using var card = new PlaylistCard("", "Bécasse/Aigü.wav");
         await PlaylistDialogs.Answer(() => card.Vm.AutoBuildCommand.ExecuteAsync(null), PlaylistDialogs.Confirm);
@@ -350,7 +350,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task M16_auto_save_writes_after_edits_and_waits_while_paused()
+    public async Task Auto_save_writes_after_edits_and_waits_while_paused()
     {
         using var card = new PlaylistCard();
         card.Vm.PauseAutoSave();
@@ -365,7 +365,7 @@ public class CurrentPlaylistTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void M17_the_units_tree_counts_and_free_space()
+    public void The_units_tree_counts_and_free_space()
     {
         using var card = new PlaylistCard();
 

@@ -11,7 +11,7 @@ using static SelsaRa.App.Tests.TestApp;
 
 namespace SelsaRa.App.Tests;
 
-/// <summary>The Loadouts page's jobs (B1-B8) through the program's BackupViewModel, then the rules they rest on.</summary>
+/// <summary>The Loadouts page's jobs through the program's BackupViewModel, then the rules they rest on.</summary>
 public class LoadoutsTests
 {
     private static readonly string[] SavedCard = ["PlayList.txt", "SOLRANEX/Howl.ph", "Sounds/Coyote/Howls/Lone Howl.wav", "Sounds/Prey/Rabbit/Cottontail.wav"];
@@ -20,7 +20,7 @@ public class LoadoutsTests
         .Select(p => Path.GetRelativePath(folder, p).Replace('\\', '/')).Order(StringComparer.Ordinal).ToArray();
 
     [AvaloniaFact]
-    public async Task B1_SaveLoadout_CopiesTheCardIntoANamedFolderWithItsManifest()
+    public async Task SaveLoadout_CopiesTheCardIntoANamedFolderWithItsManifest()
     {
         using var f = new LoadoutsFixture();
         Vm.NewLoadoutName = " Opening Day ";
@@ -45,7 +45,7 @@ public class LoadoutsTests
     }
 
     [AvaloniaFact]
-    public async Task B2_List_MarksTheLoadoutThatMatchesTheUnit()
+    public async Task List_MarksTheLoadoutThatMatchesTheUnit()
     {
         using var f = new LoadoutsFixture();
         await f.SaveAsync("Before");
@@ -66,7 +66,7 @@ public class LoadoutsTests
     }
 
     [AvaloniaFact]
-    public async Task B3_Load_MakesTheCardIdenticalToTheLoadoutAndKeepsTheLockedFiles()
+    public async Task Load_MakesTheCardIdenticalToTheLoadoutAndKeepsTheLockedFiles()
     {
         using var f = new LoadoutsFixture();
         await f.SaveAsync("Opening Day");
@@ -102,7 +102,7 @@ public class LoadoutsTests
     }
 
     [AvaloniaFact]
-    public async Task B4_Export_WritesTheLoadoutToTheZipThePickerGives()
+    public async Task Export_WritesTheLoadoutToTheZipThePickerGives()
     {
         using var f = new LoadoutsFixture();
         await f.SaveAsync("Opening Day");
@@ -116,7 +116,7 @@ public class LoadoutsTests
     }
 
     [AvaloniaFact]
-    public async Task B5_Rename_MovesTheFolderAndRenamesTheLoadout()
+    public async Task Rename_MovesTheFolderAndRenamesTheLoadout()
     {
         using var f = new LoadoutsFixture();
         await f.SaveAsync("Opening Day");
@@ -141,7 +141,7 @@ public class LoadoutsTests
     }
 
     [AvaloniaFact]
-    public async Task B6_Delete_RemovesTheFolderAfterConfirming()
+    public async Task Delete_RemovesTheFolderAfterConfirming()
     {
         using var f = new LoadoutsFixture();
         await f.SaveAsync("Opening Day");
@@ -155,7 +155,7 @@ public class LoadoutsTests
     }
 
     [AvaloniaFact]
-    public async Task B7_ShowInFolder_SaysWhereTheFolderIsWhenNoFileManagerOpens()
+    public async Task ShowInFolder_SaysWhereTheFolderIsWhenNoFileManagerOpens()
     {
         Assert.SkipWhen(File.Exists("/usr/bin/xdg-open"), "This machine has a desktop handler to open folders.");
         using var f = new LoadoutsFixture();
@@ -165,7 +165,7 @@ public class LoadoutsTests
     }
 
     [AvaloniaFact]
-    public async Task B8_Import_AddsTheArchiveAsANewLoadout()
+    public async Task Import_AddsTheArchiveAsANewLoadout()
     {
         using var f = new LoadoutsFixture();
         var saved = await f.SaveAsync("Opening Day");

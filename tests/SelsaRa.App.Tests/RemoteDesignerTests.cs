@@ -41,7 +41,7 @@ public class RemoteDesignerTests
     }
 
     [AvaloniaFact]
-    public async Task E28_BrowsesTheUnitsSoundsOnTheScreen_PicksOne_AndSwapsItFromTheFolders()
+    public async Task BrowsesTheUnitsSoundsOnTheScreen_PicksOne_AndSwapsItFromTheFolders()
     {
         Assert.NotNull(App.Services);
         using var card = new EditorCard().Open("Quiet.ph");
@@ -70,7 +70,7 @@ public class RemoteDesignerTests
     }
 
     [AvaloniaFact]
-    public async Task E28_VolumeGoesBeforeThePlay_ThenChangesThere_OrChangesASelectedVolumeStep()
+    public async Task VolumeGoesBeforeThePlay_ThenChangesThere_OrChangesASelectedVolumeStep()
     {
         using var card = await Playing();
         await Press(card, "volu");
@@ -86,7 +86,7 @@ public class RemoteDesignerTests
     }
 
     [AvaloniaFact]
-    public async Task E28_MuteDecoysAndMotionAddTheirSteps()
+    public async Task MuteDecoysAndMotionAddTheirSteps()
     {
         using var card = await Playing();
         var remote = card.Vm.Remote;
@@ -107,7 +107,7 @@ public class RemoteDesignerTests
     }
 
     [AvaloniaFact]
-    public async Task E28_SettingsScreens_ShowTheValueAtThisPoint_AndKeepingAChangeAddsItsStep()
+    public async Task SettingsScreens_ShowTheValueAtThisPoint_AndKeepingAChangeAddsItsStep()
     {
         using var card = new EditorCard().Open("Howl.ph");
         var settings = App.Services!.GetRequiredService<ISettingsService>();
@@ -138,7 +138,7 @@ public class RemoteDesignerTests
     }
 
     [AvaloniaFact]
-    public async Task E28_FoxFusionScreen_ChangesPitch_SwitchesSounds_AndAHoldTurnsItOffStoppingSound2()
+    public async Task FoxFusionScreen_ChangesPitch_SwitchesSounds_AndAHoldTurnsItOffStoppingSound2()
     {
         using var card = await Playing();
         var remote = card.Vm.Remote;
@@ -162,7 +162,7 @@ public class RemoteDesignerTests
     }
 
     [AvaloniaFact]
-    public async Task E27_RecordsANewScriptLive_WithTheElapsedTime()
+    public async Task RecordsANewScriptLive_WithTheElapsedTime()
     {
         using var card = new EditorCard().Open("Quiet.ph");
         var vm = card.Vm;
@@ -184,7 +184,7 @@ public class RemoteDesignerTests
     }
 
     [AvaloniaFact]
-    public async Task E27_RecordsAfterStepN_AndEndingPutsTheLaterStepsBack()
+    public async Task RecordsAfterStepN_AndEndingPutsTheLaterStepsBack()
     {
         using var card = new EditorCard().Open("Howl.ph");
         var vm = card.Vm;

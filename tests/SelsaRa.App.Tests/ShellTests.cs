@@ -18,7 +18,7 @@ public class ShellTests
         shell.Window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.CommandParameter, section));
 
     [AvaloniaFact]
-    public async Task S1_EveryEntryShowsItsPage_AndLoadoutWorkKeepsItsPagesShut()
+    public async Task EveryEntryShowsItsPage_AndLoadoutWorkKeepsItsPagesShut()
     {
         Assert.NotNull(App.Services);
         using var shell = await Shell.OpenAsync();
@@ -69,7 +69,7 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public async Task S5_DismissedVersionStaysDismissedAfterARestart_ANewerOneShowsAgain()
+    public async Task DismissedVersionStaysDismissedAfterARestart_ANewerOneShowsAgain()
     {
         var settings = Get<ISettingsService>();
         settings.Current.DismissedUpdateVersion = null;
@@ -111,7 +111,7 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public async Task S6_ClosingWaitsForCardAndLoadoutWork_AndAsksBeforeDroppingUnsavedEdits()
+    public async Task ClosingWaitsForCardAndLoadoutWork_AndAsksBeforeDroppingUnsavedEdits()
     {
         var backup = Get<BackupViewModel>();
         var playlist = Get<MenuBuilderViewModel>();
@@ -156,7 +156,7 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public async Task S7_CheatCodeSwitchesTheWording_PersistsItAndSaysSo()
+    public async Task CheatCodeSwitchesTheWording_PersistsItAndSaysSo()
     {
         var settings = Get<ISettingsService>();
         var before = Wording.UseLoadouts;

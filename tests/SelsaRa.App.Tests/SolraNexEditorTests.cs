@@ -14,7 +14,7 @@ public class SolraNexEditorTests
     private static readonly ScriptCommand PickHowl = ScriptCommand.SelectSound("S1", Howl);
 
     [AvaloniaFact]
-    public void E1_ListsRefreshesAndReloadsTheScriptsOnTheCard()
+    public void ListsRefreshesAndReloadsTheScriptsOnTheCard()
     {
         Assert.NotNull(App.Services);
         using var card = new EditorCard();
@@ -31,7 +31,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public void E2_OpensAScript()
+    public void OpensAScript()
     {
         using var card = new EditorCard().Open("Howl.ph");
         Assert.Equal([$"SELECT_SOUND S1 \"{Howl}\"", "PLAY S1", "WAIT_SECONDS 1", "END"], card.Lines);
@@ -41,7 +41,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E3_CreatesAnEmptyScript()
+    public async Task CreatesAnEmptyScript()
     {
         using var card = new EditorCard();
         await card.Run(card.Vm.NewScriptCommand, Type("Dawn Run"));
@@ -50,7 +50,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E4_RenamesAScript()
+    public async Task RenamesAScript()
     {
         using var card = new EditorCard().Open("Howl.ph");
         var text = card.Script("Howl.ph");
@@ -61,7 +61,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E5_DeletesAScriptAndSelectsTheNext()
+    public async Task DeletesAScriptAndSelectsTheNext()
     {
         using var card = new EditorCard().Open("Howl.ph");
         var texts = await card.Run(card.Vm.DeleteScriptCommand, Confirm);
@@ -72,7 +72,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E6_SavesTheScriptToTheCard()
+    public async Task SavesTheScriptToTheCard()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl);
         card.Vm.AddPlayCommand.Execute(null);
@@ -82,7 +82,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E7_ExportsTheScriptWithItsSounds()
+    public async Task ExportsTheScriptWithItsSounds()
     {
         using var card = new EditorCard().Open("Howl.ph");
         var bundle = card.Dir.PathOf("Howl.prohunt");
@@ -94,7 +94,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E8_ImportsABundleAndAddsItsSoundsToThePlaylist()
+    public async Task ImportsABundleAndAddsItsSoundsToThePlaylist()
     {
         using var card = new EditorCard();
         var bundle = card.Dir.PathOf("Trip.prohunt");
@@ -119,7 +119,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E9_OffersToFixMovedSounds_AndWarnsOfMissingOnes()
+    public async Task OffersToFixMovedSounds_AndWarnsOfMissingOnes()
     {
         using var card = new EditorCard();
         card.Dir.Write("SOLRANEX/Moved.ph", $"SELECT_SOUND S1 \"{Howl}\"\r\nSELECT_SOUND S2 \"Sounds\\Nowhere\\Gone.wav\"\r\n");
@@ -140,7 +140,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E10_AddsAChooseSoundStep()
+    public async Task AddsAChooseSoundStep()
     {
         using var card = new EditorCard().Open("Quiet.ph");
         card.Picks.Enqueue(card.Dir.PathOf("Sounds/Prey/Rabbit/Cottontail Distress.wav"));
@@ -149,7 +149,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public void E11_AddsPlayPauseResumeStopAndEnd()
+    public void AddsPlayPauseResumeStopAndEnd()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl);
         foreach (var command in new[] { card.Vm.AddPlayCommand, card.Vm.AddPauseCommand, card.Vm.AddResumeCommand, card.Vm.AddStopCommand, card.Vm.AddEndCommand })
@@ -160,7 +160,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E12_AddsATimedWait()
+    public async Task AddsATimedWait()
     {
         using var card = new EditorCard().Open("Quiet.ph");
         await card.Run(card.Vm.AddWaitCommand, w => { Click("MinutesButton")(w); Type("2", "AmountTextBox")(w); });
@@ -168,7 +168,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E13_AddsAWaitThatPlaysTheSoundNTimes()
+    public async Task AddsAWaitThatPlaysTheSoundNTimes()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl, ScriptCommand.Play("S1"));
         await card.Run(card.Vm.AddPlayForCommand, w => { Click("RepsModeButton")(w); Type("4", "RepsTextBox")(w); });
@@ -177,7 +177,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E14_AddsAVolumeJustBeforeItsPlay_AndReplacesItThere()
+    public async Task AddsAVolumeJustBeforeItsPlay_AndReplacesItThere()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl, ScriptCommand.Play("S1"));
         await card.Run(card.Vm.AddVolumeCommand, Type("20"));
@@ -187,7 +187,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E15_AddsAPitchWithItsPlay_AndA32bSoundOnlyLowers()
+    public async Task AddsAPitchWithItsPlay_AndA32bSoundOnlyLowers()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl);
         await card.Run(card.Vm.AddPitchCommand, Pitch(3));
@@ -200,7 +200,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E16_AddsAVolumeFade()
+    public async Task AddsAVolumeFade()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl, ScriptCommand.Play("S1"));
         await card.Run(card.Vm.AddFadeCommand, w =>
@@ -216,7 +216,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E17_AddsARepeat()
+    public async Task AddsARepeat()
     {
         using var card = new EditorCard().Open("Howl.ph");
         card.Vm.SelectedCommand = card.Vm.Commands[2];
@@ -225,7 +225,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E18_AddsALimiterLevel()
+    public async Task AddsALimiterLevel()
     {
         using var card = new EditorCard().Open("Quiet.ph");
         await card.Run(card.Vm.AddAglCommand, Type("-5"));
@@ -233,7 +233,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E19_AddsUnitSettingSteps_GatedByTheUnitsFeatures()
+    public async Task AddsUnitSettingSteps_GatedByTheUnitsFeatures()
     {
         using var card = new EditorCard().Open("Quiet.ph");
         await card.Run(card.Vm.SetAudioModeCommand, Pick("STEREO"));
@@ -248,7 +248,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public void E20_AddsAReset()
+    public void AddsAReset()
     {
         using var card = new EditorCard().Open("Quiet.ph");
         card.Vm.ResetScriptCommand.Execute(null);
@@ -256,7 +256,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E21_ChangesAStep()
+    public async Task ChangesAStep()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl, ScriptCommand.Volume("S1", 20), ScriptCommand.Play("S1"));
         await card.Run(() => card.Vm.EditCommandCommand.ExecuteAsync(card.Vm.Commands[1]), Type("35"));
@@ -265,7 +265,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public void E22_MovesAStepUpAndDown()
+    public void MovesAStepUpAndDown()
     {
         using var card = new EditorCard().Open("Howl.ph");
         card.Vm.SelectedCommand = card.Vm.Commands[2];
@@ -277,7 +277,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E23_RemovesOneStep_ThenAll()
+    public async Task RemovesOneStep_ThenAll()
     {
         using var card = new EditorCard().Open("Howl.ph");
         card.Vm.SelectedCommand = card.Vm.Commands[3];
@@ -290,7 +290,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public void E24_NewStepsGoToTheChosenChannel()
+    public void NewStepsGoToTheChosenChannel()
     {
         using var card = new EditorCard().Open("Quiet.ph");
         card.Vm.SelectChannelCommand.Execute("S2");
@@ -299,7 +299,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E25_PreviewsFromTheStartOrAStep_WithPauseResumeAndStop()
+    public async Task PreviewsFromTheStartOrAStep_WithPauseResumeAndStop()
     {
         using var card = new EditorCard().Open("Quiet.ph", PickHowl, ScriptCommand.Play("S1"), ScriptCommand.Wait("SECONDS", 30), ScriptCommand.Stop("S1"));
         var preview = card.Vm.StartPreviewCommand.ExecuteAsync(null);
@@ -326,7 +326,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E26_AnalysesTheScript()
+    public async Task AnalysesTheScript()
     {
         // Analyze is usable as soon as another script with steps opens, whatever was selected before.
         using var card = new EditorCard().Open("Quiet.ph", ScriptCommand.Play("S1"));
@@ -340,7 +340,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public async Task E29_RollsTheDiceFromTheShippedRecipes()
+    public async Task RollsTheDiceFromTheShippedRecipes()
     {
         using var card = new EditorCard();
         var texts = await card.Run(card.Vm.RollTheDiceAsync, Ok);
@@ -351,7 +351,7 @@ public class SolraNexEditorTests
     }
 
     [AvaloniaFact]
-    public void E30_SwitchesTheEditorsPanes()
+    public void SwitchesTheEditorsPanes()
     {
         using var card = new EditorCard().Open("Howl.ph");
         var vm = card.Vm;
