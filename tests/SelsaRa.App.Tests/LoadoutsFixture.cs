@@ -88,7 +88,7 @@ internal sealed class LoadoutsFixture : IDisposable
     public void AnswerPicker(string? path)
     {
         var provider = DispatchProxy.Create<IStorageProvider, PickerStandIn>();
-        ((PickerStandIn)(object)provider).Answer = path;
+        ((PickerStandIn)provider).Answer = path;
         typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Owner, provider);
     }
 
@@ -133,7 +133,7 @@ internal sealed class LoadoutsFixture : IDisposable
                 return null;
             }
             var file = Create<IStorageFile, PickedFile>();
-            ((PickedFile)(object)file).Uri = new Uri(Answer);
+            ((PickedFile)file).Uri = new Uri(Answer);
             return file;
         }
     }
@@ -145,7 +145,7 @@ internal sealed class LoadoutsFixture : IDisposable
         protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
         {
             "get_Path" => Uri,
-            "get_Name" => System.IO.Path.GetFileName(Uri.LocalPath),
+            "get_Name" => Path.GetFileName(Uri.LocalPath),
             _ => throw new NotSupportedException(method.Name),
         };
     }

@@ -15,7 +15,6 @@ namespace SelsaRa.App.Tests;
 /// </summary>
 public class RemoteDesignerTests
 {
-    private const string Rabbit = @"Sounds\Prey\Rabbit\Cottontail Distress.wav";
     private static readonly string PickHowl = $"SELECT_SOUND S1 \"{Howl}\"";
 
     private static async Task Press(EditorCard card, params string[] ids)

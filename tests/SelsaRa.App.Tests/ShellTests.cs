@@ -73,7 +73,7 @@ public class ShellTests
     {
         var settings = Get<ISettingsService>();
         settings.Current.DismissedUpdateVersion = null;
-        var server = Get<IUpdateCheckService>();
+        var updateCheck = Get<IUpdateCheckService>();
         try
         {
             using (var shell = await Shell.OpenAsync())
@@ -86,7 +86,7 @@ public class ShellTests
 
             // What the next start reads from disk.
             Assert.Equal("1.1.0", new SettingsService().Current.DismissedUpdateVersion);
-            var check = new AnsweredUpdateCheck(server);
+            var check = new AnsweredUpdateCheck(updateCheck);
             using (var restarted = await Shell.OpenAsync(new SettingsService(), check))
             {
                 await check.Answered.Task;

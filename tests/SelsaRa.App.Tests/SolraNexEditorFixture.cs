@@ -39,10 +39,10 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
         Device = new ConnectedDevice(new DriveInfo(Dir.Root), DeviceProfileCatalog.X360);
         _mainWindow = TestApp.UseMainWindow(_owner);
         _owner.Show();
-        var s = App.Services ?? throw new InvalidOperationException("App.Services wasn't built.");
-        Vm = new SolraNexEditorViewModel(s.GetRequiredService<ISolraNexAudioPlayer>(), s.GetRequiredService<IInputDialogService>(), this,
-            s.GetRequiredService<IDeviceWorkGate>(), new DeviceDetectionService(s.GetRequiredService<IPlaylistService>()), s.GetRequiredService<ISoundDurationService>(),
-            s.GetRequiredService<IPlaylistService>(), s.GetRequiredService<ISettingsService>());
+        var services = App.Services ?? throw new InvalidOperationException("App.Services wasn't built.");
+        Vm = new SolraNexEditorViewModel(services.GetRequiredService<ISolraNexAudioPlayer>(), services.GetRequiredService<IInputDialogService>(), this,
+            services.GetRequiredService<IDeviceWorkGate>(), new DeviceDetectionService(services.GetRequiredService<IPlaylistService>()), services.GetRequiredService<ISoundDurationService>(),
+            services.GetRequiredService<IPlaylistService>(), services.GetRequiredService<ISettingsService>());
         Vm.SetDevice(Device);
         Dispatcher.UIThread.RunJobs();
     }
@@ -68,7 +68,7 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
         foreach (var answer in answers)
         {
             var dialog = await NextDialog();
-            texts.Add(string.Join("\n", dialog.GetVisualDescendantsText()));
+            texts.Add(string.Join("\n", dialog.TitleAndTexts()));
             answer(dialog);
         }
         await running.WaitAsync(TimeSpan.FromSeconds(30));
@@ -143,7 +143,7 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
 internal static class DialogText
 {
     /// <summary>The window's title, then every non-empty TextBlock text in it, top to bottom.</summary>
-    public static IEnumerable<string> GetVisualDescendantsText(this Window window) =>
+    public static IEnumerable<string> TitleAndTexts(this Window window) =>
         Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(window).OfType<TextBlock>()
             .Select(t => t.Text).OfType<string>().Where(t => t.Length > 0).Prepend(window.Title ?? "");
 }
