@@ -18,7 +18,7 @@ public class ShellTests
         shell.Window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.CommandParameter, section));
 
     [AvaloniaFact]
-    public async Task S1_EveryEntryShowsItsPage_AndLoadoutWorkKeepsItsPagesShut()
+    public async Task EveryEntryShowsItsPage_AndLoadoutWorkKeepsItsPagesShut()
     {
         Assert.NotNull(App.Services);
         using var shell = await Shell.OpenAsync();
@@ -69,11 +69,11 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public async Task S5_DismissedVersionStaysDismissedAfterARestart_ANewerOneShowsAgain()
+    public async Task DismissedVersionStaysDismissedAfterARestart_ANewerOneShowsAgain()
     {
         var settings = Get<ISettingsService>();
         settings.Current.DismissedUpdateVersion = null;
-        var server = Get<IUpdateCheckService>();
+        var updateCheck = Get<IUpdateCheckService>();
         try
         {
             using (var shell = await Shell.OpenAsync())
@@ -86,7 +86,7 @@ public class ShellTests
 
             // What the next start reads from disk.
             Assert.Equal("1.1.0", new SettingsService().Current.DismissedUpdateVersion);
-            var check = new AnsweredUpdateCheck(server);
+            var check = new AnsweredUpdateCheck(updateCheck);
             using (var restarted = await Shell.OpenAsync(new SettingsService(), check))
             {
                 await check.Answered.Task;
@@ -111,7 +111,7 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public async Task S6_ClosingWaitsForCardAndLoadoutWork_AndAsksBeforeDroppingUnsavedEdits()
+    public async Task ClosingWaitsForCardAndLoadoutWork_AndAsksBeforeDroppingUnsavedEdits()
     {
         var backup = Get<BackupViewModel>();
         var playlist = Get<MenuBuilderViewModel>();
@@ -156,7 +156,7 @@ public class ShellTests
     }
 
     [AvaloniaFact]
-    public async Task S7_CheatCodeSwitchesTheWording_PersistsItAndSaysSo()
+    public async Task CheatCodeSwitchesTheWording_PersistsItAndSaysSo()
     {
         var settings = Get<ISettingsService>();
         var before = Wording.UseLoadouts;
