@@ -46,7 +46,7 @@ internal sealed class FastResampler{private const double KaiserBeta=9;private co
 	/// input not yet appended; with flush it emits exactly inputFrames*phases/step frames and
 	/// treats frames past the end as zero.
 	/// </summary>
-	public void Process(ReadOnlySpan<float>input,bool flush,G sink){Append(input);long end=flush?inputFrames*phases/step:long.MaxValue;float[]output=new float[BlockFrames*channels];int count=0;
+	public void Process(ReadOnlySpan<float>input,bool flush,SampleSink sink){Append(input);long end=flush?inputFrames*phases/step:long.MaxValue;float[]output=new float[BlockFrames*channels];int count=0;
 		while(outputFrames<end){long position=outputFrames*step,first=position/phases;if(!flush&&first+halfWidth>=inputFrames){break;}
 			float[]filter=filters[(int)(position%phases)];long start=first-halfWidth+1;
 			// Frames before 0 or past the input count are skipped, which zero-pads both edges.

@@ -39,7 +39,7 @@ internal static class WaveAnalyzer
     public static bool IsStereo(string path)
     {
         // A null decoder means the extension is not one this check handles.
-        Func<byte, byte> decode = e.B(Path.GetExtension(path));
+        Func<byte, byte> decode = SoundByteDecoder.ForExtension(Path.GetExtension(path));
         if (decode == null)
         {
             return false;
@@ -80,7 +80,7 @@ internal static class WaveAnalyzer
         Array.Resize(ref header, read);
         if (isXfp)
         {
-            header = d.A(header);
+            header = XfpNibbleSwap.SwappedCopy(header);
         }
 
         return header;

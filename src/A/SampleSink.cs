@@ -5,4 +5,4 @@ namespace A;
 /// <summary>
 /// Receives a block of interleaved float samples produced by the resampler.
 /// </summary>
-public delegate void G(ReadOnlySpan<float> samples);
+public delegate void SampleSink(ReadOnlySpan<float> samples);

@@ -5,12 +5,12 @@ namespace A;
 /// <summary>
 /// Per-byte decoders by file extension.
 /// </summary>
-internal static class e
+internal static class SoundByteDecoder
 {
     /// <summary>
     /// The decoder for .wav (unchanged) or .xfp (nibble swap); null for any other extension.
     /// </summary>
-    public static Func<byte, byte>? B(string extension)
+    public static Func<byte, byte>? ForExtension(string extension)
     {
         if (extension.Equals(".wav", StringComparison.OrdinalIgnoreCase))
         {
