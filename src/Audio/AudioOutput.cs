@@ -68,7 +68,7 @@ namespace SelsaRa.App.Audio
         public static ISoundDecoder OpenDecoder(string path)
         {
             byte[] bytes = File.ReadAllBytes(path);
-            Func<byte, byte>? decode = A.SoundByteDecoder.ForExtension(Path.GetExtension(path));
+            Func<byte, byte>? decode = SoundByteDecoder.ForExtension(Path.GetExtension(path));
             if (decode != null)
             {
                 for (int i = 0; i < bytes.Length; i++) bytes[i] = decode(bytes[i]);

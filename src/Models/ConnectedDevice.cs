@@ -1,4 +1,5 @@
 using System.IO;
+using SelsaRa.App.Audio;
 
 namespace SelsaRa.App.Models;
 
@@ -106,7 +107,7 @@ public sealed class ConnectedDevice
 
     /// <summary>Whether the unit can't play the sound file as it is (wide stereo, or stereo above the rate limit).</summary>
     public bool IsIncompatible(string path) =>
-        A.WaveAnalyzer.IsWideStereo(path) || A.WaveAnalyzer.ExceedsStereoRateLimit(path, Profile.AudioSpec);
+        WaveAnalyzer.IsWideStereo(path) || WaveAnalyzer.ExceedsStereoRateLimit(path, Profile.AudioSpec);
 
     /// <summary>
     /// A script path ("Sounds\Cat\Sub\x.wav", relative to the card root) as a host path, or null

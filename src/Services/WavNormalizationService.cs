@@ -1,6 +1,6 @@
 using System.Buffers.Binary;
 using System.IO;
-using A;
+using SelsaRa.App.Audio;
 using BindingCache;
 using SelsaRa.App.Models;
 using SelsaRa.App.Utils;

@@ -40,7 +40,7 @@ public static class FxpChecksum
 
     private static string? AudioHash(FileStream file, string extension, CancellationToken cancellationToken)
     {
-        Func<byte, byte>? decode = A.SoundByteDecoder.ForExtension(extension);
+        Func<byte, byte>? decode = Audio.SoundByteDecoder.ForExtension(extension);
         if (decode is null)
         {
             return null;

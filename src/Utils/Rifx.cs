@@ -7,9 +7,9 @@ namespace SelsaRa.App.Utils;
 public static class Rifx
 {
     /// <summary>The header read from an .xfp file, as the plain WAV header.</summary>
-    public static byte[] ToLittleEndianHeader(byte[] header) => A.XfpNibbleSwap.SwappedCopy(header);
+    public static byte[] ToLittleEndianHeader(byte[] header) => Audio.XfpNibbleSwap.SwappedCopy(header);
 
     /// <summary>Writes the nibble-swapped copy of one file to another.</summary>
     public static void Convert(string sourcePath, string destinationPath) =>
-        File.WriteAllBytes(destinationPath, A.XfpNibbleSwap.SwappedCopy(File.ReadAllBytes(sourcePath)));
+        File.WriteAllBytes(destinationPath, Audio.XfpNibbleSwap.SwappedCopy(File.ReadAllBytes(sourcePath)));
 }

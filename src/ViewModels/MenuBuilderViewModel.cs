@@ -5,6 +5,7 @@ using System.IO;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using SelsaRa.App.Audio;
 using SelsaRa.App.Models;
 using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
@@ -392,7 +393,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                     FullPath = file,
                     SizeText = ByteSizeFormatter.Format(info.Length),
                     ModifiedText = info.LastWriteTime.ToString("g"),
-                    NeedsConversion = A.WaveAnalyzer.IsWideStereo(file) || A.WaveAnalyzer.ExceedsStereoRateLimit(file, spec)
+                    NeedsConversion = WaveAnalyzer.IsWideStereo(file) || WaveAnalyzer.ExceedsStereoRateLimit(file, spec)
                 });
             }
         }

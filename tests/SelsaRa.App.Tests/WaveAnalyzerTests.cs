@@ -57,7 +57,7 @@ public class WaveAnalyzerTests
     {
         using var dir = new TempDir();
         var source = dir.Write("wide.xfp", Rifx.ToLittleEndianHeader(Wav(1, 2, 48000, 32, Samples(100, 300, int.MaxValue, int.MaxValue, -7, 0))));
-        var downmix = typeof(ConnectedDevice).Assembly.GetType("A.WaveAnalyzer")!.GetMethod("DownmixWideStereo")!;
+        var downmix = typeof(ConnectedDevice).Assembly.GetType("SelsaRa.App.Audio.WaveAnalyzer")!.GetMethod("DownmixWideStereo")!;
 
         Assert.Equal(3L, downmix.Invoke(null, [source, dir.PathOf("mono.xfp")]));
         Assert.Equal(Wav(1, 1, 48000, 32, Samples(200, int.MaxValue, -3)), Rifx.ToLittleEndianHeader(File.ReadAllBytes(dir.PathOf("mono.xfp"))));

@@ -1,6 +1,6 @@
 using System;
 
-namespace A;
+namespace SelsaRa.App.Audio;
 
 /// <summary>
 /// Receives a block of interleaved float samples produced by the resampler.

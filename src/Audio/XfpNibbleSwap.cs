@@ -1,4 +1,4 @@
-namespace A;
+namespace SelsaRa.App.Audio;
 
 /// <summary>
 /// .xfp files are WAV files with every byte nibble-swapped.

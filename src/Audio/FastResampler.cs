@@ -1,6 +1,6 @@
 using System;
 
-namespace A;
+namespace SelsaRa.App.Audio;
 
 /// <summary>
 /// Interleaved-float resampler. Band-limited windowed-sinc interpolation with a Kaiser window: a bank

@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using SelsaRa.App.Models;
 
-namespace A;
+namespace SelsaRa.App.Audio;
 
 internal static class WaveAnalyzer
 {

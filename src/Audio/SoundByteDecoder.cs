@@ -1,6 +1,6 @@
 using System;
 
-namespace A;
+namespace SelsaRa.App.Audio;
 
 /// <summary>
 /// Per-byte decoders by file extension.
