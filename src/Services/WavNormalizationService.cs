@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.IO;
 using SelsaRa.App.Audio;
-using BindingCache;
 using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 using SoundFlow.Abstracts;

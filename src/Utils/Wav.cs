@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using BindingCache;
 using SelsaRa.App.Models;
 
 namespace SelsaRa.App.Utils;
