@@ -142,7 +142,7 @@ public sealed class ConnectedDevice
     }
 
     /// <summary>Keeps a copy of the manually saved playlist on the computer (PlayList.last-manual.txt).</summary>
-    public void CopyTx2000SerialFilesToDrive() => new Services.PlaylistService().StashLastManualCopy(this);
+    public void StashLastManualPlaylistCopy() => new Services.PlaylistService().StashLastManualCopy(this);
 
     private static bool IsUnder(string path, string folder)
     {

@@ -41,7 +41,7 @@ namespace SelsaRa.App.ViewModels
                 // Only I/O and access errors from this copy are logged and swallowed; the operator
                 // still gets the "already saved" message. Other exceptions propagate to the
                 // caller.
-                await Task.Run(() => device.CopyTx2000SerialFilesToDrive());
+                await Task.Run(() => device.StashLastManualPlaylistCopy());
             }
             catch (Exception copyEx) when (copyEx is System.IO.IOException
                 || copyEx is System.UnauthorizedAccessException)
@@ -115,7 +115,7 @@ namespace SelsaRa.App.ViewModels
                     {
                         // The serial-file copy runs only on a manual save; auto-saves leave it for
                         // the operator's explicit save.
-                        await Task.Run(() => device.CopyTx2000SerialFilesToDrive());
+                        await Task.Run(() => device.StashLastManualPlaylistCopy());
                     }
                     catch (Exception copyEx) when (copyEx is System.IO.IOException
                         || copyEx is System.UnauthorizedAccessException)
