@@ -25,7 +25,7 @@ public sealed record RemoteSettingsLayout(
     string BottomSpeakerName)
 {
     /// <summary>The <i>FoxFeatures</i> screen. Every variant shares these rows; its motion row is the one moving part.</summary>
-    private static RemoteSettingsScreen SettingsScreen(string motionName, string motionRowName, string motionKeyword)
+    private static RemoteSettingsScreen FoxFeaturesScreen(string motionName, string motionRowName, string motionKeyword)
     {
         // The two-space indent on the rate row marks it as a sub-row of the motion row above it.
         // The motion keyword passed in must equal the layout's MotionKeyword, or MotionRow finds
@@ -45,12 +45,12 @@ public sealed record RemoteSettingsLayout(
 
     /// <summary>The <i>Spk Mode</i> choice on the <i>Sound Settings</i> screen.
     /// The Advanced 360 has <b>three</b> output modes, adding <i>SEP MONO</i>; the FoxMotion has <b>two</b>.</summary>
-    private static RemoteSettingRow SpykerModeRow(bool advanced360)
+    private static RemoteSettingRow SpeakerModeRow(bool advanced360)
     {
         // The keyword and label arrays are picked by the same flag so that they always stay
         // paired. The default "STEREO" is valid in both sets.
-        string[] keywords = advanced360 ? X360SpykerModeKeywords : X48SpykerModeKeywords;
-        string[] labels = advanced360 ? X360SpykerModeLabels : X48SpykerModeLabels;
+        string[] keywords = advanced360 ? X360SpeakerModeKeywords : X48SpeakerModeKeywords;
+        string[] labels = advanced360 ? X360SpeakerModeLabels : X48SpeakerModeLabels;
         // The keyword "MONO_STEREO_MODE" is the same on both models; only the list of allowed
         // values differs.
         return RemoteSettingRow.Choice("Spk Mode", "MONO_STEREO_MODE", keywords, labels, "STEREO");
@@ -60,7 +60,7 @@ public sealed record RemoteSettingsLayout(
     /// Only X360 includes this screen. Both decoys share one speed array, so changing it affects
     /// both.
     /// </summary>
-    private static RemoteSettingsScreen ExtraSettingsScreen()
+    private static RemoteSettingsScreen DecoySettingsScreen()
     {
         // Each decoy's Speed and LED rows are indented under its on/off row, and they write
         // separate DECOY_1 and DECOY_2 keywords.
@@ -79,7 +79,7 @@ public sealed record RemoteSettingsLayout(
     private static readonly string[] X360RateKeywords = ["SLOW", "SLOW-MED", "MED", "MED-FAST", "FAST"];
     /// <summary>
     /// These fields come before X48 and X360 in the file, and static initializers run in text
-    /// order. If the layouts were moved above them, SettingsScreen would read null arrays.
+    /// order. If the layouts were moved above them, FoxFeaturesScreen would read null arrays.
     /// </summary>
     private static readonly string[] X360RateLabels = ["1", "2", "3", "4", "5"];
     /// <summary>
@@ -94,14 +94,14 @@ public sealed record RemoteSettingsLayout(
     /// <summary>
     /// "SEP_MONO" is stored with an underscore, while its label has a space.
     /// </summary>
-    private static readonly string[] X360SpykerModeKeywords = ["MONO", "STEREO", "SEP_MONO"];
-    private static readonly string[] X360SpykerModeLabels = ["Mono", "Stereo", "Sep Mono"];
+    private static readonly string[] X360SpeakerModeKeywords = ["MONO", "STEREO", "SEP_MONO"];
+    private static readonly string[] X360SpeakerModeLabels = ["Mono", "Stereo", "Sep Mono"];
     /// <summary>
     /// The X48 keeps the same order as the first two 360 entries, so MONO and STEREO fall on the
     /// same indices in both sets.
     /// </summary>
-    private static readonly string[] X48SpykerModeKeywords = ["MONO", "STEREO"];
-    private static readonly string[] X48SpykerModeLabels = ["Mono", "Stereo"];
+    private static readonly string[] X48SpeakerModeKeywords = ["MONO", "STEREO"];
+    private static readonly string[] X48SpeakerModeLabels = ["Mono", "Stereo"];
 
     /// <summary>The motion row in this layout, for reading its value back off a remote.</summary>
     public RemoteSettingRow MotionRow => Screens.SelectMany(s => s.Rows).First(IsMotionRow);
@@ -115,13 +115,13 @@ public sealed record RemoteSettingsLayout(
     /// <summary>The X48 layout, with the FoxMotion alarm.</summary>
     public static readonly RemoteSettingsLayout X48 = new(
         [
-            SettingsScreen("FoxMotion", "FM Rate", "FOXMOTION_ON_OFF"),
+            FoxFeaturesScreen("FoxMotion", "FM Rate", "FOXMOTION_ON_OFF"),
             new RemoteSettingsScreen("Sound Settings",
             [
                 RemoteSettingRow.VolumeStep(),
                 RemoteSettingRow.Inactive("Pri. Mode"),
                 RemoteSettingRow.Inactive("Sec. Mode"),
-                SpykerModeRow(advanced360: false),
+                SpeakerModeRow(advanced360: false),
                 RemoteSettingRow.OnOff("Audio Lim.", "AUDIO_LIM_ON_OFF", "OFF"),
                 RemoteSettingRow.OnOff("Main Speaker", "SPKR_BOTTOM_ON_OFF", "ON"),
                 RemoteSettingRow.OnOff("Ext Speaker", "EXT_JACK_ON_OFF", "OFF"),
@@ -132,14 +132,14 @@ public sealed record RemoteSettingsLayout(
     /// <summary>The 360 layout, with the Advanced 360 motion alarm and the decoy screen.</summary>
     public static readonly RemoteSettingsLayout X360 = new(
         [
-            SettingsScreen("Adv 360 Motion", "Adv 360 Rate", "ADVX360_ON_OFF"),
-            ExtraSettingsScreen(),
+            FoxFeaturesScreen("Adv 360 Motion", "Adv 360 Rate", "ADVX360_ON_OFF"),
+            DecoySettingsScreen(),
             new RemoteSettingsScreen("Sound Settings",
             [
                 RemoteSettingRow.VolumeStep(),
                 RemoteSettingRow.Inactive("Pri. Mode"),
                 RemoteSettingRow.Inactive("Sec. Mode"),
-                SpykerModeRow(advanced360: true),
+                SpeakerModeRow(advanced360: true),
                 RemoteSettingRow.OnOff("Audio Lim.", "AUDIO_LIM_ON_OFF", "OFF"),
                 RemoteSettingRow.OnOff("XHD Speaker 1", "SPKR1_ON_OFF", "ON"),
                 RemoteSettingRow.OnOff("XHD Speaker 2", "SPKR2_ON_OFF", "ON"),
