@@ -50,7 +50,7 @@ namespace SelsaRa.App.Audio
         {
             // Detents outside the range are clamped, so the rate spans 0.70 to 1.30; detent 4
             // gives 1.12.
-            return 1d + RateStepPerDetent * System.Math.Clamp(detent, MinDetent, MaxDetent);
+            return 1d + RateStepPerDetent * Math.Clamp(detent, MinDetent, MaxDetent);
         }
 
         /// <summary>
@@ -126,13 +126,13 @@ namespace SelsaRa.App.Audio
 
         public event EventHandler<EventArgs> EndOfStreamReached;
 
-        public event EventHandler<SoundFlow.Interfaces.PositionChangedEventArgs> PositionChanged;
+        public event EventHandler<PositionChangedEventArgs> PositionChanged;
 
         public LoopingRateProvider(float[] samples, int channels, int sampleRate)
         {
             // A channel count below 1 is raised to 1, so the frame and sample arithmetic never
             // divides by zero.
-            this.channels = System.Math.Max(1, channels);
+            this.channels = Math.Max(1, channels);
             // Trailing samples that don't fill a whole frame are never read: 10 samples at 3
             // channels give 3 frames.
             frameCount = samples.Length / this.channels;
@@ -144,7 +144,7 @@ namespace SelsaRa.App.Audio
         /// Fills the buffer with whole frames at the current rate, wrapping around at the end of
         /// the samples.
         /// </summary>
-        public int ReadBytes(System.Span<float> buffer)
+        public int ReadBytes(Span<float> buffer)
         {
             // With no frames there is nothing to loop, so the buffer is silenced and zero is
             // returned.
@@ -189,7 +189,7 @@ namespace SelsaRa.App.Audio
         {
             // The offset is in samples and is turned into a whole frame, then held between the
             // first and last frame; a seek drops any fractional position.
-            position = System.Math.Clamp((long)(offset / channels), 0L, System.Math.Max(0L, frameCount - 1L));
+            position = Math.Clamp((long)(offset / channels), 0L, Math.Max(0L, frameCount - 1L));
         }
 
         public void Dispose()

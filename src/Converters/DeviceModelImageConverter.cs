@@ -44,7 +44,7 @@ public class DeviceModelImageConverter : IValueConverter
         Uri uri = new($"avares://SelsaRa.App/assets/{fileName}");
         if (AssetLoader.Exists(uri))
         {
-            using System.IO.Stream stream = AssetLoader.Open(uri);
+            using Stream stream = AssetLoader.Open(uri);
             // Bitmaps are shared by every bound control for the process lifetime and are never
             // disposed.
             cache = new Bitmap(stream);

@@ -61,7 +61,7 @@ public sealed class DeviceProfile
     /// A profile matches when any hint occurs anywhere in the volume label, ignoring case. A
     /// profile with no hints never matches.
     /// </summary>
-    public bool Matches(System.IO.DriveInfo drive)
+    public bool Matches(DriveInfo drive)
     {
         // Reading VolumeLabel on a drive that is not ready throws, so this check must come first.
         if (!drive.IsReady)

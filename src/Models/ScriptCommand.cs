@@ -167,7 +167,7 @@ public sealed partial class ScriptCommand : ObservableObject
     /// <summary>
     /// Constructs a <c>PITCH &lt;channel&gt; &lt;NN&gt;</c> command. Value is the
     /// raw pitch step from the device (0..36, where 18 = base rate; 1 step ≈
-    /// 1/8 semitone — see <see cref="SelsaRa.App.Utils.PitchConversions"/>
+    /// 1/8 semitone — see <see cref="PitchConversions"/>
     /// for the human-friendly formulas).
     /// </summary>
     public static ScriptCommand Pitch(string channel, int value) =>

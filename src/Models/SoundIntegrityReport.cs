@@ -205,7 +205,7 @@ public sealed class SoundIntegrityReport
     {
         // Only file names are shown here, not folders, so two files with the same name in
         // different folders can look like a repeat; the full paths are in BuildReportText.
-        string shown = string.Join(", ", issues.Take(6).Select(i => System.IO.Path.GetFileName(i.RelativePath)));
+        string shown = string.Join(", ", issues.Take(6).Select(i => Path.GetFileName(i.RelativePath)));
         // With nine issues this gives six names followed by " and 3 more"; at six or fewer nothing
         // is added.
         string more = issues.Count > 6 ? $" and {issues.Count - 6:N0} more" : string.Empty;

@@ -9,7 +9,7 @@ internal sealed record WavInspection
 {
     public WavInspection(ushort tag, ushort channels,
 int sampleRate, ushort bitsPerSample, long dataBytes,
-System.Collections.Generic.IReadOnlyList<string> reasons)
+IReadOnlyList<string> reasons)
     {
         Tag = tag;
         Channels = channels;
@@ -36,7 +36,7 @@ System.Collections.Generic.IReadOnlyList<string> reasons)
 
     public long DataBytes { get; init; }
 
-    public System.Collections.Generic.IReadOnlyList<string> Reasons { get; init; }
+    public IReadOnlyList<string> Reasons { get; init; }
 
     /// <summary>
     /// An empty Reasons list means the file loads as it is.
@@ -59,7 +59,7 @@ System.Collections.Generic.IReadOnlyList<string> reasons)
         builder.Append(", DataBytes = ");
         builder.Append(DataBytes.ToString());
         builder.Append(", Reasons = ");
-        builder.Append((object)Reasons);
+        builder.Append(Reasons);
         builder.Append(", NeedsConversion = ");
         builder.Append(NeedsConversion.ToString());
         builder.Append(", EffectiveTag = ");
@@ -70,7 +70,7 @@ System.Collections.Generic.IReadOnlyList<string> reasons)
     /// <summary>
     /// Matches the constructor parameters only, so EffectiveTag is not returned.
     /// </summary>
-    public void Deconstruct(out ushort tag, out ushort channels, out int sampleRate, out ushort bitsPerSample, out long dataBytes, out System.Collections.Generic.IReadOnlyList<string> reasons)
+    public void Deconstruct(out ushort tag, out ushort channels, out int sampleRate, out ushort bitsPerSample, out long dataBytes, out IReadOnlyList<string> reasons)
     {
         tag = Tag;
         channels = Channels;
