@@ -39,7 +39,7 @@ public sealed class WavNormalizationResult
     public bool Resampled { get; private init; }
 
     /// <summary>The temp folder holding the converted copy, while this result owns it.</summary>
-    public string? FolderToUse => tempDirectory;
+    public string? TempFolder => tempDirectory;
 
     /// <summary>The source was already upload-safe; use it as-is.</summary>
     public static WavNormalizationResult NotNeeded { get; } = new()

@@ -135,7 +135,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
 
         var deviceName = targetDevice.Profile.DisplayName;
         // The file move runs off the UI thread so a slow unit doesn't freeze the window.
-        await Task.Run(() => NormalizedDropHelper.MoveToDeviceFolder(result.FolderToUse, DroppedFolderPlanner.DeviceSoundsPath));
+        await Task.Run(() => NormalizedDropHelper.MoveToDeviceFolder(result.TempFolder, DroppedFolderPlanner.DeviceSoundsPath));
         return result;
     }
 
