@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.IO;
-using A;
-using BindingCache;
+using SelsaRa.App.Audio;
 using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 using SoundFlow.Abstracts;

@@ -1,8 +1,8 @@
 using System;
 
-namespace A;
+namespace SelsaRa.App.Audio;
 
 /// <summary>
 /// Receives a block of interleaved float samples produced by the resampler.
 /// </summary>
-public delegate void G(ReadOnlySpan<float> samples);
+public delegate void SampleSink(ReadOnlySpan<float> samples);
