@@ -133,8 +133,8 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
 
             var headerBytes = new byte[WavHeaderSize];
             using (var output = File.OpenRead(outputPath)) output.ReadExactly(headerBytes);
-            // A non-.wav container keeps its own byte order; read the header little-endian.
-            if (!wav) headerBytes = XfpFile.ToLittleEndianHeader(headerBytes);
+            // A non-.wav output is .xfp, nibble-swapped; read its header as plain WAV.
+            if (!wav) headerBytes = XfpFile.SwappedCopy(headerBytes);
             var format = BinaryPrimitives.ReadUInt16LittleEndian(headerBytes.AsSpan(20));
             var rate = (int)BinaryPrimitives.ReadUInt32LittleEndian(headerBytes.AsSpan(24));
             sourceConfig = Wav.DescribeAudio(format, rate, 2, 32);

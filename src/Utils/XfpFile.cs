@@ -6,8 +6,8 @@ namespace SelsaRa.App.Utils;
 /// </summary>
 public static class XfpFile
 {
-    /// <summary>The header read from an .xfp file, as the plain WAV header.</summary>
-    public static byte[] ToLittleEndianHeader(byte[] header) => Audio.XfpNibbleSwap.SwappedCopy(header);
+    /// <summary>The nibble-swapped copy of some bytes: an .xfp header as the plain WAV header, and back.</summary>
+    public static byte[] SwappedCopy(byte[] bytes) => Audio.XfpNibbleSwap.SwappedCopy(bytes);
 
     /// <summary>Writes the nibble-swapped copy of one file to another.</summary>
     public static void Convert(string sourcePath, string destinationPath) =>

@@ -32,8 +32,8 @@ public class WaveAnalyzerTests
     public void NibbleSwap_IsItsOwnInverse()
     {
         byte[] bytes = [0x12, 0xF0, 0x5A];
-        Assert.Equal([0x21, 0x0F, 0xA5], XfpFile.ToLittleEndianHeader(bytes));
-        Assert.Equal(bytes, XfpFile.ToLittleEndianHeader(XfpFile.ToLittleEndianHeader(bytes)));
+        Assert.Equal([0x21, 0x0F, 0xA5], XfpFile.SwappedCopy(bytes));
+        Assert.Equal(bytes, XfpFile.SwappedCopy(XfpFile.SwappedCopy(bytes)));
     }
 
     [Fact]
@@ -43,7 +43,7 @@ public class WaveAnalyzerTests
         var data = new byte[16];
         dir.Write("Sounds/C/wide.wav", Wav(1, 2, 48000, 32, data));
         dir.Write("Sounds/C/extensible.wav", Wav(65534, 2, 44100, 32, data, subTag: 3));
-        dir.Write("Sounds/C/fast.xfp", XfpFile.ToLittleEndianHeader(Wav(1, 2, 96000, 16, data)));
+        dir.Write("Sounds/C/fast.xfp", XfpFile.SwappedCopy(Wav(1, 2, 96000, 16, data)));
         dir.Write("Sounds/C/ok.wav", Wav(1, 2, 48000, 16, data));
         dir.Write("Sounds/C/monofast.wav", Wav(1, 1, 96000, 24, data));
         dir.Write("Sounds/C/plain.xfp", Wav(1, 2, 48000, 32, data));
@@ -56,11 +56,11 @@ public class WaveAnalyzerTests
     public void DownmixWideStereo_AveragesLeftAndRight_AndKeepsTheXfpForm()
     {
         using var dir = new TempDir();
-        var source = dir.Write("wide.xfp", XfpFile.ToLittleEndianHeader(Wav(1, 2, 48000, 32, Samples(100, 300, int.MaxValue, int.MaxValue, -7, 0))));
+        var source = dir.Write("wide.xfp", XfpFile.SwappedCopy(Wav(1, 2, 48000, 32, Samples(100, 300, int.MaxValue, int.MaxValue, -7, 0))));
         var downmix = typeof(ConnectedDevice).Assembly.GetType("SelsaRa.App.Audio.WaveAnalyzer")!.GetMethod("DownmixWideStereo")!;
 
         Assert.Equal(3L, downmix.Invoke(null, [source, dir.PathOf("mono.xfp")]));
-        Assert.Equal(Wav(1, 1, 48000, 32, Samples(200, int.MaxValue, -3)), XfpFile.ToLittleEndianHeader(File.ReadAllBytes(dir.PathOf("mono.xfp"))));
+        Assert.Equal(Wav(1, 1, 48000, 32, Samples(200, int.MaxValue, -3)), XfpFile.SwappedCopy(File.ReadAllBytes(dir.PathOf("mono.xfp"))));
 
         var notWide = dir.Write("ok.wav", Wav(1, 2, 48000, 16, new byte[8]));
         Assert.Equal(0L, downmix.Invoke(null, [notWide, dir.PathOf("none.wav")]));
