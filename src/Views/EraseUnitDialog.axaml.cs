@@ -5,7 +5,7 @@ namespace SelsaRa.App.Views;
 
 public partial class EraseUnitDialog : Window
 {
-    private readonly TaskCompletionSource<(bool Proceed, bool DumpFirst, bool BackupScripts)> decision = new();
+    private readonly TaskCompletionSource<(bool Proceed, bool BackUpFirst, bool DeleteScripts)> decision = new();
     private readonly CancellationTokenSource cancelSource = new();
     private bool busy;
 
@@ -56,8 +56,8 @@ public partial class EraseUnitDialog : Window
 
     /// <summary>The user's answer from the Confirm screen: whether to go ahead at all, whether a
     ///  backup should be made first (only true when the backup checkbox was left ticked), and
-    ///  whether the scripts should be saved too (only when that checkbox is shown and ticked).</summary>
-    public Task<(bool Proceed, bool DumpFirst, bool BackupScripts)> WaitForDecisionAsync() => decision.Task;
+    ///  whether the scripts should be deleted too (only when that checkbox is shown and ticked).</summary>
+    public Task<(bool Proceed, bool BackUpFirst, bool DeleteScripts)> WaitForDecisionAsync() => decision.Task;
 
     /// <summary>Shows the progress panel. The cancel button is only offered when allowCancel is
     ///  set; the window can't be closed while this panel is up.</summary>
