@@ -70,7 +70,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         // Copying the field to a local means a stopwatch cleared by another path between the check
         // and the read is still used safely.
-        Stopwatch? stopwatch = recordingStopwatch;
+        Stopwatch? stopwatch = _recordingStopwatch;
         if (stopwatch != null)
         {
             RecordingElapsedText = FormatElapsed(stopwatch.Elapsed);

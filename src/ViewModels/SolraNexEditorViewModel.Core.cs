@@ -16,13 +16,13 @@ public sealed partial class SolraNexEditorViewModel
     private readonly IInputDialogService _dialogService;
     private readonly IFolderPickerService _fileDialogService;
     private readonly IDeviceWorkGate _operationGate;
-    private readonly IDeviceDetectionService _notifyDeviceContentChanged;
+    private readonly IDeviceDetectionService _detection;
     private readonly ISoundDurationService _soundDurations;
     private readonly DispatcherTimer _recordingTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private readonly List<string> _headsUpLines = new();
     private ConnectedDevice? _connectedDevice;
     private CancellationTokenSource? _previewCancellation;
-    private Stopwatch? recordingStopwatch;
+    private Stopwatch? _recordingStopwatch;
     private List<ScriptCommand> _stepsAfterRecording = [];
     private bool _scriptListDismissed;
 
@@ -33,7 +33,7 @@ public sealed partial class SolraNexEditorViewModel
         _dialogService = dialogService;
         _fileDialogService = folderPicker;
         _operationGate = workGate;
-        _notifyDeviceContentChanged = detection;
+        _detection = detection;
         _soundDurations = soundDurations;
         MotionName = ScriptCommandCatalog.MotionName;
         BottomSpeakerName = ScriptCommandCatalog.BottomSpeakerName;
@@ -214,10 +214,10 @@ public sealed partial class SolraNexEditorViewModel
     }
 
     /// <summary>Checks the opened script's sounds against the unit, offering to fix moved ones.</summary>
-    private Task FetchDeviceInfoAsync() => CheckSoundFilesAsync();
+    private Task CheckOpenedScriptSoundsAsync() => CheckSoundFilesAsync();
 
     /// <summary>Marks the opened script's stereo sounds, which the analysis and step list point out.</summary>
-    private async Task FetchCommandGuideAsync()
+    private async Task MarkStereoSoundsAsync()
     {
         if (_connectedDevice is not { } device) return;
         var commands = Commands.ToList();
@@ -421,7 +421,7 @@ public sealed partial class SolraNexEditorViewModel
         int split = SelectedCommand is null ? Commands.Count : Commands.IndexOf(SelectedCommand) + 1;
         _stepsAfterRecording = Commands.Skip(split).ToList();
         while (Commands.Count > split) Commands.RemoveAt(split);
-        recordingStopwatch = Stopwatch.StartNew();
+        _recordingStopwatch = Stopwatch.StartNew();
         RecordingElapsedText = FormatElapsed(TimeSpan.Zero);
         _recordingTimer.Start();
         IsRecording = true;
@@ -430,8 +430,8 @@ public sealed partial class SolraNexEditorViewModel
     private void EndRecording()
     {
         _recordingTimer.Stop();
-        RecordingSummary = $"Recorded for {FormatElapsed(recordingStopwatch?.Elapsed ?? TimeSpan.Zero)}.";
-        recordingStopwatch = null;
+        RecordingSummary = $"Recorded for {FormatElapsed(_recordingStopwatch?.Elapsed ?? TimeSpan.Zero)}.";
+        _recordingStopwatch = null;
         foreach (var step in _stepsAfterRecording) Commands.Add(step);
         _stepsAfterRecording = [];
         IsRecording = false;

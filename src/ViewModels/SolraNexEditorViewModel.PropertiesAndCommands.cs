@@ -58,17 +58,17 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// The order matters: the file is loaded from disk first so that the remote view, device info
-    /// fetch and command guide fetch all see the newly selected script's content.
+    /// The order matters: the file is loaded from disk first so that the remote view, the sound
+    /// check and the stereo marking all see the newly selected script's content.
     /// </summary>
     partial void OnSelectedFileNameChanged(string? value)
     {
         LoadScriptFileFromDisk();
         Remote.OnScriptChanged();
-        // Both fetches are started without being awaited so a file switch does not block the UI;
+        // Both checks are started without being awaited so a file switch does not block the UI;
         // their results arrive later and must not assume the selection is unchanged.
-        _ = FetchDeviceInfoAsync();
-        _ = FetchCommandGuideAsync();
+        _ = CheckOpenedScriptSoundsAsync();
+        _ = MarkStereoSoundsAsync();
     }
     /// <summary>
     /// The add-command checks depend on the selected command, so they are re-evaluated whenever it

@@ -355,7 +355,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     if (plan.AddedCount > 0 || playlistUpdated)
                     {
                         deviceConnection.InvalidateSoundListCache();
-                        _notifyDeviceContentChanged.NotifyDeviceContentChanged();
+                        _detection.NotifyDeviceContentChanged();
                     }
                     ImportStatus = null;
                     // Open reloads the script list so the imported file exists in it before it is
