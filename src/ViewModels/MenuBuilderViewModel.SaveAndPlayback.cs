@@ -90,7 +90,7 @@ namespace SelsaRa.App.ViewModels
             try
             {
                 var rebuiltLogical = PlaylistTree.Select(n => n.ToModel()).ToList();
-                await Task.Run(() => _treeBuilder.Save(device, rebuiltLogical));
+                await Task.Run(() => _playlists.Save(device, rebuiltLogical));
                 // The device's cached sound list no longer matches the drive after writing, so it
                 // is dropped before anything reads it again.
                 device.InvalidateSoundListCache();

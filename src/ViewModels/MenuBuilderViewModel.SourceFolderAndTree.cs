@@ -32,7 +32,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
 
         // The tree is built only after confirmation, so cancelling leaves the current playlist
         // untouched.
-        IReadOnlyList<PlaylistNode> nodes = _treeBuilder.BuildFromDevice(device);
+        IReadOnlyList<PlaylistNode> nodes = _playlists.BuildFromDevice(device);
         RebuildPlaylistTree(nodes);
         // The previous category selection refers to nodes that were just replaced, so it is
         // cleared.

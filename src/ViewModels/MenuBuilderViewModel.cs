@@ -26,14 +26,14 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     private readonly record struct DropItem(string Path, bool IsDirectory, bool AlreadyOnDevice);
 
     // Count the file nodes under the given nodes, recursing into directories.
-    internal static int ConvertSourceFile(IEnumerable<PlaylistNodeViewModel> nodes)
+    internal static int CountFileNodes(IEnumerable<PlaylistNodeViewModel> nodes)
     {
         var count = 0;
         foreach (var node in nodes)
         {
             // An empty directory adds 0, and only files count. For example, a top-level file plus
             // a folder holding two files gives 3.
-            count += node.IsDirectory ? ConvertSourceFile(node.Children) : 1;
+            count += node.IsDirectory ? CountFileNodes(node.Children) : 1;
         }
         return count;
     }
@@ -52,7 +52,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         FreeSpaceText = "—";
         FreeSpaceUsedPercent = 0d;
         PlaylistTree.Clear();
-        loadedPlaylist = null;
+        _loadedPlaylist = null;
         IsDirty = false;
         // The timer may be null, and stopping it drops any pending autosave tick.
         _autoSaveTimer?.Stop();
@@ -70,7 +70,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         // Raised by name after the playlist fields above are reset, so bindings read the cleared
         // state.
         OnPropertyChanged("HasNoPlaylist");
-        NotifyTemplateSettingsChanged();
+        NotifyWorkBlockedChanged();
         // These run last, once both trees are empty, so each command's enabled state is
         // re-evaluated against the cleared trees.
         ClearCommand.NotifyCanExecuteChanged();
@@ -85,13 +85,13 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     private readonly IInputDialogService _inputDialogs;
     private readonly IFolderPickerService _fileDialog;
     private readonly IAudioConversionService _conversionService;
-    private readonly IPlaylistService _treeBuilder;
+    private readonly IPlaylistService _playlists;
     private readonly IWavNormalizationService _normalizer;
     private readonly ISoundPreviewService _audioPreview;
     private readonly INotificationSoundService _feedback;
 
     private ConnectedDevice? _connectedDevice;
-    private PlaylistLoadResult? loadedPlaylist;
+    private PlaylistLoadResult? _loadedPlaylist;
     private DispatcherTimer? _autoSaveTimer;
     private bool _autoSavePaused;
     private bool _disposed;
@@ -150,7 +150,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         IInputDialogService inputDialogs,
         IFolderPickerService fileDialog,
         IAudioConversionService conversionService,
-        IPlaylistService treeBuilder,
+        IPlaylistService playlists,
         IWavNormalizationService normalizer,
         ISoundPreviewService audioPreview,
         INotificationSoundService feedback)
@@ -160,7 +160,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         _inputDialogs = inputDialogs;
         _fileDialog = fileDialog;
         _conversionService = conversionService;
-        _treeBuilder = treeBuilder;
+        _playlists = playlists;
         _normalizer = normalizer;
         _audioPreview = audioPreview;
         _feedback = feedback;
@@ -241,25 +241,25 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         var restored = false;
         try
         {
-            restored = _treeBuilder.TryRestoreFromLocalStash(device);
-            loadedPlaylist = _treeBuilder.Load(device);
+            restored = _playlists.TryRestoreFromLocalStash(device);
+            _loadedPlaylist = _playlists.Load(device);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             ErrorLog.Write("Menu Builder: couldn't read the playlist", ex);
-            loadedPlaylist = null;
+            _loadedPlaylist = null;
             PlaylistError = "Couldn't read the playlist on your unit: " + ex.Message;
             HasPlaylistError = true;
         }
 
-        RebuildPlaylistTree(loadedPlaylist?.RootNodes ?? Array.Empty<PlaylistNode>());
+        RebuildPlaylistTree(_loadedPlaylist?.RootNodes ?? Array.Empty<PlaylistNode>());
         IsDirty = false;
         RestoredFromStashMessage = restored
             ? "Your unit had no playlist, so the copy kept on this computer was put back."
             : null;
         HasRestoredFromStashMessage = restored;
         RefreshDeviceTree();
-        NotifyTemplateSettingsChanged();
+        NotifyWorkBlockedChanged();
     }
 
     /// <summary>Re-reads the unit's folder tree, usage and free space.</summary>
@@ -305,7 +305,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         HasPlaylistError = true;
     }
 
-    private void NotifyTemplateSettingsChanged() => OnPropertyChanged(nameof(IsWorkBlocked));
+    private void NotifyWorkBlockedChanged() => OnPropertyChanged(nameof(IsWorkBlocked));
 
     private void NotifyImportStateChanged() => OnPropertyChanged(nameof(IsWorkBlocked));
 
