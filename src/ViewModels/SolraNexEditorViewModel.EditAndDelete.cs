@@ -200,8 +200,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         // The lock is taken only after the user confirms, so an open confirmation never holds the
         // unit; it is released when the method exits on any path.
-        using var transfer = _operationGate.TryAcquire("deleting a SolraNex script");
-        if (transfer == null)
+        using var deleteLease = _operationGate.TryAcquire("deleting a SolraNex script");
+        if (deleteLease == null)
         {
             EditError = $"Please wait: {_operationGate.Reason ?? "another operation"} is using your unit. Try deleting again when it finishes.";
             HasEditError = true;

@@ -140,7 +140,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
     private RelayCommand? _refreshFileListCommand;
     /// <summary>
-    /// The file list cannot be refreshed while busy; see OnIsBusyChanged for where this check is
+    /// The file list cannot be refreshed while busy; see OnIsSavingChanged for where this check is
     /// re-run.
     /// </summary>
     public IRelayCommand RefreshFileListCommand => _refreshFileListCommand ??= new RelayCommand(RefreshFileList, CanRefreshFileList);
@@ -233,7 +233,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     private AsyncRelayCommand? _addDecoy1LedEnableCommand;
     /// <summary>
     /// The four decoy LED and speed commands share one can-execute check, so changing
-    /// CanAddDecoyCommand affects all four together.
+    /// CanUseDecoyLedAndSpeed affects all four together.
     /// </summary>
     public IAsyncRelayCommand AddDecoy1LedEnableCommand => _addDecoy1LedEnableCommand ??= new AsyncRelayCommand(SetDecoy1Light, CanUseDecoyLedAndSpeed);
 

@@ -13,29 +13,29 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 {
     private async Task NewScriptAsync()
     {
-        var myDevice = _connectedDevice;
-        if (myDevice == null)
+        var unitDevice = _connectedDevice;
+        if (unitDevice == null)
         {
             return;
         }
 
         EditError = null;
         HasEditError = false;
-        string? myName = await _dialogService.ShowTextInputAsync("New Script", "Name this SOLRANEX script.", "Create", maxLength: 32);
-        if (string.IsNullOrEmpty(myName))
+        string? typedName = await _dialogService.ShowTextInputAsync("New Script", "Name this SOLRANEX script.", "Create", maxLength: 32);
+        if (string.IsNullOrEmpty(typedName))
         {
             return;
         }
-        if (NameValidator.HasDisallowedCharacters(myName))
+        if (NameValidator.HasDisallowedCharacters(typedName))
         {
-            EditError = $"\"{myName}\" has characters that aren't allowed.";
+            EditError = $"\"{typedName}\" has characters that aren't allowed.";
             HasEditError = true;
             return;
         }
 
         // Adds ".ph" only when the name doesn't already end with it in any letter case, so
         // "Intro.PH" stays as it is and "Intro" becomes "Intro.ph".
-        string fileName = myName.EndsWith(".ph", StringComparison.OrdinalIgnoreCase) ? myName : myName + ".ph";
+        string fileName = typedName.EndsWith(".ph", StringComparison.OrdinalIgnoreCase) ? typedName : typedName + ".ph";
         // The duplicate check ignores case, so "intro.ph" is refused when "Intro.ph" exists.
         if (SolraNexFileNames.Contains(fileName, StringComparer.OrdinalIgnoreCase))
         {
@@ -46,8 +46,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         // The lease is held until the method returns. While another operation holds the unit,
         // nothing is written to it.
-        using var revalidationLease = _operationGate.TryAcquire("creating a SolraNex script");
-        if (revalidationLease is null)
+        using var createLease = _operationGate.TryAcquire("creating a SolraNex script");
+        if (createLease is null)
         {
             EditError = $"Please wait: {_operationGate.Reason ?? "another operation"} is using your unit. Try again when it finishes.";
             HasEditError = true;
@@ -56,10 +56,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         try
         {
-            Directory.CreateDirectory(myDevice.SolraNexPath);
+            Directory.CreateDirectory(unitDevice.SolraNexPath);
             // An empty file is enough to create the script. The list is then reloaded from the
             // unit and the new file is selected.
-            DeviceFlush.WriteAllText(Path.Combine(myDevice.SolraNexPath, fileName), string.Empty, null);
+            DeviceFlush.WriteAllText(Path.Combine(unitDevice.SolraNexPath, fileName), string.Empty, null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -68,7 +68,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        LoadFromDevice(myDevice);
+        LoadFromDevice(unitDevice);
         SelectedFileName = fileName;
     }
 
@@ -180,15 +180,15 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         {
             return;
         }
-        int myCount = Commands.Count;
+        int stepCount = Commands.Count;
 
-        string mySummary =
-            $"Remove all {myCount:N0} step{(myCount == 1 ? string.Empty : "s")} from this script? " +
+        string removeAllPrompt =
+            $"Remove all {stepCount:N0} step{(stepCount == 1 ? string.Empty : "s")} from this script? " +
             $"Nothing changes on your unit until you save.";
-        bool myConfirmed = await _dialogService.ShowConfirmAsync("Remove All Steps", mySummary, "Remove All");
+        bool removeConfirmed = await _dialogService.ShowConfirmAsync("Remove All Steps", removeAllPrompt, "Remove All");
         // CanEditScript is checked again after the dialog, since editing may have become
         // unavailable while it was open.
-        if (!myConfirmed || !CanEditScript())
+        if (!removeConfirmed || !CanEditScript())
         {
             return;
         }
@@ -204,13 +204,13 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
     private async Task RenameScriptAsync()
     {
-        var myDevice = _connectedDevice;
-        if (myDevice == null)
+        var unitDevice = _connectedDevice;
+        if (unitDevice == null)
         {
             return;
         }
-        string? myOldName = SelectedFileName;
-        if (myOldName == null)
+        string? oldFileName = SelectedFileName;
+        if (oldFileName == null)
         {
             return;
         }
@@ -226,60 +226,60 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        string myBaseName = Path.GetFileNameWithoutExtension(myOldName);
-        string? myName = await _dialogService.ShowTextInputAsync("Rename Script", $"New name for \"{myBaseName}\".", "Rename", myBaseName, maxLength: 32);
-        if (string.IsNullOrEmpty(myName))
+        string oldBaseName = Path.GetFileNameWithoutExtension(oldFileName);
+        string? typedName = await _dialogService.ShowTextInputAsync("Rename Script", $"New name for \"{oldBaseName}\".", "Rename", oldBaseName, maxLength: 32);
+        if (string.IsNullOrEmpty(typedName))
         {
             return;
         }
-        if (NameValidator.HasDisallowedCharacters(myName))
+        if (NameValidator.HasDisallowedCharacters(typedName))
         {
-            EditError = $"\"{myName}\" has characters that aren't allowed.";
+            EditError = $"\"{typedName}\" has characters that aren't allowed.";
             HasEditError = true;
             return;
         }
 
-        string myNewName = myName.EndsWith(".ph", StringComparison.OrdinalIgnoreCase) ? myName : myName + ".ph";
+        string newFileName = typedName.EndsWith(".ph", StringComparison.OrdinalIgnoreCase) ? typedName : typedName + ".ph";
         // This comparison is case-sensitive, so a name that only changes letter case goes on to
         // the duplicate check, which skips the script being renamed.
-        if (string.Equals(myNewName, myOldName, StringComparison.Ordinal))
+        if (string.Equals(newFileName, oldFileName, StringComparison.Ordinal))
         {
             return;
         }
-        if (SolraNexFileNames.Any(existingName => !string.Equals(existingName, myOldName, StringComparison.OrdinalIgnoreCase) && string.Equals(existingName, myNewName, StringComparison.OrdinalIgnoreCase)))
+        if (SolraNexFileNames.Any(existingName => !string.Equals(existingName, oldFileName, StringComparison.OrdinalIgnoreCase) && string.Equals(existingName, newFileName, StringComparison.OrdinalIgnoreCase)))
         {
-            EditError = $"\"{myNewName}\" already exists.";
+            EditError = $"\"{newFileName}\" already exists.";
             HasEditError = true;
             return;
         }
 
-        using var myRevalidationLease = _operationGate.TryAcquire("renaming a SolraNex script");
-        if (myRevalidationLease is null)
+        using var renameLease = _operationGate.TryAcquire("renaming a SolraNex script");
+        if (renameLease is null)
         {
             EditError = $"Please wait: {_operationGate.Reason ?? "another operation"} is using your unit. Try renaming again when it finishes.";
             HasEditError = true;
             return;
         }
 
-        string myOldPath = Path.Combine(myDevice.SolraNexPath, myOldName);
-        string myNewPath = Path.Combine(myDevice.SolraNexPath, myNewName);
+        string oldFilePath = Path.Combine(unitDevice.SolraNexPath, oldFileName);
+        string newFilePath = Path.Combine(unitDevice.SolraNexPath, newFileName);
         try
         {
-            await Task.Run(() => DeviceFlush.MoveToRecyclable(myOldPath, myNewPath));
+            await Task.Run(() => DeviceFlush.MoveToRecyclable(oldFilePath, newFilePath));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            EditError = $"Couldn't rename \"{myOldName}\". Check that your unit is still connected, then try again. ({ex.Message})";
+            EditError = $"Couldn't rename \"{oldFileName}\". Check that your unit is still connected, then try again. ({ex.Message})";
             HasEditError = true;
             ErrorLog.Write("SolraNex rename failed", ex);
             // The list is reloaded even after a failure, so it shows whatever the move left on the
             // unit.
-            LoadFromDevice(myDevice);
+            LoadFromDevice(unitDevice);
             return;
         }
 
-        LoadFromDevice(myDevice);
-        SelectedFileName = myNewName;
+        LoadFromDevice(unitDevice);
+        SelectedFileName = newFileName;
     }
 
     internal async Task PreviewFromStepAsync(int startIndex)
@@ -298,12 +298,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         {
             // The preview works on a snapshot of the steps, so edits made while it plays don't
             // change the steps being played.
-            List<ScriptCommand> myCommands = Commands.ToList();
+            List<ScriptCommand> previewSteps = Commands.ToList();
             if (startIndex > 0)
             {
-                await ApplyScriptStartStateAsync(myCommands, startIndex, _previewCancellation.Token);
+                await ApplyScriptStartStateAsync(previewSteps, startIndex, _previewCancellation.Token);
             }
-            await RunPreviewAsync(myCommands, startIndex, myCommands.Count, _previewCancellation.Token);
+            await RunPreviewAsync(previewSteps, startIndex, previewSteps.Count, _previewCancellation.Token);
             _audioEngine.StopAll();
             PreviewStatus = "Finished.";
         }

@@ -243,12 +243,12 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         List<string> unresolved = new List<string>(resolution.UnresolvedFileNames);
         if (resolution.Resolvable.Count > 0)
         {
-            string text = string.Join("\n", resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => r.OldScriptPath + " → " + r.NewScriptPath));
+            string fixList = string.Join("\n", resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => r.OldScriptPath + " → " + r.NewScriptPath));
             // The steps are held by themselves, not by index, so steps added, removed or moved
             // while the dialog is open don't make the update land on another step.
             List<ScriptCommand> movedSteps = resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => Commands[r.CommandIndex]).ToList();
-            string text2 = ((resolution.Resolvable.Count == 1) ? "A sound this script uses has" : $"{resolution.Resolvable.Count} sounds this script uses have") + " moved on your unit. Suggested fixes:\n\n" + text + "\n\nUpdate this script to match? Nothing is saved until you Save.";
-            if (await _dialogService.ShowConfirmAsync("Sound Files Moved", text2, "Update References"))
+            string movePrompt = ((resolution.Resolvable.Count == 1) ? "A sound this script uses has" : $"{resolution.Resolvable.Count} sounds this script uses have") + " moved on your unit. Suggested fixes:\n\n" + fixList + "\n\nUpdate this script to match? Nothing is saved until you Save.";
+            if (await _dialogService.ShowConfirmAsync("Sound Files Moved", movePrompt, "Update References"))
             {
                 for (int i = 0; i < movedSteps.Count; i++)
                 {
@@ -260,11 +260,11 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                         string identifier = scriptCommand.Identifier;
                         if (identifier != null)
                         {
-                            ScriptCommand scriptCommand2 = ScriptCommand.SelectSound(identifier, item.NewScriptPath);
+                            ScriptCommand replacementStep = ScriptCommand.SelectSound(identifier, item.NewScriptPath);
                             // The step is replaced with a new object rather than edited, so the
                             // Commands collection raises a change for that index.
-                            Commands[index] = scriptCommand2;
-                            RefreshSoundInfo(scriptCommand2);
+                            Commands[index] = replacementStep;
+                            RefreshSoundInfo(replacementStep);
                         }
                     }
                 }
@@ -281,9 +281,9 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
         if (unresolved.Count > 0)
         {
-            string arg = string.Join(", ", unresolved);
-            string arg2 = ((unresolved.Count == 1) ? "this sound" : "these sounds");
-            UnresolvedSoundFilesWarning = $"Couldn't find on your unit: {arg}. Neither the preview nor your unit can play {arg2} until it is put back or the script is updated.";
+            string missingList = string.Join(", ", unresolved);
+            string soundWord = ((unresolved.Count == 1) ? "this sound" : "these sounds");
+            UnresolvedSoundFilesWarning = $"Couldn't find on your unit: {missingList}. Neither the preview nor your unit can play {soundWord} until it is put back or the script is updated.";
             HasUnresolvedSoundFilesWarning = true;
         }
     }

@@ -166,7 +166,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     // Lists at most five missing names, then appends ", ..." when more are
                     // missing. For example, 7 missing sounds show the first five followed by ",
                     // ...".
-                    string missingSummary = string.Join<string>(", ", plan.Missing.Take(5)) + ((plan.Missing.Count > 5) ? ", ..." : string.Empty);
+                    string missingSummary = string.Join(", ", plan.Missing.Take(5)) + ((plan.Missing.Count > 5) ? ", ..." : string.Empty);
                     if (!(await _dialogService.ShowConfirmAsync("Export Pro-Hunt Bundle", $"{plan.Missing.Count} sound{((plan.Missing.Count == 1) ? "" : "s")} this script uses can't be found on your unit ({missingSummary}), so {((plan.Missing.Count == 1) ? "it" : "they")} won't be in the bundle. Export anyway?", "Export Anyway")))
                     {
                         return;
@@ -273,13 +273,13 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 else
                 {
                     string[] buttons = new string[2] { "Import and add to playlist", "Import only" };
-                    string text = await _dialogService.ShowChoiceDialogAsync("Import Pro-Hunt Bundle", BundleSummary(plan) + "\n\nAdd the sounds to your playlist under \"" + plan.CategoryName + "\"?\nIf not, they won't show in the remote's menu until you add them on the Current Playlist screen. The script plays them either way.", buttons);
+                    string chosenButton = await _dialogService.ShowChoiceDialogAsync("Import Pro-Hunt Bundle", BundleSummary(plan) + "\n\nAdd the sounds to your playlist under \"" + plan.CategoryName + "\"?\nIf not, they won't show in the remote's menu until you add them on the Current Playlist screen. The script plays them either way.", buttons);
                     // A null choice means the dialog was dismissed, which cancels the import.
-                    if (text == null)
+                    if (chosenButton == null)
                     {
                         return;
                     }
-                    addToPlaylist = text == "Import and add to playlist";
+                    addToPlaylist = chosenButton == "Import and add to playlist";
                 }
                 IDisposable exclusiveLease = _operationGate.TryAcquire("importing a Pro-Hunt bundle");
                 try
