@@ -157,7 +157,7 @@ public partial class BackupViewModel : ViewModelBase
         return lease;
     }
 
-    /// <summary>B1: copies the unit into a new loadout folder named after the typed name.</summary>
+    /// <summary>Copies the unit into a new loadout folder named after the typed name.</summary>
     [RelayCommand(CanExecute = nameof(CanStart))]
     private async Task SaveLoadoutAsync()
     {
@@ -207,7 +207,7 @@ public partial class BackupViewModel : ViewModelBase
         await RefreshAsync();
     }
 
-    /// <summary>B3: makes the unit identical to the loadout after showing what will change.</summary>
+    /// <summary>Makes the unit identical to the loadout after showing what will change.</summary>
     public async Task LoadLoadoutAsync(LoadoutInfo loadout)
     {
         var device = await RequireDeviceAsync();
@@ -284,7 +284,7 @@ public partial class BackupViewModel : ViewModelBase
         await RefreshAsync();
     }
 
-    /// <summary>B4: writes the loadout to a zip archive the user picks.</summary>
+    /// <summary>Writes the loadout to a zip archive the user picks.</summary>
     public async Task ExportLoadoutAsync(LoadoutInfo loadout)
     {
         var zipPath = await _picker.PickSaveFileAsync(
@@ -312,7 +312,7 @@ public partial class BackupViewModel : ViewModelBase
         }
     }
 
-    /// <summary>B8: checks an archive, then adds it as a new loadout.</summary>
+    /// <summary>Checks an archive, then adds it as a new loadout.</summary>
     [RelayCommand(CanExecute = nameof(CanStart))]
     private async Task ImportLoadoutAsync()
     {
@@ -358,7 +358,7 @@ public partial class BackupViewModel : ViewModelBase
         await RefreshAsync();
     }
 
-    /// <summary>B5: asks for a new name and renames the loadout.</summary>
+    /// <summary>Asks for a new name and renames the loadout.</summary>
     public async Task RenameLoadoutAsync(LoadoutInfo loadout)
     {
         var newName = await _dialogs.ShowTextInputAsync(
@@ -381,7 +381,7 @@ public partial class BackupViewModel : ViewModelBase
         await RefreshAsync();
     }
 
-    /// <summary>B6: removes the loadout's folder after a confirmation.</summary>
+    /// <summary>Removes the loadout's folder after a confirmation.</summary>
     public async Task DeleteLoadoutAsync(LoadoutInfo loadout)
     {
         if (!await _dialogs.ShowConfirmAsync(
@@ -401,7 +401,7 @@ public partial class BackupViewModel : ViewModelBase
         await RefreshAsync();
     }
 
-    /// <summary>B7: opens the loadout's folder in the file manager, or says why it couldn't.</summary>
+    /// <summary>Opens the loadout's folder in the file manager, or says why it couldn't.</summary>
     public void ShowLoadoutInFolder(LoadoutInfo loadout)
     {
         var error = _loadoutService.ShowInFolder(loadout.FolderPath);
@@ -411,7 +411,7 @@ public partial class BackupViewModel : ViewModelBase
         }
     }
 
-    /// <summary>B10: stops a running save, export or import.</summary>
+    /// <summary>Stops a running save, export or import.</summary>
     [RelayCommand(CanExecute = nameof(CanCancel))]
     private void Cancel() => _cancellation?.Cancel();
 

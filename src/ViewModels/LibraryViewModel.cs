@@ -94,7 +94,7 @@ public partial class LibraryViewModel : ViewModelBase
         return device;
     }
 
-    /// <summary>L1: compares every sound on the unit with the checksum catalog and shows the report.</summary>
+    /// <summary>Compares every sound on the unit with the checksum catalog and shows the report.</summary>
     [RelayCommand(CanExecute = nameof(CanScan))]
     private async Task ScanForProblemsAsync()
     {
@@ -147,7 +147,7 @@ public partial class LibraryViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanCancelScan))]
     private void CancelScan() => _scanCancellation?.Cancel();
 
-    /// <summary>L2 (find): lists the unit's sound files it can't play as they are.</summary>
+    /// <summary>Lists the unit's sound files it can't play as they are.</summary>
     [RelayCommand(CanExecute = nameof(CanCheck))]
     private async Task CheckIncompatibleFilesAsync()
     {
@@ -180,7 +180,7 @@ public partial class LibraryViewModel : ViewModelBase
         }
     }
 
-    /// <summary>L2 (convert): converts the listed files in place and tells detection which files changed.</summary>
+    /// <summary>Converts the listed files in place and tells detection which files changed.</summary>
     [RelayCommand(CanExecute = nameof(CanConvert))]
     private async Task ConvertIncompatibleFilesAsync()
     {
