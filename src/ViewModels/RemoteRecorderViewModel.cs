@@ -31,10 +31,10 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     private const int VisibleRows = 9;
     private const string MenuTitle = "Menu";
     private const string SoundsTitle = "Sounds";
-    private const int MaxSteps = 1024;
-    private const int MaxVolume = 40;
-    private const int MinPitch = -10;
-    private const int MaxPitch = 10;
+    private const int MaxSteps = SolraNexTimeline.MaxSteps;
+    private const int MaxVolume = ScriptCommand.MaxVolume;
+    private const int MinPitch = PitchLimits.Min;
+    private const int MaxPitch = PitchLimits.Max;
     private const string FoxRateNormalisedMessage = "Also set the rate to Med (3) just before it, so it runs at a known speed.";
 
     private static readonly IReadOnlyList<BrowseNode> EntryItems = new[] { new BrowseNode(SoundsTitle, null, null, IsSoundsEntry: true) };

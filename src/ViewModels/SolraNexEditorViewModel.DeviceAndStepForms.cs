@@ -279,15 +279,15 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         var maxPitch = PitchLimits.MaxAt(Commands, pitchAt, sound);
         // For .32b files maxPitch is 0, so the dialog range becomes -10 to 0 and shows a note.
         var picked = await _dialogService.ShowPitchDialogAsync(
-            "Pitch", message, maxPitch < 10 ? PitchLimits.LowerOnlyNote(label) : null, -10, maxPitch, 0, "Add");
+            "Pitch", message, maxPitch < PitchLimits.Max ? PitchLimits.LowerOnlyNote(label) : null, PitchLimits.Min, maxPitch, 0, "Add");
         if (picked is not int value)
         {
             return;
         }
 
-        if (value < -10 || value > maxPitch)
+        if (value < PitchLimits.Min || value > maxPitch)
         {
-            EditError = maxPitch < 10
+            EditError = maxPitch < PitchLimits.Max
                 ? "This sound is a .32b file, so its pitch must be from -10 to 0."
                 : "Pitch must be a whole number between -10 and 10.";
             HasEditError = true;
@@ -305,9 +305,9 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             case FadePlacement.CanAddPlay:
                 // Play and Pitch are added together; with 1023 rows only one more fits, so both
                 // are refused and the list stays at 1023 rows.
-                if (Commands.Count + 2 > 1024)
+                if (Commands.Count + 2 > SolraNexTimeline.MaxSteps)
                 {
-                    SetError($"A Play and a Pitch need 2 steps, and this script only has room for {1024 - Commands.Count:N0} more.");
+                    SetError($"A Play and a Pitch need 2 steps, and this script only has room for {SolraNexTimeline.MaxSteps - Commands.Count:N0} more.");
                     return;
                 }
                 if (!AddCommand(ScriptCommand.Play(sound)))

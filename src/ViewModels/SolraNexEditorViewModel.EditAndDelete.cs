@@ -59,10 +59,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 var result = await _dialogService.ShowPitchDialogAsync(
                     "Pitch",
                     $"Set the pitch for {DescribeChannel(preSelectedToken)}.",
-                    note: limit < 10 ? PitchLimits.LowerOnlyNote(DescribeChannel(preSelectedToken)) : null,
-                    min: -10,
+                    note: limit < PitchLimits.Max ? PitchLimits.LowerOnlyNote(DescribeChannel(preSelectedToken)) : null,
+                    min: PitchLimits.Min,
                     max: limit,
-                    initial: Math.Clamp(current, -10, limit),
+                    initial: Math.Clamp(current, PitchLimits.Min, limit),
                     confirmText: "Change");
                 updated = result is { } semitones ? ScriptCommand.Pitch(preSelectedToken, semitones) : null;
                 break;

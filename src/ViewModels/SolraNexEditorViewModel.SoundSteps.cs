@@ -72,7 +72,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
         // Accepted range is 0 to 40 inclusive, matching the prompt; surrounding spaces are
         // ignored.
-        if (!int.TryParse(input.Trim(), out int result) || result < 0 || result > 40)
+        if (!int.TryParse(input.Trim(), out int result) || result < ScriptCommand.MinVolume || result > ScriptCommand.MaxVolume)
         {
             EditError = "Volume must be a whole number between 0 and 40.";
             HasEditError = true;
@@ -122,9 +122,9 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
         // The check covers every wait at once, so the script never ends up with only some of the
         // requested waits. With 1020 steps and 5 waits it refuses and reports room for 4.
-        if (Commands.Count + waits.Count > 1024)
+        if (Commands.Count + waits.Count > SolraNexTimeline.MaxSteps)
         {
-            SetError($"That needs {waits.Count} wait steps, and this script only has room for {1024 - Commands.Count:N0} more.");
+            SetError($"That needs {waits.Count} wait steps, and this script only has room for {SolraNexTimeline.MaxSteps - Commands.Count:N0} more.");
             return;
         }
         foreach ((string channel, int amount) in waits)

@@ -209,7 +209,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     internal string? GetPitchMessage(string channel, int change)
     {
-        const int maxSteps = 1024;
+        const int maxSteps = SolraNexTimeline.MaxSteps;
 
         string channelName = DescribeChannel(channel);
         int selectedCommandIndex = SelectedCommand is null
@@ -232,7 +232,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         int maxPitch = PitchLimits.MaxAt(Commands, limitIndex, channel);
         // Math.Clamp throws when maxPitch is below -10, so PitchLimits.MaxAt must return at least
         // -10. For example, a current pitch of 3, a change of +5 and a max of 6 give 6.
-        int newPitch = Math.Clamp(currentPitch + change, -10, maxPitch);
+        int newPitch = Math.Clamp(currentPitch + change, PitchLimits.Min, maxPitch);
         // A change that clamps back to the current value adds nothing. At a max of 6, pressing +1
         // at 6 returns the at-limit message instead of a duplicate Pitch step.
         if (newPitch == currentPitch)
