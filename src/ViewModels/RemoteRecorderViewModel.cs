@@ -158,7 +158,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     private RemoteSettingsLayout? Settings => device?.Profile.RemoteSettings;
 
     /// <summary>The sound the screen works on: 2 when the editor's channel is S2, otherwise 1.</summary>
-    private int Sel => string.Equals(editor.SelectedChannel, "S2", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
+    private int SelectedSoundNumber => string.Equals(editor.SelectedChannel, "S2", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
 
     public void SetDevice(ConnectedDevice? device)
     {
@@ -344,8 +344,8 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     /// <summary>Shows the selected sound's file in the list, or goes back to the top when it has none.</summary>
     private void RevealSelectedSound()
     {
-        var (one, two, _, _) = ReadSurfaces();
-        var current = Sel == 2 ? two : one;
+        var (one, two, _, _) = ReadSoundStates();
+        var current = SelectedSoundNumber == 2 ? two : one;
         if (current.HasSound && current.SoundPath is { } path)
         {
             _ = RevealSoundAsync(path);
@@ -437,10 +437,10 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         return editor.Commands.Count - 1;
     }
 
-    private (Surface One, Surface Two, bool Decoy1On, bool Decoy2On) ReadSurfaces()
+    private (SoundState One, SoundState Two, bool Decoy1On, bool Decoy2On) ReadSoundStates()
     {
-        var one = new Surface();
-        var two = new Surface();
+        var one = new SoundState();
+        var two = new SoundState();
         var decoy1On = false;
         var decoy2On = false;
         var commands = editor.Commands;
@@ -521,8 +521,8 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
 
     private void Refresh()
     {
-        var (one, two, decoy1, decoy2) = ReadSurfaces();
-        var number = Sel;
+        var (one, two, decoy1, decoy2) = ReadSoundStates();
+        var number = SelectedSoundNumber;
 
         // Mute follows the sound the screen is showing.
         var sound = number == 2 ? two : one;
@@ -631,7 +631,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         }
     }
 
-    private string Prompt(Surface sound, int soundNumber)
+    private string Prompt(SoundState sound, int soundNumber)
     {
         if (loading)
         {
@@ -727,9 +727,9 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                     IsFoxFusionView = false;
                     // Remembers that the list was opened to pick sound two, so choosing a file
                     // there returns to the FoxFusion screen.
-                    pickingForFoxFusion = Sel == 2;
+                    pickingForFoxFusion = SelectedSoundNumber == 2;
                     RevealSelectedSound();
-                    Message = $"Scroll to the sound you want for sound {Sel} and press Play/Select.";
+                    Message = $"Scroll to the sound you want for sound {SelectedSoundNumber} and press Play/Select.";
                     Refresh();
                     break;
                 }
@@ -756,7 +756,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                 if (IsFoxFusionView)
                 {
                     IsFoxFusionView = false;
-                    pickingForFoxFusion = Sel == 2;
+                    pickingForFoxFusion = SelectedSoundNumber == 2;
                     RevealSelectedSound();
                     Refresh();
                     break;
@@ -818,10 +818,10 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                 {
                     // Pressing the button again on the FoxFusion screen swaps between the two
                     // sounds.
-                    editor.SelectedChannel = Sel == 1 ? "S2" : "S1";
+                    editor.SelectedChannel = SelectedSoundNumber == 1 ? "S2" : "S1";
                 }
 
-                Message = $"FoxFusion: sound {Sel} is highlighted.";
+                Message = $"FoxFusion: sound {SelectedSoundNumber} is highlighted.";
                 Refresh();
                 break;
             case RemoteAction.Mute:
@@ -857,7 +857,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         foxFusionLongPressed = true;
         IsFoxFusionView = false;
         // Only sound two is stopped, because it plays only while FoxFusion is on.
-        if (ReadSurfaces().Two.IsPlaying)
+        if (ReadSoundStates().Two.IsPlaying)
         {
             Message = editor.AddCommand(ScriptCommand.Stop("S2")) ? "FoxFusion is off and sound 2 is stopped, as on the unit." : "FoxFusion is off. Sound 2 could not be stopped here (see the message above the steps).";
         }
@@ -875,31 +875,31 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     {
         if (editor.IsRecording)
         {
-            var (one, two, _, _) = ReadSurfaces();
-            var current = Sel == 2 ? two : one;
+            var (one, two, _, _) = ReadSoundStates();
+            var current = SelectedSoundNumber == 2 ? two : one;
             if (!current.IsPlaying || current.IsMuted)
             {
-                Message = $"Sound {Sel} isn't playing, so a pitch change wouldn't be heard.";
+                Message = $"Sound {SelectedSoundNumber} isn't playing, so a pitch change wouldn't be heard.";
                 return;
             }
 
             // The upper limit depends on the script so far, so it is looked up at the end of the
             // script where the new step goes; the lower limit stays at -10.
-            var max = PitchLimits.MaxAt(editor.Commands, editor.Commands.Count - 1, $"S{Sel}");
+            var max = PitchLimits.MaxAt(editor.Commands, editor.Commands.Count - 1, $"S{SelectedSoundNumber}");
             var pitch = Math.Clamp(current.Pitch + change, MinPitch, max);
             // Nothing is added when the clamp leaves the pitch unchanged, so pressing at a limit
             // never adds a duplicate step.
             if (pitch == current.Pitch)
             {
-                Message = PitchLimits.AtLimitMessage($"Sound {Sel}", change, max);
+                Message = PitchLimits.AtLimitMessage($"Sound {SelectedSoundNumber}", change, max);
                 return;
             }
 
-            editor.AddCommand(ScriptCommand.Pitch($"S{Sel}", pitch));
+            editor.AddCommand(ScriptCommand.Pitch($"S{SelectedSoundNumber}", pitch));
             return;
         }
 
-        Message = editor.GetPitchMessage($"S{Sel}", change);
+        Message = editor.GetPitchMessage($"S{SelectedSoundNumber}", change);
     }
 
     private static IReadOnlyList<FoxFusionSegment> BuildSegments()
@@ -938,7 +938,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         return dot <= 0 ? name : name[..dot];
     }
 
-    private FoxFusionPanel Panel(int number, Surface surface, bool highlighted) => new()
+    private FoxFusionPanel Panel(int number, SoundState surface, bool highlighted) => new()
     {
         Title = number == 1 ? "Sound One" : "Sound Two",
         IsHighlighted = highlighted,
@@ -957,8 +957,8 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     /// </summary>
     private void ToggleMute()
     {
-        var (one, two, _, _) = ReadSurfaces();
-        var number = Sel;
+        var (one, two, _, _) = ReadSoundStates();
+        var number = SelectedSoundNumber;
         var current = number == 2 ? two : one;
         if (current.IsMuted)
         {
@@ -1058,11 +1058,11 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     {
         if (editor.IsRecording)
         {
-            var (recordOne, recordTwo, _, _) = ReadSurfaces();
+            var (recordOne, recordTwo, _, _) = ReadSoundStates();
             // Clamped to the range 0 to 40. For example, at level 38 with a step of 5 the new
             // level is 40, not 43.
-            var recordLevel = Math.Clamp((Sel == 2 ? recordTwo : recordOne).Level + change, 0, MaxVolume);
-            var recordChannel = $"S{Sel}";
+            var recordLevel = Math.Clamp((SelectedSoundNumber == 2 ? recordTwo : recordOne).Level + change, 0, MaxVolume);
+            var recordChannel = $"S{SelectedSoundNumber}";
             var command = ScriptCommand.Volume(recordChannel, recordLevel);
             var play = PlayWithoutVolume(recordChannel);
             if (play is not null)
@@ -1103,7 +1103,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             }
         }
 
-        var number = Sel;
+        var number = SelectedSoundNumber;
         var channelName = $"S{number}";
         var currentSelection = editor.SelectedCommand;
         // With nothing selected, the placement is worked out from the last step.
@@ -1126,7 +1126,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             }
         }
 
-        var (one, two, _, _) = ReadSurfaces();
+        var (one, two, _, _) = ReadSoundStates();
         var level = Math.Clamp((number == 2 ? two : one).Level + change, 0, MaxVolume);
         var volume = ScriptCommand.Volume(channelName, level);
 
@@ -1159,7 +1159,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        var (_, _, decoy1On, decoy2On) = ReadSurfaces();
+        var (_, _, decoy1On, decoy2On) = ReadSoundStates();
         // The new state is the opposite of the replayed one, so each press adds one alternating
         // step.
         var turnOn = !(decoy == 1 ? decoy1On : decoy2On);
@@ -1371,7 +1371,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         // channel; while recording a new step is always added.
         if (!editor.IsRecording && editor.SelectedCommand is { Keyword: "SELECT_SOUND" } selectedCommand)
         {
-            var rewritten = ScriptCommand.SelectSound(ChannelOf(selectedCommand) ?? $"S{Sel}", target);
+            var rewritten = ScriptCommand.SelectSound(ChannelOf(selectedCommand) ?? $"S{SelectedSoundNumber}", target);
             if (rewritten.RawLine != selectedCommand.RawLine)
             {
                 editor.CommitCommandEditing(selectedCommand, rewritten, null);
@@ -1381,9 +1381,9 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        var (one, two, _, _) = ReadSurfaces();
+        var (one, two, _, _) = ReadSoundStates();
         // A muted sound only gets the new selection; it starts when Mute is pressed again.
-        var muted = (Sel == 2 ? two : one).IsMuted;
+        var muted = (SelectedSoundNumber == 2 ? two : one).IsMuted;
         // A muted sound takes only the SELECT_SOUND, otherwise a PLAY follows too, so one or two
         // steps must fit within the limit.
         if (editor.Commands.Count + (muted ? 1 : 2) > MaxSteps)
@@ -1392,7 +1392,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        var channel = $"S{Sel}";
+        var channel = $"S{SelectedSoundNumber}";
         var select = ScriptCommand.SelectSound(channel, target);
         // If the SELECT_SOUND is refused, no PLAY is added after it.
         if (!editor.AddCommand(select))
@@ -1403,7 +1403,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         editor.RefreshSoundInfo(select);
         if (muted)
         {
-            Message = $"Sound {Sel} is muted, so the new sound waits. It starts when you press Mute again.";
+            Message = $"Sound {SelectedSoundNumber} is muted, so the new sound waits. It starts when you press Mute again.";
             return;
         }
 
@@ -1692,7 +1692,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     }
 
     /// <summary>What one sound of the script is doing at the step the screen reads up to.</summary>
-    private sealed class Surface
+    private sealed class SoundState
     {
         public bool HasSound;
         public bool IsPlaying;
