@@ -2,15 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Avalonia.Media.Imaging;
-using Avalonia.Styling;
 using Avalonia.Threading;
-using SelsaRa.App.Controls;
 using SelsaRa.App.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Utils;
-using DeviceHid = HidSharp.Device;
 
 
 namespace SelsaRa.App.ViewModels
@@ -43,8 +39,8 @@ namespace SelsaRa.App.ViewModels
                 // caller.
                 await Task.Run(() => device.CopyTx2000SerialFilesToDrive());
             }
-            catch (Exception copyEx) when (copyEx is System.IO.IOException
-                || copyEx is System.UnauthorizedAccessException)
+            catch (Exception copyEx) when (copyEx is IOException
+                || copyEx is UnauthorizedAccessException)
             {
                 ErrorLog.Write("Last-manual playlist copy", copyEx);
             }
@@ -74,12 +70,12 @@ namespace SelsaRa.App.ViewModels
             // Entries whose paths match no file on the device block the whole save, manual or
             // automatic, so the unit is never left with a playlist pointing at missing sounds. The
             // message lists at most five; with 8 bad paths it shows five and ", and 3 more".
-            var savePaths = GetSynthesizedSaveFilePaths(PlaylistTree);
-            if (savePaths.Count > 0)
+            var unresolvedPaths = GetUnresolvedPaths(PlaylistTree);
+            if (unresolvedPaths.Count > 0)
             {
-                var sample = string.Join(", ", savePaths.Take(5));
-                var more = savePaths.Count > 5 ? $", and {savePaths.Count - 5} more" : "";
-                PlaylistError = $"Can't save: {savePaths.Count} {(savePaths.Count == 1 ? "file doesn't" : "files don't")} match anything on your device ({sample}{more}). Remove or fix these entries first.";
+                var sample = string.Join(", ", unresolvedPaths.Take(5));
+                var more = unresolvedPaths.Count > 5 ? $", and {unresolvedPaths.Count - 5} more" : "";
+                PlaylistError = $"Can't save: {unresolvedPaths.Count} {(unresolvedPaths.Count == 1 ? "file doesn't" : "files don't")} match anything on your device ({sample}{more}). Remove or fix these entries first.";
                 HasPlaylistError = true;
                 IsBusy = false;
                 IsAutoSaving = false;
@@ -117,8 +113,8 @@ namespace SelsaRa.App.ViewModels
                         // the operator's explicit save.
                         await Task.Run(() => device.CopyTx2000SerialFilesToDrive());
                     }
-                    catch (Exception copyEx) when (copyEx is System.IO.IOException
-                        || copyEx is System.UnauthorizedAccessException)
+                    catch (Exception copyEx) when (copyEx is IOException
+                        || copyEx is UnauthorizedAccessException)
                     {
                         ErrorLog.Write("Last-manual playlist copy", copyEx);
                     }
@@ -359,14 +355,14 @@ namespace SelsaRa.App.ViewModels
         }
 
         /// <summary>Playlist paths of the entries that match nothing on the unit; saving waits until there are none.</summary>
-        private static IReadOnlyList<string> GetSynthesizedSaveFilePaths(IEnumerable<PlaylistNodeViewModel> roots)
+        private static IReadOnlyList<string> GetUnresolvedPaths(IEnumerable<PlaylistNodeViewModel> roots)
         {
             var paths = new List<string>();
             foreach (var node in roots)
             {
                 if (node.IsUnresolved)
                     paths.Add(node.FullPath);
-                paths.AddRange(GetSynthesizedSaveFilePaths(node.Children));
+                paths.AddRange(GetUnresolvedPaths(node.Children));
             }
             return paths;
         }

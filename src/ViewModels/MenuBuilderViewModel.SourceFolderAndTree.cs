@@ -89,7 +89,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
         // Clears the message only if no later message has claimed a newer generation during the
         // delay.
-        if (_insertSuccessId == generation)
+        if (_insertSuccessGeneration == generation)
         {
             InsertSuccessMessage = null;
             HasInsertSuccessMessage = false;
@@ -165,7 +165,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         HasInsertSuccessMessage = true;
         // Each success message takes a new generation number, so an older expiry timer that fires
         // later leaves a newer message on screen.
-        _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessId, 3);
+        _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessGeneration, 3);
     }
 
     [RelayCommand]
@@ -276,7 +276,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 ? "Deleted 1 item from the source folder."
                 : $"Deleted {deleted} items from the source folder.";
             HasInsertSuccessMessage = true;
-            _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessId, 3);
+            _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessGeneration, 3);
         }
     }
     private void RebuildPlaylistTree(IReadOnlyList<PlaylistNode> nodes)
@@ -297,7 +297,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     {
         CategoryCount = PlaylistTree.Count(node => node.IsDirectory);
         SubCategoryCount = PlaylistTree.Sum(node => node.Children.Count(child => child.IsDirectory));
-        IReadOnlyList<string> unresolved = GetSynthesizedSaveFilePaths(PlaylistTree);
+        IReadOnlyList<string> unresolved = GetUnresolvedPaths(PlaylistTree);
         HasUnresolvedFiles = unresolved.Count > 0;
         UnresolvedFilesMessage = unresolved.Count == 0
             ? null

@@ -96,7 +96,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     private bool _autoSavePaused;
     private bool _disposed;
     private bool _isImportingDrop;
-    private int _insertSuccessId;
+    private int _insertSuccessGeneration;
     private int _compatibleDropCount;
     private int _playbackGeneration;
     private Action<bool>? _setPlayingState;
