@@ -133,7 +133,6 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
             _recentConversions.Add(result);
         }
 
-        var deviceName = targetDevice.Profile.DisplayName;
         // The file move runs off the UI thread so a slow unit doesn't freeze the window.
         await Task.Run(() => NormalizedDropHelper.MoveToDeviceFolder(result.FolderToUse, DroppedFolderPlanner.DeviceSoundsPath));
         return result;
