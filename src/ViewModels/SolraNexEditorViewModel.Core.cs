@@ -365,7 +365,7 @@ public sealed partial class SolraNexEditorViewModel
     };
 
     /// <summary>Where <paramref name="channel"/> stands at the selected step (the last step when none is selected).</summary>
-    private ChannelAtPoint GetPlacement(string? channel)
+    private ChannelAtPoint GetChannelAtPoint(string? channel)
     {
         bool hasSound = false, playing = false, paused = false;
         int last = SelectedCommand is null ? Commands.Count - 1 : Commands.IndexOf(SelectedCommand);

@@ -170,7 +170,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         var (placement, playRow, playAt) = SolraNexPlacement.Find(Commands, index, sound);
         FadePlacement offered;
         // A sound that is always playing needs no Play row, so no placement choice is offered.
-        if (GetPlacement(sound).Playing)
+        if (GetChannelAtPoint(sound).Playing)
         {
             offered = FadePlacement.None;
         }
@@ -256,7 +256,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         var placement = FadePlacement.None;
         ScriptCommand? playRow = null;
         var message = "Set the pitch for this sound.";
-        if (!GetPlacement(sound).Playing)
+        if (!GetChannelAtPoint(sound).Playing)
         {
             (placement, playRow, _) = SolraNexPlacement.Find(Commands, index, sound);
             switch (placement)

@@ -15,7 +15,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     [RelayCommand(CanExecute = nameof(HasActiveScript))]
     private void ResumeChannel()
     {
-        if (!GetPlacement(SelectedChannel).Paused)
+        if (!GetChannelAtPoint(SelectedChannel).Paused)
         {
             string channelName = DescribeChannel(SelectedChannel);
             // channelName[0] throws on an empty name, so display names must be non-empty. This
@@ -216,7 +216,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                                        ? Commands.Count - 1
                                        : Commands.IndexOf(SelectedCommand);
 
-        bool hasSound = GetPlacement(channel).HasSound;
+        bool hasSound = GetChannelAtPoint(channel).HasSound;
         // A channel with no sound yet is treated as starting from pitch 0.
         int currentPitch = hasSound ? SolraNexPlacement.PitchInEffect(Commands, selectedCommandIndex, channel) : 0;
         int limitIndex = selectedCommandIndex;
