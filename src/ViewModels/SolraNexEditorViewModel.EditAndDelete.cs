@@ -41,11 +41,11 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // receives as no preset value.
                 int.TryParse(selected.Identifier, out var current);
                 var result = await _dialogService.ShowWaitDialogAsync(kind, current > 0 ? current : null, "Change");
-                updated = result is (var waitKind, var minutes) ? ScriptCommand.Wait(waitKind, minutes) : null;
+                updated = result is (var waitKind, var amount) ? ScriptCommand.Wait(waitKind, amount) : null;
                 break;
             }
             case "VOLUME":
-                updated = await EditNumberCommandAsync(selected, "Volume", "Set the volume for this sound (0-40; 0 is silent).", 0, 40, "Volume must be a whole number between 0 and 40.", selected.Value, number => ScriptCommand.Volume(selected.Identifier ?? SelectedChannel, number));
+                updated = await EditNumberCommandAsync(selected, "Volume", "Set the volume for this sound (0-40; 0 is silent).", ScriptCommand.MinVolume, ScriptCommand.MaxVolume, "Volume must be a whole number between 0 and 40.", selected.Value, number => ScriptCommand.Volume(selected.Identifier ?? SelectedChannel, number));
                 break;
             case "PITCH":
             {
