@@ -36,9 +36,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // Device sound paths use backslashes. Only the last segment is shown to the user,
                 // so "A\\B\\call.wav" displays as "call.wav". If splitting yields nothing, the raw
                 // value is shown instead.
-                string[] array = value.Split('\\', StringSplitOptions.RemoveEmptyEntries);
-                string text = ((array != null && array.Length > 0) ? array[^1] : value);
-                string fileName = text;
+                string[] segments = value.Split('\\', StringSplitOptions.RemoveEmptyEntries);
+                string fileName = ((segments != null && segments.Length > 0) ? segments[^1] : value);
                 PreviewStatus = DescribeChannel(channel) + ": choosing \"" + fileName + "\"…";
                 // With no connected device, or a path that doesn't resolve, this throws. The
                 // exception escapes the preview instead of being reported in PreviewStatus.
