@@ -56,7 +56,7 @@ public partial class SolraNexEditorViewModel
     private bool _showScriptText;
 
     /// <summary>
-    /// True only with a drive present, an active command and at least one step. Rename and Delete
+    /// True only with a drive present, an open script and at least one step. Rename and Delete
     /// in the script list bind their IsEnabled to this.
     /// </summary>
     public bool HasSelectedScript => IsDeviceConnected && HasActiveScript() && Commands.Count > 0;
