@@ -76,7 +76,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
     /// Imports dropped files, folders and zip archives into the playlist at <paramref name="target"/>,
     /// flagging the import as running for its whole duration.
     /// </summary>
-    public async Task ImportFolderToPlaylistAsync(
+    public async Task ImportDroppedPathsAsync(
         ConnectedDevice device, PlaylistNodeViewModel target, IReadOnlyList<string> paths)
     {
         // Both the flag and the notification are reset in the finally block, so a failed import
@@ -299,7 +299,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         var device = _connectedDevice;
         if (device is null)
             return;
-        _ = ImportFolderToPlaylistAsync(device, target!, paths);
+        _ = ImportDroppedPathsAsync(device, target!, paths);
     }
 
     public bool CanDropOnto(PlaylistNodeViewModel? target) =>
