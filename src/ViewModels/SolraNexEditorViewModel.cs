@@ -15,7 +15,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     [RelayCommand(CanExecute = nameof(HasActiveScript))]
     private void ResumeChannel()
     {
-        if (!GetPlacement(SelectedChannel).Paused)
+        if (!GetChannelAtPoint(SelectedChannel).Paused)
         {
             string channelName = DescribeChannel(SelectedChannel);
             // channelName[0] throws on an empty name, so display names must be non-empty. This
@@ -209,14 +209,14 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     internal string? GetPitchMessage(string channel, int change)
     {
-        const int maxSteps = 1024;
+        const int maxSteps = SolraNexTimeline.MaxSteps;
 
         string channelName = DescribeChannel(channel);
         int selectedCommandIndex = SelectedCommand is null
                                        ? Commands.Count - 1
                                        : Commands.IndexOf(SelectedCommand);
 
-        bool hasSound = GetPlacement(channel).HasSound;
+        bool hasSound = GetChannelAtPoint(channel).HasSound;
         // A channel with no sound yet is treated as starting from pitch 0.
         int currentPitch = hasSound ? SolraNexPlacement.PitchInEffect(Commands, selectedCommandIndex, channel) : 0;
         int limitIndex = selectedCommandIndex;
@@ -232,7 +232,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         int maxPitch = PitchLimits.MaxAt(Commands, limitIndex, channel);
         // Math.Clamp throws when maxPitch is below -10, so PitchLimits.MaxAt must return at least
         // -10. For example, a current pitch of 3, a change of +5 and a max of 6 give 6.
-        int newPitch = Math.Clamp(currentPitch + change, -10, maxPitch);
+        int newPitch = Math.Clamp(currentPitch + change, PitchLimits.Min, maxPitch);
         // A change that clamps back to the current value adds nothing. At a max of 6, pressing +1
         // at 6 returns the at-limit message instead of a duplicate Pitch step.
         if (newPitch == currentPitch)

@@ -36,9 +36,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // Device sound paths use backslashes. Only the last segment is shown to the user,
                 // so "A\\B\\call.wav" displays as "call.wav". If splitting yields nothing, the raw
                 // value is shown instead.
-                string[] array = value.Split('\\', StringSplitOptions.RemoveEmptyEntries);
-                string text = ((array != null && array.Length > 0) ? array[^1] : value);
-                string fileName = text;
+                string[] segments = value.Split('\\', StringSplitOptions.RemoveEmptyEntries);
+                string fileName = ((segments != null && segments.Length > 0) ? segments[^1] : value);
                 PreviewStatus = DescribeChannel(channel) + ": choosing \"" + fileName + "\"…";
                 // With no connected device, or a path that doesn't resolve, this throws. The
                 // exception escapes the preview instead of being reported in PreviewStatus.
@@ -166,7 +165,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     // Lists at most five missing names, then appends ", ..." when more are
                     // missing. For example, 7 missing sounds show the first five followed by ",
                     // ...".
-                    string missingSummary = string.Join<string>(", ", plan.Missing.Take(5)) + ((plan.Missing.Count > 5) ? ", ..." : string.Empty);
+                    string missingSummary = string.Join(", ", plan.Missing.Take(5)) + ((plan.Missing.Count > 5) ? ", ..." : string.Empty);
                     if (!(await _dialogService.ShowConfirmAsync("Export Pro-Hunt Bundle", $"{plan.Missing.Count} sound{((plan.Missing.Count == 1) ? "" : "s")} this script uses can't be found on your unit ({missingSummary}), so {((plan.Missing.Count == 1) ? "it" : "they")} won't be in the bundle. Export anyway?", "Export Anyway")))
                     {
                         return;
@@ -273,13 +272,13 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 else
                 {
                     string[] buttons = new string[2] { "Import and add to playlist", "Import only" };
-                    string text = await _dialogService.ShowChoiceDialogAsync("Import Pro-Hunt Bundle", BundleSummary(plan) + "\n\nAdd the sounds to your playlist under \"" + plan.CategoryName + "\"?\nIf not, they won't show in the remote's menu until you add them on the Current Playlist screen. The script plays them either way.", buttons);
+                    string chosenButton = await _dialogService.ShowChoiceDialogAsync("Import Pro-Hunt Bundle", BundleSummary(plan) + "\n\nAdd the sounds to your playlist under \"" + plan.CategoryName + "\"?\nIf not, they won't show in the remote's menu until you add them on the Current Playlist screen. The script plays them either way.", buttons);
                     // A null choice means the dialog was dismissed, which cancels the import.
-                    if (text == null)
+                    if (chosenButton == null)
                     {
                         return;
                     }
-                    addToPlaylist = text == "Import and add to playlist";
+                    addToPlaylist = chosenButton == "Import and add to playlist";
                 }
                 IDisposable exclusiveLease = _operationGate.TryAcquire("importing a Pro-Hunt bundle");
                 try
@@ -355,7 +354,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     if (plan.AddedCount > 0 || playlistUpdated)
                     {
                         deviceConnection.InvalidateSoundListCache();
-                        _notifyDeviceContentChanged.NotifyDeviceContentChanged();
+                        _detection.NotifyDeviceContentChanged();
                     }
                     ImportStatus = null;
                     // Open reloads the script list so the imported file exists in it before it is

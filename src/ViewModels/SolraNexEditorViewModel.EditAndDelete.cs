@@ -41,11 +41,11 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // receives as no preset value.
                 int.TryParse(selected.Identifier, out var current);
                 var result = await _dialogService.ShowWaitDialogAsync(kind, current > 0 ? current : null, "Change");
-                updated = result is (var waitKind, var minutes) ? ScriptCommand.Wait(waitKind, minutes) : null;
+                updated = result is (var waitKind, var amount) ? ScriptCommand.Wait(waitKind, amount) : null;
                 break;
             }
             case "VOLUME":
-                updated = await EditNumberCommandAsync(selected, "Volume", "Set the volume for this sound (0-40; 0 is silent).", 0, 40, "Volume must be a whole number between 0 and 40.", selected.Value, number => ScriptCommand.Volume(selected.Identifier ?? SelectedChannel, number));
+                updated = await EditNumberCommandAsync(selected, "Volume", "Set the volume for this sound (0-40; 0 is silent).", ScriptCommand.MinVolume, ScriptCommand.MaxVolume, "Volume must be a whole number between 0 and 40.", selected.Value, number => ScriptCommand.Volume(selected.Identifier ?? SelectedChannel, number));
                 break;
             case "PITCH":
             {
@@ -59,10 +59,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 var result = await _dialogService.ShowPitchDialogAsync(
                     "Pitch",
                     $"Set the pitch for {DescribeChannel(preSelectedToken)}.",
-                    note: limit < 10 ? PitchLimits.LowerOnlyNote(DescribeChannel(preSelectedToken)) : null,
-                    min: -10,
+                    note: limit < PitchLimits.Max ? PitchLimits.LowerOnlyNote(DescribeChannel(preSelectedToken)) : null,
+                    min: PitchLimits.Min,
                     max: limit,
-                    initial: Math.Clamp(current, -10, limit),
+                    initial: Math.Clamp(current, PitchLimits.Min, limit),
                     confirmText: "Change");
                 updated = result is { } semitones ? ScriptCommand.Pitch(preSelectedToken, semitones) : null;
                 break;
@@ -200,8 +200,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
         // The lock is taken only after the user confirms, so an open confirmation never holds the
         // unit; it is released when the method exits on any path.
-        using var transfer = _operationGate.TryAcquire("deleting a SolraNex script");
-        if (transfer == null)
+        using var deleteLease = _operationGate.TryAcquire("deleting a SolraNex script");
+        if (deleteLease == null)
         {
             EditError = $"Please wait: {_operationGate.Reason ?? "another operation"} is using your unit. Try deleting again when it finishes.";
             HasEditError = true;

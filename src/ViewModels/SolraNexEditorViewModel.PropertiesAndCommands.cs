@@ -58,17 +58,17 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// The order matters: the file is loaded from disk first so that the remote view, device info
-    /// fetch and command guide fetch all see the newly selected script's content.
+    /// The order matters: the file is loaded from disk first so that the remote view, the sound
+    /// check and the stereo marking all see the newly selected script's content.
     /// </summary>
     partial void OnSelectedFileNameChanged(string? value)
     {
         LoadScriptFileFromDisk();
         Remote.OnScriptChanged();
-        // Both fetches are started without being awaited so a file switch does not block the UI;
+        // Both checks are started without being awaited so a file switch does not block the UI;
         // their results arrive later and must not assume the selection is unchanged.
-        _ = FetchDeviceInfoAsync();
-        _ = FetchCommandGuideAsync();
+        _ = CheckOpenedScriptSoundsAsync();
+        _ = MarkStereoSoundsAsync();
     }
     /// <summary>
     /// The add-command checks depend on the selected command, so they are re-evaluated whenever it
@@ -140,7 +140,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 
     private RelayCommand? _refreshFileListCommand;
     /// <summary>
-    /// The file list cannot be refreshed while busy; see OnIsBusyChanged for where this check is
+    /// The file list cannot be refreshed while busy; see OnIsSavingChanged for where this check is
     /// re-run.
     /// </summary>
     public IRelayCommand RefreshFileListCommand => _refreshFileListCommand ??= new RelayCommand(RefreshFileList, CanRefreshFileList);
@@ -233,7 +233,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     private AsyncRelayCommand? _addDecoy1LedEnableCommand;
     /// <summary>
     /// The four decoy LED and speed commands share one can-execute check, so changing
-    /// CanAddDecoyCommand affects all four together.
+    /// CanUseDecoyLedAndSpeed affects all four together.
     /// </summary>
     public IAsyncRelayCommand AddDecoy1LedEnableCommand => _addDecoy1LedEnableCommand ??= new AsyncRelayCommand(SetDecoy1Light, CanUseDecoyLedAndSpeed);
 
