@@ -61,7 +61,7 @@ public partial class SoundStoreViewModel : ViewModelBase
 
     private bool CanWork() => !IsBusy;
 
-    /// <summary>SS1: signs in and keeps the key for the next start.</summary>
+    /// <summary>Signs in and keeps the key for the next start.</summary>
     [RelayCommand(CanExecute = nameof(CanWork))]
     private async Task SignInAsync()
     {
@@ -92,7 +92,7 @@ public partial class SoundStoreViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanWork))]
     private Task RefreshAsync() => LoadPacksAsync();
 
-    /// <summary>SS2: lists the purchased packs; a refused key signs out so the user signs in again.</summary>
+    /// <summary>Lists the purchased packs; a refused key signs out so the user signs in again.</summary>
     private async Task LoadPacksAsync()
     {
         if (_apiKey is null)
@@ -131,7 +131,7 @@ public partial class SoundStoreViewModel : ViewModelBase
         }
     }
 
-    /// <summary>SS3: downloads the pack's zip and unpacks it into Documents/BELTELIX/Sounds/&lt;pack&gt;.</summary>
+    /// <summary>Downloads the pack's zip and unpacks it into Documents/BELTELIX/Sounds/&lt;pack&gt;.</summary>
     [RelayCommand(CanExecute = nameof(CanWork))]
     private async Task DownloadAsync(SoundPack pack)
     {
@@ -163,7 +163,7 @@ public partial class SoundStoreViewModel : ViewModelBase
         }
     }
 
-    /// <summary>SS4: forgets the stored key.</summary>
+    /// <summary>Forgets the stored key.</summary>
     [RelayCommand]
     private void SignOut()
     {
