@@ -80,13 +80,13 @@ public sealed partial class RemoteUpdateCoordinator
                 chosenModel = model;
 
                 var modelText = ModelText(model);
-                var announcedSlow = false;
+                var finalShown = false;
 
                 void Status(string text, bool canStart, bool slow = false, double? percent = null, bool error = false)
                 {
                     // Reports from a cancelled lookup are dropped. Slow reports are also dropped
                     // once a final message has been shown.
-                    if (cancel.IsCancellationRequested || (slow && announcedSlow))
+                    if (cancel.IsCancellationRequested || (slow && finalShown))
                     {
                         return;
                     }
@@ -94,7 +94,7 @@ public sealed partial class RemoteUpdateCoordinator
                     if (!slow)
                     {
                         // Once a final message is shown, late progress reports no longer replace it.
-                        announcedSlow = true;
+                        finalShown = true;
                     }
 
                     dialog.SetFirmwareStatus(text, canStart, slow, percent, error);
