@@ -31,7 +31,7 @@ public sealed class EraseUnitCoordinator
     /// <summary>
     /// Reminder shown at the end of every erase result.
     /// </summary>
-    private const string TimestampWarning =
+    private const string RestartReminder =
         "After disconnecting your X360/X48, its green LED will start " +
         "blinking. Wait until it stops, then power the unit off and " +
         "back on before syncing your TX2000. Don't power the unit off " +
@@ -224,13 +224,13 @@ public sealed class EraseUnitCoordinator
         // delete shows "slow card" language instead of sitting silent. The timer is stopped in
         // the finally block below.
         var stallClock = Stopwatch.StartNew();
-        var sawProgress = false;
+        var isErasing = false;
         // Ticks once a second on the UI thread; the stall hint appears only after 20 seconds with
         // no progress report, because every progress callback restarts stallClock.
         var watchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         watchdog.Tick += (_, _) =>
         {
-            // Hint priority: a pending cancel wins over the erase and backup wording; sawProgress
+            // Hint priority: a pending cancel wins over the erase and backup wording; isErasing
             // is only set true once the erase phase starts, so the backup phase gets the per-file
             // wording.
             if (stallClock.Elapsed >= TimeSpan.FromSeconds(20))
@@ -239,7 +239,7 @@ public sealed class EraseUnitCoordinator
                     ? "Stopping as soon as the file being copied finishes. " +
                       "If your card is slow this can take a few minutes; " +
                       "nothing on your unit has been changed."
-                    : sawProgress
+                    : isErasing
                         ? "Still working. A slow card can take a while to " +
                           "delete a file. Please keep waiting."
                         : "Still working on this file. A slow card can take a " +
@@ -309,9 +309,9 @@ public sealed class EraseUnitCoordinator
                 backupScreen.RequestLoadoutRefresh();
             }
 
-            // From here on the flow is the delete itself; setting sawProgress switches the stall
+            // From here on the flow is the delete itself; setting isErasing switches the stall
             // hint to its erase wording.
-            sawProgress = true;
+            isErasing = true;
             stallClock.Restart();
             var stage = backUpFirst
                 ? "Step 2 of 2: erasing your unit"
@@ -459,7 +459,7 @@ public sealed class EraseUnitCoordinator
         }
 
         // The restart reminder is always the last paragraph, whatever the outcome.
-        lines.Add(TimestampWarning);
+        lines.Add(RestartReminder);
 
         return string.Join("\n\n", lines);
     }
