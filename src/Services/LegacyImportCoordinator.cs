@@ -37,7 +37,7 @@ public sealed class LegacyImportCoordinator
     private DispatcherTimer? _retry;
 
     // The unit waiting to be offered.
-    private LegacyUnitScan? _offered;
+    private LegacyUnitScan? _pendingUnit;
 
     // The drive root the last offer was made for, so the same mounting isn't offered twice.
     private string? _offeredRoot;
@@ -79,7 +79,7 @@ public sealed class LegacyImportCoordinator
         _retry = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _retry.Tick += (_, _) =>
         {
-            if (_offered is not null)
+            if (_pendingUnit is not null)
             {
                 _ = TryOfferAsync();
             }
@@ -90,7 +90,7 @@ public sealed class LegacyImportCoordinator
         var unit = _legacyDetection.CurrentUnit;
         if (unit is not null)
         {
-            _offered = unit;
+            _pendingUnit = unit;
         }
     }
 
@@ -102,10 +102,10 @@ public sealed class LegacyImportCoordinator
             return;
         }
 
-        // _offered and _offeredRoot are only touched on the UI thread (events are posted there),
+        // _pendingUnit and _offeredRoot are only touched on the UI thread (events are posted there),
         // so these checks and the later writes don't race. A unit whose drive root already got an
         // offer is skipped until ClearOffer runs on removal, whatever the answer was.
-        var unit = _offered;
+        var unit = _pendingUnit;
         if (unit is null || string.Equals(_offeredRoot, unit.DriveRoot, StringComparison.OrdinalIgnoreCase))
         {
             return;
@@ -292,8 +292,8 @@ public sealed class LegacyImportCoordinator
 
         // Held until this method returns, covering the import, playlist step and report. A null
         // handle means another operation holds the unit and nothing has been changed yet.
-        using var allClear = _workGate.TryAcquire($"an import from your {sourceLabel}");
-        if (allClear is null)
+        using var importHold = _workGate.TryAcquire($"an import from your {sourceLabel}");
+        if (importHold is null)
         {
             dialog.ShowResult($"Please wait for {_workGate.Reason ?? "the current operation"} to finish, then plug the unit in again.");
             return;
@@ -511,7 +511,7 @@ public sealed class LegacyImportCoordinator
         // thread. A newer detection replaces any unit still waiting.
         Dispatcher.UIThread.Post(() =>
         {
-            _offered = unit;
+            _pendingUnit = unit;
             _ = TryOfferAsync();
         });
     }
@@ -526,7 +526,7 @@ public sealed class LegacyImportCoordinator
     /// </summary>
     private void ClearOffer()
     {
-        _offered = null;
+        _pendingUnit = null;
         _offeredRoot = null;
     }
 
