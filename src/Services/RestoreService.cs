@@ -51,7 +51,7 @@ public sealed class RestoreService : IRestoreService
     public Task<RestorePlan> PlanAsync(ConnectedDevice device, string backupRootPath) => Task.Run(() =>
     {
         var layout = ResolveLayout(device.Profile, backupRootPath);
-        RestorePlan plan = Plan(device, layout, ScanDevice(device), ScanTree(device.SolraNexPath));
+        RestorePlan plan = Plan(device, layout, ScanDevice(device), ScanScripts(device.SolraNexPath));
         var (scriptsWithUnsupportedCommands, unsupportedCommands) = ScanSolraNexCommands(layout.SolraNexSourcePath, device.Profile.Features);
         return plan with
         {
@@ -155,7 +155,7 @@ public sealed class RestoreService : IRestoreService
         return files;
     }
 
-    private static Dictionary<string, FileStamp> ScanTree(string? folder)
+    private static Dictionary<string, FileStamp> ScanScripts(string? folder)
     {
         Dictionary<string, FileStamp> files = new(StringComparer.OrdinalIgnoreCase);
         if (folder is null || !Directory.Exists(folder))
@@ -189,7 +189,7 @@ public sealed class RestoreService : IRestoreService
         try
         {
             var library = ScanDevice(device);
-            var scripts = ScanTree(device.SolraNexPath);
+            var scripts = ScanScripts(device.SolraNexPath);
             foreach (string backupRootPath in backupRootPaths)
             {
                 // Cancelling stops the loop between backups. The OperationCanceledException is not
@@ -232,7 +232,7 @@ public sealed class RestoreService : IRestoreService
     {
         Dictionary<string, FileStamp> loadoutSounds = ScanLayout(layout, device.Profile).Sounds;
         var sounds = Compare(loadoutSounds, deviceSounds);
-        var scripts = Compare(ScanTree(layout.SolraNexSourcePath), deviceScripts);
+        var scripts = Compare(ScanScripts(layout.SolraNexSourcePath), deviceScripts);
         HashSet<string> loadoutFolders = TopLevelFolders(loadoutSounds.Keys);
         HashSet<string> deviceFolders = TopLevelFolders(deviceSounds.Keys);
         return new RestorePlan(
@@ -365,7 +365,7 @@ public sealed class RestoreService : IRestoreService
         try
         {
             (loadoutState, looseFiles) = ScanLayout(layout, device.Profile);
-            scriptState = ScanTree(layout.SolraNexSourcePath);
+            scriptState = ScanScripts(layout.SolraNexSourcePath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -411,7 +411,7 @@ public sealed class RestoreService : IRestoreService
                 library.BytesFreed += renamedBytes;
             }
 
-            scripts = Compare(scriptState, ScanTree(device.SolraNexPath));
+            scripts = Compare(scriptState, ScanScripts(device.SolraNexPath));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
