@@ -40,20 +40,20 @@ public sealed class DeviceWorkGate : IDeviceWorkGate
 
     public IDisposable? TryAcquire(string reason)
     {
-        WorkToken desired;
+        WorkToken granted;
         lock (gate)
         {
             // Refuses rather than queues: the caller gets null and should tell the user that
             // another operation holds the device.
             if (current is not null)
                 return null;
-            desired = new WorkToken(this, reason);
-            current = desired;
+            granted = new WorkToken(this, reason);
+            current = granted;
         }
         // Raised outside the lock so subscribers may take their own locks without deadlocking
         // against this gate.
         Changed?.Invoke(this, EventArgs.Empty);
-        return desired;
+        return granted;
     }
 
     /// <summary>Only the token <see cref="TryAcquire"/> actually handed out for the current hold is allowed to release it - <see cref="WorkToken.Dispose"/>'s own "am I still the current token?" check, routed through here.</summary>
