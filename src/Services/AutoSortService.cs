@@ -83,7 +83,7 @@ public sealed class AutoSortService : IAutoSortService, IDisposable
             var root = doc.RootElement;
             // A cache without a readable timestamp is still used, and it is labelled with the
             // current time.
-            var fetched = root.TryGetProperty("fetchedUtc", out var du) && du.TryGetDateTime(out var dt) ? dt.ToUniversalTime() : DateTime.UtcNow;
+            var fetched = root.TryGetProperty("fetchedUtc", out var fetchedProperty) && fetchedProperty.TryGetDateTime(out var dt) ? dt.ToUniversalTime() : DateTime.UtcNow;
             var list = new List<SoundLibraryEntry>();
             foreach (var el in root.GetProperty("entries").EnumerateArray())
                 list.Add(new SoundLibraryEntry(Str(el, "FileName"), Str(el, "Category"), Str(el, "SubCategory"), Str(el, "DisplayName"), Str(el, "Producer")));
