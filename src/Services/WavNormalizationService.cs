@@ -141,7 +141,7 @@ public sealed class WavNormalizationService : IWavNormalizationService, IDisposa
 
             // The downmix keeps the source rate, so a result the device still can't play
             // goes through the normal conversion.
-            if (wav && Wav.AnalyzeForDevice(outputPath, spec) is { NeedsConversion: true } again)
+            if (wav && Wav.AnalyzeForDevice(outputPath, spec) is { NeedsConversion: true })
             {
                 // The inner pass writes its own guid directory, so this directory with the mono
                 // intermediate can be deleted once that pass returns.
