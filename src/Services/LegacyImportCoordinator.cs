@@ -18,7 +18,7 @@ namespace SelsaRa.App.Services;
 /// </summary>
 public sealed class LegacyImportCoordinator
 {
-    private const string PostReplacementAdvice =
+    private const string RestartReminder =
         "After disconnecting your X360/X48, its green LED will start blinking. Wait until it stops, then power the unit off and back on "
         + "before syncing your TX2000. Don't power the unit off while the light is still blinking.";
 
@@ -501,7 +501,7 @@ public sealed class LegacyImportCoordinator
                 : $"Your playlist now includes them, in the same order as on your {sourceLabel}.");
         }
 
-        paragraphs.Add(PostReplacementAdvice);
+        paragraphs.Add(RestartReminder);
         return string.Join("\n\n", paragraphs);
     }
 
