@@ -1,7 +1,7 @@
 namespace SelsaRa.App.Services
 {
     /// <summary>
-    /// The manufacturer's firmware image for one unit: its release and a checksum.
+    /// The manufacturer's firmware image for one TX2000 remote model: its release and a checksum.
     /// </summary>
     public sealed record RemoteFirmwareInfo(string Model, string Firmware, string Sha256, string Release, string Url);
 
