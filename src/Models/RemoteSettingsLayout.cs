@@ -25,7 +25,7 @@ public sealed record RemoteSettingsLayout(
     string BottomSpeakerName)
 {
     /// <summary>The <i>FoxFeatures</i> screen. Every variant shares these rows; its motion row is the one moving part.</summary>
-    private static RemoteSettingsScreen FoxFeaturesScreen(string motionName, string motionRowName, string motionKeyword)
+    private static RemoteSettingsScreen FoxFeaturesScreen(string motionName, string rateRowName, string motionKeyword)
     {
         // The two-space indent on the rate row marks it as a sub-row of the motion row above it.
         // The motion keyword passed in must equal the layout's MotionKeyword, or MotionRow finds
@@ -33,7 +33,7 @@ public sealed record RemoteSettingsLayout(
         return new RemoteSettingsScreen("FoxFeatures",
         [
             RemoteSettingRow.OnOff(motionName, motionKeyword, "OFF"),
-            RemoteSettingRow.Choice($"  {motionRowName}", "ADVX360_SPEED", X360RateKeywords, X360RateLabels, "MED"),
+            RemoteSettingRow.Choice($"  {rateRowName}", "ADVX360_SPEED", X360RateKeywords, X360RateLabels, "MED"),
             RemoteSettingRow.Inactive("FoxBang"),
             RemoteSettingRow.Inactive("  Sensitivity"),
             RemoteSettingRow.Inactive("FoxData"),
