@@ -22,25 +22,25 @@ public partial class SolraNexEditorView : UserControl
     /// <summary>The Preview buttons hide once pressed, so the page keeps the focus for Space and Esc.</summary>
     private void FocusPage(object? sender, RoutedEventArgs e) => Focus();
 
-    private SolraNexEditorViewModel? _vm => DataContext as SolraNexEditorViewModel;
+    private SolraNexEditorViewModel? EditorViewModel => DataContext as SolraNexEditorViewModel;
 
-    private void PausePreview() => _vm?.PausePreviewCommand.Execute(null);
+    private void PausePreview() => EditorViewModel?.PausePreviewCommand.Execute(null);
 
-    private void ResumePreview() => _vm?.ResumePreviewCommand.Execute(null);
+    private void ResumePreview() => EditorViewModel?.ResumePreviewCommand.Execute(null);
 
-    private void StopPreview() => _vm?.StopPreviewCommand.Execute(null);
+    private void StopPreview() => EditorViewModel?.StopPreviewCommand.Execute(null);
 
     /// <summary>
     /// Space toggles between pause and resume, and only while a preview is running.
     /// </summary>
     private void TogglePreviewPause()
     {
-        if (_vm is null || !_vm.IsPreviewRunning)
+        if (EditorViewModel is null || !EditorViewModel.IsPreviewRunning)
         {
             return;
         }
 
-        if (_vm.IsPreviewPaused)
+        if (EditorViewModel.IsPreviewPaused)
         {
             ResumePreview();
         }
@@ -52,7 +52,7 @@ public partial class SolraNexEditorView : UserControl
 
     private void SolraNexEditorView_KeyDown(object? sender, KeyEventArgs e)
     {
-        if (_vm is not { IsPreviewRunning: true } || e.Key is not (Key.Space or Key.Escape))
+        if (EditorViewModel is not { IsPreviewRunning: true } || e.Key is not (Key.Space or Key.Escape))
         {
             return;
         }
@@ -69,17 +69,17 @@ public partial class SolraNexEditorView : UserControl
     }
 
     /// <summary>A tap in the guide closes it and goes back to the editor.</summary>
-    private void GuideOnPointerReleased(object? sender, PointerReleasedEventArgs e) => _vm?.ToggleGuideCommand.Execute(null);
+    private void GuideOnPointerReleased(object? sender, PointerReleasedEventArgs e) => EditorViewModel?.ToggleGuideCommand.Execute(null);
 
     /// <summary>Opens the script picked in the script list and closes the list.</summary>
     private void ScriptListRowReleased(object? sender, PointerReleasedEventArgs e)
     {
-        if (_vm is null || (sender as Control)?.DataContext is not string name)
+        if (EditorViewModel is null || (sender as Control)?.DataContext is not string name)
         {
             return;
         }
 
-        _vm.SelectedFileName = name;
-        _vm.DismissScriptList();
+        EditorViewModel.SelectedFileName = name;
+        EditorViewModel.DismissScriptList();
     }
 }
