@@ -33,8 +33,8 @@ public partial class WaitDialog : Window
         InitializeComponent();
         // Falls back to transparent when the theme lacks the accent brush, leaving selected and
         // unselected buttons alike.
-        _selectedBrush = this.TryFindResource("AccentOrangeSubtleBrush", out var accent) && accent is IBrush ab
-            ? ab
+        _selectedBrush = this.TryFindResource("AccentOrangeSubtleBrush", out var accent) && accent is IBrush accentBrush
+            ? accentBrush
             : Brushes.Transparent;
         SecondsButton.Click += (_, _) => SelectUnit("SECONDS");
         MinutesButton.Click += (_, _) => SelectUnit("MINUTES");
