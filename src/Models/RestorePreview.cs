@@ -4,8 +4,7 @@ namespace SelsaRa.App.Models;
 /// One-shot result of <see cref="Services.BackupRestoreService.PreviewAsync"/>:
 /// just enough info for the Restore confirmation dialog to show the user
 /// WHAT is about to be written before they commit. Stored as a record so
-/// the dialog's bindings stay flat — no view model wiring needed for the
-/// first pass.
+/// the dialog's bindings stay flat.
 /// </summary>
 public sealed record RestorePreview(
     bool IsValidBackup,
