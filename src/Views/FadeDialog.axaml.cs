@@ -609,7 +609,7 @@ public partial class FadeDialog : Window
 
     // A length of time in seconds, such as 90 seconds, 1 minute 30 seconds or 1:30. A box left empty gives
     // no value and no problem.
-    private static (int? Level, string? Problem) ReadTime(TextBox box, string name)
+    private static (int? Seconds, string? Problem) ReadTime(TextBox box, string name)
     {
         string typed = box.Text?.Trim() ?? string.Empty;
         if (typed.Length == 0)
@@ -628,7 +628,7 @@ public partial class FadeDialog : Window
     }
 
     // A whole number of 1 or more. A box left empty gives no value and no problem.
-    private static (int? Level, string? Problem) ReadWholeCount(TextBox box, string name)
+    private static (int? Count, string? Problem) ReadWholeCount(TextBox box, string name)
     {
         string typed = box.Text?.Trim() ?? string.Empty;
         if (typed.Length == 0)
