@@ -196,9 +196,8 @@ public partial class FadeDialog : Window
         // A volume is typed into the boxes, a pitch is set on the sliders.
         foreach (var pair in PitchControlPairs())
         {
-            var box = pair.Box; var slider = pair.Slider;
-            box.IsVisible = !glide;
-            slider.IsVisible = glide;
+            pair.Box.IsVisible = !glide;
+            pair.Slider.IsVisible = glide;
         }
 
         FromLabel.Text = glide ? "From (pitch)" : "From (% of full)";
