@@ -1,7 +1,7 @@
 namespace SelsaRa.App.Models;
 
 /// <summary>
-/// One-shot result of <see cref="Services.BackupRestoreService.PreviewAsync"/>:
+/// One-shot result of <see cref="Services.IRestoreService.InspectAsync"/>:
 /// just enough info for the Restore confirmation dialog to show the user
 /// WHAT is about to be written before they commit. Stored as a record so
 /// the dialog's bindings stay flat.
