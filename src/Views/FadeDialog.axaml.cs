@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using SelsaRa.App.Controls;
-using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.Views;

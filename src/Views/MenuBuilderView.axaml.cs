@@ -14,7 +14,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
-using CommunityToolkit.Mvvm.Input;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

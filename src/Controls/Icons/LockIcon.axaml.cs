@@ -1,8 +1,3 @@
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Markup.Xaml;
-
 namespace SelsaRa.App.Controls.Icons;
 
 public partial class LockIcon : IconBase

@@ -1,6 +1,3 @@
-using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
-
 namespace SelsaRa.App.Controls.Icons;
 
 public partial class StopIcon : IconBase
