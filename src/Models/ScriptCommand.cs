@@ -8,10 +8,6 @@ namespace SelsaRa.App.Models;
 /// keyword plus whatever arguments the command needs, for the script
 /// editor's command builder and flow view. Round-trippable back to text via
 /// <see cref="RawLine"/>.
-///
-/// Authoritative list of AVAILABLE commands and their syntax lives in
-/// <see cref="VocabularyCatalog"/>; this model only handles the
-/// argument-shape → text serialisation.
 /// </summary>
 public sealed partial class ScriptCommand : ObservableObject
 {
@@ -166,9 +162,7 @@ public sealed partial class ScriptCommand : ObservableObject
 
     /// <summary>
     /// Constructs a <c>PITCH &lt;channel&gt; &lt;NN&gt;</c> command. Value is the
-    /// raw pitch step from the device (0..36, where 18 = base rate; 1 step ≈
-    /// 1/8 semitone — see <see cref="PitchConversions"/>
-    /// for the human-friendly formulas).
+    /// pitch step, within <see cref="PitchLimits"/> (0 is normal pitch).
     /// </summary>
     public static ScriptCommand Pitch(string channel, int value) =>
         new()
