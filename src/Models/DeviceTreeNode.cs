@@ -1,19 +1,16 @@
 namespace SelsaRa.App.Models;
 
 /// <summary>
-/// One entry of the radio's own file tree — the same directory↔child shape
-/// <see cref="SoundBankNode"/> uses on the host side.
+/// One entry of the unit's sounds folder as a tree, as <see cref="ConnectedDevice.BuildTree"/>
+/// builds it.
 /// </summary>
 public sealed class DeviceTreeNode
 {
-    /// <summary>
-    /// For the root node, FullPath is "/".
-    /// </summary>
     public required string Name { get; init; }
 
     public required bool IsDirectory { get; init; }
 
-    // Absolute device-side path: "/" for root, "/Sounds/..." beneath it.
+    // Full path on the computer, under the unit's sounds folder.
     public required string FullPath { get; init; }
 
     /// <summary>
