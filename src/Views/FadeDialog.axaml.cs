@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using SelsaRa.App.Controls;
-using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.Views;
@@ -196,9 +195,8 @@ public partial class FadeDialog : Window
         // A volume is typed into the boxes, a pitch is set on the sliders.
         foreach (var pair in PitchControlPairs())
         {
-            var box = pair.Box; var slider = pair.Slider;
-            box.IsVisible = !glide;
-            slider.IsVisible = glide;
+            pair.Box.IsVisible = !glide;
+            pair.Slider.IsVisible = glide;
         }
 
         FromLabel.Text = glide ? "From (pitch)" : "From (% of full)";
@@ -609,7 +607,7 @@ public partial class FadeDialog : Window
 
     // A length of time in seconds, such as 90 seconds, 1 minute 30 seconds or 1:30. A box left empty gives
     // no value and no problem.
-    private static (int? Level, string? Problem) ReadTime(TextBox box, string name)
+    private static (int? Seconds, string? Problem) ReadTime(TextBox box, string name)
     {
         string typed = box.Text?.Trim() ?? string.Empty;
         if (typed.Length == 0)
@@ -628,7 +626,7 @@ public partial class FadeDialog : Window
     }
 
     // A whole number of 1 or more. A box left empty gives no value and no problem.
-    private static (int? Level, string? Problem) ReadWholeCount(TextBox box, string name)
+    private static (int? Count, string? Problem) ReadWholeCount(TextBox box, string name)
     {
         string typed = box.Text?.Trim() ?? string.Empty;
         if (typed.Length == 0)

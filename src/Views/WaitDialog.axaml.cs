@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
@@ -33,8 +32,8 @@ public partial class WaitDialog : Window
         InitializeComponent();
         // Falls back to transparent when the theme lacks the accent brush, leaving selected and
         // unselected buttons alike.
-        _selectedBrush = this.TryFindResource("AccentOrangeSubtleBrush", out var accent) && accent is IBrush ab
-            ? ab
+        _selectedBrush = this.TryFindResource("AccentOrangeSubtleBrush", out var accent) && accent is IBrush accentBrush
+            ? accentBrush
             : Brushes.Transparent;
         SecondsButton.Click += (_, _) => SelectUnit("SECONDS");
         MinutesButton.Click += (_, _) => SelectUnit("MINUTES");
