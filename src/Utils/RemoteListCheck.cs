@@ -42,9 +42,9 @@ public static class RemoteListCheck
                 if (!File.Exists(Path.Combine(root, RemoteListFileName))) continue;
                 // On Linux the volume label is the mount path, so the mount folder's own name stands in for it.
                 bool labelled = string.Equals(OperatingSystem.IsLinux() ? Path.GetFileName(Path.TrimEndingDirectorySeparator(drive.VolumeLabel)) : drive.VolumeLabel, RemoteLabel, StringComparison.OrdinalIgnoreCase);
-                bool noRemoteTree = File.Exists(Path.Combine(root, "foxdata.csv"))
+                bool foxDataWithoutSounds = File.Exists(Path.Combine(root, "foxdata.csv"))
                                     && !Directory.Exists(Path.Combine(root, "Sounds"));
-                if (labelled || noRemoteTree) return drive;
+                if (labelled || foxDataWithoutSounds) return drive;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
@@ -92,17 +92,17 @@ public static class RemoteListCheck
 
         for (int u = 0; u < unitLines.Count; u++)
         {
-            string ul = unitLines[u];
+            string unitListLine = unitLines[u];
             // The usual case: both lists in step, so both advance by one.
-            if (r < remoteLines.Count && ul == remoteLines[r]) { r++; lastMatch = u; continue; }
+            if (r < remoteLines.Count && unitListLine == remoteLines[r]) { r++; lastMatch = u; continue; }
 
             int found = -1;
             // The search looks at most 40 remote lines ahead; a unit line further away than that
             // counts as missing, not as a run of inserts.
             int searchEnd = Math.Min(r + MaxLineMatchSearch, remoteLines.Count);
-            for (int sr = r; sr < searchEnd; sr++)
+            for (int searchIndex = r; searchIndex < searchEnd; searchIndex++)
             {
-                if (remoteLines[sr] == ul) { found = sr; break; }
+                if (remoteLines[searchIndex] == unitListLine) { found = searchIndex; break; }
             }
             if (found >= 0)
             {
@@ -116,11 +116,11 @@ public static class RemoteListCheck
 
             // Damage is tested only after no exact match turns up nearby, so an exact line ahead
             // wins over a shortened one here.
-            if (r < remoteLines.Count && IsDamagedCopyOf(ul, remoteLines[r]))
+            if (r < remoteLines.Count && IsDamagedCopyOf(unitListLine, remoteLines[r]))
             {
                 // The last flag is true when the damaged remote line no longer ends in a number
                 // after its comma.
-                damaged.Add(new RemoteListDamage(ul.Trim('\t'), remoteLines[r].Trim('\t'), !EndsWithNumber(remoteLines[r])));
+                damaged.Add(new RemoteListDamage(unitListLine.Trim('\t'), remoteLines[r].Trim('\t'), !EndsWithNumber(remoteLines[r])));
                 r++;
                 lastMatch = u;
                 continue;
