@@ -36,8 +36,8 @@ public static class OrderedListRepair {
                 return false;
             }
 
-            var alreadyTried = $"{device.Drive.Name}|{playlistLines}|{orderedLines}|{lastLineComplete}";
-            if (!RepairedThisSession.Add(alreadyTried)) {
+            var repairKey = $"{device.Drive.Name}|{playlistLines}|{orderedLines}|{lastLineComplete}";
+            if (!RepairedThisSession.Add(repairKey)) {
                 ErrorLog.Write($"OrderedList.txt still looks incomplete after an earlier repair this session (playlist {playlistLines} lines, ordered list {orderedLines}, ends cleanly: {lastLineComplete}); left alone");
                 return false;
             }
