@@ -41,13 +41,13 @@ public sealed class RollPlan
             if (p.NotOnUnit.Count > 0) sb.AppendLine($"   Not on your unit ({p.NotOnUnit.Count}): {string.Join(", ", p.NotOnUnit)}");
             for (int k = 0; k < p.Sounds.Count; k++)
             {
-                var ps = p.Sounds[k];
+                var plannedSound = p.Sounds[k];
                 // Each sound shows an equal share of the stage, the remainder spread one second at
                 // a time over the first sounds. Example: 100 s over 3 sounds shows 0:34, 0:33, 0:33.
                 int shared = p.Seconds / p.Sounds.Count + (k < p.Seconds % p.Sounds.Count ? 1 : 0);
-                string flag = ps.Entry.ClassificationReview ? "  [catalog category differs from the guide]" : string.Empty;
-                sb.AppendLine($"   - {ps.Entry.DisplayName} ({clock(shared)}){flag}");
-                sb.AppendLine($"       {ps.ScriptPath}");
+                string flag = plannedSound.Entry.ClassificationReview ? "  [catalog category differs from the guide]" : string.Empty;
+                sb.AppendLine($"   - {plannedSound.Entry.DisplayName} ({clock(shared)}){flag}");
+                sb.AppendLine($"       {plannedSound.ScriptPath}");
             }
             sb.AppendLine();
         }
