@@ -144,7 +144,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         try
         {
             // Counting files walks the unit's storage, so it runs off the UI thread.
-            return await Task.Run(() => ProHuntPackInstaller.InstalledFileCount(path) > 0);
+            return await Task.Run(() => ProHuntPackFolder.InstalledFileCount(path) > 0);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
