@@ -206,7 +206,7 @@ public static class ScriptNarrator
                 // The limit depends on the last file chosen for the sound; with no Choose sound
                 // step the check is skipped.
                 if (int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var p) &&
-                    files.TryGetValue(sound, out var presetFile) && p > PitchLimits.MaxFor(presetFile))
+                    files.TryGetValue(sound, out var chosenFile) && p > PitchLimits.MaxFor(chosenFile))
                     Issue($"{Label(sound)}'s pitch is set to {p}, but its sound is a .32b file, which can't go above 0 (normal pitch). Use 0 or lower.");
 
                 if (playing.Contains(sound)) pitchedBeforePlay.Remove(sound);
@@ -275,7 +275,7 @@ public static class ScriptNarrator
         int number = 0;
         // The Repeat step itself is counted as about 1 second, both once on its own and once in
         // every pass.
-        var repeatStep = TimeSpan.FromSeconds(1);
+        var repeatStep = TimeSpan.FromSeconds(SolraNexTimeline.DwellSeconds);
         foreach (var command in commands)
         {
             number++;
