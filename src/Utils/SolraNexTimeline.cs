@@ -120,7 +120,7 @@ public static class SolraNexTimeline
             played += command.Keyword switch
             {
                 "WAIT_SECONDS" or "WAIT_MINUTES" or "WAIT_HOURS" => (long)StepDuration(command).TotalSeconds,
-                _ => 1
+                _ => DwellSeconds
             };
         return played;
     }
