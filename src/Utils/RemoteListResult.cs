@@ -4,7 +4,7 @@ namespace SelsaRa.App.Utils;
 /// <param name="UnitLine">Which of the unit's entries it is, as a display line.</param>
 /// <param name="RemoteLine">What's in its place.</param>
 /// <param name="LostId">
-/// True when the line didn't parse at all, so its ID is gone.
+/// True when the damaged line no longer ends in its number, so its ID is gone.
 /// </param>
 public sealed record RemoteListDamage(string UnitLine, string RemoteLine, bool LostId);
 
@@ -16,12 +16,12 @@ public sealed record RemoteListDamage(string UnitLine, string RemoteLine, bool L
 /// <param name="UnitEntryCount">How many of those parse to an entry.</param>
 /// <param name="RemoteLineCount">What the backup's own copy of the list has on its non-blank lines.</param>
 /// <param name="RemoteIntactEntryCount">How many of those are intact entries.</param>
-/// <param name="RemoteCommaEntryCount">How many of those still carry a mark from an earlier repair.</param>
+/// <param name="RemoteCommaEntryCount">How many of those still hold a comma, as a sound's entry does.</param>
 /// <param name="Damaged">Every unit line whose entry is damaged in the backup's copy.</param>
-/// <param name="MissingCount">How many entries the backup's copy of the list is shorter than the unit's one by.</param>
-/// <param name="ExtraCount">How many the backup's copy of the list has past the end of the unit's one.</param>
+/// <param name="MissingCount">How many of the unit's lines the backup's copy of the list lacks.</param>
+/// <param name="ExtraCount">How many lines the backup's copy of the list has that the unit's one doesn't.</param>
 /// <param name="LooksOutOfDate">The backup's copy looks like an older list rather than a damaged one.</param>
-/// <param name="Truncated">The comparison couldn't be completed because the unit's copy is shorter.</param>
+/// <param name="Truncated">The backup's copy stops short: the unit's last lines are missing from it.</param>
 /// <param name="TailMissingCount">How many of the unit's entries the backup's copy is short of at the end.</param>
 public sealed record RemoteListResult(
     string UnitListName,
