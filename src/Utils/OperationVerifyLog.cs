@@ -16,9 +16,9 @@ public static class OperationVerifyLog {
     private const string Header = "Time\tOperation\tResult\tDetails";
 
     private static readonly object Sync = new();
-    private static readonly string Path = System.IO.Path.Combine(AppDataPaths.GetAppDataDirectory(), "operation-verify.log");
+    private static readonly string LogPath = Path.Combine(AppDataPaths.GetAppDataDirectory(), "operation-verify.log");
 
-    public static string FilePath => Path;
+    public static string FilePath => LogPath;
 
     /// <summary>
     /// Records the result of one operation. Pass what you expected and what was done
@@ -40,7 +40,7 @@ public static class OperationVerifyLog {
         lock (Sync) {
             for (var attempt = 0; attempt < 3; attempt++) {
                 try {
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                     var info = new FileInfo(FilePath);
                     if (info.Exists && info.Length > MaxBytes) {
                         File.Move(FilePath, FilePath + ".old", overwrite: true);
