@@ -15,8 +15,8 @@ public sealed record SpeedFailure(string Name, string Reason);
 /// <param name="Seconds">How long reading the file took.</param>
 /// <param name="LongestPauseSeconds">The single longest gap, in seconds, between blocks.</param>
 /// <param name="Pauses">How many separate pauses were seen.</param>
-/// <param name="SkippedCache">True when the raw read was refused and the check measured the cached file instead; false when the file was read raw.</param>
-public sealed record SpeedFile(string Name, long Bytes, double Seconds, double LongestPauseSeconds, int Pauses, bool SkippedCache = false)
+/// <param name="CachedRead">True when the raw read was refused and the check measured the cached file instead; false when the file was read raw.</param>
+public sealed record SpeedFile(string Name, long Bytes, double Seconds, double LongestPauseSeconds, int Pauses, bool CachedRead = false)
 {
     /// <summary>Megabytes per second, in binary megabytes the way Windows' own Properties dialog reports them.</summary>
     public double MegabytesPerSecond =>
@@ -26,5 +26,5 @@ public sealed record SpeedFile(string Name, long Bytes, double Seconds, double L
     /// True when a raw read still came in faster than 60 MB/s, so the number most likely reflects
     /// memory rather than the card.
     /// </summary>
-    public bool FromMemory => !SkippedCache && MegabytesPerSecond > 60;
+    public bool FromMemory => !CachedRead && MegabytesPerSecond > 60;
 }
