@@ -8,7 +8,7 @@ namespace SelsaRa.App.Utils;
 /// </summary>
 public static class UnitNameTidy
 {
-    private const string ImportFolderName = ViewModels.PlaylistNodeViewModel.ProtectedFolderName;
+    private const string ImportFolderName = "ProHunt Imported";
 
     /// <summary>
     /// Every sound whose name loses its library prefix, except those in the "ProHunt Imported" folder and
