@@ -396,7 +396,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 ? "Added to the playlist."
                 : $"Added to the playlist; {converted} sound{(converted == 1 ? " was" : "s were")} converted for your unit.";
             HasInsertSuccessMessage = true;
-            _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessGeneration, 3);
+            _ = ClearInsertSuccessLaterAsync(++_insertSuccessGeneration, 3);
         }
 
         if (skipped.Count > 0)

@@ -85,8 +85,8 @@ namespace SelsaRa.App.ViewModels
 
             try
             {
-                var rebuiltLogical = PlaylistTree.Select(n => n.ToModel()).ToList();
-                await Task.Run(() => _playlists.Save(device, rebuiltLogical));
+                var playlistRoots = PlaylistTree.Select(n => n.ToModel()).ToList();
+                await Task.Run(() => _playlists.Save(device, playlistRoots));
                 // The device's cached sound list no longer matches the drive after writing, so it
                 // is dropped before anything reads it again.
                 device.InvalidateSoundListCache();
@@ -141,7 +141,7 @@ namespace SelsaRa.App.ViewModels
                 else
                 {
                     // Auto-save failures only set a flag and are logged, while manual failures
-                    // surface the exception message to the operator.
+                    // show the exception message to the operator.
                     ErrorLog.Write("Playlist manual save", ex);
                     PlaylistError = "Couldn't save: " + ex.Message;
                     HasPlaylistError = true;

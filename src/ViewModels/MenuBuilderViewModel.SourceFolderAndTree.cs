@@ -84,7 +84,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         CollapseAllPlaylistNodesCommand.NotifyCanExecuteChanged();
     }
 
-    private async Task NotifyInsertSuccessExpiryAsync(int generation, int delaySeconds = 3)
+    private async Task ClearInsertSuccessLaterAsync(int generation, int delaySeconds = 3)
     {
         await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
         // Clears the message only if no later message has claimed a newer generation during the
@@ -165,7 +165,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         HasInsertSuccessMessage = true;
         // Each success message takes a new generation number, so an older expiry timer that fires
         // later leaves a newer message on screen.
-        _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessGeneration, 3);
+        _ = ClearInsertSuccessLaterAsync(++_insertSuccessGeneration, 3);
     }
 
     [RelayCommand]
@@ -276,7 +276,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
                 ? "Deleted 1 item from the source folder."
                 : $"Deleted {deleted} items from the source folder.";
             HasInsertSuccessMessage = true;
-            _ = NotifyInsertSuccessExpiryAsync(++_insertSuccessGeneration, 3);
+            _ = ClearInsertSuccessLaterAsync(++_insertSuccessGeneration, 3);
         }
     }
     private void RebuildPlaylistTree(IReadOnlyList<PlaylistNode> nodes)
