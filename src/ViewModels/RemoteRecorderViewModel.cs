@@ -451,7 +451,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         for (int last = CommandsToReview(), i = 0; i <= last && i < commands.Count; i++)
         {
             var command = commands[i];
-            var surface = ChannelOf(command) switch
+            var soundState = ChannelOf(command) switch
             {
                 "S2" => two,
                 "S1" => one,
@@ -463,23 +463,23 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                 case "SELECT_SOUND":
                     // A command with no S1 or S2 identifier has no sound to act on, so sound steps
                     // without one are skipped rather than applied to sound one.
-                    if (surface is null) continue;
-                    surface.HasSound = true;
-                    surface.IsPlaying = false;
-                    surface.WaitsToStart = true;
-                    surface.SoundPath = command.Value;
+                    if (soundState is null) continue;
+                    soundState.HasSound = true;
+                    soundState.IsPlaying = false;
+                    soundState.WaitsToStart = true;
+                    soundState.SoundPath = command.Value;
                     break;
                 case "PLAY":
-                    if (surface is null) continue;
-                    surface.IsPlaying = true;
-                    surface.WaitsToStart = false;
+                    if (soundState is null) continue;
+                    soundState.IsPlaying = true;
+                    soundState.WaitsToStart = false;
                     // A PLAY starts the sound at its normal pitch, so any earlier pitch on that
                     // channel no longer shows.
-                    surface.Pitch = 0;
+                    soundState.Pitch = 0;
                     break;
                 case "PITCH":
-                    if (surface is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPitch)) continue;
-                    surface.Pitch = Math.Clamp(parsedPitch, MinPitch, MaxPitch);
+                    if (soundState is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPitch)) continue;
+                    soundState.Pitch = Math.Clamp(parsedPitch, MinPitch, MaxPitch);
                     break;
                 case "RESET":
                     // RESET names no sound, so it clears the pitch of both.
@@ -487,25 +487,25 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                     two.Pitch = 0;
                     break;
                 case "STOP":
-                    if (surface is null) continue;
-                    surface.IsPlaying = false;
+                    if (soundState is null) continue;
+                    soundState.IsPlaying = false;
                     // STOP also clears a mute, so a later SELECT_SOUND and PLAY start the sound
                     // audible.
-                    surface.IsMuted = false;
+                    soundState.IsMuted = false;
                     break;
                 case "PAUSE":
-                    if (surface is null) continue;
-                    surface.IsMuted = true;
+                    if (soundState is null) continue;
+                    soundState.IsMuted = true;
                     break;
                 case "RESUME":
-                    if (surface is null) continue;
-                    surface.IsMuted = false;
+                    if (soundState is null) continue;
+                    soundState.IsMuted = false;
                     break;
                 case "VOLUME":
-                    if (surface is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedVol)) continue;
+                    if (soundState is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedVol)) continue;
                     // The level is shown as the script wrote it, with no clamp, unlike pitch.
-                    surface.Level = parsedVol;
-                    surface.HasLevel = true;
+                    soundState.Level = parsedVol;
+                    soundState.HasLevel = true;
                     break;
                 case "DECOY_1_ON_OFF":
                     decoy1On = string.Equals(command.Identifier, "ON", StringComparison.OrdinalIgnoreCase);
@@ -899,7 +899,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        Message = editor.GetPitchMessage($"S{SelectedSoundNumber}", change);
+        Message = editor.AddPitchChange($"S{SelectedSoundNumber}", change);
     }
 
     private static IReadOnlyList<FoxFusionSegment> BuildSegments()
@@ -938,16 +938,16 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         return dot <= 0 ? name : name[..dot];
     }
 
-    private FoxFusionPanel Panel(int number, SoundState surface, bool highlighted) => new()
+    private FoxFusionPanel Panel(int number, SoundState soundState, bool highlighted) => new()
     {
         Title = number == 1 ? "Sound One" : "Sound Two",
         IsHighlighted = highlighted,
         Accent = number == 1 ? SoundOneAccent : SoundTwoAccent,
-        HasSound = surface.HasSound,
-        SoundName = surface.HasSound ? SoundLabel(surface.SoundPath) : "NO SOUND",
-        MuteText = surface.IsMuted ? "Mute:On" : "Mute:Off",
-        VolumeText = surface.HasLevel ? $"Volume:{surface.Level}" : "Volume:–",
-        Pitch = surface.Pitch,
+        HasSound = soundState.HasSound,
+        SoundName = soundState.HasSound ? SoundLabel(soundState.SoundPath) : "NO SOUND",
+        MuteText = soundState.IsMuted ? "Mute:On" : "Mute:Off",
+        VolumeText = soundState.HasLevel ? $"Volume:{soundState.Level}" : "Volume:–",
+        Pitch = soundState.Pitch,
         Segments = Segments,
     };
 

@@ -51,20 +51,20 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             {
                 // Rows without a channel fall back to the channel selected now, and the rebuilt
                 // row keeps that same token.
-                var preSelectedToken = selected.Identifier ?? SelectedChannel;
+                var pitchChannel = selected.Identifier ?? SelectedChannel;
                 // The pitch ceiling depends on the rows around this one, so it is computed at the
                 // row's own index rather than once for the whole script.
-                var limit = PitchLimits.MaxAt(Commands, Commands.IndexOf(selected), preSelectedToken);
+                var limit = PitchLimits.MaxAt(Commands, Commands.IndexOf(selected), pitchChannel);
                 int.TryParse(selected.Value, out var current);
                 var result = await _dialogService.ShowPitchDialogAsync(
                     "Pitch",
-                    $"Set the pitch for {DescribeChannel(preSelectedToken)}.",
-                    note: limit < PitchLimits.Max ? PitchLimits.LowerOnlyNote(DescribeChannel(preSelectedToken)) : null,
+                    $"Set the pitch for {DescribeChannel(pitchChannel)}.",
+                    note: limit < PitchLimits.Max ? PitchLimits.LowerOnlyNote(DescribeChannel(pitchChannel)) : null,
                     min: PitchLimits.Min,
                     max: limit,
                     initial: Math.Clamp(current, PitchLimits.Min, limit),
                     confirmText: "Change");
-                updated = result is { } semitones ? ScriptCommand.Pitch(preSelectedToken, semitones) : null;
+                updated = result is { } semitones ? ScriptCommand.Pitch(pitchChannel, semitones) : null;
                 break;
             }
             case "AGL_THRESHOLD":

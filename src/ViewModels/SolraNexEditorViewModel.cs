@@ -207,7 +207,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// Adds a pitch step that changes the channel's pitch by <paramref name="change"/>, adding or
     /// selecting a Play first when the channel has no sound yet. Returns an error message, or null.
     /// </summary>
-    internal string? GetPitchMessage(string channel, int change)
+    internal string? AddPitchChange(string channel, int change)
     {
         const int maxSteps = SolraNexTimeline.MaxSteps;
 
