@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Models;
 using SelsaRa.App.Utils;
-using SelsaRa.App.Views;
 
 namespace SelsaRa.App.ViewModels;
 

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Models;
-using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.ViewModels;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using SelsaRa.App.Models;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Utils;
 
@@ -109,7 +108,7 @@ namespace SelsaRa.App.ViewModels
                 {
                     try
                     {
-                        // The serial-file copy runs only on a manual save; auto-saves leave it for
+                        // The computer's playlist copy is made only on a manual save; auto-saves leave it for
                         // the operator's explicit save.
                         await Task.Run(() => device.StashLastManualPlaylistCopy());
                     }

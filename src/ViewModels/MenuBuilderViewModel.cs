@@ -70,7 +70,7 @@ public partial class MenuBuilderViewModel : ViewModelBase, IDisposable
         HasRestoredFromStashMessage = false;
         // Raised by name after the playlist fields above are reset, so bindings read the cleared
         // state.
-        OnPropertyChanged("HasNoPlaylist");
+        OnPropertyChanged(nameof(HasNoPlaylist));
         NotifyWorkBlockedChanged();
         // These run last, once both trees are empty, so each command's enabled state is
         // re-evaluated against the cleared trees.
