@@ -1,12 +1,7 @@
 using System;
-using System.Buffers;
 using System.Collections.Specialized;
 using System.Diagnostics;
-using Avalonia.Controls;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Models;
-using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.ViewModels;
@@ -14,8 +9,8 @@ namespace SelsaRa.App.ViewModels;
 public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
 {
     /// <summary>
-    /// Speed names in ascending order; a speed value is presumably an index into this array, so
-    /// reordering or inserting entries would change which name a value maps to.
+    /// Speed names in ascending order, as the Decoy 1 and Decoy 2 Speed choices list them; the step
+    /// stores the chosen name itself.
     /// </summary>
     private static readonly string[] DecoySpeedNames =
     [

@@ -83,12 +83,12 @@ public sealed partial class SolraNexEditorViewModel
     /// <summary>A script file from the unit is open, so steps can be added and saved.</summary>
     public bool HasActiveScript() => HasScriptFile;
 
-    partial void OnIsPreviewPausedChanged(bool value) => NotifyCanAddCommandChanged();
-    partial void OnIsRecordingChanged(bool value) => NotifyCanAddCommandChanged();
-    partial void OnHasNoCommandsChanged(bool value) => NotifyCanAddCommandChanged();
+    partial void OnIsPreviewPausedChanged(bool value) => NotifyCommandStatesChanged();
+    partial void OnIsRecordingChanged(bool value) => NotifyCommandStatesChanged();
+    partial void OnHasNoCommandsChanged(bool value) => NotifyCommandStatesChanged();
 
     /// <summary>Every command's can-execute rests on the open script, the selection or the preview, so all are asked again.</summary>
-    private void NotifyCanAddCommandChanged()
+    private void NotifyCommandStatesChanged()
     {
         foreach (var property in GetType().GetProperties())
         {

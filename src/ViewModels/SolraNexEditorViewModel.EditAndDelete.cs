@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SelsaRa.App.Models;
-using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.ViewModels;

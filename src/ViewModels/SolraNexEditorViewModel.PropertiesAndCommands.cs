@@ -1,14 +1,7 @@
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Models;
-using SelsaRa.App.Services;
-using Microsoft.Extensions.DependencyInjection;
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace SelsaRa.App.ViewModels;
 
@@ -54,7 +47,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     {
         RefreshFileListCommand.NotifyCanExecuteChanged();
         NewScriptCommand.NotifyCanExecuteChanged();
-        NotifyCanAddCommandChanged();
+        NotifyCommandStatesChanged();
     }
 
     /// <summary>
@@ -74,7 +67,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// The add-command checks depend on the selected command, so they are re-evaluated whenever it
     /// changes.
     /// </summary>
-    partial void OnSelectedCommandChanged(ScriptCommand? value) => NotifyCanAddCommandChanged();
+    partial void OnSelectedCommandChanged(ScriptCommand? value) => NotifyCommandStatesChanged();
 
     /// <summary>
     /// Saving and adding commands both need an open script file, so their can-execute state follows
@@ -83,7 +76,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     partial void OnHasScriptFileChanged(bool value)
     {
         SaveScriptCommand.NotifyCanExecuteChanged();
-        NotifyCanAddCommandChanged();
+        NotifyCommandStatesChanged();
     }
     /// <summary>
     /// The toggle hint text is derived from the guide's state and has no field of its own, so its change
@@ -99,8 +92,8 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// Playback and connection state both gate which commands may be added, so a change in either
     /// re-runs those checks.
     /// </summary>
-    partial void OnIsPreviewRunningChanged(bool value) => NotifyCanAddCommandChanged();
-    partial void OnIsDeviceConnectedChanged(bool value) => NotifyCanAddCommandChanged();
+    partial void OnIsPreviewRunningChanged(bool value) => NotifyCommandStatesChanged();
+    partial void OnIsDeviceConnectedChanged(bool value) => NotifyCommandStatesChanged();
 
     // -------------------------------------------------------------------------
     // Commands

@@ -199,7 +199,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         IsDirty = true;
         EditError = null;
         HasEditError = false;
-        NotifyCanAddCommandChanged();
+        NotifyCommandStatesChanged();
     }
 
     private async Task RenameScriptAsync()

@@ -127,10 +127,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             SetError($"That needs {waits.Count} wait steps, and this script only has room for {SolraNexTimeline.MaxSteps - Commands.Count:N0} more.");
             return;
         }
-        foreach ((string channel, int amount) in waits)
+        foreach ((string waitUnit, int amount) in waits)
         {
             // AddCommand can still refuse a step; the remaining waits are then dropped.
-            if (!AddCommand(ScriptCommand.Wait(channel, amount)))
+            if (!AddCommand(ScriptCommand.Wait(waitUnit, amount)))
             {
                 return;
             }

@@ -233,7 +233,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         }
         EditError = null;
         HasEditError = false;
-        // Importing reloads the script list through Open, which would discard the unsaved edits.
+        // Importing opens the imported script, which would discard the unsaved edits.
         if (IsDirty)
         {
             EditError = "Save your changes to this script before importing another one.";
@@ -357,7 +357,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                         _detection.NotifyDeviceContentChanged();
                     }
                     ImportStatus = null;
-                    // Open reloads the script list so the imported file exists in it before it is
+                    // LoadFromDevice reloads the script list so the imported file exists in it before it is
                     // selected.
                     LoadFromDevice(deviceConnection);
                     SelectedFileName = plan.ScriptFileName;

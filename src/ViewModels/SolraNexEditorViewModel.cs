@@ -1,7 +1,6 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Models;
-using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.ViewModels;
@@ -314,7 +313,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         Commands.Move(index , index - 1);
         SelectAndRefresh(command);
         IsDirty = true;
-        NotifyCanAddCommandChanged();
+        NotifyCommandStatesChanged();
     }
 
     /// <summary>
@@ -333,7 +332,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         Commands.Move(index , index + 1);
         SelectAndRefresh(command);
         IsDirty = true;
-        NotifyCanAddCommandChanged();
+        NotifyCommandStatesChanged();
     }
 
     /// <summary>
