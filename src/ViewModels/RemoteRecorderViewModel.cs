@@ -32,6 +32,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     private const string MenuTitle = "Menu";
     private const string SoundsTitle = "Sounds";
     private const int MaxSteps = SolraNexTimeline.MaxSteps;
+    private const int MinVolume = ScriptCommand.MinVolume;
     private const int MaxVolume = ScriptCommand.MaxVolume;
     private const int MinPitch = PitchLimits.Min;
     private const int MaxPitch = PitchLimits.Max;
@@ -427,7 +428,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     }
 
     /// <summary>The last step the screen reads up to: the selected one, or the end while recording or with nothing selected.</summary>
-    private int CommandsToReview()
+    private int ReviewedStepIndex()
     {
         if (!editor.IsRecording && editor.SelectedCommand is { } step)
         {
@@ -448,7 +449,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         // Replays the script from the first step up to the step being reviewed. If the selected
         // step is no longer in the list, IndexOf gives -1 and nothing is replayed, so both sounds
         // read as their defaults.
-        for (int last = CommandsToReview(), i = 0; i <= last && i < commands.Count; i++)
+        for (int last = ReviewedStepIndex(), i = 0; i <= last && i < commands.Count; i++)
         {
             var command = commands[i];
             var soundState = ChannelOf(command) switch
@@ -534,7 +535,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             {
                 RemoteAction.Decoy1 => decoy1,
                 RemoteAction.Decoy2 => decoy2,
-                RemoteAction.Motion => Settings is { } motionLayout && RemoteSettingsLogic.CurrentValue(editor.Commands, CommandsToReview(), motionLayout.MotionRow) == "ON",
+                RemoteAction.Motion => Settings is { } motionLayout && RemoteSettingsLogic.CurrentValue(editor.Commands, ReviewedStepIndex(), motionLayout.MotionRow) == "ON",
                 RemoteAction.FoxFusion => IsFoxFusionOn,
                 RemoteAction.Mute => sound.IsMuted,
                 _ => false,
@@ -615,7 +616,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         }
 
         var current = openScreen!;
-        var at = CommandsToReview();
+        var at = ReviewedStepIndex();
 
         // Same nine-row window as the sounds list, centred on the highlighted setting.
         var first = Math.Max(0, Math.Min(rowIndex - 4, current.Rows.Count - VisibleRows));
@@ -1061,7 +1062,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             var (recordOne, recordTwo, _, _) = ReadSoundStates();
             // Clamped to the range 0 to 40. For example, at level 38 with a step of 5 the new
             // level is 40, not 43.
-            var recordLevel = Math.Clamp((SelectedSoundNumber == 2 ? recordTwo : recordOne).Level + change, 0, MaxVolume);
+            var recordLevel = Math.Clamp((SelectedSoundNumber == 2 ? recordTwo : recordOne).Level + change, MinVolume, MaxVolume);
             var recordChannel = $"S{SelectedSoundNumber}";
             var command = ScriptCommand.Volume(recordChannel, recordLevel);
             var play = PlayWithoutVolume(recordChannel);
@@ -1089,7 +1090,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             var channel = ChannelOf(selectedVolume);
             if (channel is not null && int.TryParse(selectedVolume.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var selectedLevel))
             {
-                var replacement = ScriptCommand.Volume(channel, Math.Clamp(selectedLevel + change, 0, MaxVolume));
+                var replacement = ScriptCommand.Volume(channel, Math.Clamp(selectedLevel + change, MinVolume, MaxVolume));
                 // At a clamp limit the rewritten line equals the old one, so nothing is committed
                 // and the script isn't marked changed.
                 if (replacement.RawLine != selectedVolume.RawLine)
@@ -1116,7 +1117,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             // the other kinds.
             if (existing is not null && int.TryParse(existing.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var existingLevel))
             {
-                var replacement = ScriptCommand.Volume(channelName, Math.Clamp(existingLevel + change, 0, MaxVolume));
+                var replacement = ScriptCommand.Volume(channelName, Math.Clamp(existingLevel + change, MinVolume, MaxVolume));
                 if (replacement.RawLine != existing.RawLine)
                 {
                     editor.CommitCommandEditing(existing, replacement, editor.SelectedCommand);
@@ -1127,7 +1128,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         }
 
         var (one, two, _, _) = ReadSoundStates();
-        var level = Math.Clamp((number == 2 ? two : one).Level + change, 0, MaxVolume);
+        var level = Math.Clamp((number == 2 ? two : one).Level + change, MinVolume, MaxVolume);
         var volume = ScriptCommand.Volume(channelName, level);
 
         if (spot.Kind == SolraNexPlacement.VolumeSpotKind.BeforePlay && spot.PlayIndex >= 0 && spot.PlayIndex < editor.Commands.Count)
@@ -1206,7 +1207,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             // The key is taken before reading, so a change made during the read differs on the
             // next check and triggers another read.
             var key = SoundsKey(dev);
-            var options = await Task.Run(() => ReadSounds(dev));
+            var soundList = await Task.Run(() => ReadSounds(dev));
             // The unit may have been changed or disconnected while reading ran off the UI thread;
             // the result is then thrown away instead of cached for the wrong unit.
             if (!ReferenceEquals(device, dev))
@@ -1214,7 +1215,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                 return false;
             }
 
-            sounds = options;
+            sounds = soundList;
             soundsKey = key;
             return true;
         }
@@ -1518,7 +1519,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             editing = true;
             // The value entry starts at the value the script has at the reviewed step, so
             // scrolling moves from what the unit would show.
-            editValue = ValueAt(row, CommandsToReview());
+            editValue = ValueAt(row, ReviewedStepIndex());
             Refresh();
         }
     }
@@ -1598,7 +1599,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         }
 
         var row = layout.MotionRow;
-        var current = RemoteSettingsLogic.CurrentValue(editor.Commands, CommandsToReview(), row);
+        var current = RemoteSettingsLogic.CurrentValue(editor.Commands, ReviewedStepIndex(), row);
         // Motion flips by stepping its current value once, then goes through the same path as a
         // settings row.
         ApplySetting(row, RemoteSettingsLogic.StepValue(row, current, 1));
@@ -1646,7 +1647,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        var current = RemoteSettingsLogic.CurrentValue(commands, CommandsToReview(), row);
+        var current = RemoteSettingsLogic.CurrentValue(commands, ReviewedStepIndex(), row);
         var step = RemoteSettingsLogic.CommitStep(row, current, value);
         // A null step means the value already holds at this point, so nothing is added.
         if (step is null)
@@ -1655,7 +1656,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        var needsRate = addingFoxFusionOn && RemoteSettingsLogic.NeedsDefaultRate(commands, CommandsToReview());
+        var needsRate = addingFoxFusionOn && RemoteSettingsLogic.NeedsDefaultRate(commands, ReviewedStepIndex());
         // Turning FoxFusion on here adds the rate step as well as the setting, so two steps must
         // fit.
         if (needsRate && commands.Count + 2 > MaxSteps)
