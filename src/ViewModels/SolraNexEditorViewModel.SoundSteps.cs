@@ -243,10 +243,10 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         List<string> unresolved = new List<string>(resolution.UnresolvedFileNames);
         if (resolution.Resolvable.Count > 0)
         {
-            string fixList = string.Join("\n", resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => r.OldScriptPath + " → " + r.NewScriptPath));
+            string fixList = string.Join("\n", resolution.Resolvable.Select(r => r.OldScriptPath + " → " + r.NewScriptPath));
             // The steps are held by themselves, not by index, so steps added, removed or moved
             // while the dialog is open don't make the update land on another step.
-            List<ScriptCommand> movedSteps = resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => Commands[r.CommandIndex]).ToList();
+            List<ScriptCommand> movedSteps = resolution.Resolvable.Select(r => Commands[r.CommandIndex]).ToList();
             string movePrompt = ((resolution.Resolvable.Count == 1) ? "A sound this script uses has" : $"{resolution.Resolvable.Count} sounds this script uses have") + " moved on your unit. Suggested fixes:\n\n" + fixList + "\n\nUpdate this script to match? Nothing is saved until you Save.";
             if (await _dialogService.ShowConfirmAsync("Sound Files Moved", movePrompt, "Update References"))
             {
@@ -276,7 +276,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             {
                 // When declined, each moved sound is reported under its new path with the old path
                 // in brackets, placed ahead of the sounds that could not be found at all.
-                unresolved.InsertRange(0, resolution.Resolvable.Select((SolraNexFileResolver.Resolution r) => r.NewScriptPath + " (not updated: " + r.OldScriptPath + ")"));
+                unresolved.InsertRange(0, resolution.Resolvable.Select(r => r.NewScriptPath + " (not updated: " + r.OldScriptPath + ")"));
             }
         }
         if (unresolved.Count > 0)

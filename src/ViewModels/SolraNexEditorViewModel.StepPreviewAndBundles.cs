@@ -44,7 +44,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 string path = _connectedDevice?.ResolveScriptPath(value) ?? throw new InvalidOperationException("\"" + value + "\" isn't a device sound path.");
                 try
                 {
-                    await Task.Run(delegate
+                    await Task.Run(() =>
                     {
                         _audioEngine.SelectSound(channel, path);
                     }, token);
@@ -189,7 +189,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                     }
                     try
                     {
-                        await Task.Run(delegate
+                        await Task.Run(() =>
                         {
                             // CompletedCopies is cleared before the export so it only reflects
                             // this run.
@@ -240,7 +240,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             HasEditError = true;
             return;
         }
-        string selectedPath = await _fileDialogService.PickFileAsync("Import a Pro-Hunt bundle", null, new string[2] { "prohunt", "zip" }, "Pro-Hunt bundles");
+        string selectedPath = await _fileDialogService.PickFileAsync("Import a Pro-Hunt bundle", null, new[] { "prohunt", "zip" }, "Pro-Hunt bundles");
         if (!string.IsNullOrEmpty(selectedPath))
         {
             IsSaving = true;
@@ -262,7 +262,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 // The playlist choice is offered only when at least one sound is new (AddedCount
                 // or a sound whose PlanChange is "added") and the unit already has a playlist
                 // file. Otherwise a plain confirm is shown and addToPlaylist stays false.
-                if (!(plan.AddedCount + plan.Sounds.Count((ProHuntBundle.ImportSound sound) => sound.PlanChange == "added") > 0 && File.Exists(deviceConnection.PlaylistPath)))
+                if (!(plan.AddedCount + plan.Sounds.Count(sound => sound.PlanChange == "added") > 0 && File.Exists(deviceConnection.PlaylistPath)))
                 {
                     if (!(await _dialogService.ShowConfirmAsync("Import Pro-Hunt Bundle", BundleSummary(plan), "Import")))
                     {
@@ -271,7 +271,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                 }
                 else
                 {
-                    string[] buttons = new string[2] { "Import and add to playlist", "Import only" };
+                    string[] buttons = new[] { "Import and add to playlist", "Import only" };
                     string chosenButton = await _dialogService.ShowChoiceDialogAsync("Import Pro-Hunt Bundle", BundleSummary(plan) + "\n\nAdd the sounds to your playlist under \"" + plan.CategoryName + "\"?\nIf not, they won't show in the remote's menu until you add them on the Current Playlist screen. The script plays them either way.", buttons);
                     // A null choice means the dialog was dismissed, which cancels the import.
                     if (chosenButton == null)
@@ -303,11 +303,11 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
                         }
                         // Progress<T> captures the current synchronization context, so reports
                         // from the worker thread update ImportStatus on the UI thread.
-                        Progress<int> progress = new Progress<int>(delegate(int percent)
+                        Progress<int> progress = new Progress<int>(percent =>
                         {
                             ImportStatus = "Copying sounds to your unit... " + percent + "%";
                         });
-                        await Task.Run(delegate
+                        await Task.Run(() =>
                         {
                             deviceConnection.CompletedCopies.Clear();
                             try
