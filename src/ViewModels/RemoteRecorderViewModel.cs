@@ -1148,15 +1148,15 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     /// </summary>
     private void ToggleDecoy(int decoy)
     {
-        var tokenKeyword = $"DECOY_{decoy}_ON_OFF";
+        var decoyKeyword = $"DECOY_{decoy}_ON_OFF";
         // While recording, steps are only added, never rewritten, so a selected decoy step is
         // flipped only outside recording.
         if (!editor.IsRecording
             && editor.SelectedCommand is { } last
-            && last.Keyword == tokenKeyword)
+            && last.Keyword == decoyKeyword)
         {
             var current = string.Equals(last.Identifier, "ON", StringComparison.OrdinalIgnoreCase);
-            editor.CommitCommandEditing(last, ScriptCommand.Simple(tokenKeyword, current ? "OFF" : "ON"), null);
+            editor.CommitCommandEditing(last, ScriptCommand.Simple(decoyKeyword, current ? "OFF" : "ON"), null);
             return;
         }
 
@@ -1164,7 +1164,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         // The new state is the opposite of the replayed one, so each press adds one alternating
         // step.
         var turnOn = !(decoy == 1 ? decoy1On : decoy2On);
-        editor.AddCommand(ScriptCommand.Simple(tokenKeyword, turnOn ? "ON" : "OFF"));
+        editor.AddCommand(ScriptCommand.Simple(decoyKeyword, turnOn ? "ON" : "OFF"));
     }
 
     /* ---------- the sound list ---------- */

@@ -170,7 +170,7 @@ public sealed partial class SolraNexEditorViewModel
             HasLoadError = true;
         }
         HasNoSolraNexFiles = SolraNexFileNames.Count == 0;
-        RaiseScriptState();
+        RaiseHasScriptListChanged();
     }
 
     private void SetSoundFiles(List<string> sounds)
@@ -232,13 +232,13 @@ public sealed partial class SolraNexEditorViewModel
     /// <summary>Shows the script list overlay again, with the unit's current scripts.</summary>
     private void RestoreScriptList() => RefreshFileList();
 
-    private void RaiseScriptState() => OnPropertyChanged(nameof(HasScriptList));
+    private void RaiseHasScriptListChanged() => OnPropertyChanged(nameof(HasScriptList));
 
     /// <summary>Hides the script list overlay, e.g. once a script is picked from it.</summary>
     internal void DismissScriptList()
     {
         _scriptListDismissed = true;
-        RaiseScriptState();
+        RaiseHasScriptListChanged();
     }
 
     /// <summary>Drops the warning about missing sounds once the script no longer uses any.</summary>
@@ -352,7 +352,7 @@ public sealed partial class SolraNexEditorViewModel
         device.ResolveScriptPath(scriptPath) is { } path && File.Exists(path) ? _soundDurations.GetDuration(path) : null;
 
     /// <summary>Whether the edit flow knows how to change this step.</summary>
-    private static bool IsKnown(ScriptCommand? command) => command is not null
+    private static bool IsEditableStep(ScriptCommand? command) => command is not null
         && (command.Keyword is "WAIT_SECONDS" or "WAIT_MINUTES" or "WAIT_HOURS" or "VOLUME" or "PITCH" or "AGL_THRESHOLD" or "LOOP" or "SELECT_SOUND"
             || ScriptCommandCatalog.TryGetChoice(command.Keyword, out _, out _));
 

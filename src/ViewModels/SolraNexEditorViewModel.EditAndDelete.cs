@@ -18,7 +18,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task EditSelectedCoreAsync(ScriptCommand? selected)
     {
-        if (!IsKnown(selected) || selected == null || !Commands.Contains(selected))
+        if (!IsEditableStep(selected) || selected == null || !Commands.Contains(selected))
         {
             return;
         }

@@ -107,7 +107,7 @@ public partial class SolraNexEditorViewModel
         if (HasScriptList)
         {
             _scriptListDismissed = true;
-            RaiseScriptState();
+            RaiseHasScriptListChanged();
             return;
         }
 
@@ -120,6 +120,6 @@ public partial class SolraNexEditorViewModel
         // Restore before clearing the flag so the raised state already reflects the restored list.
         RestoreScriptList();
         _scriptListDismissed = false;
-        RaiseScriptState();
+        RaiseHasScriptListChanged();
     }
 }
