@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using SelsaRa.App.Models;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Utils;
 
@@ -85,8 +84,8 @@ namespace SelsaRa.App.ViewModels
 
             try
             {
-                var rebuiltLogical = PlaylistTree.Select(n => n.ToModel()).ToList();
-                await Task.Run(() => _playlists.Save(device, rebuiltLogical));
+                var playlistRoots = PlaylistTree.Select(n => n.ToModel()).ToList();
+                await Task.Run(() => _playlists.Save(device, playlistRoots));
                 // The device's cached sound list no longer matches the drive after writing, so it
                 // is dropped before anything reads it again.
                 device.InvalidateSoundListCache();
@@ -109,7 +108,7 @@ namespace SelsaRa.App.ViewModels
                 {
                     try
                     {
-                        // The serial-file copy runs only on a manual save; auto-saves leave it for
+                        // The computer's playlist copy is made only on a manual save; auto-saves leave it for
                         // the operator's explicit save.
                         await Task.Run(() => device.StashLastManualPlaylistCopy());
                     }
@@ -141,7 +140,7 @@ namespace SelsaRa.App.ViewModels
                 else
                 {
                     // Auto-save failures only set a flag and are logged, while manual failures
-                    // surface the exception message to the operator.
+                    // show the exception message to the operator.
                     ErrorLog.Write("Playlist manual save", ex);
                     PlaylistError = "Couldn't save: " + ex.Message;
                     HasPlaylistError = true;

@@ -32,6 +32,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     private const string MenuTitle = "Menu";
     private const string SoundsTitle = "Sounds";
     private const int MaxSteps = SolraNexTimeline.MaxSteps;
+    private const int MinVolume = ScriptCommand.MinVolume;
     private const int MaxVolume = ScriptCommand.MaxVolume;
     private const int MinPitch = PitchLimits.Min;
     private const int MaxPitch = PitchLimits.Max;
@@ -427,7 +428,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     }
 
     /// <summary>The last step the screen reads up to: the selected one, or the end while recording or with nothing selected.</summary>
-    private int CommandsToReview()
+    private int ReviewedStepIndex()
     {
         if (!editor.IsRecording && editor.SelectedCommand is { } step)
         {
@@ -448,10 +449,10 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         // Replays the script from the first step up to the step being reviewed. If the selected
         // step is no longer in the list, IndexOf gives -1 and nothing is replayed, so both sounds
         // read as their defaults.
-        for (int last = CommandsToReview(), i = 0; i <= last && i < commands.Count; i++)
+        for (int last = ReviewedStepIndex(), i = 0; i <= last && i < commands.Count; i++)
         {
             var command = commands[i];
-            var surface = ChannelOf(command) switch
+            var soundState = ChannelOf(command) switch
             {
                 "S2" => two,
                 "S1" => one,
@@ -463,23 +464,23 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                 case "SELECT_SOUND":
                     // A command with no S1 or S2 identifier has no sound to act on, so sound steps
                     // without one are skipped rather than applied to sound one.
-                    if (surface is null) continue;
-                    surface.HasSound = true;
-                    surface.IsPlaying = false;
-                    surface.WaitsToStart = true;
-                    surface.SoundPath = command.Value;
+                    if (soundState is null) continue;
+                    soundState.HasSound = true;
+                    soundState.IsPlaying = false;
+                    soundState.WaitsToStart = true;
+                    soundState.SoundPath = command.Value;
                     break;
                 case "PLAY":
-                    if (surface is null) continue;
-                    surface.IsPlaying = true;
-                    surface.WaitsToStart = false;
+                    if (soundState is null) continue;
+                    soundState.IsPlaying = true;
+                    soundState.WaitsToStart = false;
                     // A PLAY starts the sound at its normal pitch, so any earlier pitch on that
                     // channel no longer shows.
-                    surface.Pitch = 0;
+                    soundState.Pitch = 0;
                     break;
                 case "PITCH":
-                    if (surface is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPitch)) continue;
-                    surface.Pitch = Math.Clamp(parsedPitch, MinPitch, MaxPitch);
+                    if (soundState is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedPitch)) continue;
+                    soundState.Pitch = Math.Clamp(parsedPitch, MinPitch, MaxPitch);
                     break;
                 case "RESET":
                     // RESET names no sound, so it clears the pitch of both.
@@ -487,25 +488,25 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                     two.Pitch = 0;
                     break;
                 case "STOP":
-                    if (surface is null) continue;
-                    surface.IsPlaying = false;
+                    if (soundState is null) continue;
+                    soundState.IsPlaying = false;
                     // STOP also clears a mute, so a later SELECT_SOUND and PLAY start the sound
                     // audible.
-                    surface.IsMuted = false;
+                    soundState.IsMuted = false;
                     break;
                 case "PAUSE":
-                    if (surface is null) continue;
-                    surface.IsMuted = true;
+                    if (soundState is null) continue;
+                    soundState.IsMuted = true;
                     break;
                 case "RESUME":
-                    if (surface is null) continue;
-                    surface.IsMuted = false;
+                    if (soundState is null) continue;
+                    soundState.IsMuted = false;
                     break;
                 case "VOLUME":
-                    if (surface is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedVol)) continue;
+                    if (soundState is null || !int.TryParse(command.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedVol)) continue;
                     // The level is shown as the script wrote it, with no clamp, unlike pitch.
-                    surface.Level = parsedVol;
-                    surface.HasLevel = true;
+                    soundState.Level = parsedVol;
+                    soundState.HasLevel = true;
                     break;
                 case "DECOY_1_ON_OFF":
                     decoy1On = string.Equals(command.Identifier, "ON", StringComparison.OrdinalIgnoreCase);
@@ -534,7 +535,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             {
                 RemoteAction.Decoy1 => decoy1,
                 RemoteAction.Decoy2 => decoy2,
-                RemoteAction.Motion => Settings is { } motionLayout && RemoteSettingsLogic.CurrentValue(editor.Commands, CommandsToReview(), motionLayout.MotionRow) == "ON",
+                RemoteAction.Motion => Settings is { } motionLayout && RemoteSettingsLogic.CurrentValue(editor.Commands, ReviewedStepIndex(), motionLayout.MotionRow) == "ON",
                 RemoteAction.FoxFusion => IsFoxFusionOn,
                 RemoteAction.Mute => sound.IsMuted,
                 _ => false,
@@ -615,7 +616,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         }
 
         var current = openScreen!;
-        var at = CommandsToReview();
+        var at = ReviewedStepIndex();
 
         // Same nine-row window as the sounds list, centred on the highlighted setting.
         var first = Math.Max(0, Math.Min(rowIndex - 4, current.Rows.Count - VisibleRows));
@@ -899,7 +900,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        Message = editor.GetPitchMessage($"S{SelectedSoundNumber}", change);
+        Message = editor.AddPitchChange($"S{SelectedSoundNumber}", change);
     }
 
     private static IReadOnlyList<FoxFusionSegment> BuildSegments()
@@ -938,16 +939,16 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         return dot <= 0 ? name : name[..dot];
     }
 
-    private FoxFusionPanel Panel(int number, SoundState surface, bool highlighted) => new()
+    private FoxFusionPanel Panel(int number, SoundState soundState, bool highlighted) => new()
     {
         Title = number == 1 ? "Sound One" : "Sound Two",
         IsHighlighted = highlighted,
         Accent = number == 1 ? SoundOneAccent : SoundTwoAccent,
-        HasSound = surface.HasSound,
-        SoundName = surface.HasSound ? SoundLabel(surface.SoundPath) : "NO SOUND",
-        MuteText = surface.IsMuted ? "Mute:On" : "Mute:Off",
-        VolumeText = surface.HasLevel ? $"Volume:{surface.Level}" : "Volume:–",
-        Pitch = surface.Pitch,
+        HasSound = soundState.HasSound,
+        SoundName = soundState.HasSound ? SoundLabel(soundState.SoundPath) : "NO SOUND",
+        MuteText = soundState.IsMuted ? "Mute:On" : "Mute:Off",
+        VolumeText = soundState.HasLevel ? $"Volume:{soundState.Level}" : "Volume:–",
+        Pitch = soundState.Pitch,
         Segments = Segments,
     };
 
@@ -1061,7 +1062,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             var (recordOne, recordTwo, _, _) = ReadSoundStates();
             // Clamped to the range 0 to 40. For example, at level 38 with a step of 5 the new
             // level is 40, not 43.
-            var recordLevel = Math.Clamp((SelectedSoundNumber == 2 ? recordTwo : recordOne).Level + change, 0, MaxVolume);
+            var recordLevel = Math.Clamp((SelectedSoundNumber == 2 ? recordTwo : recordOne).Level + change, MinVolume, MaxVolume);
             var recordChannel = $"S{SelectedSoundNumber}";
             var command = ScriptCommand.Volume(recordChannel, recordLevel);
             var play = PlayWithoutVolume(recordChannel);
@@ -1089,7 +1090,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             var channel = ChannelOf(selectedVolume);
             if (channel is not null && int.TryParse(selectedVolume.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var selectedLevel))
             {
-                var replacement = ScriptCommand.Volume(channel, Math.Clamp(selectedLevel + change, 0, MaxVolume));
+                var replacement = ScriptCommand.Volume(channel, Math.Clamp(selectedLevel + change, MinVolume, MaxVolume));
                 // At a clamp limit the rewritten line equals the old one, so nothing is committed
                 // and the script isn't marked changed.
                 if (replacement.RawLine != selectedVolume.RawLine)
@@ -1116,7 +1117,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             // the other kinds.
             if (existing is not null && int.TryParse(existing.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var existingLevel))
             {
-                var replacement = ScriptCommand.Volume(channelName, Math.Clamp(existingLevel + change, 0, MaxVolume));
+                var replacement = ScriptCommand.Volume(channelName, Math.Clamp(existingLevel + change, MinVolume, MaxVolume));
                 if (replacement.RawLine != existing.RawLine)
                 {
                     editor.CommitCommandEditing(existing, replacement, editor.SelectedCommand);
@@ -1127,7 +1128,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         }
 
         var (one, two, _, _) = ReadSoundStates();
-        var level = Math.Clamp((number == 2 ? two : one).Level + change, 0, MaxVolume);
+        var level = Math.Clamp((number == 2 ? two : one).Level + change, MinVolume, MaxVolume);
         var volume = ScriptCommand.Volume(channelName, level);
 
         if (spot.Kind == SolraNexPlacement.VolumeSpotKind.BeforePlay && spot.PlayIndex >= 0 && spot.PlayIndex < editor.Commands.Count)
@@ -1147,15 +1148,15 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
     /// </summary>
     private void ToggleDecoy(int decoy)
     {
-        var tokenKeyword = $"DECOY_{decoy}_ON_OFF";
+        var decoyKeyword = $"DECOY_{decoy}_ON_OFF";
         // While recording, steps are only added, never rewritten, so a selected decoy step is
         // flipped only outside recording.
         if (!editor.IsRecording
             && editor.SelectedCommand is { } last
-            && last.Keyword == tokenKeyword)
+            && last.Keyword == decoyKeyword)
         {
             var current = string.Equals(last.Identifier, "ON", StringComparison.OrdinalIgnoreCase);
-            editor.CommitCommandEditing(last, ScriptCommand.Simple(tokenKeyword, current ? "OFF" : "ON"), null);
+            editor.CommitCommandEditing(last, ScriptCommand.Simple(decoyKeyword, current ? "OFF" : "ON"), null);
             return;
         }
 
@@ -1163,7 +1164,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         // The new state is the opposite of the replayed one, so each press adds one alternating
         // step.
         var turnOn = !(decoy == 1 ? decoy1On : decoy2On);
-        editor.AddCommand(ScriptCommand.Simple(tokenKeyword, turnOn ? "ON" : "OFF"));
+        editor.AddCommand(ScriptCommand.Simple(decoyKeyword, turnOn ? "ON" : "OFF"));
     }
 
     /* ---------- the sound list ---------- */
@@ -1206,7 +1207,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             // The key is taken before reading, so a change made during the read differs on the
             // next check and triggers another read.
             var key = SoundsKey(dev);
-            var options = await Task.Run(() => ReadSounds(dev));
+            var soundList = await Task.Run(() => ReadSounds(dev));
             // The unit may have been changed or disconnected while reading ran off the UI thread;
             // the result is then thrown away instead of cached for the wrong unit.
             if (!ReferenceEquals(device, dev))
@@ -1214,7 +1215,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
                 return false;
             }
 
-            sounds = options;
+            sounds = soundList;
             soundsKey = key;
             return true;
         }
@@ -1518,7 +1519,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             editing = true;
             // The value entry starts at the value the script has at the reviewed step, so
             // scrolling moves from what the unit would show.
-            editValue = ValueAt(row, CommandsToReview());
+            editValue = ValueAt(row, ReviewedStepIndex());
             Refresh();
         }
     }
@@ -1598,7 +1599,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
         }
 
         var row = layout.MotionRow;
-        var current = RemoteSettingsLogic.CurrentValue(editor.Commands, CommandsToReview(), row);
+        var current = RemoteSettingsLogic.CurrentValue(editor.Commands, ReviewedStepIndex(), row);
         // Motion flips by stepping its current value once, then goes through the same path as a
         // settings row.
         ApplySetting(row, RemoteSettingsLogic.StepValue(row, current, 1));
@@ -1646,7 +1647,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        var current = RemoteSettingsLogic.CurrentValue(commands, CommandsToReview(), row);
+        var current = RemoteSettingsLogic.CurrentValue(commands, ReviewedStepIndex(), row);
         var step = RemoteSettingsLogic.CommitStep(row, current, value);
         // A null step means the value already holds at this point, so nothing is added.
         if (step is null)
@@ -1655,7 +1656,7 @@ public sealed partial class RemoteRecorderViewModel : ObservableObject, IDisposa
             return;
         }
 
-        var needsRate = addingFoxFusionOn && RemoteSettingsLogic.NeedsDefaultRate(commands, CommandsToReview());
+        var needsRate = addingFoxFusionOn && RemoteSettingsLogic.NeedsDefaultRate(commands, ReviewedStepIndex());
         // Turning FoxFusion on here adds the rate step as well as the setting, so two steps must
         // fit.
         if (needsRate && commands.Count + 2 > MaxSteps)

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SelsaRa.App.Models;
-using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.ViewModels;
@@ -19,7 +18,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// </summary>
     private async Task EditSelectedCoreAsync(ScriptCommand? selected)
     {
-        if (!IsKnown(selected) || selected == null || !Commands.Contains(selected))
+        if (!IsEditableStep(selected) || selected == null || !Commands.Contains(selected))
         {
             return;
         }
@@ -51,20 +50,20 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
             {
                 // Rows without a channel fall back to the channel selected now, and the rebuilt
                 // row keeps that same token.
-                var preSelectedToken = selected.Identifier ?? SelectedChannel;
+                var pitchChannel = selected.Identifier ?? SelectedChannel;
                 // The pitch ceiling depends on the rows around this one, so it is computed at the
                 // row's own index rather than once for the whole script.
-                var limit = PitchLimits.MaxAt(Commands, Commands.IndexOf(selected), preSelectedToken);
+                var limit = PitchLimits.MaxAt(Commands, Commands.IndexOf(selected), pitchChannel);
                 int.TryParse(selected.Value, out var current);
                 var result = await _dialogService.ShowPitchDialogAsync(
                     "Pitch",
-                    $"Set the pitch for {DescribeChannel(preSelectedToken)}.",
-                    note: limit < PitchLimits.Max ? PitchLimits.LowerOnlyNote(DescribeChannel(preSelectedToken)) : null,
+                    $"Set the pitch for {DescribeChannel(pitchChannel)}.",
+                    note: limit < PitchLimits.Max ? PitchLimits.LowerOnlyNote(DescribeChannel(pitchChannel)) : null,
                     min: PitchLimits.Min,
                     max: limit,
                     initial: Math.Clamp(current, PitchLimits.Min, limit),
                     confirmText: "Change");
-                updated = result is { } semitones ? ScriptCommand.Pitch(preSelectedToken, semitones) : null;
+                updated = result is { } semitones ? ScriptCommand.Pitch(pitchChannel, semitones) : null;
                 break;
             }
             case "AGL_THRESHOLD":

@@ -1,7 +1,6 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using SelsaRa.App.Models;
-using SelsaRa.App.Services;
 using SelsaRa.App.Utils;
 
 namespace SelsaRa.App.ViewModels;
@@ -207,7 +206,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
     /// Adds a pitch step that changes the channel's pitch by <paramref name="change"/>, adding or
     /// selecting a Play first when the channel has no sound yet. Returns an error message, or null.
     /// </summary>
-    internal string? GetPitchMessage(string channel, int change)
+    internal string? AddPitchChange(string channel, int change)
     {
         const int maxSteps = SolraNexTimeline.MaxSteps;
 
@@ -314,7 +313,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         Commands.Move(index , index - 1);
         SelectAndRefresh(command);
         IsDirty = true;
-        NotifyCanAddCommandChanged();
+        NotifyCommandStatesChanged();
     }
 
     /// <summary>
@@ -333,7 +332,7 @@ public sealed partial class SolraNexEditorViewModel : ViewModelBase, IDisposable
         Commands.Move(index , index + 1);
         SelectAndRefresh(command);
         IsDirty = true;
-        NotifyCanAddCommandChanged();
+        NotifyCommandStatesChanged();
     }
 
     /// <summary>
