@@ -22,12 +22,12 @@ public class LoadoutsTests
     [AvaloniaFact]
     public async Task SaveLoadout_CopiesTheCardIntoANamedFolderWithItsManifest()
     {
-        using var f = new LoadoutsFixture();
+        using var fixture = new LoadoutsFixture();
         Vm.NewLoadoutName = " Opening Day ";
         Vm.NewLoadoutNote = "calm morning";
         await Vm.SaveLoadoutCommand.ExecuteAsync(null);
 
-        var folder = Path.Combine(f.Destination, "Opening Day");
+        var folder = Path.Combine(fixture.Destination, "Opening Day");
         // The unit's own files (OrderedList.txt, SoundsList.bin) stay on the unit; the playlist sits at the root.
         Assert.Equal([.. SavedCard, "loadout.json"], Files(folder));
         Assert.Equal("howl", File.ReadAllText(Path.Combine(folder, "Sounds/Coyote/Howls/Lone Howl.wav")));
@@ -47,11 +47,11 @@ public class LoadoutsTests
     [AvaloniaFact]
     public async Task List_MarksTheLoadoutThatMatchesTheUnit()
     {
-        using var f = new LoadoutsFixture();
-        await f.SaveAsync("Before");
-        f.Put("Sounds/Crow/Calls/Crow.wav", "crow");
-        await f.SaveAsync("After");
-        f.Put("../loadouts/Old Backup/Coyote/Howls/Lone Howl.wav", "howl");
+        using var fixture = new LoadoutsFixture();
+        await fixture.SaveAsync("Before");
+        fixture.Put("Sounds/Crow/Calls/Crow.wav", "crow");
+        await fixture.SaveAsync("After");
+        fixture.Put("../loadouts/Old Backup/Coyote/Howls/Lone Howl.wav", "howl");
 
         await Vm.RefreshCommand.ExecuteAsync(null);
         var rows = Vm.Loadouts.ToDictionary(r => r.Name);
@@ -68,47 +68,47 @@ public class LoadoutsTests
     [AvaloniaFact]
     public async Task Load_MakesTheCardIdenticalToTheLoadoutAndKeepsTheLockedFiles()
     {
-        using var f = new LoadoutsFixture();
-        await f.SaveAsync("Opening Day");
-        f.Put("Sounds/Crow/Calls/Crow.wav", "crow");
-        File.Delete(f.OnCard("Sounds/Prey/Rabbit/Cottontail.wav"));
-        f.Put("Sounds/Coyote/Howls/Lone Howl.wav", "howl, edited");
-        f.Put("SOLRANEX/Howl.ph", "PLAY S2\r\nWAIT_SECONDS 1\r\nEND\r\n");
-        f.Put("SOLRANEX/Extra.ph", "END\r\n");
-        f.Put("Sounds/PlayList.txt", "Crow\r\n");
-        f.Put("Sounds/SoundsList.txt", "locked");
-        f.Put("Sounds/SoundsDirectory.txt", "locked");
+        using var fixture = new LoadoutsFixture();
+        await fixture.SaveAsync("Opening Day");
+        fixture.Put("Sounds/Crow/Calls/Crow.wav", "crow");
+        File.Delete(fixture.OnCard("Sounds/Prey/Rabbit/Cottontail.wav"));
+        fixture.Put("Sounds/Coyote/Howls/Lone Howl.wav", "howl, edited");
+        fixture.Put("SOLRANEX/Howl.ph", "PLAY S2\r\nWAIT_SECONDS 1\r\nEND\r\n");
+        fixture.Put("SOLRANEX/Extra.ph", "END\r\n");
+        fixture.Put("Sounds/PlayList.txt", "Crow\r\n");
+        fixture.Put("Sounds/SoundsList.txt", "locked");
+        fixture.Put("Sounds/SoundsDirectory.txt", "locked");
 
-        var row = await f.RowAsync("Opening Day");
+        var row = await fixture.RowAsync("Opening Day");
         Assert.False(row.MatchesUnit);
         var load = row.LoadCommand.ExecuteAsync(null);
-        var confirm = await f.DialogAsync<ConfirmDialog>();
+        var confirm = await fixture.DialogAsync<ConfirmDialog>();
         Assert.Contains("1 sounds added, 1 replaced, 1 removed; 0 SolraNex scripts added, 1 replaced, 1 removed",
             Find<TextBlock>(confirm, "MessageText").Text);
         Assert.True(Vm.IsBusy);
         Click(confirm, "ConfirmButton");
         await load;
-        SetCurrentUnit(f.Card); // the load restarts detection: stop it again
+        SetCurrentUnit(fixture.Card); // the load restarts detection: stop it again
 
         Assert.Contains("Loaded", Vm.StatusText);
         // Locked firmware files stay; the unit's other loose files and the empty Crow folders go.
         Assert.Equal(["SOLRANEX/Howl.ph", "Sounds/Coyote/Howls/Lone Howl.wav", "Sounds/PlayList.txt", "Sounds/Prey/Rabbit/Cottontail.wav",
-            "Sounds/SoundsDirectory.txt", "Sounds/SoundsList.bin", "Sounds/SoundsList.txt"], Files(f.CardRoot));
-        Assert.False(Directory.Exists(f.OnCard("Sounds/Crow")));
-        Assert.Equal("howl", File.ReadAllText(f.OnCard("Sounds/Coyote/Howls/Lone Howl.wav")));
-        Assert.Equal("PLAY S1\r\nEND\r\n", File.ReadAllText(f.OnCard("SOLRANEX/Howl.ph")));
-        Assert.False(File.Exists(f.OnCard("SOLRANEX/Extra.ph")));
-        Assert.True((await f.RowAsync("Opening Day")).MatchesUnit);
+            "Sounds/SoundsDirectory.txt", "Sounds/SoundsList.bin", "Sounds/SoundsList.txt"], Files(fixture.CardRoot));
+        Assert.False(Directory.Exists(fixture.OnCard("Sounds/Crow")));
+        Assert.Equal("howl", File.ReadAllText(fixture.OnCard("Sounds/Coyote/Howls/Lone Howl.wav")));
+        Assert.Equal("PLAY S1\r\nEND\r\n", File.ReadAllText(fixture.OnCard("SOLRANEX/Howl.ph")));
+        Assert.False(File.Exists(fixture.OnCard("SOLRANEX/Extra.ph")));
+        Assert.True((await fixture.RowAsync("Opening Day")).MatchesUnit);
     }
 
     [AvaloniaFact]
     public async Task Export_WritesTheLoadoutToTheZipThePickerGives()
     {
-        using var f = new LoadoutsFixture();
-        await f.SaveAsync("Opening Day");
-        var zip = Path.Combine(f.Destination, "..", "Opening Day.zip");
-        f.AnswerPicker(zip);
-        await (await f.RowAsync("Opening Day")).ExportCommand.ExecuteAsync(null);
+        using var fixture = new LoadoutsFixture();
+        await fixture.SaveAsync("Opening Day");
+        var zip = Path.Combine(fixture.Destination, "..", "Opening Day.zip");
+        fixture.AnswerPicker(zip);
+        await (await fixture.RowAsync("Opening Day")).ExportCommand.ExecuteAsync(null);
 
         using var archive = ZipFile.OpenRead(zip);
         Assert.Equal([.. SavedCard, "loadout.json"], archive.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
@@ -118,38 +118,38 @@ public class LoadoutsTests
     [AvaloniaFact]
     public async Task Rename_MovesTheFolderAndRenamesTheLoadout()
     {
-        using var f = new LoadoutsFixture();
-        await f.SaveAsync("Opening Day");
-        var rename = (await f.RowAsync("Opening Day")).RenameCommand.ExecuteAsync(null);
-        var dialog = await f.DialogAsync<TextInputDialog>();
+        using var fixture = new LoadoutsFixture();
+        await fixture.SaveAsync("Opening Day");
+        var rename = (await fixture.RowAsync("Opening Day")).RenameCommand.ExecuteAsync(null);
+        var dialog = await fixture.DialogAsync<TextInputDialog>();
         Find<TextBox>(dialog, "NameTextBox").Text = "Late Season";
         Click(dialog, "ConfirmButton");
         await rename;
 
-        Assert.Equal(["Late Season"], Directory.GetDirectories(f.Destination).Select(Path.GetFileName));
+        Assert.Equal(["Late Season"], Directory.GetDirectories(fixture.Destination).Select(Path.GetFileName));
         Assert.Equal("Late Season", Assert.Single(Vm.Loadouts).Name);
 
         // A name another loadout already has is refused with its message.
-        await f.SaveAsync("Opening Day");
-        rename = (await f.RowAsync("Late Season")).RenameCommand.ExecuteAsync(null);
-        dialog = await f.DialogAsync<TextInputDialog>();
+        await fixture.SaveAsync("Opening Day");
+        rename = (await fixture.RowAsync("Late Season")).RenameCommand.ExecuteAsync(null);
+        dialog = await fixture.DialogAsync<TextInputDialog>();
         Find<TextBox>(dialog, "NameTextBox").Text = "Opening Day";
         Click(dialog, "ConfirmButton");
-        Assert.Contains("already exists", await Alert(f.Owner));
+        Assert.Contains("already exists", await Alert(fixture.Owner));
         await rename;
-        Assert.True(Directory.Exists(Path.Combine(f.Destination, "Late Season")));
+        Assert.True(Directory.Exists(Path.Combine(fixture.Destination, "Late Season")));
     }
 
     [AvaloniaFact]
     public async Task Delete_RemovesTheFolderAfterConfirming()
     {
-        using var f = new LoadoutsFixture();
-        await f.SaveAsync("Opening Day");
-        var delete = (await f.RowAsync("Opening Day")).DeleteCommand.ExecuteAsync(null);
-        Click(await f.DialogAsync<ConfirmDialog>(), "ConfirmButton");
+        using var fixture = new LoadoutsFixture();
+        await fixture.SaveAsync("Opening Day");
+        var delete = (await fixture.RowAsync("Opening Day")).DeleteCommand.ExecuteAsync(null);
+        Click(await fixture.DialogAsync<ConfirmDialog>(), "ConfirmButton");
         await delete;
 
-        Assert.Empty(Directory.GetDirectories(f.Destination));
+        Assert.Empty(Directory.GetDirectories(fixture.Destination));
         Assert.Empty(Vm.Loadouts);
         Assert.True(Vm.HasNoLoadouts);
     }
@@ -158,47 +158,47 @@ public class LoadoutsTests
     public async Task ShowInFolder_SaysWhereTheFolderIsWhenNoFileManagerOpens()
     {
         Assert.SkipWhen(File.Exists("/usr/bin/xdg-open"), "This machine has a desktop handler to open folders.");
-        using var f = new LoadoutsFixture();
-        var saved = await f.SaveAsync("Opening Day");
-        (await f.RowAsync("Opening Day")).ShowInFolderCommand.Execute(null);
-        Assert.Contains(saved.FolderPath, await Alert(f.Owner));
+        using var fixture = new LoadoutsFixture();
+        var saved = await fixture.SaveAsync("Opening Day");
+        (await fixture.RowAsync("Opening Day")).ShowInFolderCommand.Execute(null);
+        Assert.Contains(saved.FolderPath, await Alert(fixture.Owner));
     }
 
     [AvaloniaFact]
     public async Task Import_AddsTheArchiveAsANewLoadout()
     {
-        using var f = new LoadoutsFixture();
-        var saved = await f.SaveAsync("Opening Day");
-        var zip = Path.Combine(f.Destination, "..", "shared.zip");
+        using var fixture = new LoadoutsFixture();
+        var saved = await fixture.SaveAsync("Opening Day");
+        var zip = Path.Combine(fixture.Destination, "..", "shared.zip");
         await Get<ILoadoutService>().ExportAsync(saved, zip, null);
-        f.AnswerPicker(zip);
+        fixture.AnswerPicker(zip);
         var import = Vm.ImportLoadoutCommand.ExecuteAsync(null);
-        var confirm = await f.DialogAsync<ConfirmDialog>();
+        var confirm = await fixture.DialogAsync<ConfirmDialog>();
         Assert.Contains("\"Opening Day\" (X360): 2 sounds in 2 categories, 1 SolraNex scripts", Find<TextBlock>(confirm, "MessageText").Text);
         Click(confirm, "ConfirmButton");
         await import;
 
-        Assert.Equal([.. SavedCard, "loadout.json"], Files(Path.Combine(f.Destination, "Opening Day (2)")));
+        Assert.Equal([.. SavedCard, "loadout.json"], Files(Path.Combine(fixture.Destination, "Opening Day (2)")));
         Assert.Equal(2, Vm.Loadouts.Count(r => r.Name == "Opening Day"));
 
         // A zip that isn't a loadout is refused before anything is extracted.
-        using (var other = ZipFile.Open(zip = Path.Combine(f.Destination, "..", "other.zip"), ZipArchiveMode.Create))
+        using (var other = ZipFile.Open(zip = Path.Combine(fixture.Destination, "..", "other.zip"), ZipArchiveMode.Create))
         {
             other.CreateEntry("readme.txt");
         }
-        f.AnswerPicker(zip);
+        fixture.AnswerPicker(zip);
         import = Vm.ImportLoadoutCommand.ExecuteAsync(null);
-        Assert.Contains("it has no loadout.json", await Alert(f.Owner));
+        Assert.Contains("it has no loadout.json", await Alert(fixture.Owner));
         await import;
-        Assert.Equal(2, Directory.GetDirectories(f.Destination).Length);
+        Assert.Equal(2, Directory.GetDirectories(fixture.Destination).Length);
     }
 
     [AvaloniaFact]
     public async Task WhileBusy_TheShellRefusesThePagesEjectAndClose()
     {
-        using var f = new LoadoutsFixture();
+        using var fixture = new LoadoutsFixture();
         var shell = Get<MainWindowViewModel>();
-        SetCurrentUnit(f.Card); // the shell starts detection: stop it again
+        SetCurrentUnit(fixture.Card); // the shell starts detection: stop it again
         shell.NavigateToCommand.Execute(NavSection.Settings);
         var window = new MainWindow { DataContext = shell };
         window.Show();
@@ -206,16 +206,16 @@ public class LoadoutsTests
         try
         {
             shell.NavigateToCommand.Execute(NavSection.Library);
-            Assert.Contains("Please wait for it to finish before using this screen", await Alert(f.Owner));
+            Assert.Contains("Please wait for it to finish before using this screen", await Alert(fixture.Owner));
             Assert.Equal(NavSection.Settings, shell.CurrentSection);
 
             var eject = shell.EjectCommand.ExecuteAsync(null);
-            Assert.Contains("before closing", await Alert(f.Owner));
+            Assert.Contains("before closing", await Alert(fixture.Owner));
             await eject;
-            Assert.Same(f.Card, Get<IDeviceDetectionService>().CurrentDevice);
+            Assert.Same(fixture.Card, Get<IDeviceDetectionService>().CurrentDevice);
 
             window.Close();
-            Assert.Contains("(or cancel it) before closing", await Alert(f.Owner));
+            Assert.Contains("(or cancel it) before closing", await Alert(fixture.Owner));
             Assert.True(window.IsVisible);
         }
         finally
@@ -229,12 +229,12 @@ public class LoadoutsTests
     [AvaloniaFact]
     public async Task LoadoutNames_AreValidatedBeforeSavingOrRenaming()
     {
-        using var f = new LoadoutsFixture();
+        using var fixture = new LoadoutsFixture();
         Vm.NewLoadoutName = "Dawn: Coyotes";
         var save = Vm.SaveLoadoutCommand.ExecuteAsync(null);
-        Assert.Contains("can't contain", await Alert(f.Owner));
+        Assert.Contains("can't contain", await Alert(fixture.Owner));
         await save;
-        Assert.False(Directory.Exists(f.Destination));
+        Assert.False(Directory.Exists(fixture.Destination));
 
         var service = Get<ILoadoutService>();
         Assert.All(new[] { "", "  ", "a/b", "a\\b", "a?", "a*", "a|b", "a<b>", "\"a\"", "Dawn.", "Dawn ", "..", new string('a', 101) },
