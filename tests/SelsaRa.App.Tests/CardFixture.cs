@@ -142,9 +142,9 @@ internal static class TestSound
     /// <summary>(format tag, channels, rate, bits) from a plain 44-byte header.</summary>
     public static (int Tag, int Channels, int Rate, int Bits) Format(string path)
     {
-        var h = File.ReadAllBytes(path);
-        return (BinaryPrimitives.ReadUInt16LittleEndian(h.AsSpan(20)), BinaryPrimitives.ReadUInt16LittleEndian(h.AsSpan(22)),
-            BinaryPrimitives.ReadInt32LittleEndian(h.AsSpan(24)), BinaryPrimitives.ReadUInt16LittleEndian(h.AsSpan(34)));
+        var header = File.ReadAllBytes(path);
+        return (BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(20)), BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(22)),
+            BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(24)), BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(34)));
     }
 }
 

@@ -79,7 +79,7 @@ internal sealed class EditorCard : IDisposable, IFolderPickerService
     public Task<List<string>> Run(System.Windows.Input.ICommand command, params Action<Window>[] answers) =>
         Run(() =>
         {
-            if (command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand a) return a.ExecuteAsync(null);
+            if (command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand asyncCommand) return asyncCommand.ExecuteAsync(null);
             command.Execute(null);
             return Task.CompletedTask;
         }, answers);

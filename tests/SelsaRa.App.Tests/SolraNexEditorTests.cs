@@ -100,8 +100,8 @@ public class SolraNexEditorTests
         var bundle = card.Dir.PathOf("Trip.prohunt");
         using (var zip = ZipFile.Open(bundle, ZipArchiveMode.Create))
         {
-            using (var w = new StreamWriter(zip.CreateEntry("Trip.ph").Open())) w.Write("SELECT_SOUND S1 \"Sounds\\Far\\Away\\Call.wav\"\r\nPLAY S1\r\n");
-            using (var s = zip.CreateEntry("Sounds/Far/Away/Call.wav").Open()) s.Write(Wav(0.1));
+            using (var script = new StreamWriter(zip.CreateEntry("Trip.ph").Open())) script.Write("SELECT_SOUND S1 \"Sounds\\Far\\Away\\Call.wav\"\r\nPLAY S1\r\n");
+            using (var sound = zip.CreateEntry("Sounds/Far/Away/Call.wav").Open()) sound.Write(Wav(0.1));
         }
         card.Picks.Enqueue(bundle);
 
