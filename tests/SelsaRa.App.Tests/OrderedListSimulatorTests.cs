@@ -12,7 +12,7 @@ public class OrderedListSimulatorTests
             "Coyote\r\n\tHowl.wav,7,x\r\nFox\r\n\tBark.wav,8\r\n");
 
         Assert.Equal(["Coyote", "\tHowl.wav,7", "Fox", "\tBark.wav,8"], prediction.Lines);
-        Assert.Equal((6, (int?)5), (prediction.PlaylistLines, prediction.StoppedAtPlaylistLine));
+        Assert.Equal((6, 5), (prediction.PlaylistLines, prediction.StoppedAtPlaylistLine));
     }
 
     [Fact]

@@ -27,6 +27,6 @@ public class PhScriptFormatTests
     {
         Assert.Null(PhScriptFormat.ParseLine(" \t\r"));
         var play = PhScriptFormat.ParseLine("  PLAY   S1 \r")!;
-        Assert.Equal(("PLAY", "S1", (string?)null, "PLAY   S1"), (play.Keyword, play.Identifier, play.Value, play.RawLine));
+        Assert.Equal(("PLAY", "S1", null, "PLAY   S1"), (play.Keyword, play.Identifier, play.Value, play.RawLine));
     }
 }

@@ -30,6 +30,6 @@ public class UnitIndexInspectorTests
 
         File.Delete(dir.PathOf("Sounds/SoundsList.crc"));
         status = UnitIndexInspector.Inspect(device)!;
-        Assert.Equal((SoundsListCrcState.NotChecked, (OrderedListCheck?)null, (SoundsListBinStatus?)null), (status.Crc, status.Check, status.Bin));
+        Assert.Equal((SoundsListCrcState.NotChecked, null, null), (status.Crc, status.Check, status.Bin));
     }
 }
