@@ -19,15 +19,15 @@ def xfp(data):
     return bytes(((b & 0x0F) << 4) | (b >> 4) for b in data)
 
 root = sys.argv[1]
-kind = sys.argv[2] if len(sys.argv) > 2 else "X360"
+label = sys.argv[2] if len(sys.argv) > 2 else "X360"
 playlist = "Coyote\n\tHowls\n\t\tLone Howl.wav\n\t\tPup Distress.wav\n\tBarks\n\t\tChallenge Bark.xfp\nPrey\n\tRabbit\n\t\tCottontail Distress.wav\n"
 numbers = iter(range(1, 1000))
-ordered = "".join(l + (f",{next(numbers)}" if l.endswith((".wav", ".xfp")) else "") + "\r\n" for l in playlist.splitlines())
-if kind == "TX2000":
+ordered = "".join(line + (f",{next(numbers)}" if line.endswith((".wav", ".xfp")) else "") + "\r\n" for line in playlist.splitlines())
+if label == "TX2000":
     with open(os.path.join(root, "sound.db"), "wb") as f:
         f.write(ordered.encode("latin-1"))
     sys.exit()
-if kind not in ("X360", "X48"):
+if label not in ("X360", "X48"):
     os.makedirs(os.path.join(root, "Sounds"), exist_ok=True)
     for i, (name, freq) in enumerate([("Coyote Howl", 440), ("Coyote Pup", 660), ("Rabbit Squeal", 880), ("Crow Call", 990)], 1):
         with open(os.path.join(root, "Sounds", f"{i:03d} {name}.wav"), "wb") as f:
