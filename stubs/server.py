@@ -51,12 +51,12 @@ def audio_sha256(path):
 
 def checksum_csv(producer):
     rows = ["FileName,Size,Sha256,ModifiedAt,AudioSha256"]
-    for e in data("library.json"):
-        path = SOUNDS.get(e["FileName"])
-        if e["LibraryId"] == producer and path:
+    for entry in data("library.json"):
+        path = SOUNDS.get(entry["FileName"])
+        if entry["LibraryId"] == producer and path:
             raw = open(path, "rb").read()
             modified = datetime.datetime.fromtimestamp(os.path.getmtime(path), datetime.timezone.utc).strftime("%Y-%m-%d %H:%M:%S")
-            rows.append(f"{e['FileName']},{len(raw)},{hashlib.sha256(raw).hexdigest().upper()},{modified},{audio_sha256(path)}")
+            rows.append(f"{entry['FileName']},{len(raw)},{hashlib.sha256(raw).hexdigest().upper()},{modified},{audio_sha256(path)}")
     return ("\n".join(rows) + "\n").encode()
 
 def pack_zip(folder):
