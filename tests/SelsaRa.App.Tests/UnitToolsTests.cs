@@ -36,8 +36,8 @@ public sealed class UnitToolsTests
         return text;
     }
 
-    /// <summary>The message of the alert a job opens instead of running.</summary>
-    private static async Task<string> RefusalAsync(MainWindowStandIn main, Task job)
+    /// <summary>The message of the alert the job opens (a refusal, or its closing report), once the job has ended.</summary>
+    private static async Task<string> AlertMessageAsync(MainWindowStandIn main, Task job)
     {
         var text = await Alert(main.Window);
         await job;
@@ -149,7 +149,7 @@ public sealed class UnitToolsTests
         var confirm = await main.DialogAsync<ConfirmDialog>();
         Assert.StartsWith("1 of 5 sound files will move (0 new folders).", Text(confirm, "MessageText"));
         Click(confirm, "ConfirmButton");
-        var report = await RefusalAsync(main, job);
+        var report = await AlertMessageAsync(main, job);
         card.Detection.Stop();
 
         Assert.StartsWith("1 sound files moved", report);
@@ -230,13 +230,13 @@ public sealed class UnitToolsTests
         ];
         foreach (var job in jobs)
         {
-            Assert.Equal("Connect your unit first.", await RefusalAsync(main, job(gone)));
+            Assert.Equal("Connect your unit first.", await AlertMessageAsync(main, job(gone)));
             menu.IsBusy = true;
-            Assert.Equal("Another operation is still in progress. Wait for it to finish, then try again.", await RefusalAsync(main, job(card.Detection)));
+            Assert.Equal("Another operation is still in progress. Wait for it to finish, then try again.", await AlertMessageAsync(main, job(card.Detection)));
             menu.IsBusy = false;
             using (Get<IDeviceWorkGate>().TryAcquire("a test"))
             {
-                Assert.Equal("Please wait for a test to finish, then try again.", await RefusalAsync(main, job(card.Detection)));
+                Assert.Equal("Please wait for a test to finish, then try again.", await AlertMessageAsync(main, job(card.Detection)));
             }
         }
 
@@ -244,7 +244,7 @@ public sealed class UnitToolsTests
         try
         {
             foreach (var job in new[] { jobs[1], jobs[3] })
-                Assert.StartsWith("You have unsaved changes in Current Playlist.", await RefusalAsync(main, job(card.Detection)));
+                Assert.StartsWith("You have unsaved changes in Current Playlist.", await AlertMessageAsync(main, job(card.Detection)));
         }
         finally
         {
