@@ -40,7 +40,7 @@ public class ScriptNarratorTests
     }
 
     [Fact]
-    public void Analyze_FindsStereoOverlapShortStopAndBadRepeats()
+    public void FindIssues_FindsStereoOverlapShortStopAndBadRepeats()
     {
         var issues = ScriptNarrator.FindIssues(
         [
